@@ -39,7 +39,7 @@ namespace Emulated.Lib
 
         }
 
-        public static uint ToNDDate(DateTime dt)
+        public static uint ToNDDate(this DateTime dt)
         {
             int year =  (dt.Year - 1950);
             int month = dt.Month;

@@ -15,7 +15,7 @@ namespace Emulated.Lib
     public class FPP
     {
 
-        public enum FPPType { UNKNOWN, IEEE754_SinglePrecision, IEEE754_DoublePrecision, ND32Bit, ND48Bit, PDP32Bit, PDP64Bit }
+        public enum FPPType { UNKNOWN, IEEE754_SinglePrecision, IEEE754_DoublePrecision, ND32Bit, ND48Bit, FPP32 = ND32Bit, FPP48 = ND48Bit, PDP32Bit, PDP64Bit }
 
         internal FPPType fpp_type { get; }
         public int ExponentLength { get; }

@@ -42,7 +42,8 @@ namespace Emulated.Lib
                 }
             }
         };
-        public enum LogDestination { Disabled, Console, Trace, Event, File, Nats }
+        public enum LogDestination { Disabled, Console, Trace, Event, File, Nats,
+            DESTNONE = Disabled, NONE = Disabled, DESTCONSOLE = Console, Continuous = Console, GUI = Event, DESTFILE = File, LOGFILE = File }
 
         /// <summary>
         /// The main log starts disabled and must be turned on with EnableLogger or SetDestination.
@@ -53,21 +54,33 @@ namespace Emulated.Lib
 
         /// <summary>
         /// Order matters: a message is kept only if its level is at or above the threshold, so
-        /// Opcodes is the most verbose level.
+        /// Opcodes is the most verbose level. Each level is one bit, so levels OR-ed together
+        /// give the most verbose of them as the threshold (see Threshold).
         /// </summary>
         public enum LogLevel
         {
-            Opcodes,
-            CPU,
-            Device,
-            Machine,
-            Trace,
-            Debug,
-            Information,
-            Warning,
-            Error,
-            Fatal
+            Opcodes = 1,
+            CPU = 2,
+            Device = 4,
+            Machine = 8,
+            Trace = 16,
+            Debug = 32,
+            Information = 64,
+            Warning = 128,
+            Error = 256,
+            Fatal = 512,
+            Verbose = Opcodes, FINEST = Opcodes, Debug3 = Opcodes, CodeLog = Opcodes, FileLog = Opcodes,
+            UniBus = Device, UniBus_CPUMEM = Device, Running = Machine, MONITOR_CALL = Machine,
+            TRACE = Trace, DETAIL = Trace, debug = Debug, DEBUG = Debug, Dbg = Debug, Debugger = Debug, REFACTOR = Debug,
+            Info = Information, INFO = Information, LOGINFO = Information, Normal = Information, normal = Information, Ok = Information,
+            WARNING = Warning, WARN = Warning, ERROR = Error, error = Error, LOGERROR = Error,
+            fatal = Fatal, Critical = Fatal, always = Fatal, LOGALWAYS = Fatal, RELEASE = Fatal, NONE = Fatal
         }
+
+        /// <summary>
+        /// The most verbose level in a set of OR-ed levels (its lowest bit).
+        /// </summary>
+        static LogLevel Threshold(LogLevel lvl) => (LogLevel)((int)lvl & -(int)lvl);
 
         internal static LogLevel Level { get; set; } = LogLevel.Debug;
         internal static LogLevel DbgLevel { get; set; } = LogLevel.Information;
@@ -127,17 +140,17 @@ namespace Emulated.Lib
 
         }
 
-        public static void LogC( string message,  Logger.LogLevel level)
+        public static void LogC( string message,  Logger.LogLevel level = LogLevel.Debug)
         {
             // Log call that suppresses the newline so the output continues on the same line.
             Log(message, level, 0, true);
         }
 
 
-        public static void Log(string message, Logger.LogLevel level, uint address = 0, bool noLineEnding = false)
+        public static void Log(string message, Logger.LogLevel level = LogLevel.Debug, uint address = 0, bool noLineEnding = false)
         {
 
-            if (level < Level)
+            if (level < Threshold(Level))
                     return;
             
             switch (Destination)
@@ -194,13 +207,12 @@ namespace Emulated.Lib
             if (logFilName == null)
             {
                 string path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                // The backslash separators assume Windows paths.
-                path += "\\trace";
+                path = System.IO.Path.Combine(path, "trace");
                 if (!System.IO.Directory.Exists(path))
                 {
                     System.IO.Directory.CreateDirectory(path);
                 }
-                logFilName = path + "\\file-trace.txt";
+                logFilName = System.IO.Path.Combine(path, "file-trace.txt");
             }
 
             if (logFile == null)
@@ -235,7 +247,7 @@ namespace Emulated.Lib
         /// </summary>
         public static void Dbg(string message = "", Logger.LogLevel lvl = LogLevel.Information, bool noLineEnding = false)
         {
-            if (lvl < DbgLevel)
+            if (lvl < Threshold(DbgLevel))
                 return;
 
             switch (DbgDestination)
@@ -279,7 +291,7 @@ namespace Emulated.Lib
             if (Destination < Logger.LogDestination.Console)
                 return false;
 
-            if (level < Logger.Level)
+            if (level < Threshold(Logger.Level))
                 return false;
 
             return true;

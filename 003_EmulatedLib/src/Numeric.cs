@@ -4,7 +4,9 @@ namespace Emulated.Lib
 {
     public static class Numeric
     {
-        public enum NumericPresentation { Default, Hex, CmbHex, Decimal, Octal, UseAlias=5}
+        public enum NumericPresentation { Default, Hex, CmbHex, Decimal, Octal, UseAlias=5,
+            DEFAULT = Default, SYSTEM = Default, HEX = Hex, Hexadecimal = Hex, hexadecimal = Hex, HEX8 = Hex, HEX16 = Hex, AtAndHexa = Hex,
+            Motorola68K = CmbHex, DECIMAL = Decimal, decimalSigned = Decimal, decimalUnsigned = Decimal, OCTAL = Octal, OctalBitPattern = Octal, ALIAS = UseAlias }
         public static NumericPresentation currentNumericPresentation = NumericPresentation.Hex;
 
         public static UInt16 ParseShortValue(string value)
@@ -259,5 +261,15 @@ namespace Emulated.Lib
         }
 
  
+    }
+
+    /// <summary>
+    /// Num2Str called on a value, as in regs.P.Num2Str(4).
+    /// </summary>
+    public static class NumericExtensions
+    {
+        public static string Num2Str(this uint n, byte len = 4, bool trim = false) => Numeric.Num2Str(n, len, trim);
+        public static string Num2Str(this ushort n, byte len = 4, bool trim = false) => Numeric.Num2Str(n, len, trim);
+        public static string Num2Str(this int n, byte len = 4, bool trim = false) => Numeric.Num2Str(n, len, trim);
     }
 }

@@ -167,7 +167,7 @@ namespace ConsoleUI
         {
             bool exitLoop = false;
 
-            if (String.IsNullOrEmpty(input)) { return exitLoop; }
+            if (String.IsNullOrWhiteSpace(input)) { _commandParser.ParseCommand(""); return exitLoop; }
             input = input.Trim();
 
             if (input.StartsWith("#")) { return exitLoop; }                      // Outcomment
@@ -222,7 +222,7 @@ namespace ConsoleUI
                 default:
                     // RUN starts emulation directly only for a machine whose environment is GUI.
                     // Otherwise it goes to the command parser like any other text.
-                    if (input.ToUpper() == "RUN" && _commandParser.machine != null && _commandParser.machine.Environment == Machine.MachineEnvironment.GUI)
+                    if (input.ToUpper() == "RUN" && _commandParser.machine != null && _commandParser.machine.Environment == EmulatedMachines.Machine.MachineEnvironment.GUI)
                     {
                         runEmulation();
                         return exitLoop;

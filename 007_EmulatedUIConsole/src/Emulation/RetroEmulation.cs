@@ -9,12 +9,13 @@ using System.Security.Cryptography;
 using System.Text;
 using Emulated.Lib;
 using Emulated.HW.Peripherals;
-using Emulated.Lib.Video;
 using Newtonsoft.Json;
 using static SDL2.SDL;
+#if C64 // waits for the issue "Commodore 64"
 using Emulated.Machines.Commodore.C64;
+#endif
 using Emulated.Machines;
-using static Emulated.HW.Peripherals.Keyboard;
+using Emulated.HW.Peripherals.Keyboard;
 using System.Reflection.Metadata;
 using System.Threading;
 using Emulated.UI.Console.Emulation;
@@ -434,6 +435,7 @@ namespace Emulated.UI.Console.Emulation
             // Unpaused again after the first frame; InitSDL already started the device.
             SDL.SDL_PauseAudioDevice(audioDevice, 0);
 
+#if C64 // waits for the issue "Commodore 64"
             if (machine is C64Machine)
             {
                 // For a C64 this path is always read before the loop starts, so a missing file
@@ -445,6 +447,7 @@ namespace Emulated.UI.Console.Emulation
 
             }
 
+#endif
             while (run)
             {
                 try

@@ -62,7 +62,7 @@ namespace Emulated.UI.Console.FileSelectorGui
 		        new StatusItem(Key.F3, "~F3~:HexView", () => nada() ),
 		        new StatusItem(Key.F4, "~F4~:View", () => nada() ),
 		        new StatusItem(Key.F5, "~F5~:Copy", () => nada() ),
-		        new StatusItem(Key.F10, "~F6~:Quit", () => { RequestStop(); }),
+		        new StatusItem(Key.F10, "~F10~:Quit", () => { RequestStop(); }),
 		        _OS
 		    };
 
@@ -80,6 +80,9 @@ namespace Emulated.UI.Console.FileSelectorGui
 			_frameViewSearchFiles = new FrameView("Search") { X = 0, Y = Pos.Bottom(_frameViewFiles), Width = Dim.Percent(30.0f), Height = Dim.Fill(1) };
 			_frameViewSearchFiles.Border = new Border() { BorderStyle = BorderStyle.Rounded, Title = _frameViewSearchFiles.Title};
 
+			TextField searchField = new TextField("") { X = 0, Y = 0, Width = Dim.Fill() };
+			searchField.TextChanged += (old) => _filesView.DoSearch(searchField.Text.ToString());
+			_frameViewSearchFiles.Add(searchField);
 			Add(_frameViewSearchFiles);
 
 			_frameViewContent = new FrameView("Content") { X = Pos.Right(_frameViewFiles), Y = Pos.Bottom(_menuBar), Width = Dim.Fill(), Height = Dim.Fill(1) };

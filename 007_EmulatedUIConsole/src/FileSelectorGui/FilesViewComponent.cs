@@ -43,7 +43,7 @@ namespace Emulated.UI.Console.FileSelectorGui
             int index = SelectedItem;
             if (index < filtered_floppy_list.Count)
             {
-                return filtered_floppy_list[index].Md5;
+                return filtered_floppy_list[index].Url;
             }
             return "";
         }
@@ -52,7 +52,7 @@ namespace Emulated.UI.Console.FileSelectorGui
         /// An empty term shows all floppies. Otherwise names are matched case-sensitively. Both
         /// results are sorted by name.
         /// </summary>
-        void DoSearch(string searchterm="" )
+        internal void DoSearch(string searchterm="" )
         {
             int selectedList = SelectedItem;
 
@@ -95,7 +95,7 @@ namespace Emulated.UI.Console.FileSelectorGui
         /// </summary>
         void readFileInfo()
         {
-            string jsonString = File.ReadAllText(@"f:\floppies.json");
+            string jsonString = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "floppies.json"));
             all_floppy_list = JsonConvert.DeserializeObject<List<Floppy>>(jsonString);
 
             floppy_description = new Collection<string>();

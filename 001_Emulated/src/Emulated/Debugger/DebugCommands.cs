@@ -8,11 +8,17 @@ using Emulated.HW.ND.CPU.ND100;
 using Emulated.Lib;
 using Emulated.Utilities.ND.FileLoader;
 using Emulated.Utilities.ND.FileSystem;
+#if CPM_TIKI // waits for the issue "Z80 with CP/M and the Tiki-100"
 using EmulatedMachines.CPM.GenericZ80;
 using EmulatedMachines.CPM.Tiki100;
+#endif
+#if C128 // waits for the issue "Commodore 128"
 using EmulatedMachines.Commodore.C128;
+#endif
 using EmulatedMachines.Commodore.C64;
+#if VIC20 // waits for the issue "Commodore VIC-20"
 using EmulatedMachines.Commodore.Vic20;
+#endif
 using EmulatedMachines.Machine;
 using EmulatedMachines.Sinclair.ZXSpectrum;
 using System;
@@ -21,14 +27,24 @@ using System.IO;
 using System.Text;
 using Emulated.Machines.Intel.Generic8080;
 using static Emulated.HW.Common.Network.NetworkServer;
+#if APPLE_BBC // waits for the issue "Apple I, Apple II, BBC Micro and Commodore LCD"
 using EmulatedMachines.AcornBBC;
+#endif
 using System.Diagnostics;
+#if RISCV // waits for the issue "RISC-V"
 using Emulated.Machines.RiscV.RV32I;
+#endif
+#if TERMINALS // waits for the issue "Terminals"
 using Emulated.Machines.ND.TDV2200;
+#endif
 using Emulated.Machines.ND.ND100;
+#if TERMINALS // waits for the issue "Terminals"
 using Emulated.Machines.Terminals;
+#endif
 using Emulated.Machines.Intel.Generic8086;
+#if PDP11 // waits for the issue "DEC PDP-11"
 using Emulated.Machines.Digital.PDP11;
+#endif
 
 
 namespace Emulated.Debugger
@@ -529,7 +545,7 @@ namespace Emulated.Debugger
                 else
                 {
 
-                    switch (rd.registerSize)
+                    switch ((HW.Common.Memory.MemorySize)rd.registerSize)
                     {
                         case HW.Common.Memory.MemorySize.UNDEF:
                             s = "";
@@ -559,6 +575,9 @@ namespace Emulated.Debugger
                                 string v = Lib.Numeric.Num2Str(rd.getShortRegisterValue(), 4, pp, false);
                                 s += "[" + v + "]";
                             }
+                            break;
+                        case HW.Common.Memory.MemorySize.DWORD:
+                            s += "[" + Lib.Numeric.Num2Str(rd.registerValue, 8, false) + "]";
                             break;
                     }
 
@@ -1250,11 +1269,13 @@ namespace Emulated.Debugger
             }
 
             // Use remote ND110X debugger instead of local execution			
+#if ND100 // waits for the issue "ND-100"
             if (!(machine is Emulated.Machines.ND.ND100.ND100Machine))
             {
                 DebuggerOut("Local machine is not ND100!??");
                 return false;
             }
+#endif
 
             if (isConnected == false)
             {
@@ -1679,6 +1700,7 @@ namespace Emulated.Debugger
         {
             ClearMachine();
 
+#if PDP11 // waits for the issue "DEC PDP-11"
             if (cmd.Length >= 2)
             {
                 string machineconfig = cmd[1].Trim();
@@ -1688,6 +1710,7 @@ namespace Emulated.Debugger
             {
                 InitializeMachine(new Emulated.Machines.Digital.PDP11.PDP11Machine(currentMachineEnvironment, ""));
             }
+#endif
 
 
         }
@@ -1699,6 +1722,7 @@ namespace Emulated.Debugger
         {
             ClearMachine();
 
+#if ND100 // waits for the issue "ND-100"
             if (cmd.Length >= 2)
             {
                 string machineconfig = cmd[1].Trim();
@@ -1708,75 +1732,105 @@ namespace Emulated.Debugger
             {
                 InitializeMachine(new Emulated.Machines.ND.ND100.ND100Machine(currentMachineEnvironment, ""));
             }
+#endif
         }
 
         private void Initialize6809(string[] cmd)
         {
+#if MOTOROLA // waits for the issue "Motorola"
             InitializeMachine(new Machine6809(currentMachineEnvironment, ""));
+#endif
         }
 
         private void InitializeDragon32(string[] cmd)
         {
+#if MOTOROLA // waits for the issue "Motorola"
             InitializeMachine(new Dragon32Machine(currentMachineEnvironment, ""));
+#endif
         }
         internal void InitializeDragon64(string[] cmd)
         {
+#if MOTOROLA // waits for the issue "Motorola"
             InitializeMachine(new Dragon64Machine(currentMachineEnvironment, ""));
+#endif
         }
         private void Initialize68000(string[] cmd)
         {
+#if MOTOROLA // waits for the issue "Motorola"
             InitializeMachine(new Machine68000(currentMachineEnvironment, ""));
+#endif
         }
 
         internal void InitializeZ80(string[] cmd)
         {
+#if Z80 // waits for the issue "Zilog Z80"
             InitializeMachine(new MachineZ80(currentMachineEnvironment, ""));
+#endif
         }
         internal void InitializeZ80CPM(string[] cmd)
         {
+#if CPM_TIKI // waits for the issue "Z80 with CP/M and the Tiki-100"
             InitializeMachine(new GenericZ80Machine(currentMachineEnvironment, ""));
+#endif
         }
         internal void InitializeTiki100(string[] cmd)
         {
+#if CPM_TIKI // waits for the issue "Z80 with CP/M and the Tiki-100"
             InitializeMachine(new Tiki100Machine(currentMachineEnvironment, ""));
+#endif
         }
         internal void InitializeZXSpectrum(string[] cmd)
         {
+#if Z80 // waits for the issue "Zilog Z80"
             InitializeMachine(new SpeccyMachine(currentMachineEnvironment, ""));
+#endif
 
         }
 
         internal void InitializeZ80_ND3201(string[] cmd)
         {
+#if NDFS_SCSI // waits for the issue "ND file system and SCSI"
             InitializeMachine(new ND3201Machine(currentMachineEnvironment, ""));
+#endif
         }
 
         internal void InitializeGeneric8080(string[] cmd)
         {
+#if I8080 // waits for the issue "Intel 8080/8085"
             InitializeMachine(new Emulated.Machines.Intel.Generic8080.Generic8080Machine(currentMachineEnvironment, ""));
+#endif
         }
 
         internal void InitializeGeneric8085(string[] cmd)
         {
+#if I8080 // waits for the issue "Intel 8080/8085"
             InitializeMachine(new Emulated.Machines.Intel.Generic8080.Generic8080Machine(currentMachineEnvironment, ""));
+#endif
         }
 
         internal void InitializeGenericTDV2200(string[] cmd)
         {
+#if TERMINALS // waits for the issue "Terminals"
             InitializeMachine(new TDV2200Machine(currentMachineEnvironment, ""));
+#endif
         }
         internal void InitializeGeneric8086(string[] cmd)
         {
+#if I8086 // waits for the issue "Intel 8086"
             InitializeMachine(new Generic8086Machine(currentMachineEnvironment, ""));
+#endif
         }
 
         internal void InitializeGenericRisc(string[] cmd)
         {
+#if RISCV // waits for the issue "RISC-V"
             InitializeMachine(new GenericRiscV(currentMachineEnvironment, ""));
+#endif
         }
 
         internal void InitializeTerminalEmu(string[] cmd)
         {
+#if TERMINALS // waits for the issue "Terminals"
             if (cmd.Length >= 2)
             {
                 string machineconfig = cmd[1].Trim();
@@ -1786,6 +1840,7 @@ namespace Emulated.Debugger
             {
                 InitializeMachine(new TerminalEmuMachine(currentMachineEnvironment, ""));
             }
+#endif
         }
 
         internal void Initialize6502(string[] cmd)
@@ -1795,7 +1850,9 @@ namespace Emulated.Debugger
 
         internal void InitializeVic20(string[] cmd)
         {
+#if VIC20 // waits for the issue "Commodore VIC-20"
             InitializeMachine(new Vic20Machine(currentMachineEnvironment, ""));
+#endif
         }
 
         internal void Vic20Diag(string[] cmd)
@@ -1804,7 +1861,9 @@ namespace Emulated.Debugger
 
         internal void InitializeC64(string[] cmd)
         {
+#if C64 // waits for the issue "Commodore 64"
             InitializeMachine(new C64Machine(currentMachineEnvironment, ""));
+#endif
         }
 
         internal void C64Diag(string[] cmd)
@@ -1814,25 +1873,33 @@ namespace Emulated.Debugger
         {
         }
 
+#if C64 // waits for the issue "Commodore 64"
         internal void C64LOAD(string[] cmd)
         {
 
             LoadC64Prog(cmd[1]);
         }
+#endif
 
         internal void InitializeC128(string[] cmd)
         {
+#if C128 // waits for the issue "Commodore 128"
             InitializeMachine(new C128Machine(currentMachineEnvironment, ""));
+#endif
         }
 
         internal void InitializeBBC(string[] cmd)
         {
+#if APPLE_BBC // waits for the issue "Apple I, Apple II, BBC Micro and Commodore LCD"
             InitializeMachine(new EmulatedMachines.AcornBBC.BBCMachine(currentMachineEnvironment, ""));
+#endif
         }
 
         internal void InitializeAppleII(string[] cmd)
         {
+#if APPLE_BBC // waits for the issue "Apple I, Apple II, BBC Micro and Commodore LCD"
             InitializeMachine(new AppleIIMachine(currentMachineEnvironment, ""));
+#endif
         }
 
         internal void Reset(string[] cmd)
@@ -1969,6 +2036,7 @@ namespace Emulated.Debugger
         }
 
 
+#if C64 // waits for the issue "Commodore 64"
         public void LoadC64Prog(string fname)
         {
             if (!(machine is C64Machine))
@@ -1991,6 +2059,7 @@ namespace Emulated.Debugger
             // byte first.
             DebuggerOut($"Loaded PRG into memory ${data[1]:X2}{data[0]:X2}");
         }
+#endif
 
         private void LoadBin(string fname, ushort address)
         {
@@ -2117,6 +2186,7 @@ namespace Emulated.Debugger
 
             string fname = cmd[1];
 
+#if NDFS_SCSI // waits for the issue "ND file system and SCSI"
             NordFileSystem fs = new NordFileSystem();
             if (cmd.Length > 2)
             {
@@ -2164,6 +2234,7 @@ namespace Emulated.Debugger
             }
 
             fs.Dispose();
+#endif
         }
 
         private void bpun2Mem(BPUN bpun)
@@ -2293,7 +2364,7 @@ namespace Emulated.Debugger
                         Emulated.Lib.Logger.Dbg($"[ERROR] Unexpected EOF at word {wlen}");
                         return;
                     }
-                    (machine.cpu as CpuND100).WriteVirtualMemory(p, (ushort)w, CpuND100.PageTable.PAGE0, Emulated.HW.ND.CPU.ND100.CpuND100.WriteMode.BYTE);
+                    (machine.cpu as CpuND100).WriteVirtualMemory(p, (ushort)w, CpuND100.PageTable.PAGE0, Emulated.HW.ND.CPU.ND100.CpuND100.WriteMode.WORD);
                     p++;
                     wlen--;
                 }
@@ -2314,7 +2385,7 @@ namespace Emulated.Debugger
                         // In bank 2 an early EOF goes unchecked. A negative word from ReadWord is
                         // cast to ushort and written like data.
                         w = prog.ReadWord(prog.Code);
-                        (machine.cpu as CpuND100).WriteVirtualMemory(p, (ushort)w, CpuND100.PageTable.PAGE1, Emulated.HW.ND.CPU.ND100.CpuND100.WriteMode.BYTE);
+                        (machine.cpu as CpuND100).WriteVirtualMemory(p, (ushort)w, CpuND100.PageTable.PAGE1, Emulated.HW.ND.CPU.ND100.CpuND100.WriteMode.WORD);
                         p++;
                         wlen--;
                     }

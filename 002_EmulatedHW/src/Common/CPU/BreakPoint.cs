@@ -19,7 +19,8 @@ namespace Emulated.HW.Common.CPU
         /// <summary>
         /// ALL sets all eight low bits, which includes bits that no named member uses.
         /// </summary>
-        ALL = 0b11111111
+        ALL = 0b11111111,
+        EXEC = Execution, READ = MemoryRead, WRITE = MemoryWrite, VREAD = VirtualMemoryRead, VWRITE = VirtualMemoryWrite, LEVEL = LevelShift
     };
 
 

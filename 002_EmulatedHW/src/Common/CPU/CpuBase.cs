@@ -361,7 +361,7 @@ namespace Emulated.HW.Common.CPU
 
 
 
-        public bool LoadAssemblyOutputToMemory(byte[] target)
+        public virtual bool LoadAssemblyOutputToMemory(byte[] target)
         {
             return false;
         }

@@ -16,6 +16,8 @@ namespace Emulated.HW.Common.CPU
         StopExecuting = 254, //Stop executing CPU that called the system function
         NoHookFound = 253,   // No hook found. Undefined
         EverythingOkCallmeAgain = 255,
+        SoftReturn = ReturnWithRTS, SKIP_FURTHER_PROCESSING_AND_RETURN = ReturnWithRTS,
+        ALLOW_FURTHER_PROCESSING = EverythingOK, Exit = StopExecuting,
 
     }
 
@@ -31,5 +33,6 @@ namespace Emulated.HW.Common.CPU
         FIRQ,
         RDY,
         MAX,
+        Reset = RESET, Hardware = IRQ,
     }
 }

@@ -30,7 +30,7 @@ namespace Emulated.HW.Common.CPU
             return (ushort)registerValue;
         }
 
-        public Numeric.NumericPresentation registerPresentation { get; set; } = Numeric.NumericPresentation.Hexadecimal;
+        public Numeric.NumericPresentation registerPresentation { get; set; } = Numeric.NumericPresentation.SYSTEM;
 
         /// <summary>
         /// A GUID name keeps default instances unique as dictionary keys.

@@ -8,6 +8,7 @@ namespace Emulated.HW.Common.Memory
     public enum Endian
     {
         LittleEndian,
-        BigEndian
+        BigEndian,
+        Little = LittleEndian, Big = BigEndian
     }
 }

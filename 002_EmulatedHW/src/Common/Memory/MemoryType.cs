@@ -39,6 +39,8 @@ namespace Emulated.HW.Common.Memory
 
         CpmKernel,
         CpmMonitor,
+        ROM, ROM_BIOS, ROM_T24_BASIC, ROM_9207_DISC, ROM_SKJERMDRV,
+        C128Lo = Basic, C128Hi = Basic_High, CharacterRom = Character,
 
     }
 }

@@ -594,6 +594,8 @@ public abstract class UniBusDeviceBase : MemoryBase32
     public enum IoErr
     {
         None = 0,
+        NoError = None,
+        OkCompleted = None,
         ReadWriteError = 1,
         NoneExistentMemory = 2,
         CompareError = 3

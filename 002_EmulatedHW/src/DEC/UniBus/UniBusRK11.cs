@@ -433,7 +433,7 @@ namespace Emulated.HW.DEC.UniBus
 			}
 			// The block number is cut to 16 bits before scaling to 512-byte sectors, e.g. track 3,
 			// sector 5 gives (3*12+5)*512 = 20992.
-			uint pos = ((ushort)(track * SECTORS[drive] + sector)) * 512;
+			uint pos = (uint)((ushort)(track * SECTORS[drive] + sector)) * 512;
 			uint ma = this.ReadRegisterW((uint)Register.RKCS);
 			// Mask 48 picks MEX0 and MEX1 (bits 4 and 5); shifting them left by 12 makes bus
 			// address bits 16 and 17.

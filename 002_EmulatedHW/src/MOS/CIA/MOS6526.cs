@@ -1,9 +1,5 @@
 using System;
 using Emulated.HW.Common;
-using Emulated.HW.Common.Logging;
-using Emulated.HW.Devices.Port;
-using Emulated.HW.Devices.RTC;
-using Emulated.HW.List;
 using Emulated.HW.Memory;
 
 

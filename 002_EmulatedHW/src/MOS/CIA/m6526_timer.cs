@@ -1,4 +1,3 @@
-using Emulated.HW.Common.Logging;
 
 namespace Emulated.HW.MOS.CIA
 {

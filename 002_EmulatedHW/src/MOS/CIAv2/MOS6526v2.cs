@@ -1,7 +1,6 @@
 using Emulated.HW.Intel.PPI.I8255;
 using Emulated.HW.Memory;
 using Emulated.HW.Peripherals.Keyboard;
-using Emulated.HW.Peripherals.Sid;
 using Emulated.Lib;
 using static Emulated.HW.MOS.CIAv2.State;
 

@@ -1,5 +1,4 @@
 using Emulated.HW.Memory;
-using Emulated.HW.Util;
 
 
 namespace Emulated.HW.MOS.CIAv3;

@@ -1,4 +1,3 @@
-using Emulated.HW.Common.Channels.GenericBuffered;
 using Emulated.HW.Peripherals.Keyboard;
 
 namespace Emulated.HW.Peripherals.Keyboard

@@ -110,10 +110,12 @@ namespace Emulated.HW.Peripherals.Keyboard
         JOY_LEFT,
         JOY_RIGHT,
         JOY_FIRE,
+        K_UP = JOY_UP, K_DOWN = JOY_DOWN, K_LEFT = JOY_LEFT, K_RIGHT = JOY_RIGHT, K_FIRE = JOY_FIRE,
 
         /// <summary>
         /// Used for a key that matches no other member.
         /// </summary>
-        UNKNOWN = 0xFFFF
+        UNKNOWN = 0xFFFF,
+        KEY_UNDEF = UNKNOWN
     }
 }

@@ -23,5 +23,7 @@ namespace Emulated.Machines {
         GenericRiscV,
         PDP11,
         ND100,
+        NEC_8064,
+        UNKNOWN,
     }
 }

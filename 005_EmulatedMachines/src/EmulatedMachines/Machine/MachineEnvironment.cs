@@ -7,5 +7,6 @@ namespace EmulatedMachines.Machine {
         GUI,
         Web,
         Test,
+        GRAPHICS = GUI,
     }
 }

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Text;
 using Emulated.HW.Common.Display.FontBitmaps;
 using System;
-using Emulated.HW.Common.Display.Decoder;
 using static SDL2.SDL;
 
 namespace Emulated.HW.Common.Display.Terminals

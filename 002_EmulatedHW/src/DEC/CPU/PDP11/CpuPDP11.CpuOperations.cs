@@ -383,7 +383,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
         }
         private uint readCNSW(uint address, iomapper map)
         {
-            return regs.switchRegister & 0xFFFF;
+            return (uint)(regs.switchRegister & 0xFFFF);
         }
         private void writeSLR(uint address, ushort value, iomapper map)
         {
@@ -393,7 +393,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
         }
         private uint readSLR(uint address, iomapper map)
         {
-            return regs.StackLimit & 0xFF00;
+            return (uint)(regs.StackLimit & 0xFF00);
         }
         private void writePIR(uint address, ushort value, iomapper map)
         {

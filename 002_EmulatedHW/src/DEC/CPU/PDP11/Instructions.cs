@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Emulated.Lib;
-using static Emulated.HW.Common.Memory.MemoryAccessBase;
 using static Emulated.Lib.Logger;
 
 namespace Emulated.HW.DEC.CPU.PDP11;
@@ -1063,7 +1062,7 @@ public class Instructions
 
     public void DIVF()
     {
-        ushort expo = regs.FPP.AC[regs.fetched.fac].fnum[0];
+        ushort expo = (ushort)regs.FPP.AC[regs.fetched.fac].fnum[0];
         if (readFloatByMode(regs.FPP.scratch))
         {
             fppDivide((FPPNumber)regs.FPP.AC[regs.fetched.fac], (FPPNumber)regs.FPP.scratch);

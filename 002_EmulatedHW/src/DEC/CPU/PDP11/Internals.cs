@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Emulated.HW.Common.Debug;
 using Emulated.HW.Common.Memory;
 using Emulated.HW.Common.CPU;
 using Emulated.Lib;
-using static Emulated.HW.DEC.CPU.PDP11.CpuCore;
 
 namespace Emulated.HW.DEC.CPU.PDP11
 {

@@ -20,6 +20,9 @@ namespace Emulated.HW.DEC.CPU.PDP11
 		public const byte MODE_SUPER = 1;
 		public const byte MODE_UNUSED = 2;
 		public const byte MODE_USER = 3;
+		public const byte Kernel = MODE_KERNEL;
+		public const byte Supervisor = MODE_SUPER;
+		public const byte User = MODE_USER;
 
 		// Internal states of the Register set.
 

@@ -335,12 +335,18 @@ namespace Emulated.HW.MOS.CPU.MOS6502
             return counter.AssembleSourceCode(asmText);
         }
 
-        public Target AssembleFile(string fileName, string binfile = "")
+        public override byte[] AssembleFile(string fileName, string binfile = "")
         {
 
             Assembler counter = new Assembler(instructions.InstructionDictionary);
-            return counter.AssembleFile(fileName,binfile);
+            return counter.AssembleFile(fileName,binfile)?.exe;
 
+        }
+
+        public override bool LoadAssemblyOutputToMemory(byte[] exe)
+        {
+            LoadAssemblyOutputToMemory(new Target { exe = exe });
+            return true;
         }
 
         /// <summary>

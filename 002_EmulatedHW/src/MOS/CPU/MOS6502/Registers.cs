@@ -66,6 +66,18 @@ namespace Emulated.HW.MOS.CPU.MOS6502
 
         }
 
+        public override Common.CPU.RegisterInfo GetRegisterInfo()
+        {
+            Common.CPU.RegisterInfo ri = new Common.CPU.RegisterInfo();
+            ri.Flags = CalculateFlagsAsString();
+            ri.AddRegister(new Common.CPU.RegisterDetail("PC", (ushort)PC));
+            ri.AddRegister(new Common.CPU.RegisterDetail("A", A));
+            ri.AddRegister(new Common.CPU.RegisterDetail("X", X));
+            ri.AddRegister(new Common.CPU.RegisterDetail("Y", Y));
+            ri.AddRegister(new Common.CPU.RegisterDetail("SP", SP));
+            return ri;
+        }
+
         internal byte CalculateFlags()
         {
             // Bit 5 is always set in the packed status byte, matching the "-" placeholder in the

@@ -4,9 +4,7 @@ using Emulated.HW.Common.CPU;
 using Emulated.HW.Common.Memory;
 using Emulated.HW.Motorola.CPU.MC68K;
 using System.Collections.Generic;
-using static Emulated.Lib.CommonFunctions;
 using static Emulated.Lib.Logger;
-using static Emulated.HW.Motorola.CPU.MC68K.AllAddressingModes;
 using static Emulated.Lib.Numeric;
 
 namespace Emulated.HW.Motorola.CPU.MC68K

@@ -3,9 +3,7 @@ using Emulated.HW.Common.Memory;
 using Emulated.HW.Motorola.CPU.MC68K;
 using Emulated.Lib;
 using System.Collections.Generic;
-using static Emulated.Lib.CommonFunctions;
 using static Emulated.Lib.Logger;
-using static Emulated.HW.Motorola.CPU.MC68K.AllAddressingModes;
 using static Emulated.Lib.Numeric;
 
 namespace Emulated.HW.Motorola.CPU.MC68K

@@ -1,5 +1,4 @@
 using Emulated.Lib;
-using Emulated.SDL2Wrapper;
 
 namespace Emulated.HW.ND.CPU.ND100 {
 	/// <summary>

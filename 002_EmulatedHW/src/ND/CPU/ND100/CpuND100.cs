@@ -12,7 +12,8 @@ namespace Emulated.HW.ND.CPU.ND100
     public enum PageTable
     {
       StandardPageTable = 0,
-      AlternativePageTable = 1
+      AlternativePageTable = 1,
+      PAGE0 = StandardPageTable, PAGE1 = AlternativePageTable
     }
 
     internal enum PageTableMode
@@ -55,6 +56,7 @@ namespace Emulated.HW.ND.CPU.ND100
     public enum MMSType
     {
       MMS1 = 0,
+      ND5 = MMS1,
       MMS2 = 1
     }
 
@@ -453,7 +455,7 @@ namespace Emulated.HW.ND.CPU.ND100
 
           case InstrType.PhysicalMemoryReferenceInstruction:
             // Bits 3-5 give a value of 0-7.
-            di.mriDisplacement = (Byte)((di.OpCode >> 3) & 7);
+            di.mriDisplacement = (SByte)((di.OpCode >> 3) & 7);
             break;
 
           case InstrType.ConditionalJump:
@@ -519,7 +521,7 @@ namespace Emulated.HW.ND.CPU.ND100
             break;
 
           case InstrType.SintranIIIControlInstructionDisplacement:
-            di.mriDisplacement = (Byte)((di.OpCode >> 3) & 7);
+            di.mriDisplacement = (SByte)((di.OpCode >> 3) & 7);
             break;
 
           case InstrType.RegisterBlockInstruction:
@@ -541,7 +543,7 @@ namespace Emulated.HW.ND.CPU.ND100
             break;
 
           case InstrType.DecimalInstructions:
-            di.mriDisplacement = (Byte)((di.OpCode >> 3) & 7);
+            di.mriDisplacement = (SByte)((di.OpCode >> 3) & 7);
             break;
 
           default:

@@ -3257,10 +3257,10 @@ namespace Emulated.HW.ND.CPU.ND100
             try
             {
                 allocatedStackSize = (ushort)cpu.ReadVirtualMemory(regs.currentRegisters.P, CpuND100.PageTable.StandardPageTable);
-                stackStart = (ushort)cpu.ReadVirtualMemory(regs.currentRegisters.P + 1, CpuND100.PageTable.StandardPageTable);
-                maximumStack = (ushort)cpu.ReadVirtualMemory(regs.currentRegisters.P + 2, CpuND100.PageTable.StandardPageTable);
+                stackStart = (ushort)cpu.ReadVirtualMemory((uint)regs.currentRegisters.P + 1, CpuND100.PageTable.StandardPageTable);
+                maximumStack = (ushort)cpu.ReadVirtualMemory((uint)regs.currentRegisters.P + 2, CpuND100.PageTable.StandardPageTable);
                 CpuND100.PageTable pageTable = CpuND100.PageTable.StandardPageTable;
-                ushort flags = (ushort)cpu.ReadVirtualMemory(regs.currentRegisters.P + 3, CpuND100.PageTable.StandardPageTable);
+                ushort flags = (ushort)cpu.ReadVirtualMemory((uint)regs.currentRegisters.P + 3, CpuND100.PageTable.StandardPageTable);
 
                 Logger.Log($"Stack Init. Allocated[{Emulated.Lib.Numeric.Num2Str(allocatedStackSize, 4)}] Stack Size[{Emulated.Lib.Numeric.Num2Str(allocatedStackSize, 4)}]  Start[{Emulated.Lib.Numeric.Num2Str(stackStart, 4)}] Max[{Emulated.Lib.Numeric.Num2Str(maximumStack, 4)}] ", Logger.LogLevel.MONITOR_CALL);
 

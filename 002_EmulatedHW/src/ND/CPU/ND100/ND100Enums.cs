@@ -135,6 +135,7 @@ namespace Emulated.HW.ND.CPU.ND100
         IOInstruction16,
         DecimalInstructions,
         SintranIIIControlInstructionDisplacement,
+        SintranIIIControlInstructionMemory,
     }
 
 
@@ -156,11 +157,12 @@ namespace Emulated.HW.ND.CPU.ND100
     }
 
     /// <summary>
-    /// Positional values 0 to 7 fit a 3-bit register field, with 0 as Invalid.
+    /// Positional values 0 to 7 fit a 3-bit register field, with 0 as STS (noSource);
+    /// Invalid is 8 and lies outside that range.
     /// </summary>
     public enum ROPRegister
     {
-        Invalid,
+        STS,
         D,
         P,
         B,
@@ -168,6 +170,8 @@ namespace Emulated.HW.ND.CPU.ND100
         A,
         T,
         X,
+        Invalid,
+        noSource = STS,
     }
 
     /// <summary>

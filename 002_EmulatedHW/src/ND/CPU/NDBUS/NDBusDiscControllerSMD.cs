@@ -1,4 +1,3 @@
-using Emulated.HW.Common.HDD;
 using Emulated.HW.Memory;
 using Emulated.Lib;
 

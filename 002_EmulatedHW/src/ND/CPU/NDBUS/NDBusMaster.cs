@@ -118,7 +118,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
             if (dev is NDBusDeviceBase ndbusDevice)
             {
                 Logger.Dbg($"Attaching {fname} to {ndbusDevice.MemoryName} unit {unitNumber}", Logger.LogLevel.Info);
-                return ndbusDevice.AttachFile(unitNumber, fname, keepExtension: true, boot: false, data);
+                return ndbusDevice.AttachFile(unitNumber, fname, cache: true, read_only: false, data);
             }
             else
                 Logger.Dbg($"Unknown device '{deviceType}'", Logger.LogLevel.Error);

@@ -25,6 +25,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
         internal enum SeekDirection
         { 
             SeekIn  = 0,
+            TO_ZERO = SeekOut,
             SeekOut = 1
         }
 

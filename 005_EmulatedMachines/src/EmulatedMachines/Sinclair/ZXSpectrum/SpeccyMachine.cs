@@ -1,6 +1,5 @@
 using System;
 using Emulated.Lib;
-using Emulated.SDL2Wrapper;
 using Emulated.HW.Common.CPU;
 using Emulated.HW.Common.Memory;
 using Emulated.HW.Memory;

@@ -1,6 +1,6 @@
 using Emulated.HW.Memory;
 
-namespace Machine6502.IODevices.Video.VicI
+namespace Emulated.HW.MOS.Video.VicI
 {
     public class MOS6561 : IOMemoryBase
     {

@@ -4,11 +4,8 @@ using Emulated.HW.Intel.CPU.I8086;
 using Emulated.HW.Memory;
 using Emulated.HW.Motorola.CPU.MC68KM;
 using Emulated.Machines.Intel.Generic8086.ROMChips;
-using Emulated.Machines.Motorola.MC68KM;
 using Emulated.MachineConfigurations;
-using Emulated.SDL2Wrapper;
 using EmulatedMachines.Machine;
-using static Emulated.SDL2Wrapper.SDL2Interface;
 
 namespace Emulated.Machines.Intel.Generic8086
 {

@@ -3,14 +3,11 @@ using Emulated.HW.Common.Memory;
 using Emulated.HW.Memory;
 using Emulated.HW.Motorola.CPU.MC68KM;
 using Emulated.Lib;
-using Emulated.Machines.Motorola.MC68KM;
 using Emulated.MachineConfigurations;
-using Emulated.SDL2Wrapper;
 using EmulatedMachines.Machine;
 using System;
 using System.Diagnostics.Contracts;
 using System.IO;
-using static Emulated.SDL2Wrapper.SDL2Interface;
 
 namespace Emulated.Machines.ND.ETHII
 {

@@ -1,9 +1,7 @@
-using Emulated.HW.Common.Log;
 using Emulated.Lib;
 using Emulated.Utilities.FileSystems.FileInfo.File;
 using Emulated.Utilities.ND.FileSystem;
 using Emulated.Utilities.ND.FileSystem.FSElement;
-using Emulated.Utilities.ND.UserIF.Controls;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection.Metadata.Ecma335;
 using System.Text;
