@@ -62,7 +62,7 @@ namespace ConsoleUI
             if(debugStartUp) { Console.WriteLine( "Looking for ini file " + fn ); }
 
             if (File.Exists(fn)) {
-                parseCommands(File.ReadAllLines(fn));
+                exitLoop = parseCommands(File.ReadAllLines(fn));
             }
 
             Logger.Dbg("Enter command 'GUI' to enter GUI Debugger mode");

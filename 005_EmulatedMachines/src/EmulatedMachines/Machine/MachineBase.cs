@@ -140,6 +140,7 @@ namespace EmulatedMachines.Machine
         {
             RegistersBase regs = cpu.CpuRegisters;
             regs.PC = address;
+            regs.Cycles = 0;
             regs.CpuStopped = false;
             regs.Crashed = false;
             FlagVSYNC = false;

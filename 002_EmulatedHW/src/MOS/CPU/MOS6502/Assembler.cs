@@ -406,6 +406,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                     if ((uint)(checkedValue & 0xff) == checkedValue)
                     {
                         compiledInstruction.instructionLength = 2;
+                        compiledInstruction.opCode_value = (byte)checkedValue;
                     }
                     else
                     {
@@ -688,6 +689,11 @@ namespace Emulated.HW.MOS.CPU.MOS6502
 
                     mem.Write(compiled);
                 }
+
+                // A "*=" line sets the start address while the lines are translated, so the
+                // header is written again with the address the code was assembled for.
+                mem.Position = 0;
+                mem.Write(Uint8Array(startAddress));
 
                 target.exe = mem.ToArray();
             }

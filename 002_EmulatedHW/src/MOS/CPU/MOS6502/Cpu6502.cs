@@ -117,6 +117,11 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                     regs.Crashed = true;
                     return;
                 }
+                if (CpuTraceEnabled)
+                {
+                    disassembler.DissasmLine(addr, out string traceLine);
+                    CpuTrace(new ExecutionTrace { PC = addr, OpCode = opc, Text = traceLine });
+                }
                 // Prepare variables associated with specific address modes.
                 regs.Cycles = regs.CurrentInstruction.Cycles;
                 // The effective address must be resolved before fetch() and before the debug name
