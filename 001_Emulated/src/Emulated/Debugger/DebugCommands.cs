@@ -27,9 +27,7 @@ using System.IO;
 using System.Text;
 using Emulated.Machines.Intel.Generic8080;
 using static Emulated.HW.Common.Network.NetworkServer;
-#if APPLE_BBC // waits for the issue "Apple I, Apple II, BBC Micro and Commodore LCD"
 using EmulatedMachines.AcornBBC;
-#endif
 using System.Diagnostics;
 #if RISCV // waits for the issue "RISC-V"
 using Emulated.Machines.RiscV.RV32I;
@@ -1890,16 +1888,12 @@ namespace Emulated.Debugger
 
         internal void InitializeBBC(string[] cmd)
         {
-#if APPLE_BBC // waits for the issue "Apple I, Apple II, BBC Micro and Commodore LCD"
             InitializeMachine(new EmulatedMachines.AcornBBC.BBCMachine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeAppleII(string[] cmd)
         {
-#if APPLE_BBC // waits for the issue "Apple I, Apple II, BBC Micro and Commodore LCD"
             InitializeMachine(new AppleIIMachine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void Reset(string[] cmd)

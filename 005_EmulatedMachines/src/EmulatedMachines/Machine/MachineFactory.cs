@@ -1,5 +1,8 @@
 using Emulated.Lib;
 using Emulated.Machines;
+using Emulated.Machines.Apple.Apple_I;
+using Emulated.Machines.Commodore.CommodoreLCD;
+using EmulatedMachines.AcornBBC;
 
 namespace EmulatedMachines.Machine
 {
@@ -12,6 +15,14 @@ namespace EmulatedMachines.Machine
         {
             switch (machine)
             {
+                case RetroMachine.AppleI:
+                    return new AppleIMachine(env, configID);
+                case RetroMachine.AppleII:
+                    return new AppleIIMachine(env, configID);
+                case RetroMachine.BBC:
+                    return new BBCMachine(env, configID);
+                case RetroMachine.CommodoreLCD:
+                    return new CommodoreLCDMachine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;
