@@ -16,9 +16,7 @@ using EmulatedMachines.CPM.Tiki100;
 using EmulatedMachines.Commodore.C128;
 #endif
 using EmulatedMachines.Commodore.C64;
-#if VIC20 // waits for the issue "Commodore VIC-20"
 using EmulatedMachines.Commodore.Vic20;
-#endif
 using EmulatedMachines.Machine;
 using EmulatedMachines.Sinclair.ZXSpectrum;
 using System;
@@ -1848,9 +1846,7 @@ namespace Emulated.Debugger
 
         internal void InitializeVic20(string[] cmd)
         {
-#if VIC20 // waits for the issue "Commodore VIC-20"
             InitializeMachine(new Vic20Machine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void Vic20Diag(string[] cmd)

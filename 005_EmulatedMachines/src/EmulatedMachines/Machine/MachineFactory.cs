@@ -1,5 +1,6 @@
 using Emulated.Lib;
 using Emulated.Machines;
+using EmulatedMachines.Commodore.Vic20;
 using Emulated.Machines.Apple.Apple_I;
 using Emulated.Machines.Commodore.CommodoreLCD;
 using EmulatedMachines.AcornBBC;
@@ -15,6 +16,8 @@ namespace EmulatedMachines.Machine
         {
             switch (machine)
             {
+                case RetroMachine.Vic20:
+                    return new Vic20Machine(env, configID);
                 case RetroMachine.AppleI:
                     return new AppleIMachine(env, configID);
                 case RetroMachine.AppleII:
