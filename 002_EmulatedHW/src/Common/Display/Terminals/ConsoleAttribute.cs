@@ -6,6 +6,7 @@ namespace Emulated.HW.Common.Display.Terminals
     public enum ConsoleAttribute
     {
         CLEAR = 0,
+        None = CLEAR,
         Bright = 1,
         Dim = 2,
         Underscore = 3,

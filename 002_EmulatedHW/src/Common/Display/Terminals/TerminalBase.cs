@@ -139,12 +139,12 @@ namespace Emulated.HW.Common.Display.Terminals
                     break;
 
                 case ColorStyle.WhiteOnBlack:
-                    backgroundColor = Color.White.ToArgb();
-                    foregroundColor = Color.Black.ToArgb();
-                    break;
-                case ColorStyle.WhiteOnBlackReverse:
                     backgroundColor = Color.Black.ToArgb();
                     foregroundColor = Color.White.ToArgb();
+                    break;
+                case ColorStyle.WhiteOnBlackReverse:
+                    backgroundColor = Color.White.ToArgb();
+                    foregroundColor = Color.Black.ToArgb();
                     break;
             }
         }

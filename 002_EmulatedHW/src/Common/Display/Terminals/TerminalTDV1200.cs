@@ -8,8 +8,7 @@ namespace Emulated.HW.Common.Display.Terminals
 
         /// <summary>
         /// Returns true when the character was consumed. Tab returns false after moving the cursor,
-        /// so the base class also prints the tab as text. Here '\n' only returns to column 0 and
-        /// '\r' performs the line feed.
+        /// so the base class also prints the tab as text.
         /// </summary>
         protected override bool ProcessControlCharacter(char c)
         {
@@ -22,10 +21,10 @@ namespace Emulated.HW.Common.Display.Terminals
                     Tab(1);
                     break;
                 case '\n':
-                    consoleX = 0;
+                    LineFeed();
                     return true;
                 case '\r':
-                    LineFeed();
+                    consoleX = 0;
                     return true;
             }
             return false;
@@ -45,10 +44,9 @@ namespace Emulated.HW.Common.Display.Terminals
         }
 
         /// <summary>
-        /// This private method hides the base ProcessSGR, so SGR only reaches it through
-        /// ProcessCSISequence; it changes the host console colours, not the emulated grid.
+        /// Changes the host console colours, not the emulated grid.
         /// </summary>
-        private void ProcessSGR(List<int> parameters)
+        protected override void ProcessSGR(List<int> parameters)
         {
             foreach (int p in parameters)
             {

@@ -263,8 +263,8 @@ namespace Emulated.HW.Common.Display.Terminals
 
 
 		/// <summary>
-		/// Plain control bytes outside escape mode. LF calls CarriageReturn and CR calls LineFeed.
-		/// Returning false lets the base class treat the byte some other way.
+		/// Plain control bytes outside escape mode. Returning false lets the base class treat the
+		/// byte some other way.
 		/// </summary>
 		protected override bool ProcessControlCharacter(char c)
 		{
@@ -280,10 +280,10 @@ namespace Emulated.HW.Common.Display.Terminals
 					Tab(1);
 					break;
 				case 0x0A: //LF
-					CarriageReturn();
+					LineFeed();
 					break;
 				case 0x0D: //CR
-					LineFeed();
+					CarriageReturn();
 					break;
 				default:
 					return false;

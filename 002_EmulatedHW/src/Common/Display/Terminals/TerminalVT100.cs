@@ -52,8 +52,7 @@ namespace Emulated.HW.Common.Display.Terminals
 		}
 
 		/// <summary>
-		/// LF calls CarriageReturn and CR calls LineFeed; a false return hands the byte back to the
-		/// base class.
+		/// A false return hands the byte back to the base class.
 		/// </summary>
 		protected override bool ProcessControlCharacter(char c)
 		{
@@ -69,10 +68,10 @@ namespace Emulated.HW.Common.Display.Terminals
 					Tab(1);
 					break;
 				case 0x0A: //LF
-					CarriageReturn();
+					LineFeed();
 					break;
 				case 0x0D: //CR
-					LineFeed();
+					CarriageReturn();
 					break;
 				default:
 					return false;
@@ -124,7 +123,7 @@ namespace Emulated.HW.Common.Display.Terminals
 					return true;
 				case 'K':
 					// Erase to end of line 
-					EraseText(1);
+					EraseText(0);
 					return true;
 				case 'J':
 					// Erase to end of screen 
