@@ -132,6 +132,8 @@ namespace Emulated.Lib
                 // The prefix comes from the global presentation, not from p.
                 case NumericPresentation.Hex:
                 case NumericPresentation.CmbHex:
+                    // Hex shows the two's complement of the width, so -0x37 in 8 digits is FFFFFFC9.
+                    if (sign) n = (1L << (len * 4)) - n;
 
                     if (len == 4)
                     {

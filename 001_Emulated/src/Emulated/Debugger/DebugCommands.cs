@@ -31,9 +31,7 @@ using static Emulated.HW.Common.Network.NetworkServer;
 using EmulatedMachines.AcornBBC;
 #endif
 using System.Diagnostics;
-#if RISCV // waits for the issue "RISC-V"
 using Emulated.Machines.RiscV.RV32I;
-#endif
 #if TERMINALS // waits for the issue "Terminals"
 using Emulated.Machines.ND.TDV2200;
 #endif
@@ -1823,9 +1821,7 @@ namespace Emulated.Debugger
 
         internal void InitializeGenericRisc(string[] cmd)
         {
-#if RISCV // waits for the issue "RISC-V"
             InitializeMachine(new GenericRiscV(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeTerminalEmu(string[] cmd)

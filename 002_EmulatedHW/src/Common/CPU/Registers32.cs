@@ -4,25 +4,26 @@ using System.Security.Cryptography;
 namespace Emulated.HW.Common.CPU
 {
     /// <summary>
-    /// An indexed register file. The storage is ushort despite the class name.
+    /// An indexed register file of 32-bit values.
     /// </summary>
     public class Registers32
     {
         int _numRegs = 0;
         bool _reg0isAlways0 = false;
-        ushort[] values = null;
+        uint[] values = null;
         
         /// <summary>
-        /// With reg0is0 set, register 0 always reads 0 and ignores writes.
+        /// With is_int_reg set (the integer file, whose register 0 is zero), register 0 always
+        /// reads 0 and ignores writes.
         /// </summary>
-        public Registers32(int numRegs, bool reg0is0 = false)
+        public Registers32(int numRegs, bool is_int_reg = false)
         {
             _numRegs = numRegs;            
-            _reg0isAlways0 = reg0is0;
-            values = new ushort[numRegs];
+            _reg0isAlways0 = is_int_reg;
+            values = new uint[numRegs];
         }
 
-        public ushort this[int index]
+        public uint this[int index]
         { 
             get 
             { 

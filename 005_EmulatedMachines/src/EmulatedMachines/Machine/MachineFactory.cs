@@ -1,5 +1,6 @@
 using Emulated.Lib;
 using Emulated.Machines;
+using Emulated.Machines.RiscV.RV32I;
 
 namespace EmulatedMachines.Machine
 {
@@ -12,6 +13,8 @@ namespace EmulatedMachines.Machine
         {
             switch (machine)
             {
+                case RetroMachine.GenericRiscV:
+                    return new GenericRiscV(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;

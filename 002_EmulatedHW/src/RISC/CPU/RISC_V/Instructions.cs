@@ -7,8 +7,8 @@ namespace Emulated.HW.RISC.CPU.RISC_V
 {
     /// <summary>
     /// Opcode table for the RV32I/RV64I base and M extension instructions, keyed by
-    /// Instruction.OpCode. It serves lookup and listing, and every entry carries the empty NOP
-    /// method as its handler.
+    /// Instruction.OpCode. It serves lookup and listing. The RV32I and RV32M entries carry their
+    /// handlers; fence, fence.i and the RV64 W forms carry the empty NOP.
     /// </summary>
     public class Instructions
     {
@@ -109,7 +109,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "lui",
-                                NOP,
+                                LUI,
                                 Rv32IOpcode.LUI,
                                 InstructionType.U_Type,
                                 0,
@@ -119,7 +119,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "auipc",
-                                NOP,
+                                AUIPC,
                                 Rv32IOpcode.AUIPC,
                                 InstructionType.U_Type,
                                 0,
@@ -128,16 +128,16 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "jal",
-                                NOP,
+                                JAL,
                                 Rv32IOpcode.JAL,
-                                InstructionType.I_Type,
+                                InstructionType.J_Type,
                                 0,
                                 0
                                 ));
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "jalr",
-                                NOP,
+                                JALR,
                                 Rv32IOpcode.JALR,
                                 InstructionType.I_Type,
                                 0,
@@ -149,7 +149,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "beq",
-                                NOP,
+                                BEQ,
                                 Rv32IOpcode.BRANCH,
                                 InstructionType.B_Type,
                                 0,
@@ -158,7 +158,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "bne",
-                                NOP,
+                                BNE,
                                 Rv32IOpcode.BRANCH,
                                 InstructionType.B_Type,
                                 1,
@@ -167,7 +167,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "blt",
-                                NOP,
+                                BLT,
                                 Rv32IOpcode.BRANCH,
                                 InstructionType.B_Type,
                                 4,
@@ -176,7 +176,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "bge",
-                                NOP,
+                                BGE,
                                 Rv32IOpcode.BRANCH,
                                 InstructionType.B_Type,
                                 5,
@@ -185,7 +185,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "bltu",
-                                NOP,
+                                BLTU,
                                 Rv32IOpcode.BRANCH,
                                 InstructionType.B_Type,
                                 6,
@@ -194,7 +194,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "bgeu",
-                                NOP,
+                                BGEU,
                                 Rv32IOpcode.BRANCH,
                                 InstructionType.B_Type,
                                 7,
@@ -205,7 +205,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "lb",
-                                NOP,
+                                LB,
                                 Rv32IOpcode.LOAD,
                                 InstructionType.I_Type,
                                 0,
@@ -214,7 +214,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "lh",
-                                NOP,
+                                LH,
                                 Rv32IOpcode.LOAD,
                                 InstructionType.I_Type,
                                 1,
@@ -223,7 +223,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "lw",
-                                NOP,
+                                LW,
                                 Rv32IOpcode.LOAD,
                                 InstructionType.I_Type,
                                 2,
@@ -232,7 +232,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "lbu",
-                                NOP,
+                                LBU,
                                 Rv32IOpcode.LOAD,
                                 InstructionType.I_Type,
                                 4,
@@ -241,7 +241,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "lhu",
-                                NOP,
+                                LHU,
                                 Rv32IOpcode.LOAD,
                                 InstructionType.I_Type,
                                 5,
@@ -251,7 +251,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "sb",
-                                NOP,
+                                SB,
                                 Rv32IOpcode.STORE,
                                 InstructionType.S_Type,
                                 0,
@@ -260,7 +260,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "sh",
-                                NOP,
+                                SH,
                                 Rv32IOpcode.STORE,
                                 InstructionType.S_Type,
                                 1,
@@ -269,7 +269,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "sw",
-                                NOP,
+                                SW,
                                 Rv32IOpcode.STORE,
                                 InstructionType.S_Type,
                                 2,
@@ -280,7 +280,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "addi",
-                                NOP,
+                                ADDI,
                                 Rv32IOpcode.OP_IMM,
                                 InstructionType.I_Type,
                                 0,
@@ -291,7 +291,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "slli",
-                                NOP,
+                                SLLI,
                                 Rv32IOpcode.OP_IMM,
                                 InstructionType.I_Type,
                                 1,
@@ -300,7 +300,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "slti",
-                                NOP,
+                                SLTI,
                                 Rv32IOpcode.OP_IMM,
                                 InstructionType.I_Type,
                                 2,
@@ -309,7 +309,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "sltiu",
-                                NOP,
+                                SLTIU,
                                 Rv32IOpcode.OP_IMM,
                                 InstructionType.I_Type,
                                 3,
@@ -318,7 +318,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "xori",
-                                NOP,
+                                XORI,
                                 Rv32IOpcode.OP_IMM,
                                 InstructionType.I_Type,
                                 4,
@@ -327,7 +327,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "srli",
-                                NOP,
+                                SRLI,
                                 Rv32IOpcode.OP_IMM,
                                 InstructionType.I_Type,
                                 5,
@@ -339,7 +339,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "srai",
-                                NOP,
+                                SRAI,
                                 Rv32IOpcode.OP_IMM,
                                 InstructionType.I_Type,
                                 5,
@@ -348,7 +348,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "ori",
-                                NOP,
+                                ORI,
                                 Rv32IOpcode.OP_IMM,
                                 InstructionType.I_Type,
                                 6,
@@ -357,7 +357,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "andi",
-                                NOP,
+                                ANDI,
                                 Rv32IOpcode.OP_IMM,
                                 InstructionType.I_Type,
                                 7,
@@ -368,7 +368,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "add",
-                                NOP,
+                                ADD,
                                 Rv32IOpcode.OP,
                                 InstructionType.R_Type,
                                 0,
@@ -378,7 +378,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "sub",
-                                NOP,
+                                SUB,
                                 Rv32IOpcode.OP,
                                 InstructionType.R_Type,
                                 0,
@@ -387,7 +387,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "sll",
-                                NOP,
+                                SLL,
                                 Rv32IOpcode.OP,
                                 InstructionType.R_Type,
                                 1,
@@ -396,7 +396,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "slt",
-                                NOP,
+                                SLT,
                                 Rv32IOpcode.OP,
                                 InstructionType.R_Type,
                                 2,
@@ -405,7 +405,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "sltu",
-                                NOP,
+                                SLTU,
                                 Rv32IOpcode.OP,
                                 InstructionType.R_Type,
                                 3,
@@ -414,7 +414,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "xor",
-                                NOP,
+                                XOR,
                                 Rv32IOpcode.OP,
                                 InstructionType.R_Type,
                                 4,
@@ -423,7 +423,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "srl",
-                                NOP,
+                                SRL,
                                 Rv32IOpcode.OP,
                                 InstructionType.R_Type,
                                 5,
@@ -433,7 +433,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "sra",
-                                NOP,
+                                SRA,
                                 Rv32IOpcode.OP,
                                 InstructionType.R_Type,
                                 5,
@@ -442,7 +442,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "or",
-                                NOP,
+                                OR,
                                 Rv32IOpcode.OP,
                                 InstructionType.R_Type,
                                 6,
@@ -451,7 +451,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32I,
                                 "and",
-                                NOP,
+                                AND,
                                 Rv32IOpcode.OP,
                                 InstructionType.R_Type,
                                 7,
@@ -568,7 +568,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32M,
                                 "mul",
-                                NOP,
+                                MUL,
                                 Rv32IOpcode.OP,
                                 InstructionType.Unknown,
                                 0,
@@ -579,7 +579,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32M,
                                 "mulh",
-                                NOP,
+                                MULH,
                                 Rv32IOpcode.OP,
                                 InstructionType.Unknown,
                                 1,
@@ -588,7 +588,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32M,
                                 "mulhsu",
-                                NOP,
+                                MULHSU,
                                 Rv32IOpcode.OP,
                                 InstructionType.Unknown,
                                 2,
@@ -597,7 +597,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32M,
                                 "mulhu",
-                                NOP,
+                                MULHU,
                                 Rv32IOpcode.OP,
                                 InstructionType.Unknown,
                                 3,
@@ -606,7 +606,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32M,
                                 "div",
-                                NOP,
+                                DIV,
                                 Rv32IOpcode.OP,
                                 InstructionType.Unknown,
                                 4,
@@ -615,7 +615,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32M,
                                 "divu",
-                                NOP,
+                                DIVU,
                                 Rv32IOpcode.OP,
                                 InstructionType.Unknown,
                                 5,
@@ -624,7 +624,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32M,
                                 "rem",
-                                NOP,
+                                REM,
                                 Rv32IOpcode.OP,
                                 InstructionType.Unknown,
                                 6,
@@ -633,7 +633,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
             AddToDictionary(new Instruction(
                                 InstructionSet.RV32M,
                                 "remu",
-                                NOP,
+                                REMU,
                                 Rv32IOpcode.OP,
                                 InstructionType.Unknown,
                                 7,
@@ -689,12 +689,105 @@ namespace Emulated.HW.RISC.CPU.RISC_V
         }
 
         /// <summary>
-        /// Shared handler for every entry. Calling it has no effect on registers or memory.
+        /// Handler of fence and fence.i (one hart, no caches: nothing to order) and of the RV64 W
+        /// forms, which this 32-bit machine leaves alone. It has no effect on registers or memory.
         /// </summary>
         public void NOP()
         {
 
         }
+
+        // The RV32I and RV32M handlers. The CPU has decoded rd, rs1, rs2 and the immediate into the
+        // fetched instruction and moved PC to the next word; jumps and taken branches replace it.
+        // Writes to x0 are dropped by the register file.
+        private FetchedInstruction Fetched => regs.fetchedInstruction;
+        private uint Rs1 => regs.X[Fetched.Rs1];
+        private uint Rs2 => regs.X[Fetched.Rs2];
+        private uint Imm => (uint)Fetched.Imm;
+        private uint Shamt => Imm & 0x1F;
+        private uint Address => Rs1 + Imm;
+        private void Rd(uint value) { regs.X[Fetched.Rd] = value; }
+        private void Rd(bool value) { Rd(value ? 1u : 0u); }
+        private void Branch(bool taken) { if (taken) regs.PC = Fetched.StartAddress + Imm; }
+
+        /// <summary>
+        /// Little endian: the byte at address is the lowest.
+        /// </summary>
+        private uint Read(uint address, int bytes)
+        {
+            uint value = 0;
+            for (int i = bytes - 1; i >= 0; i--)
+                value = value << 8 | Memory.ReadMemory(address + (uint)i);
+            return value;
+        }
+
+        private void Write(uint address, uint value, int bytes)
+        {
+            for (int i = 0; i < bytes; i++)
+                Memory.WriteMemory(address + (uint)i, (byte)(value >> (8 * i)));
+        }
+
+        private void LUI() { Rd(Imm); }
+        private void AUIPC() { Rd(Fetched.StartAddress + Imm); }
+        private void JAL() { Rd(regs.PC); regs.PC = Fetched.StartAddress + Imm; }
+        private void JALR() { uint target = Address & ~1u; Rd(regs.PC); regs.PC = target; }
+
+        private void BEQ() { Branch(Rs1 == Rs2); }
+        private void BNE() { Branch(Rs1 != Rs2); }
+        private void BLT() { Branch((int)Rs1 < (int)Rs2); }
+        private void BGE() { Branch((int)Rs1 >= (int)Rs2); }
+        private void BLTU() { Branch(Rs1 < Rs2); }
+        private void BGEU() { Branch(Rs1 >= Rs2); }
+
+        private void LB() { Rd((uint)(sbyte)Read(Address, 1)); }
+        private void LH() { Rd((uint)(short)Read(Address, 2)); }
+        private void LW() { Rd(Read(Address, 4)); }
+        private void LBU() { Rd(Read(Address, 1)); }
+        private void LHU() { Rd(Read(Address, 2)); }
+        private void SB() { Write(Address, Rs2, 1); }
+        private void SH() { Write(Address, Rs2, 2); }
+        private void SW() { Write(Address, Rs2, 4); }
+
+        private void ADDI() { Rd(Rs1 + Imm); }
+        private void SLTI() { Rd((int)Rs1 < (int)Imm); }
+        private void SLTIU() { Rd(Rs1 < Imm); }
+        private void XORI() { Rd(Rs1 ^ Imm); }
+        private void ORI() { Rd(Rs1 | Imm); }
+        private void ANDI() { Rd(Rs1 & Imm); }
+        private void SLLI() { Rd(Rs1 << (int)Shamt); }
+        private void SRLI() { Rd(Rs1 >> (int)Shamt); }
+        private void SRAI() { Rd((uint)((int)Rs1 >> (int)Shamt)); }
+
+        private void ADD() { Rd(Rs1 + Rs2); }
+        private void SUB() { Rd(Rs1 - Rs2); }
+        private void SLL() { Rd(Rs1 << (int)(Rs2 & 0x1F)); }
+        private void SLT() { Rd((int)Rs1 < (int)Rs2); }
+        private void SLTU() { Rd(Rs1 < Rs2); }
+        private void XOR() { Rd(Rs1 ^ Rs2); }
+        private void SRL() { Rd(Rs1 >> (int)(Rs2 & 0x1F)); }
+        private void SRA() { Rd((uint)((int)Rs1 >> (int)(Rs2 & 0x1F))); }
+        private void OR() { Rd(Rs1 | Rs2); }
+        private void AND() { Rd(Rs1 & Rs2); }
+
+        private void MUL() { Rd(Rs1 * Rs2); }
+        private void MULH() { Rd((uint)((long)(int)Rs1 * (int)Rs2 >> 32)); }
+        private void MULHSU() { Rd((uint)((long)(int)Rs1 * (long)Rs2 >> 32)); }
+        private void MULHU() { Rd((uint)((ulong)Rs1 * Rs2 >> 32)); }
+
+        // Division by zero gives all ones (quotient) or the dividend (remainder), and the one
+        // overflowing case, the most negative value divided by -1, gives itself and remainder 0.
+        private void DIV()
+        {
+            int a = (int)Rs1, b = (int)Rs2;
+            Rd(b == 0 ? uint.MaxValue : b == -1 ? (uint)-a : (uint)(a / b));
+        }
+        private void DIVU() { Rd(Rs2 == 0 ? uint.MaxValue : Rs1 / Rs2); }
+        private void REM()
+        {
+            int a = (int)Rs1, b = (int)Rs2;
+            Rd(b == 0 ? (uint)a : b == -1 ? 0u : (uint)(a % b));
+        }
+        private void REMU() { Rd(Rs2 == 0 ? Rs1 : Rs1 % Rs2); }
 
     }
 }

@@ -71,7 +71,7 @@ namespace Emulated.HW.RISC.CPU.RISC_V
 
         }
 
-        private void Clear()
+        internal void Clear()
         {
             // Zero out all the registers
             X.Clear();
