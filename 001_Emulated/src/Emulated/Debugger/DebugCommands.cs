@@ -1269,13 +1269,11 @@ namespace Emulated.Debugger
             }
 
             // Use remote ND110X debugger instead of local execution			
-#if ND100 // waits for the issue "ND-100"
             if (!(machine is Emulated.Machines.ND.ND100.ND100Machine))
             {
                 DebuggerOut("Local machine is not ND100!??");
                 return false;
             }
-#endif
 
             if (isConnected == false)
             {
@@ -1722,7 +1720,6 @@ namespace Emulated.Debugger
         {
             ClearMachine();
 
-#if ND100 // waits for the issue "ND-100"
             if (cmd.Length >= 2)
             {
                 string machineconfig = cmd[1].Trim();
@@ -1732,7 +1729,6 @@ namespace Emulated.Debugger
             {
                 InitializeMachine(new Emulated.Machines.ND.ND100.ND100Machine(currentMachineEnvironment, ""));
             }
-#endif
         }
 
         private void Initialize6809(string[] cmd)
@@ -2382,9 +2378,12 @@ namespace Emulated.Debugger
                     prog.Code.Seek(512 + 131072, System.IO.SeekOrigin.Begin);
                     while (wlen > 0)
                     { 
-                        // In bank 2 an early EOF goes unchecked. A negative word from ReadWord is
-                        // cast to ushort and written like data.
                         w = prog.ReadWord(prog.Code);
+                        if (w < 0)
+                        {
+                            Emulated.Lib.Logger.Dbg($"[ERROR] Unexpected EOF at word {wlen}");
+                            return;
+                        }
                         (machine.cpu as CpuND100).WriteVirtualMemory(p, (ushort)w, CpuND100.PageTable.PAGE1, Emulated.HW.ND.CPU.ND100.CpuND100.WriteMode.WORD);
                         p++;
                         wlen--;
@@ -2424,6 +2423,11 @@ namespace Emulated.Debugger
             }
 
             int entry = machine.LoadBootStrapperFromDevice(cmd[1]);
+            if (entry < 0)
+            {
+                DebuggerOut("Boot from '" + cmd[1] + "' failed");
+                return;
+            }
 
             // Any argument after the device name loads the bootstrapper without starting it.
             if (cmd.Length > 2)
@@ -2432,7 +2436,7 @@ namespace Emulated.Debugger
                 return;
             }
             // Run the loaded bootstrapper
-            machine.Run((UInt16)(ushort)entry);
+            currentAddress = machine.Run((UInt16)(ushort)entry);
         }
 
         internal void LoadPapertape(string[] cmd)

@@ -12,6 +12,8 @@ namespace EmulatedMachines.Machine
         {
             switch (machine)
             {
+                case RetroMachine.ND100:
+                    return new Emulated.Machines.ND.ND100.ND100Machine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;

@@ -48,18 +48,18 @@ namespace Emulated.HW.ND.CPU.NDBUS
 					NDBusAddressBase = ParseIntValue("01550");
 					NDBusAddressLength = 8;
 					InterruptLevel = 11;
-					IdentCode = (ushort)ParseIntValue("20");
+					IdentCode = (ushort)ParseIntValue("020");
 					break;
 
 				case 2:
-					NDBusAddressBase = ParseIntValue("540");
+					NDBusAddressBase = ParseIntValue("0540");
 					NDBusAddressLength = 8;
 					InterruptLevel = 11;
 					IdentCode = (ushort)ParseIntValue("2");
 					break;
 
 				case 3:
-					NDBusAddressBase = ParseIntValue("550");
+					NDBusAddressBase = ParseIntValue("0550");
 					NDBusAddressLength = 8;
 					InterruptLevel = 11;
 					IdentCode = (ushort)ParseIntValue("6");
@@ -170,10 +170,10 @@ namespace Emulated.HW.ND.CPU.NDBUS
 					}
 					else // SC_Register
 					{
-						// Low four bits carry per-unit seek-complete flags; masking the unit
-						// number with 0x300 keeps only bits 8-9.
+						// Low four bits carry per-unit seek-complete flags; the unit number goes
+						// in bits 8-9.
 						retval = (ushort)(regs.seekCompleteBits & 0x0f);
-						retval |= (ushort)(regs.selectedUnit & 0x300);
+						retval |= (ushort)((regs.selectedUnit << 8) & 0x300);
 
 						// Must be non-zero if an error occurs
 						if(regs.seekError)
@@ -485,7 +485,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
 												regs.selectedDisk.sectorsPrTrack) 
 												* regs.selectedDisk.bytesPrSector;
 			if(streampos > maxStreamSize
-				|| head >= regs.selectedDisk.maxCylinders
+				|| head >= regs.selectedDisk.headsPrCylinder
 				|| sector >= regs.selectedDisk.sectorsPrTrack)
 			{
 				// In test mode an out-of-range address is let through to the seek.

@@ -50,14 +50,14 @@ namespace Emulated.HW.ND.CPU.NDBUS
 			switch(thumbwheel)
 			{
 				case 0:
-					NDBusAddressBase = ParseIntValue("500");
+					NDBusAddressBase = ParseIntValue("0500");
 					NDBusAddressLength = 8;
 					InterruptLevel = 11;
 					IdentCode = (ushort)ParseIntValue("1");
 					break;
 
 				case 1:
-					NDBusAddressBase = ParseIntValue("510");
+					NDBusAddressBase = ParseIntValue("0510");
 					NDBusAddressLength = 8;
 					InterruptLevel = 11;
 					IdentCode = (ushort)ParseIntValue("5");

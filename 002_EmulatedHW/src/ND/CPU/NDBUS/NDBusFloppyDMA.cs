@@ -89,14 +89,14 @@ namespace Emulated.HW.ND.CPU.NDBUS
                 case 0:
                     NDBusAddressBase = Numeric.ParseIntValue("01560");
                     NDBusAddressLength = 8;
-                    IdentCode = (ushort)Numeric.ParseIntValue("21");
+                    IdentCode = (ushort)Numeric.ParseIntValue("021");
                     InterruptLevel = 11;
                     break;
 
                 case 1:
                     NDBusAddressBase = Numeric.ParseIntValue("01570");
                     NDBusAddressLength = 8;
-                    IdentCode = (ushort)Numeric.ParseIntValue("22");
+                    IdentCode = (ushort)Numeric.ParseIntValue("022");
                     InterruptLevel = 11;
                     break;
 

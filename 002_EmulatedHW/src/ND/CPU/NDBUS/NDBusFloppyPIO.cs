@@ -138,13 +138,13 @@ namespace Emulated.HW.ND.CPU.NDBUS {
                 case 0:
                     base.NDBusAddressBase = Numeric.ParseIntValue("01560");
                     this.NDBusAddressLength = 8;
-                    this.IdentCode = (ushort)Numeric.ParseIntValue("21");
+                    this.IdentCode = (ushort)Numeric.ParseIntValue("021");
                     this.InterruptLevel = 11;
                     break;
                 case 1:
                     base.NDBusAddressBase = Numeric.ParseIntValue("01570");
                     this.NDBusAddressLength = 8;
-                    this.IdentCode = (ushort)Numeric.ParseIntValue("22");
+                    this.IdentCode = (ushort)Numeric.ParseIntValue("022");
                     this.InterruptLevel = 11;
                     break;
                 default:

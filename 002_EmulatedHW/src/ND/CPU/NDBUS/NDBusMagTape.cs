@@ -34,13 +34,13 @@ namespace Emulated.HW.ND.CPU.NDBUS
                     NDBusAddressBase = Numeric.ParseIntValue("0520");
                     NDBusAddressLength = 8;
                     InterruptLevel = 11;
-                    IdentCode = (UInt16)Numeric.ParseIntValue("8");
+                    IdentCode = (UInt16)Numeric.ParseIntValue("010");
                     break;
                 case 1:
                     NDBusAddressBase = Numeric.ParseIntValue("0530");
                     NDBusAddressLength = 8;
                     InterruptLevel = 11;
-                    IdentCode = (UInt16)Numeric.ParseIntValue("8");
+                    IdentCode = (UInt16)Numeric.ParseIntValue("010");
                     break;
                 default:
                     // Any thumbwheel other than 0 or 1 fails construction.
