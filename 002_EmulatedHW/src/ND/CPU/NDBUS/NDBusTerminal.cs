@@ -38,9 +38,9 @@ namespace Emulated.HW.ND.CPU.NDBUS
             switch (thumbwheel)
             {
                 case 0:
-                    NDBusAddressBase = Numeric.ParseIntValue("0300");
+                    NDBusAddressBase = Convert.ToInt32("300", 8);
                     NDBusAddressLength = 8;
-                    IdentCode = (UInt16)Numeric.ParseIntValue("044");
+                    IdentCode = (UInt16)Convert.ToInt32("44", 8);
                     InterruptLevel = InputLevel;
                     break;
                 default:

@@ -1,0 +1,237 @@
+using System.Diagnostics;
+using Emulated.HW.ND.CPU.ND100;
+using Emulated.HW.ND.CPU.NDBUS;
+using Emulated.Lib;
+using Emulated.Machines.ND.ND100;
+using Emulated.Utilities.ND.FileLoader;
+
+namespace RetroCore.Tests
+{
+    /// <summary>
+    /// The ND-100 jobs from the prompt (BPUN, PROG, Attach/Boot, paper tape, the EMU window) and the
+    /// rules they rest on: the BPUN checksum, paging, the console terminal and a disc read.
+    /// </summary>
+    public class ND100Tests
+    {
+        static int O(string octal) => Convert.ToInt32(octal, 8);
+        static readonly int SAA = O("170400"), IOX = O("164000"), WAIT = O("151000"), JAZ = O("131000"), JMP = O("124000");
+
+        static byte[] Words(IEnumerable<int> words) => words.SelectMany(w => new[] { (byte)(w >> 8), (byte)w }).ToArray();
+
+        /// <summary>SAA c; IOX 0305 (terminal output) for each character, then WAIT.</summary>
+        static List<int> Printer(string text)
+        {
+            var p = new List<int>();
+            foreach (char c in text)
+                p.AddRange(new[] { SAA | c, IOX | O("305") });
+            p.Add(WAIT);
+            return p;
+        }
+
+        static byte[] Bpun(int address, List<int> words, int checksumError = 0)
+        {
+            var file = new List<byte>(System.Text.Encoding.ASCII.GetBytes($"0{Convert.ToString(address, 8)}/0{Convert.ToString(address, 8)}!"));
+            file.AddRange(Words(new[] { address, words.Count }));
+            file.AddRange(Words(words));
+            file.AddRange(Words(new[] { (words.Sum() + checksumError) & 0xFFFF, 0 }));
+            return file.ToArray();
+        }
+
+        [Fact]
+        public void BpunProgramPrintsOnTheConsoleAndStopsWithStepBreakpointAndDeposit()
+        {
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("hi.bpun", Bpun(O("400"), Printer("HI\r\n")));
+            string output = rc.Run("ND100\nBPUN hi.bpun\nRun\nRegs\nD 0400 2\nPC 0400\nStep 2\nBP 0404\nRun 0400\nDeposit 0500 0170501\nDeposit 0164305\n!Deposit 0500 0501\nQ\n");
+
+            Assert.Contains("Checksum: 034674  [OK]", output);
+            Assert.Contains("HI\r\n", output);
+            Assert.Contains("WAIT instruction ran with IONI off", output);
+            Assert.Contains("P     [000411 ]", output);
+            Assert.Contains("000401     164305             IOX 305", output);
+            Assert.Contains("#[000402] ", output);
+            Assert.Contains("#[000404] ", output);
+            Assert.Contains("DEPOSIT 000500 170501", output);
+            Assert.Contains("DEPOSIT 000501 164305", output);
+        }
+
+        [Fact]
+        public void ProgFileLoadsBothBanksAndStartsAtItsStartAddress()
+        {
+            using var rc = new RetroCoreRunner();
+            List<int> bank1 = Printer("OK\r\n");
+            byte[] prog = new byte[0x200 + 131072 + 4];
+            Words(new[] { O("1000"), O("1000"), O("1000"), O("1000") + bank1.Count - 1, O("2000"), O("2001") }).CopyTo(prog, 0);
+            Words(bank1).CopyTo(prog, 0x200);
+            Words(new[] { O("123"), O("456") }).CopyTo(prog, 0x200 + 131072);
+            rc.WriteFile("ok.prog", prog);
+            rc.WriteFile("short.prog", prog.Take(prog.Length - 2).ToArray());
+
+            string output = rc.Run("ND100\nPROG ok.prog\nRun\n!Deposit 02000 02001\nPROG short.prog\nQ\n");
+
+            Assert.Contains("#[001000] OK\r\n", output);
+            Assert.Contains("DEPOSIT 002000 000123", output);
+            Assert.Contains("DEPOSIT 002001 000456", output);
+            Assert.Contains("[ERROR] Unexpected EOF at word 1", output);
+        }
+
+        [Fact]
+        public void ConfigWithAHawkDiscMountsItsImageAndBoots()
+        {
+            using var rc = new RetroCoreRunner();
+            byte[] image = new byte[16384];
+            Words(Printer("BOOT\r\n")).CopyTo(image, 0);
+            rc.WriteFile("hawk0.img", image);
+            byte[] other = new byte[16384];
+            Words(Printer("TWO\r\n")).CopyTo(other, 0);
+            rc.WriteFile("two.img", other);
+
+            string output = rc.Run("ND100 ND100-HAWK\nBoot HAWK\nAttach HAWK two.img\nBoot hawk\nBoot PAPERTAPE\nQ\n");
+
+            Assert.Contains("Attaching hawk0.img to Hawk Disk Controller 1 unit 0", output);
+            Assert.Contains("BOOT\r\n", output);
+            Assert.Contains("TWO\r\n", output);
+            Assert.Contains("Boot from 'PAPERTAPE' failed", output);
+        }
+
+        [Fact]
+        public void PapertapeLoadsAProgramThatReadsATapeThroughTheReader()
+        {
+            using var rc = new RetroCoreRunner();
+            // Start the reader, read a character, stop at 0, print it, again.
+            byte[] code = Words(new[] { SAA | 4, IOX | O("403"), IOX | O("400"), JAZ | 3, IOX | O("305"), JMP | 0xFB, WAIT });
+            byte[] block = new byte[] { 1, 0, (byte)(code.Length + 6), 0, 0x00, 0x08 }.Concat(code).ToArray();
+            byte[] empty = { 1, 0, 6, 0, 0x00, 0x08 };
+            rc.WriteFile("reader.ptap", block.Append((byte)-block.Sum(b => b)).Concat(empty).Append((byte)-empty.Sum(b => b)).ToArray());
+            rc.WriteFile("tape.txt", System.Text.Encoding.ASCII.GetBytes("TAPE\r\n\0"));
+
+            string output = rc.Run("ND100\nLoadPapertape reader.ptap\nAttach PAPERTAPE tape.txt\nRun 02000\nQ\n");
+
+            Assert.Contains("Block end with correct checksum", output);
+            Assert.Contains("TAPE\r\n", output);
+            Assert.Contains("#[002007] ", output);
+        }
+
+        [Fact]
+        public void EmuMenuOpensTheNd100WindowWaitingInOpcom()
+        {
+            using var rc = new RetroCoreRunner();
+            var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "RetroCore"))
+            {
+                WorkingDirectory = rc.Folder,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            psi.Environment["SDL_VIDEODRIVER"] = "offscreen";
+            psi.Environment["SDL_AUDIODRIVER"] = "dummy";
+            using Process p = Process.Start(psi);
+            var output = new System.Text.StringBuilder();
+            p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            p.BeginOutputReadLine();
+            p.StandardInput.Write("EMU\n19\n");
+            p.StandardInput.Flush();
+
+            // OPCOM's prompt comes through the console terminal once the window's loop runs the machine.
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 20000 && !output.ToString().Contains("? ") && !p.HasExited)
+                Thread.Sleep(100);
+            p.Kill(true);
+            p.WaitForExit();
+
+            string text = output.ToString();
+            Assert.Contains(" 19  ND100", text);
+            Assert.DoesNotContain("Failed", text);
+            Assert.Contains("? ", text);
+        }
+
+        [Fact]
+        public void BpunChecksumIsTheSixteenBitSumOfTheDataWords()
+        {
+            var words = new List<int> { 0xFFFF, 0x0002, O("151000") };
+            var good = new BPUN();
+            var bad = new BPUN();
+
+            Assert.True(good.LoadBPUN(Bpun(O("400"), words)));
+            Assert.True(bad.LoadBPUN(Bpun(O("400"), words, checksumError: 1)));
+
+            Assert.Equal((uint)((0xFFFF + 2 + O("151000")) & 0xFFFF), good.CalculatedChecksum);
+            Assert.Equal(good.Checksum, good.CalculatedChecksum);
+            Assert.NotEqual(bad.Checksum, bad.CalculatedChecksum);
+        }
+
+        [Fact]
+        public void PagingMapsVirtualPagesThroughThePageTableThePcrSelects()
+        {
+            var presentation = Numeric.currentNumericPresentation;
+            try
+            {
+                var cpu = new CpuND100(new ND100Memory(0x40000, new NDBusMaster()), new NDBusMaster());
+                // PT0 and PT1 map virtual page 1 (0x0400-0x07FF) to frames 5 and 6, read/write/fetch.
+                cpu.WritePhysicalMemory(0xFF00 + 1, 0xE000 | 5);
+                cpu.WritePhysicalMemory(0xFF40 + 1, 0xE000 | 6);
+                cpu.regs.PONI = true;
+
+                Assert.Equal(5 * 1024 + 3, cpu.mapVirtualToPhysical(0x0403));
+                cpu.regs.PCR[0] = (ushort)(1 << 9); // standard page table 1
+                Assert.Equal(6 * 1024 + 3, cpu.mapVirtualToPhysical(0x0403));
+
+                // A page with no permissions is not in memory: a page fault aborts the access.
+                Assert.Throws<CPUException>(() => cpu.mapVirtualToPhysical(0x0803));
+
+                // Past the installed memory: the access reads 0 and raises memory out of range.
+                cpu.regs.PONI = false;
+                Assert.Equal(0, cpu.ReadPhysicalMemory(0x30000));
+                Assert.True((cpu.regs.IID & (uint)CpuND100.InternalInterrupt.MEMORY_OUT_OF_RANGE) != 0);
+            }
+            finally
+            {
+                Numeric.currentNumericPresentation = presentation;
+            }
+        }
+
+        [Fact]
+        public void TerminalRegistersRaiseInputLevel12AndOutputLevel10()
+        {
+            var bus = new NDBusMaster();
+            var terminal = new NDBusTerminal(0);
+            var printed = new List<char>();
+            terminal.OnTextOutput += (id, c) => printed.Add(c);
+            bus.AddIODevice(terminal, "TERMINAL");
+
+            terminal.AddInput('A');
+            Assert.Equal(0x0008, terminal.Read(2));          // 0302: character ready, no interrupt
+            Assert.Equal(0, bus.interruptBits);
+
+            terminal.Write(3, 1);                              // 0303: input interrupt on
+            Assert.Equal(1 << 12, bus.interruptBits);
+            Assert.Equal(O("44"), bus.IdentDevice(12));
+            Assert.Equal('A', terminal.Read(0));               // 0300 takes the character
+            Assert.Equal(0, terminal.Read(0));
+            Assert.Equal(0x0001, terminal.Read(2));
+
+            terminal.Write(7, 1);                              // 0307: output interrupt on
+            terminal.Write(5, 'Z' | 0x80);                     // 0305: parity bit dropped
+            Assert.Equal(new[] { 'Z' }, printed);
+            Assert.Equal(1 << 10, bus.interruptBits);
+            Assert.Equal(0x0009, terminal.Read(6));            // 0306: ready, interrupt enabled
+        }
+
+        [Fact]
+        public void HawkReadCommandCopiesTheAddressedBlockToMemory()
+        {
+            using var rc = new RetroCoreRunner();
+            byte[] image = new byte[16384];
+            Words(new[] { 0x1111, 0x2222, 0x3333, 0x4444 }).CopyTo(image, 3 * 256);
+            rc.WriteFile("hawk0.img", image);
+            // Core address 02000, block 3, 4 words, then control word "activate, read".
+            string deposits = string.Join("", new[] { "044011", "0164501", "0170403", "0164503", "0170404", "0164507", "0170404", "0164505", "0151000", "02000" }
+                .Select((w, i) => i == 0 ? $"Deposit 0400 {w}\n" : $"Deposit {w}\n"));
+
+            string output = rc.Run("ND100 ND100-HAWK\n" + deposits + "Run 0400\n!Deposit 02000 02004\nQ\n");
+
+            Assert.Contains("DEPOSIT 002000 010421", output);
+            Assert.Contains("DEPOSIT 002003 042104", output);
+            Assert.Contains("DEPOSIT 002004 000000", output);
+        }
+    }
+}
