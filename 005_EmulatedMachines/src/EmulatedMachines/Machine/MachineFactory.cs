@@ -29,6 +29,8 @@ namespace EmulatedMachines.Machine
                     return new CommodoreLCDMachine(env, configID);
                 case RetroMachine.GenericRiscV:
                     return new GenericRiscV(env, configID);
+                case RetroMachine.ND100:
+                    return new Emulated.Machines.ND.ND100.ND100Machine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;
