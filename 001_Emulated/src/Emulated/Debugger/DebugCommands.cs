@@ -1816,9 +1816,7 @@ namespace Emulated.Debugger
         }
         internal void InitializeGeneric8086(string[] cmd)
         {
-#if I8086 // waits for the issue "Intel 8086"
             InitializeMachine(new Generic8086Machine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeGenericRisc(string[] cmd)

@@ -33,6 +33,6 @@ namespace Emulated.HW.Common.CPU
         FIRQ,
         RDY,
         MAX,
-        Reset = RESET, Hardware = IRQ,
+        Reset = RESET, Hardware = IRQ, Level0 = RESET,
     }
 }

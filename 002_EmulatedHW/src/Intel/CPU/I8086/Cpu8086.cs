@@ -148,16 +148,41 @@ namespace Emulated.HW.Intel.CPU.I8086
             return 1;
         }
 
+        /// <summary>
+        /// A pending NMI is always taken (vector 2); a pending maskable IRQ waits for IF and is
+        /// taken as INT 8, the first vector of the hardware interrupt lines.
+        /// </summary>
         void CheckDelayedInterrupts()
         {
+            if (regs.ReadIrqFlag(IrqType.NMI))
+            {
+                regs.ClearIrqFlag(IrqType.NMI);
+                ExecuteIRQ(0x02);
+            }
+            else if (regs.IF && regs.ReadIrqFlag(IrqType.IRQ))
+            {
+                regs.ClearIrqFlag(IrqType.IRQ);
+                ExecuteIRQ(0x08);
+            }
         }
 
         void ExecuteIRQ(int v)
         {
+            instructions.Interrupt((byte)v);
         }
 
+        /// <summary>
+        /// RESET puts the CPU in its boot state (CS:IP = FFFF:0000); other lines are kept pending
+        /// until CheckDelayedInterrupts takes them.
+        /// </summary>
         public override void SetIrqFlag(IrqType type)
         {
+            if (type == IrqType.RESET)
+            {
+                regs.ResetRegs();
+                return;
+            }
+            regs.SetIrqFlag(type);
         }
 
         void DumpTrace(DecodedInstruction di, uint address, bool afterExecution)
@@ -328,7 +353,7 @@ namespace Emulated.HW.Intel.CPU.I8086
                     default:
 
                         di.OpCode = b;
-                        di.instruction = instructions.LookupInstruction(di.OpCode);
+                        di.instruction = instructions.LookupInstruction((byte)di.OpCode);
                         if (di.instruction == null)
                         {
                             // This reports regs.PC-1, not the address being decoded, so during
@@ -353,6 +378,7 @@ namespace Emulated.HW.Intel.CPU.I8086
                 case InstructionType.Branch:
                     break;
                 case InstructionType.HasMod:
+                case InstructionType.CoProcessor:
 
                     di.modRM = new ModRM(Memory.ReadMemory(CalculateAbsoluteAddress(regs.CS, address + di.InstructionSize)));
                     di.InstructionSize += 1;
@@ -378,9 +404,9 @@ namespace Emulated.HW.Intel.CPU.I8086
                             }
                             break;
                         case ModMode.MemoryMode8:
-                            // The 8-bit displacement is stored without sign extension, so a byte
-                            // such as 0xFF gives +255, not -1.
-                            di.Displacement = Memory.ReadMemory(CalculateAbsoluteAddress(regs.CS, address + di.InstructionSize));
+                            // The 8-bit displacement is sign-extended, so a byte such as 0xFF
+                            // gives -1.
+                            di.Displacement = (sbyte)Memory.ReadMemory(CalculateAbsoluteAddress(regs.CS, address + di.InstructionSize));
                             di.InstructionSize += 1;
 
                             if (di.modRM.RM == 2 || di.modRM.RM == 3 || di.modRM.RM == 6)
@@ -412,26 +438,40 @@ namespace Emulated.HW.Intel.CPU.I8086
 
             // A one-byte immediate comes before a two-byte one. For an instruction with both, the
             // I8 byte is read first.
-            if (di.CpuInstruction?.Opr1 == OperatorType.I8 || di.CpuInstruction?.Opr2 == OperatorType.I8)
+            // GRP3 (F6/F7) has an immediate only for TEST (reg 0/1); C0/C1 and 6B have an 8-bit one,
+            // 69 a 16-bit one, and ENTER (C8) both.
+            bool grp3Test = (di.OpCode == 0xF6 || di.OpCode == 0xF7) && di.modRM?.REG <= 1;
+            if (((di.CpuInstruction?.Opr1 == OperatorType.I8 || di.CpuInstruction?.Opr2 == OperatorType.I8) && (di.OpCode != 0xF6 || grp3Test))
+                || di.OpCode == 0xC0 || di.OpCode == 0xC1 || di.OpCode == 0x6B)
             {
                 di.immediate8 = Memory.ReadMemory(CalculateAbsoluteAddress(regs.CS, address + di.InstructionSize));
                 di.InstructionSize++;
             }
             
-            if (di.CpuInstruction?.Opr1 == OperatorType.I16 || di.CpuInstruction?.Opr2 == OperatorType.I16)
+            if (di.CpuInstruction?.Opr1 == OperatorType.I16 || di.CpuInstruction?.Opr2 == OperatorType.I16
+                || di.OpCode == 0x69 || di.OpCode == 0x9A || di.OpCode == 0xC8 || (di.OpCode == 0xF7 && grp3Test))
             {
                 di.immediate16 = Memory.ReadMemoryW(CalculateAbsoluteAddress(regs.CS, address + di.InstructionSize));
                 di.InstructionSize += 2;
             }
 
-            // M8/M16 operands are direct 16-bit addresses that follow in the instruction stream.
-            if (di.CpuInstruction?.Opr1 == OperatorType.M8 || di.CpuInstruction?.Opr1 == OperatorType.M16)
+            if (di.OpCode == 0xC8)
+            {
+                di.immediate8 = Memory.ReadMemory(CalculateAbsoluteAddress(regs.CS, address + di.InstructionSize));
+                di.InstructionSize++;
+            }
+
+            // M8/M16 operands are direct 16-bit addresses that follow in the instruction stream;
+            // with a ModRM byte (LEA, LES, LDS, IMUL) the memory operand comes from ModRM instead.
+            if ((di.CpuInstruction?.Opr1 == OperatorType.M8 || di.CpuInstruction?.Opr1 == OperatorType.M16) && di.modRM == null)
             {
                 di.Pointer1 = Memory.ReadMemoryW(CalculateAbsoluteAddress(regs.CS, address + di.InstructionSize));
                 di.InstructionSize += 2;
             }
             
-            if (di.CpuInstruction?.Opr2 == OperatorType.M8 || di.CpuInstruction?.Opr2 == OperatorType.M16)
+            // The far CALL/JMP (9A, EA) carry the segment word after the offset word.
+            if ((di.CpuInstruction?.Opr2 == OperatorType.M8 || di.CpuInstruction?.Opr2 == OperatorType.M16) && di.modRM == null
+                || di.OpCode == 0x9A || di.OpCode == 0xEA)
             {
                 di.Pointer2 = Memory.ReadMemoryW(CalculateAbsoluteAddress(regs.CS, address + di.InstructionSize));
                 di.InstructionSize += 2;
@@ -456,7 +496,7 @@ namespace Emulated.HW.Intel.CPU.I8086
                 {
                     // register access
 
-                    RegisterField r = regs.CurrentInstruction.modRM.getRegister(regs.CurrentInstruction.CpuInstruction.DataSize);
+                    RegisterField r = regs.CurrentInstruction.modRM.getRMRegister(regs.CurrentInstruction.CpuInstruction.DataSize);
                     // Register operands are read whole. Byte registers give 0-255 and word
                     // registers give 0-65535.
                     regs.FetchedValue = (int)getRegisterValue(r);
@@ -475,12 +515,14 @@ namespace Emulated.HW.Intel.CPU.I8086
                     {
                         regs.CurrentInstruction.EffectiveAddress = (int)CalculateAbsoluteAddress((uint)memoryAddress);                        
                     }
+                    regs.AddressRelative = memoryAddress;
+                    regs.AddressAbsolute = regs.CurrentInstruction.EffectiveAddress;
 
                     if (regs.CurrentInstruction.EffectiveAddress >= 0)
                     {
                         // The memory operand is read as a word even for byte-sized instructions.
                         // The instruction must mask it to its size.
-                        regs.FetchedValue = Memory.ReadMemory32W((uint)regs.CurrentInstruction.EffectiveAddress);
+                        regs.FetchedValue = Memory.ReadMemory32W((uint)regs.CurrentInstruction.EffectiveAddress, regs.CurrentInstruction.CpuInstruction.DataSize == DataSize.Bits8);
                         regs.FetchedName = Memory.GetMemoryName32((uint)regs.CurrentInstruction.EffectiveAddress);
                     }
                     else
@@ -494,13 +536,14 @@ namespace Emulated.HW.Intel.CPU.I8086
 
         void StoreCalculatedData()
         {
-            if (regs.CurrentInstruction.CpuInstruction?.Type == InstructionType.HasMod)
+            // A negative StoredValue means the instruction stored nothing to its r/m operand.
+            if (regs.CurrentInstruction.CpuInstruction?.Type == InstructionType.HasMod && regs.StoredValue >= 0)
             {
                 if (regs.CurrentInstruction.modRM?.MOD == ModMode.RegisterOnly)
                 {
                     // register access
 
-                    RegisterField r = regs.CurrentInstruction.modRM.getRegister(regs.CurrentInstruction.CpuInstruction.DataSize);
+                    RegisterField r = regs.CurrentInstruction.modRM.getRMRegister(regs.CurrentInstruction.CpuInstruction.DataSize);
 
                     // The value is truncated to the target register's width: byte registers keep
                     // the low 8 bits and word registers the low 16.
@@ -511,7 +554,7 @@ namespace Emulated.HW.Intel.CPU.I8086
                     if (regs.CurrentInstruction.EffectiveAddress>=0)
                     {
                         // memory mode
-                        Memory?.WriteMemory32W((uint)regs.CurrentInstruction.EffectiveAddress, (ushort)regs.StoredValue);
+                        Memory?.WriteMemory32W((uint)regs.CurrentInstruction.EffectiveAddress, (ushort)regs.StoredValue, regs.CurrentInstruction.CpuInstruction.DataSize == DataSize.Bits8);
                     }
                 }
             }
@@ -573,8 +616,8 @@ namespace Emulated.HW.Intel.CPU.I8086
 
         /// <summary>
         /// Returns the 16-bit offset for the ModRM memory operand, or -1 if there is none. The sum
-        /// is not wrapped, so for example BX=0xFFFF with SI=2 gives 0x10001. That is above 0xFFFF,
-        /// so CalculateAbsoluteAddress treats it as absolute and does not wrap it.
+        /// wraps at 16 bits, so for example BX=0xFFFF with SI=2 gives 0x0001, and [BX-1] with BX=0
+        /// gives 0xFFFF.
         /// </summary>
         int CalculateEffectiveAddress()
         {
@@ -616,7 +659,7 @@ namespace Emulated.HW.Intel.CPU.I8086
                 case 7: address = regs.BX + regs.CurrentInstruction.Displacement; break;
             }
 
-            return address;
+            return address & 0xFFFF;
         }
 
         private uint CalculateAbsoluteAddress(uint offset)

@@ -45,6 +45,9 @@ namespace Emulated.HW.Intel.CPU.I8086
                 _W = (DataSize)(OpCode & 0x01);
                 _D = (RegisterDirection)((OpCode >> 1) & 0x01);
             }
+            // 8C, 8E, 62 and C4 are word operations although bit 0 of the opcode is clear.
+            if (operator1 == OperatorType.RM16 || operator2 == OperatorType.RM16 || operator1 == OperatorType.R16)
+                _W = DataSize.Bits16;
         }
     }
 }

@@ -501,22 +501,27 @@ namespace Emulated.HW.Intel.CPU.I8086
 
         private void OR()
         {
+            Binary(1);
         }
 
         private void POP()
         {
+            PopOperand();
         }
 
         private void PUSH()
         {
+            PushOperand();
         }
 
         private void ADD()
         {
+            Binary(0);
         }
 
         private void BRK()
         {
+            Interrupt(3);
         }
 
         #endregion

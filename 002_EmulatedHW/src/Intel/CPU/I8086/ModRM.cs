@@ -33,5 +33,13 @@ namespace Emulated.HW.Intel.CPU.I8086
 
             return r;
         }
+
+        /// <summary>
+        /// The register named by the RM field when MOD is RegisterOnly.
+        /// </summary>
+        public RegisterField getRMRegister(DataSize dataSize)
+        {
+            return (RegisterField)(dataSize == DataSize.Bits8 ? RM : RM + 8);
+        }
     }
 }

@@ -146,9 +146,9 @@ namespace Emulated.HW.Intel.CPU.I8086
         public UInt16 ES { get; set; }
         public UInt16 SS { get; set; }
         /// <summary>
-        /// IP is an int rather than UInt16, so nothing here wraps it at 0xFFFF.
+        /// IP is the base class PC: the CPU fetches at CS:PC, so both names read the same value.
         /// </summary>
-        public int IP { get; set; }
+        public int IP { get { return (int)PC; } set { PC = (uint)value; } }
 
         // Flags registers
         public bool OF { get; set; }
@@ -213,6 +213,26 @@ namespace Emulated.HW.Intel.CPU.I8086
 
         public DecodedInstruction CurrentInstruction { get; internal set; }
 
+        public override Common.CPU.RegisterInfo GetRegisterInfo()
+        {
+            Common.CPU.RegisterInfo ri = new Common.CPU.RegisterInfo();
+            ri.Flags = CalculateFlagsAsString();
+            ri.AddRegister(new Common.CPU.RegisterDetail("IP", (ushort)PC));
+            ri.AddRegister(new Common.CPU.RegisterDetail("AX", AX));
+            ri.AddRegister(new Common.CPU.RegisterDetail("BX", BX));
+            ri.AddRegister(new Common.CPU.RegisterDetail("CX", CX));
+            ri.AddRegister(new Common.CPU.RegisterDetail("DX", DX));
+            ri.AddRegister(new Common.CPU.RegisterDetail("SI", SI));
+            ri.AddRegister(new Common.CPU.RegisterDetail("DI", DI));
+            ri.AddRegister(new Common.CPU.RegisterDetail("BP", BP));
+            ri.AddRegister(new Common.CPU.RegisterDetail("SP", SP));
+            ri.AddRegister(new Common.CPU.RegisterDetail("CS", CS));
+            ri.AddRegister(new Common.CPU.RegisterDetail("DS", DS));
+            ri.AddRegister(new Common.CPU.RegisterDetail("ES", ES));
+            ri.AddRegister(new Common.CPU.RegisterDetail("SS", SS));
+            return ri;
+        }
+
         /// <summary>
         /// Clears per-instruction scratch state so values from the previous instruction cannot leak
         /// into the next decode.
@@ -223,7 +243,7 @@ namespace Emulated.HW.Intel.CPU.I8086
             AddressRelative = 0;
             FetchedValue = 0;
             FetchedName = String.Empty;
-            StoredValue = 0;
+            StoredValue = -1;
         }
 
         public void ResetRegs()

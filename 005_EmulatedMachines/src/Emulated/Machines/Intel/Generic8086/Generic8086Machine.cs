@@ -24,6 +24,9 @@ namespace Emulated.Machines.Intel.Generic8086
             // Kept as a typed reference so 8086-specific members can be used without casting on
             // each access.
             this.cpu8086 = (Cpu8086)this.cpu;
+            // There is no BIOS, so programs are LOADed into RAM and run from the prompt at their
+            // address: CS starts at 0 until a Reset puts the CPU at FFFF:0000.
+            this.cpu8086.regs.CS = 0;
             this.cpu.IOPort.OnIOReadEvent += IOPort_OnIOReadEvent;
             this.cpu.IOPort.OnIOWriteEvent += IOPort_OnIOWriteEvent;
             // LoadRom places the BIOS so that its last byte sits at 0xFFFFF, whatever the image

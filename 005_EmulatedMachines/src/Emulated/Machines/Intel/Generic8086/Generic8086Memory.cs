@@ -138,6 +138,11 @@ namespace Emulated.Machines.Intel.Generic8086
                 return this.ram;
             }
 
+            if (this.screen.IsMappedAddress(address))
+            {
+                return this.screen;
+            }
+
             // Each unmapped access logs a line, so a program that keeps probing unmapped space
             // floods the log.
             Logger.Log($"Unmapped address {address:X6}", Logger.LogLevel.Normal);
@@ -153,6 +158,24 @@ namespace Emulated.Machines.Intel.Generic8086
                 return res.MemoryName;
             // Unmapped addresses give an empty name rather than null.
             return "";
+        }
+
+        public override string GetMemoryName32(uint address)
+        {
+            return GetMemoryName(address);
+        }
+
+        public override ushort ReadMemory32W(uint address, bool isByte = false)
+        {
+            return isByte ? ReadMemory(address) : ReadMemoryW(address);
+        }
+
+        public override void WriteMemory32W(uint address, ushort word, bool isByte = false)
+        {
+            if (isByte)
+                WriteMemory(address, (byte)word);
+            else
+                WriteMemoryW(address, word);
         }
 
         public override bool IsROM(uint address)
