@@ -12,6 +12,8 @@ namespace EmulatedMachines.Machine
         {
             switch (machine)
             {
+                case RetroMachine.Generic8086:
+                    return new Emulated.Machines.Intel.Generic8086.Generic8086Machine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;
