@@ -520,8 +520,7 @@ namespace Emulated.HW.Intel.CPU.I8086
 
                     if (regs.CurrentInstruction.EffectiveAddress >= 0)
                     {
-                        // The memory operand is read as a word even for byte-sized instructions.
-                        // The instruction must mask it to its size.
+                        // The memory operand is read as a byte or a word by the instruction's size.
                         regs.FetchedValue = Memory.ReadMemory32W((uint)regs.CurrentInstruction.EffectiveAddress, regs.CurrentInstruction.CpuInstruction.DataSize == DataSize.Bits8);
                         regs.FetchedName = Memory.GetMemoryName32((uint)regs.CurrentInstruction.EffectiveAddress);
                     }

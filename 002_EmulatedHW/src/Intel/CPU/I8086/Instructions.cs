@@ -481,8 +481,8 @@ namespace Emulated.HW.Intel.CPU.I8086
             AddToDictionary(new Instruction((byte)0xF4, "HLT", HLT, InstructionType.OneByteInstruction)); // 189,
             AddToDictionary(new Instruction((byte)0xF5, "CMC", CMC, InstructionType.OneByteInstruction)); // 190,
 
-            // 0xF6 carries an I8 second operand and 0xF7 lists none. Operand reading for the group
-            // 3 sub-operations depends on the reg field and is handled in GRP3.
+            // 0xF6 carries an I8 second operand and 0xF7 lists none. Only TEST (reg 0/1) has an
+            // immediate, so FetchInstruction reads it by the reg field.
             AddToDictionary(new Instruction((byte)0xF6, "GRP3", GRP3, InstructionType.HasMod, OperatorType.RM8, OperatorType.I8)); // 191,
             AddToDictionary(new Instruction((byte)0xF7, "GRP3", GRP3, InstructionType.HasMod, OperatorType.RM16)); // 192,
 

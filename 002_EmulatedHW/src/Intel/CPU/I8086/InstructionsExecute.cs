@@ -588,7 +588,8 @@ namespace Emulated.HW.Intel.CPU.I8086
         {
             if ((regs.AL & 0x0F) > 9 || regs.AF)
             {
-                regs.AX = (ushort)(regs.AX + 0x106);
+                regs.AL = (byte)(regs.AL + 6);
+                regs.AH = (byte)(regs.AH + 1);
                 regs.AF = regs.CF = true;
             }
             else

@@ -50,8 +50,8 @@ namespace Emulated.Machines.Intel.Generic8086
         }
 
         /// <summary>
-        /// Memory reset is a no-op for this machine. The interrupt flag is raised again just as in
-        /// the constructor.
+        /// Memory reset is a no-op for this machine. Level0 is the reset line, so the CPU restarts
+        /// at FFFF:0000.
         /// </summary>
         public override void Reset()
         {
