@@ -16,6 +16,11 @@ namespace Emulated.HW.Common.CPU
     /// </summary>
     public abstract class CpuBase
     {
+        public static class TrapVector
+        {
+            public const ushort ODD_ADDRESS_EMIT_TRAP = 4;
+        }
+
         /// <summary>
         /// Most operations return early when Memory is null, so it must be assigned before loading
         /// code or disassembling.

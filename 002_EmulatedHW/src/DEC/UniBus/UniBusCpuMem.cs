@@ -562,8 +562,8 @@ public class UniBusCpuMem : UniBusDeviceBase {
                 CpuPDP11.TrapReason.FAULT);
         } else {
             if (data >= 0) {
-                // A write returns -1 because ret is never set on this path.
                 cpuRef.regs.MMU.writeUnibusMapping((uint)physicalAddress, (ushort)data);
+                ret = data;
             } else {
                 ret = cpuRef.regs.MMU.readUnibusMapping((uint)physicalAddress);
             }
