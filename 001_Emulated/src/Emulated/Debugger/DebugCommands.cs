@@ -42,9 +42,7 @@ using Emulated.Machines.ND.ND100;
 using Emulated.Machines.Terminals;
 #endif
 using Emulated.Machines.Intel.Generic8086;
-#if PDP11 // waits for the issue "DEC PDP-11"
 using Emulated.Machines.Digital.PDP11;
-#endif
 
 
 namespace Emulated.Debugger
@@ -1700,7 +1698,6 @@ namespace Emulated.Debugger
         {
             ClearMachine();
 
-#if PDP11 // waits for the issue "DEC PDP-11"
             if (cmd.Length >= 2)
             {
                 string machineconfig = cmd[1].Trim();
@@ -1710,7 +1707,6 @@ namespace Emulated.Debugger
             {
                 InitializeMachine(new Emulated.Machines.Digital.PDP11.PDP11Machine(currentMachineEnvironment, ""));
             }
-#endif
 
 
         }

@@ -12,6 +12,8 @@ namespace EmulatedMachines.Machine
         {
             switch (machine)
             {
+                case RetroMachine.PDP11:
+                    return new Emulated.Machines.Digital.PDP11.PDP11Machine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;
