@@ -2420,6 +2420,8 @@ namespace Emulated.Debugger
             }
 
             int entry = machine.LoadBootStrapperFromDevice(cmd[1]);
+            if (entry < 0)
+                return;
 
             // Any argument after the device name loads the bootstrapper without starting it.
             if (cmd.Length > 2)

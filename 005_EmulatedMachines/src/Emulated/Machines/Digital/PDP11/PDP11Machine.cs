@@ -190,8 +190,13 @@ namespace Emulated.Machines.Digital.PDP11
         public override int LoadBootStrapperFromDevice(string device)
         {
             UniBusDeviceBase d = FindDevice(device, out byte unit);
-            if (d is not UniBusRK11)
+            if (d == null)
                 return base.LoadBootStrapperFromDevice(device);
+            if (d is not UniBusRK11)
+            {
+                Logger.Dbg("No bootstrap for device '" + device + "'");
+                return -1;
+            }
 
             ushort rkda = (ushort)(0x3FFF0A & 0xFFFF); // 177412
             ushort[] boot =
