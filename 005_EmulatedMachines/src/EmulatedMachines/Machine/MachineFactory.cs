@@ -33,6 +33,8 @@ namespace EmulatedMachines.Machine
                     return new Emulated.Machines.ND.ND100.ND100Machine(env, configID);
                 case RetroMachine.Generic8086:
                     return new Emulated.Machines.Intel.Generic8086.Generic8086Machine(env, configID);
+                case RetroMachine.PDP11:
+                    return new Emulated.Machines.Digital.PDP11.PDP11Machine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;
