@@ -1792,16 +1792,12 @@ namespace Emulated.Debugger
 
         internal void InitializeGeneric8080(string[] cmd)
         {
-#if I8080 // waits for the issue "Intel 8080/8085"
             InitializeMachine(new Emulated.Machines.Intel.Generic8080.Generic8080Machine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeGeneric8085(string[] cmd)
         {
-#if I8080 // waits for the issue "Intel 8080/8085"
-            InitializeMachine(new Emulated.Machines.Intel.Generic8080.Generic8080Machine(currentMachineEnvironment, ""));
-#endif
+            InitializeMachine(new Emulated.Machines.Intel.Generic8080.Generic8080Machine(currentMachineEnvironment, "8085"));
         }
 
         internal void InitializeGenericTDV2200(string[] cmd)

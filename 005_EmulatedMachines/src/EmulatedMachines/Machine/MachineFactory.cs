@@ -4,6 +4,7 @@ using EmulatedMachines.Commodore.Vic20;
 using Emulated.Machines.Apple.Apple_I;
 using Emulated.Machines.Commodore.CommodoreLCD;
 using EmulatedMachines.AcornBBC;
+using Emulated.Machines.Intel.Generic8080;
 
 namespace EmulatedMachines.Machine
 {
@@ -26,6 +27,8 @@ namespace EmulatedMachines.Machine
                     return new BBCMachine(env, configID);
                 case RetroMachine.CommodoreLCD:
                     return new CommodoreLCDMachine(env, configID);
+                case RetroMachine.Generic8080:
+                    return new Generic8080Machine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;

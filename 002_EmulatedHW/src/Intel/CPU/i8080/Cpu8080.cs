@@ -193,7 +193,7 @@ namespace Emulated.HW.Intel.CPU.i8080
 
                 // PC is moved past the whole instruction before it executes, so jumps and calls
                 // overwrite it and pushed return addresses already point to the next instruction.
-                regs.PC += regs.fetched.InstructionSize;
+                regs.PC = (UInt16)(regs.PC + regs.fetched.InstructionSize);
                 regs.fetched.Instruction.Execute();
 
                 // Additional Logging
@@ -229,11 +229,11 @@ namespace Emulated.HW.Intel.CPU.i8080
             }
             else if (regs.InterruptEnable)
             {
-                // RST 7.5 alone clears with clearFromPending set.
+                // RST 7.5 alone clears with isInternal set.
                 if (regs.IsInterruptPending(Registers.InterruptPin.RST7_5)  && !regs.IsInterruptMasked(Registers.InterruptPin.RST7_5))
                 {
                     regs.InterruptEnable = false;
-                    regs.ClearInterruptPending(Registers.InterruptPin.RST7_5, clearFromPending: true);
+                    regs.ClearInterruptPending(Registers.InterruptPin.RST7_5, isInternal: true);
                     interruptJumpAddress = 0x3C;
                     Logger.Log($"Interrupt RST 7.5, jump to {interruptJumpAddress:X4}", Logger.LogLevel.Ok);
                 }
@@ -255,7 +255,7 @@ namespace Emulated.HW.Intel.CPU.i8080
                 {
                     regs.InterruptEnable = false;
                     regs.ClearInterruptPending(Registers.InterruptPin.INTR);
-                   
+                    regs.IsHalted = false;
                     // The INTR opcode is executed directly, without a fetch, and leaves
                     // interruptJumpAddress at -1, so no return address is pushed below; any push
                     // is up to the executed instruction.
@@ -276,17 +276,11 @@ namespace Emulated.HW.Intel.CPU.i8080
             // All vector addresses are above zero, so -1 means nothing was accepted.
             if (interruptJumpAddress > 0)
             {
-                if (regs.IsHalted)
-                {
-                    // When halted, PC+1 is pushed so the return lands after the halt instruction
-                    // instead of halting again.
-                    StackPushWord((UInt16)(regs.PC + 1));
-                }
-                else
-                {
-                    StackPushWord((UInt16)regs.PC);
-                }
-                    
+                // An interrupt ends a halt; PC already points past the HLT, so the return lands
+                // after it.
+                regs.IsHalted = false;
+                StackPushWord((UInt16)regs.PC);
+
                 regs.PC = (UInt16)interruptJumpAddress;
                 // Adds 12 cycles for taking the vector, on top of any cycles still remaining.
                 regs.Cycles += 12;

@@ -121,7 +121,7 @@ public class Registers : RegistersBase
                 (UIF ? "U" : "u") +
                 (AC ? "A" : "a") + // Auxiliary Carry Flag
                 (PF ? "P" : "p") + // Parity
-                (PF ? "V" : "v") +
+                (VF ? "V" : "v") +
                 (CF ? "C" : "c");  // Carry Flag
     }
 
