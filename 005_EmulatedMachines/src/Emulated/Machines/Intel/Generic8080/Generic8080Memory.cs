@@ -13,7 +13,6 @@ public class Generic8080Memory : MachineMemory
     public Generic8080Memory(uint size)
     {
         _ram = new RAM(0, size, "RAM");
-        _ram.SetAddressBits(16); // addresses wrap at 64 KB, as on the 8080
     }
 
     public override void Clock(InterruptInfo ii)
