@@ -14,7 +14,7 @@ namespace Emulated.HW.Intel.CPU.i8080
     /// </summary>
     public class Cpu8080 : CpuBase
     {
-        public enum CpuType { Cpu8080, CPU8085, CPU80C85B }
+        public enum CpuType { Cpu8080, CPU8085, CPU80C85B, i8085 = CPU8085 }
         private CpuType _cpuType;
 
         public Registers regs;

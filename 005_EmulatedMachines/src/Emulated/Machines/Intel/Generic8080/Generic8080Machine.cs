@@ -23,7 +23,7 @@ public class Generic8080Machine : MachineBase
         if (configID == "8085")
         {
             WindowTitle = "Generic 8085 Emulator";
-            this.cpu = new Cpu8080(mem, Cpu8080.CpuType.CPU8085);
+            this.cpu = new Cpu8080(mem, Cpu8080.CpuType.i8085);
         }
         else
         {
