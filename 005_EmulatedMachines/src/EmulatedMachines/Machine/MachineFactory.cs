@@ -5,6 +5,7 @@ using Emulated.Machines.Apple.Apple_I;
 using Emulated.Machines.Commodore.CommodoreLCD;
 using EmulatedMachines.AcornBBC;
 using Emulated.Machines.RiscV.RV32I;
+using Emulated.Machines.Intel.Generic8080;
 
 namespace EmulatedMachines.Machine
 {
@@ -35,6 +36,8 @@ namespace EmulatedMachines.Machine
                     return new Emulated.Machines.Intel.Generic8086.Generic8086Machine(env, configID);
                 case RetroMachine.PDP11:
                     return new Emulated.Machines.Digital.PDP11.PDP11Machine(env, configID);
+                case RetroMachine.Generic8080:
+                    return new Generic8080Machine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;
