@@ -16,6 +16,7 @@ using EmulatedMachines.CPM.Tiki100;
 using EmulatedMachines.Commodore.C128;
 #endif
 using EmulatedMachines.Commodore.C64;
+using EmulatedMachines.DragonData.Dragon32;
 #if VIC20 // waits for the issue "Commodore VIC-20"
 using EmulatedMachines.Commodore.Vic20;
 #endif
@@ -1737,28 +1738,20 @@ namespace Emulated.Debugger
 
         private void Initialize6809(string[] cmd)
         {
-#if MOTOROLA // waits for the issue "Motorola"
             InitializeMachine(new Machine6809(currentMachineEnvironment, ""));
-#endif
         }
 
         private void InitializeDragon32(string[] cmd)
         {
-#if MOTOROLA // waits for the issue "Motorola"
             InitializeMachine(new Dragon32Machine(currentMachineEnvironment, ""));
-#endif
         }
         internal void InitializeDragon64(string[] cmd)
         {
-#if MOTOROLA // waits for the issue "Motorola"
             InitializeMachine(new Dragon64Machine(currentMachineEnvironment, ""));
-#endif
         }
         private void Initialize68000(string[] cmd)
         {
-#if MOTOROLA // waits for the issue "Motorola"
             InitializeMachine(new Machine68000(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeZ80(string[] cmd)

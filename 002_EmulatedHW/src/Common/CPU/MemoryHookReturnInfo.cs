@@ -32,6 +32,7 @@ namespace Emulated.HW.Common.CPU
         IRQ,
         FIRQ,
         RDY,
+        Level0,
         MAX,
         Reset = RESET, Hardware = IRQ,
     }

@@ -1,5 +1,6 @@
 using Emulated.Lib;
 using Emulated.Machines;
+using EmulatedMachines.DragonData.Dragon32;
 
 namespace EmulatedMachines.Machine
 {
@@ -12,6 +13,10 @@ namespace EmulatedMachines.Machine
         {
             switch (machine)
             {
+                case RetroMachine.Dragon32:
+                    return new Dragon32Machine(env, configID);
+                case RetroMachine.Dragon64:
+                    return new Dragon64Machine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;

@@ -12,6 +12,9 @@ namespace Emulated.HW.Motorola.CPU.MC6809
         ExtendedW,
         Direct,
         Indexed,
+        IndexedA,
+        IndexedB,
+        IndexedD,
         IndexedW,
         Relative,
         RelativeW

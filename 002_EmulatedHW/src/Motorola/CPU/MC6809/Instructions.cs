@@ -79,7 +79,7 @@ namespace Emulated.HW.Motorola.CPU.MC6809
             ushort input = FetchW();
             int result = regs.D - input;
             regs.CC_C = (result & 0x10000) != 0;
-            regs.CC_V = (((regs.D ^ result) & (input ^ result)) >> 8) != 0;
+            regs.CC_V = (((regs.D ^ input) & (regs.D ^ result)) & 0x8000) != 0;
             regs.D = (ushort)result;
             SetNZW(regs.D);
             return 0;
@@ -1872,7 +1872,7 @@ namespace Emulated.HW.Motorola.CPU.MC6809
             regs.CC_Z = (result & 0xFFFF) == 0;
             regs.CC_N = (result & 0x8000) != 0;
             regs.CC_C = (result & 0x10000) != 0;
-            regs.CC_V = (((input ^ result) & (val ^ result) & 0x80) != 0);
+            regs.CC_V = (((input ^ val) & (input ^ result) & 0x8000) != 0);
         }
 
         /// <summary>

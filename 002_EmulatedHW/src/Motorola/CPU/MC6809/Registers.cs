@@ -46,7 +46,7 @@ namespace Emulated.HW.Motorola.CPU.MC6809
 		public uint AddressAbsolute = 0xFFFF;
 		public ushort AddressRelative;
 		public byte post;
-		public byte cycles;
+		public byte cycles { get => Cycles; set => Cycles = value; }
 
 
 		public Registers() : base()

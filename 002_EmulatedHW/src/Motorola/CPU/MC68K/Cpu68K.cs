@@ -41,7 +41,7 @@ namespace Emulated.HW.Motorola.CPU.MC68K
                switch (cpuType)
                 {
                     case CpuType.MC68000:
-                         DataBusBits = 8;
+                        DataBusBits = 16;
                         AddressBusBits = 24;
                         MemoryManagementUnit = UnitType.None;
                         FloatingPointUnit = UnitType.None;
@@ -110,7 +110,7 @@ namespace Emulated.HW.Motorola.CPU.MC68K
             // The disassembler calls back into this object for FetchInstruction, so it is built
             // last, after regs, memory and instructions exist.
             this.disassembler = new DisAssembler(this, regs, mem, this.instructions);
-            this.ResetVector = 0xFFFE;
+            this.ResetVector = 0x04;
             this.AttachCpuRegisters(this.regs);
         }
 
@@ -322,9 +322,9 @@ switch (result.OperationSize)
             }
 
             // The source EA words come after any immediate, so this order matches their order in
-            // memory. When R_IMM is set this call overwrites immediateValue, and with no extension
-            // words it writes 0.
-            address = ReadAdressingModeData(result, address, EAFlag.HasSourceEA);
+            // memory. A DestEA_D instruction's only EA is its destination, read once below.
+            if (!i.EAFlags.HasFlag(EAFlag.DestEA_D))
+                address = ReadAdressingModeData(result, address, EAFlag.HasSourceEA);
             if (i.EAFlags.HasFlag(EAFlag.DestEA_D))
             {
                 address = ReadAdressingModeData(result, address, EAFlag.DestEA_D);

@@ -20,6 +20,7 @@ namespace Emulated.HW.Motorola.CPU.MC68KM
         public Instructions instructions;
         public DisAssembler disassembler;
         private MemMapper mapper;
+        private M68kNativeCore core;
         public Int64 TotalClockCycles;
         public bool InstructionClockDone;
 
@@ -106,6 +107,7 @@ namespace Emulated.HW.Motorola.CPU.MC68KM
 
             // Runs after the switch, so the disassembler always receives a valid variant code.
             disassembler.SetMCpuType((uint)mcputype);
+            core = new M68kNativeCore(mapper, (uint)mcputype);
             AttachCpuRegisters(this.regs);
         }
 
@@ -134,17 +136,76 @@ namespace Emulated.HW.Motorola.CPU.MC68KM
 
         
 
+        /// <summary>
+        /// Starts the next instruction in the core when the last one has used up its cycles, then
+        /// counts one cycle down; the registers are copied back after each instruction.
+        /// </summary>
         public override uint ExecuteOneClockCycle(bool IsStepping)
         {
-            return 0;            
+            TotalClockCycles++;
+            if (regs.Cycles == 0)
+            {
+                // A PC set from the debugger is handed to the core.
+                if (core.State.ProgramCounter != regs.PC)
+                    core.State.ProgramCounter = regs.PC;
+                try
+                {
+                    regs.Cycles = (byte)Math.Clamp(core.Execute(), 1, 255);
+                }
+                catch (Exception e)
+                {
+                    Logger.Log($"68K core stopped at {regs.PC:X8}: {e.Message}", Logger.LogLevel.Error);
+                    regs.Crashed = true;
+                    regs.Cycles = 1;
+                }
+                regs.TotalInstructionsExecuted++;
+                CopyRegisters();
+            }
+            regs.Cycles--;
+            ExecuteClockOut();
+            return regs.PC;
+        }
+
+        private void CopyRegisters()
+        {
+            for (int i = 0; i < 8; i++)
+            {
+                regs.D[i] = core.State.D[i];
+                regs.A[i] = core.State.A[i];
+            }
+            regs.PC = core.State.ProgramCounter;
+            regs.StatusRegister = core.State.StatusRegister;
+            regs.USP = core.State.UserStackPointer;
+            regs.SSP = core.State.SupervisorStackPointer;
+            regs.CpuStopped = core.State.Halted || core.State.Stopped;
         }
 
         public void TriggerBusError()
         {
         }
 
+        /// <summary>
+        /// RESET restarts the core from the reset vector at once; NMI is level 7, IRQ
+        /// level 1 and Level0 no interrupt.
+        /// </summary>
         public override void SetIrqFlag(IrqType type)
         {
+            switch (type)
+            {
+                case IrqType.RESET:
+                    core.Reset(ResetVector);
+                    CopyRegisters();
+                    break;
+                case IrqType.NMI:
+                    core.SetIrq(7);
+                    break;
+                case IrqType.IRQ:
+                    core.SetIrq(1);
+                    break;
+                case IrqType.Level0:
+                    core.SetIrq(0);
+                    break;
+            }
         }
     }
 

@@ -15,6 +15,7 @@ namespace Emulated.HW.Motorola.CPU.MC68KM
         private CpuBase cpu;
 
         private uint mcputype;
+        private MC68K.Cpu68K decoder;
 
         public DisAssembler(CpuBase cpuBase, Registers regs, MachineMemory mem, Instructions instructions)
         {
@@ -30,12 +31,12 @@ namespace Emulated.HW.Motorola.CPU.MC68KM
         }
 
         /// <summary>
-        /// Always returns an empty dictionary, whatever range is asked for.
+        /// Decoded by the table disassembler of the MC68K model on the same memory.
         /// </summary>
         public Dictionary<uint,string> Disassemble(uint address, uint endAddress)
         {
-            Dictionary<uint, string> dissasembly = new Dictionary<uint,string>();
-            return dissasembly;
+            decoder ??= new MC68K.Cpu68K(Memory);
+            return decoder.Disassemble(address, endAddress);
         }
 
         /// <summary>

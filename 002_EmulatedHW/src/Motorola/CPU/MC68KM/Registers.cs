@@ -4,8 +4,7 @@ using Emulated.HW.Common.CPU;
 namespace Emulated.HW.Motorola.CPU.MC68KM
 {
     /// <summary>
-    /// Register set for the 32-bit core. USP, SSP and the status register are held as 16-bit
-    /// values.
+    /// Register set for the 32-bit core. The status register is held as a 16-bit value.
     /// </summary>
     public class Registers : RegistersBase
     {
@@ -13,8 +12,8 @@ namespace Emulated.HW.Motorola.CPU.MC68KM
         public DataRegister D = new DataRegister();
         unsafe private void* context;
         public override uint PC { get; set; }
-        public ushort USP { get; set; }
-        public ushort SSP { get; set; }
+        public uint USP { get; set; }
+        public uint SSP { get; set; }
         public ushort StatusRegister { get; set; }
         private RegisterInfo registerInfo;
 
@@ -34,20 +33,20 @@ namespace Emulated.HW.Motorola.CPU.MC68KM
                 registerInfo.Flags = "";
 
                 registerInfo.AddRegister(new RegisterDetail("PC", PC, ""));
-                registerInfo.AddRegister(new RegisterDetail("USP", (ushort)USP, ""));
-                registerInfo.AddRegister(new RegisterDetail("SSP", (ushort)SSP, ""));
+                registerInfo.AddRegister(new RegisterDetail("USP", USP, ""));
+                registerInfo.AddRegister(new RegisterDetail("SSP", SSP, ""));
                 registerInfo.AddRegister(new RegisterDetail());
 
                 for (int i = 0; i < 8; i++)
                 {
-                    registerInfo.AddRegister(new RegisterDetail($"D{i}", (ushort)D[i], flags));
+                    registerInfo.AddRegister(new RegisterDetail($"D{i}", D[i], flags));
                 }
 
                 registerInfo.AddRegister(new RegisterDetail());
 
                 for (int i = 0; i < 8; i++)
                 {
-                    registerInfo.AddRegister(new RegisterDetail($"A{i}", (ushort)A[i], flags));
+                    registerInfo.AddRegister(new RegisterDetail($"A{i}", A[i], flags));
                 }
             }
             else
@@ -58,9 +57,7 @@ namespace Emulated.HW.Motorola.CPU.MC68KM
                 reg = registerInfo.GetRegisterByName("PC");
                 if (reg != null)
                 {
-                    // PC is cut to 16 bits on refresh, while the first build passes the full
-                    // value.
-                    reg.registerValue = (ushort)PC;
+                    reg.registerValue = PC;
                 }
                 reg = registerInfo.GetRegisterByName("USP");
                 if (reg != null)
@@ -80,7 +77,7 @@ namespace Emulated.HW.Motorola.CPU.MC68KM
                     reg = registerInfo.GetRegisterByName($"D{i}");
                     if (reg != null)
                     {
-                        reg.registerValue = (ushort)D[i];
+                        reg.registerValue = D[i];
                     }
                 }
 
@@ -90,7 +87,7 @@ namespace Emulated.HW.Motorola.CPU.MC68KM
                     reg = registerInfo.GetRegisterByName($"A{i}");
                     if (reg != null)
                     {
-                        reg.registerValue = (ushort)A[i];
+                        reg.registerValue = A[i];
                     }
                 }
             }
@@ -103,13 +100,15 @@ namespace Emulated.HW.Motorola.CPU.MC68KM
     {
         unsafe void* context; // For any external data
 
+        private uint[] values = new uint[8];
+
         /// <summary>
-        /// Reads always return 0 and writes are discarded.
+        /// The values the core last reported.
         /// </summary>
         public uint this[int index]
         {
-            get { return 0; }
-            set { }
+            get { return values[index]; }
+            set { values[index] = value; }
         }
     }
 
@@ -117,13 +116,15 @@ namespace Emulated.HW.Motorola.CPU.MC68KM
     {
         unsafe void* context; // For any external data
 
+        private uint[] values = new uint[8];
+
         /// <summary>
-        /// Reads always return 0 and writes are discarded.
+        /// The values the core last reported.
         /// </summary>
         public uint this[int index]
         {
-            get { return 0; }
-            set { }
+            get { return values[index]; }
+            set { values[index] = value; }
         }
     }
 }

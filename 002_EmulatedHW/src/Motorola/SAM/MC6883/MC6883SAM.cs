@@ -54,7 +54,7 @@ namespace Emulated.HW.Motorola.SAM.MC6883
       }
 
       /// <summary>
-      /// Writes to page, rate, size and map addresses change nothing, yet listeners are still
+      /// Writes to page, rate and size addresses change nothing, yet listeners are still
       /// notified.
       /// </summary>
       public override void Write(uint address, byte value)
@@ -93,8 +93,8 @@ namespace Emulated.HW.Motorola.SAM.MC6883
             case vReg.SAM_Memory_Size_select_M0_Set: break;
             case vReg.SAM_Memory_Size_select_M1_Clear: break;
             case vReg.SAM_Memory_Size_select_M1_Set: break;
-            case vReg.SAM_Map_Type_Clear: break;
-            case vReg.SAM_Map_Type_Set: break;
+            case vReg.SAM_Map_Type_Clear: sam_registers.memory_map_type = 0; break;
+            case vReg.SAM_Map_Type_Set: sam_registers.memory_map_type = 1; break;
          }
 
 

@@ -43,18 +43,18 @@ namespace Emulated.HW.Motorola.Video.MC6847VDG
             {256, 192, 512}, // 01
             {256, 192, 512}, // 10
             {256, 192, 512}, // 11
-            {64,   64, 2048}, // 000 Graphic 0 - 1 Color G1C
-            {64,   96, 3072}, // 001 Graphic 1 - 1 Color R/S
-            {64,   192, 6144}, // 010 Graphic 2 - 2 Color G2C
-            {64,   64, 1024}, // 011 Graphic 3 - 2 Color R/S
-            {128,   64, 1024}, // 100 Graphic 4 - 4 Color G4C
-            {128,   64, 2048}, // 101 Graphic 5 - 4 Color R/S
-            {128,   96, 1536}, // 110 Graphic 6 - 4 Color G6C
-            {128,   96, 3072}, // 111 Graphic 7 - 4 Color R/S
-            {256, 192, 3072}, // 0000 Graphic 0 - 1 Color G1R
-            {256, 192, 6144}, // 0001 Graphic 1 - 1 Color R/S
-            {256, 192, 6144}, // 0010 Graphic 2 - 2 Color G2R
-            {256, 192, 6144}, // 0011 Graphic 3 - 2 Color R/S
+            {256, 192, 512}, // Semi graphics 8
+            {256, 192, 512}, // Semi graphics 12
+            {256, 192, 512}, // Semi graphics 24
+            {64,   64, 1024}, // 000 Graphic 1 - 4 Color G1C
+            {128,  64, 1024}, // 001 Graphic 1 - 2 Color G1R
+            {128,  64, 2048}, // 010 Graphic 2 - 4 Color G2C
+            {128,  96, 1536}, // 011 Graphic 2 - 2 Color G2R
+            {128,  96, 3072}, // 100 Graphic 3 - 4 Color G3C
+            {128, 192, 3072}, // 101 Graphic 3 - 2 Color G3R
+            {128, 192, 6144}, // 110 Graphic 6 - 4 Color G6C
+            {256, 192, 6144}, // 111 Graphic 6 - 2 Color G6R
+            {256, 192, 6144}, // DMA
       }; // res h v mem
 
       const int FONT_HEIGHT = 12;
@@ -300,7 +300,7 @@ namespace Emulated.HW.Motorola.Video.MC6847VDG
                   mode = VideoMode.SEMI_GRAPHICS_8;
                else if (((sam_video_mode == 0x04) && ((pia_video_mode & 0x2) == 0)))
                   mode = VideoMode.SEMI_GRAPHICS_12;
-               else if (((sam_video_mode == 0x04) && ((pia_video_mode & 0x2) == 0)))
+               else if (((sam_video_mode == 0x06) && ((pia_video_mode & 0x2) == 0)))
                   mode = VideoMode.SEMI_GRAPHICS_24;
 
             }

@@ -69,9 +69,8 @@ class DragonVDK
             {
                 int i = Name_length;
                 Name = string.Empty;
-                // The loop runs from Name_length down to 0 inclusive, so it reads Name_length + 1
-                // bytes; with a length of 3 it reads 4 characters.
-                while (i >= 0)
+                // Reads Name_length bytes; with a length of 3 it reads 3 characters.
+                while (i > 0)
                 {
                     Name += ((char)fs.ReadByte()).ToString();
                     i--;

@@ -3,6 +3,7 @@ using Emulated.HW.Common.Memory;
 using Emulated.HW.Memory;
 using Emulated.HW.Motorola.CPU.MC68KM;
 using Emulated.Lib;
+using Emulated.Machines.Intel.Generic8080;
 using Emulated.MachineConfigurations;
 using EmulatedMachines.Machine;
 using System;
@@ -13,19 +14,19 @@ namespace Emulated.Machines.ND.ETHII
 {
     public class NDEthernetMachine : MachineBase
     {
-        public NDEthernetMemory mem;
+        public Generic8080Memory mem;
 
         public NDEthernetMachine(MachineEnvironment env, string configID = "") : base(env, configID)
         {
             // 0x80000 bytes gives the board 512 KiB of memory.
-            this.mem = new NDEthernetMemory(0x80000);
+            this.mem = new Generic8080Memory(0x80000);
 
-            byte[] bytes = File.ReadAllBytes(@"D:\ETHII.BIN");
+            byte[] bytes = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "ETHII.BIN"));
             // The firmware is copied in at address 0 before the CPU is created on top of this
             // memory. If the file is missing, ReadAllBytes throws and the machine is never built.
             mem.LoadRAM(0, bytes);
 
-            this.cpu = new Cpu68KM(this.mem, Cpu68KM.CpuType.MC68K10);
+            this.cpu = new Cpu68KM(this.mem, Cpu68KM.CpuType.MC68010);
             // The start address is fixed here instead of coming from the image, so it is tied to
             // this particular firmware layout.
             cpu.ResetVector = 0x3BAA;
