@@ -73,6 +73,21 @@ namespace Emulated.HW.Motorola.CPU.MC6809
 			NMIWasPrevious = false;
 		}
 
+		public override RegisterInfo GetRegisterInfo()
+		{
+			RegisterInfo ri = new RegisterInfo();
+			ri.Flags = CalculateFlagsAsString();
+			ri.AddRegister(new RegisterDetail("PC", (ushort)PC));
+			ri.AddRegister(new RegisterDetail("A", A));
+			ri.AddRegister(new RegisterDetail("B", B));
+			ri.AddRegister(new RegisterDetail("X", X));
+			ri.AddRegister(new RegisterDetail("Y", Y));
+			ri.AddRegister(new RegisterDetail("U", U));
+			ri.AddRegister(new RegisterDetail("S", S));
+			ri.AddRegister(new RegisterDetail("DP", DP));
+			return ri;
+		}
+
 		public string CalculateFlagsAsString()
 		{
 			return (CC_E ? "E" : "e") + (CC_F ? "F" : "f") + (CC_H ? "H" : "h") + (CC_I ? "I" : "i") + (CC_N ? "N" : "n") + (CC_Z ? "Z" : "z") + (CC_V ? "V" : "v") + (CC_C ? "C" : "c");
