@@ -4,6 +4,7 @@ using Emulated.HW.Memory;
 using Emulated.HW.Motorola.CPU.MC6809;
 using Emulated.HW.Motorola.PIA.MC6821;
 using Emulated.HW.Motorola.Video.MC6847VDG;
+using Emulated.HW.Peripherals.Keyboard;
 using EmulatedMachines.Machine;
 using SDL2;
 
@@ -11,7 +12,8 @@ namespace EmulatedMachines.DragonData.Dragon32
 {
     /// <summary>
     /// Dragon 32: a 6809 on the SAM-mapped bus of DragonMemory. PIA0 scans the keyboard matrix
-    /// (columns out on port B, rows in on port A) and raises IRQ on field sync (CB1); PIA1 carries
+    /// (columns out on port B, rows in on port A) and the joystick, and raises IRQ on field sync
+    /// (CB1); PIA1 carries
     /// the cassette (PA0 in, CA2 motor), the 6-bit sound DAC (PA2-7), the VDG mode (PB3-7) and the
     /// cartridge FIRQ. DragonDOS raises FIRQ on DRQ and NMI on INTRQ. The MC6847 renders the screen
     /// once a frame.
@@ -33,6 +35,8 @@ namespace EmulatedMachines.DragonData.Dragon32
         private byte dac;
         private bool soundEnabled;
         private uint[] display = new uint[256 * 192];
+        private bool joyUp, joyDown, joyLeft, joyRight, joyFire;
+        private bool muxY, muxLeftStick;
 
         public Dragon32Machine(MachineEnvironment env, string configID = "") : this(env, configID, false)
         {
@@ -65,7 +69,12 @@ namespace EmulatedMachines.DragonData.Dragon32
             };
             mem.pia0.OnPortRead += (PortType pt, ref byte v) =>
             {
-                if (pt == PortType.PORT_A) v = kbd.ReadKeyboardRow();
+                if (pt == PortType.PORT_A) v = ReadKeyboardAndJoystick();
+            };
+            mem.pia0.OnControlLine2Update += (pt, value) =>
+            {
+                if (pt == PortType.PORT_A) muxY = value;
+                else muxLeftStick = value;
             };
             mem.pia1.OnPortWrite += (pt, v) =>
             {
@@ -124,6 +133,42 @@ namespace EmulatedMachines.DragonData.Dragon32
             kbd.AddKey(2, 6, (int)SDL.SDL_Keycode.SDLK_ESCAPE, '\x1b');
             kbd.AddKey(7, 6, (int)SDL.SDL_Keycode.SDLK_LSHIFT, '\0');
             kbd.AddKey(7, 6, (int)SDL.SDL_Keycode.SDLK_RSHIFT, '\0');
+        }
+
+        /// <summary>
+        /// Rows on PA0-6 (the right joystick's fire button pulls PA0 low); PA7 is the comparator:
+        /// set while the selected joystick axis (CA2: X/Y, CB2: right/left) is at or above the
+        /// DAC. The host joystick is the right one, at 0, 32 or 63 on each axis.
+        /// </summary>
+        private byte ReadKeyboardAndJoystick()
+        {
+            byte v = (byte)(kbd.ReadKeyboardRow() | 0x80);
+            if (joyFire) v &= 0xFE;
+            int pot = muxLeftStick ? 32 : muxY ? (joyUp ? 0 : joyDown ? 63 : 32) : (joyLeft ? 0 : joyRight ? 63 : 32);
+            if (pot < dac) v &= 0x7F;
+            return v;
+        }
+
+        public override void JoystickPressed(byte port, KeyID key)
+        {
+            SetJoystick(key, true);
+        }
+
+        public override void JoystickReleased(byte port, KeyID key)
+        {
+            SetJoystick(key, false);
+        }
+
+        private void SetJoystick(KeyID key, bool down)
+        {
+            switch (key)
+            {
+                case KeyID.JOY_UP: joyUp = down; break;
+                case KeyID.JOY_DOWN: joyDown = down; break;
+                case KeyID.JOY_LEFT: joyLeft = down; break;
+                case KeyID.JOY_RIGHT: joyRight = down; break;
+                case KeyID.JOY_FIRE: joyFire = down; break;
+            }
         }
 
         private void ClockDevices(bool done)
