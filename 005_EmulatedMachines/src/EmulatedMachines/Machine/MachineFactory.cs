@@ -6,6 +6,7 @@ using Emulated.Machines.Commodore.CommodoreLCD;
 using EmulatedMachines.AcornBBC;
 using Emulated.Machines.RiscV.RV32I;
 using Emulated.Machines.Intel.Generic8080;
+using EmulatedMachines.DragonData.Dragon32;
 
 namespace EmulatedMachines.Machine
 {
@@ -38,6 +39,10 @@ namespace EmulatedMachines.Machine
                     return new Emulated.Machines.Digital.PDP11.PDP11Machine(env, configID);
                 case RetroMachine.Generic8080:
                     return new Generic8080Machine(env, configID);
+                case RetroMachine.Dragon32:
+                    return new Dragon32Machine(env, configID);
+                case RetroMachine.Dragon64:
+                    return new Dragon64Machine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;

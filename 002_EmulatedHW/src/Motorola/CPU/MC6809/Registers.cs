@@ -46,7 +46,7 @@ namespace Emulated.HW.Motorola.CPU.MC6809
 		public uint AddressAbsolute = 0xFFFF;
 		public ushort AddressRelative;
 		public byte post;
-		public byte cycles;
+		public byte cycles { get => Cycles; set => Cycles = value; }
 
 
 		public Registers() : base()
@@ -71,6 +71,21 @@ namespace Emulated.HW.Motorola.CPU.MC6809
 			WaitingForSync = false;
 			WaitingForCWAI = false;
 			NMIWasPrevious = false;
+		}
+
+		public override RegisterInfo GetRegisterInfo()
+		{
+			RegisterInfo ri = new RegisterInfo();
+			ri.Flags = CalculateFlagsAsString();
+			ri.AddRegister(new RegisterDetail("PC", (ushort)PC));
+			ri.AddRegister(new RegisterDetail("A", A));
+			ri.AddRegister(new RegisterDetail("B", B));
+			ri.AddRegister(new RegisterDetail("X", X));
+			ri.AddRegister(new RegisterDetail("Y", Y));
+			ri.AddRegister(new RegisterDetail("U", U));
+			ri.AddRegister(new RegisterDetail("S", S));
+			ri.AddRegister(new RegisterDetail("DP", DP));
+			return ri;
 		}
 
 		public string CalculateFlagsAsString()
