@@ -1757,9 +1757,7 @@ namespace Emulated.Debugger
 
         internal void InitializeZ80(string[] cmd)
         {
-#if Z80 // waits for the issue "Zilog Z80"
             InitializeMachine(new MachineZ80(currentMachineEnvironment, ""));
-#endif
         }
         internal void InitializeZ80CPM(string[] cmd)
         {

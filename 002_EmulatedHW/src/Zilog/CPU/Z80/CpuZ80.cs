@@ -110,7 +110,9 @@ namespace Emulated.HW.Zilog.CPU.Z80
             }
             else
             {
-                //If halted and doesn't take interrupt, consume a NOP
+                //If halted and doesn't take interrupt, consume a NOP; its ticks still clock the machine
+                for (int i = 0; i < 4; i++) ExecuteClockOut();
+                regs.TotalTStates += 4;
                 Wait(4); //NOP takes 4 ticks
 
             }
