@@ -1773,9 +1773,7 @@ namespace Emulated.Debugger
         }
         internal void InitializeZXSpectrum(string[] cmd)
         {
-#if Z80 // waits for the issue "Zilog Z80"
             InitializeMachine(new SpeccyMachine(currentMachineEnvironment, ""));
-#endif
 
         }
 

@@ -5,6 +5,7 @@ using Emulated.Machines.Apple.Apple_I;
 using Emulated.Machines.Commodore.CommodoreLCD;
 using EmulatedMachines.AcornBBC;
 using Emulated.Machines.RiscV.RV32I;
+using EmulatedMachines.Sinclair.ZXSpectrum;
 
 namespace EmulatedMachines.Machine
 {
@@ -29,6 +30,8 @@ namespace EmulatedMachines.Machine
                     return new CommodoreLCDMachine(env, configID);
                 case RetroMachine.GenericRiscV:
                     return new GenericRiscV(env, configID);
+                case RetroMachine.Spectrum48:
+                    return new SpeccyMachine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;

@@ -247,8 +247,8 @@ namespace Emulated.HW.Zilog.CPU.Z80
             {
                 sbyte value = (sbyte)Memory.ReadMemory(address++);
                 // The target is shown relative to the instruction start. A byte 0x05 becomes $+7
-                // and 0xFB becomes $-7.
-                int calculatedValue = (value > 0 ? value + 2 : value - 2);
+                // and 0xFB becomes $-3.
+                int calculatedValue = value + 2;
                 line = line.Replace("+d", value.ToString("+0;-#", c));
                 line = line.Replace("e", "$" + calculatedValue.ToString("+0;-#", c));
             }

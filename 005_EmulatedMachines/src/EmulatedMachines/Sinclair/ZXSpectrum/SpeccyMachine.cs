@@ -21,7 +21,6 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum
         /// <summary>
         /// 69888 T-states make one frame; at 3.5 MHz that is about 50 frames a second.
         /// </summary>
-        private const int cycles_pr_frame = 69888;
         InterruptInfo ii = new InterruptInfo();
         private int flashcounter = 16;
         private int vscync_cycle_counter = 0;
@@ -46,6 +45,7 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum
             // a cast each time.
             cpuZ80 = (CpuZ80)cpu;
             cpuZ80.regs.Z80ClockSpeed = 3.5e6f;
+            cycles_pr_frame = 69888;
 
             beeper = new Beeper();
             beeper.beeper_init((int)cpuZ80.regs.Z80ClockSpeed, 44000, 0.25f);
@@ -111,8 +111,8 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum
             // its high byte.
             if ((e.IOPort & 0xff) == 0xFE)
             {
-                // The sound level is on while bit 3 of the written value is clear.
-                bool b = (e.IOValue & 0x08) == 0;
+                // The speaker (EAR) is bit 4 of the written value; bit 3 is the MIC line.
+                bool b = (e.IOValue & 0x10) != 0;
                 beeper.SetSound(b);
             }
             if ((e.IOPort & 0xff) != 0xFE) {
@@ -124,6 +124,7 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum
         {
             //return ffh when nothing pressed 
             e.IOValue = 0xff;
+            e.handled = true;
 
             //Signal temporarily clear when any key pressed.
             if (((e.IOPort >>8) & 0xff) == 1 || ((e.IOPort >> 8) & 0xff) == 0 || ((e.IOPort >> 8) & 0xff) == 2)

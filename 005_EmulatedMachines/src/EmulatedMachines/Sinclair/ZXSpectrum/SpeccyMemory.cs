@@ -28,12 +28,12 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum
 
 
         /// <summary>
-        /// ROM is checked before RAM, so a ROM address never reaches RAM. It throws if called
-        /// before LoadRom, because the ROM field is still null.
+        /// ROM is checked before RAM, so a ROM address never reaches RAM. Before LoadRom a ROM
+        /// address is unmapped.
         /// </summary>
         private MemoryBase FindMemoryBank(uint address)
         {
-            if (_speccy_ROM.IsMappedAddress(address))
+            if (_speccy_ROM != null && _speccy_ROM.IsMappedAddress(address))
             {
                 return _speccy_ROM;
             }

@@ -58,7 +58,7 @@ namespace EmulatedUtilities.Sinclair.Snapshot
         }
 
         /// <summary>
-        /// Only the Z80 formats have a loader here; SNA and anything else give null.
+        /// The Z80 formats and SNA have a loader here; anything else gives null.
         /// </summary>
         private SnapshotBase? selectSnapper(SnapshotFormat format)
         {
@@ -68,6 +68,7 @@ namespace EmulatedUtilities.Sinclair.Snapshot
                 case SnapshotFormat.Z80v3:
                     return new SnapshotZ80();
                 case SnapshotFormat.SNA:
+                    return new SnapshotSNA();
                 default:
                     return null;
             }

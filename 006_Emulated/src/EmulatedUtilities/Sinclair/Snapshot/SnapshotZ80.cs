@@ -62,6 +62,7 @@ namespace EmulatedUtilities.Sinclair.Snapshot
 
             snapInformation=this.GetSnapInfo();
 
+            formatOK = true;
             return (formatOK);
         }
 
@@ -249,7 +250,7 @@ namespace EmulatedUtilities.Sinclair.Snapshot
                 while (compressedBlockSize > 0)
                 {
                     // In version 1 data, 00 ED ED 00 marks the end of the block.
-                    if (v1format && (buffer.Length<=(offset+4)) && buffer[offset] == 0x00 && buffer[offset + 1] == 0xed && buffer[offset + 2] == 0xed && buffer[offset + 3] == 0x00)
+                    if (v1format && (buffer.Length>=(offset+4)) && buffer[offset] == 0x00 && buffer[offset + 1] == 0xed && buffer[offset + 2] == 0xed && buffer[offset + 3] == 0x00)
                     {
                         return;
                     }

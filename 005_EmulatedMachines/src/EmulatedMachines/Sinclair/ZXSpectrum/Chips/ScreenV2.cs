@@ -6,7 +6,7 @@ using System.IO;
 
 namespace EmulatedMachines.Sinclair.ZXSpectrum.Chips
 {
-    internal class ScreenV2
+    internal class Screen
     {
         int bordertop = 20;
         int borderbottom = 20;
@@ -32,10 +32,10 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum.Chips
         uint BackColor = 0;
 
 
-        public ScreenV2(CpuBase cpu, bool renderBorder, bool switchColors, int borderTop=48, int borderBottom=56, int borderSide=64)
+        public Screen(CpuBase cpu, bool portisScreenmode, bool isletBoxes, int borderTop=48, int borderBottom=56, int borderSide=64)
         {
-            this.RenderBorder = renderBorder;
-            if (renderBorder)
+            this.RenderBorder = portisScreenmode;
+            if (portisScreenmode)
             {
                 bordertop = borderTop;
                 borderbottom = borderBottom;
@@ -91,6 +91,8 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum.Chips
         public uint[] drawScreen(bool flash)
         {
             FlashStateInverse = flash;
+            // The border takes the colour last written to port FE; the 256x192 picture sits inside it.
+            Array.Fill(screen, BackColor);
             Refresh(flash);
             return screen;
         }
@@ -122,9 +124,9 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum.Chips
                     SetPixel(px, y, Background);
             }
         }
-        internal void Output(ushort iOPort, byte iOValue, int totalTStates)
+        internal void Output(ushort iOPort, ushort iOValue, int totalTStates)
         {
-            WritePort(iOPort, iOValue);            
+            WritePort(iOPort, (byte)iOValue);            
         }
 
 
@@ -156,7 +158,7 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum.Chips
 
         private void SetPixel(byte x, byte y, uint fgColor)
         {
-            screen[x + (y * Width)] = fgColor;
+            screen[x + bordersides + ((y + bordertop) * Width)] = fgColor;
         }
 
         public void Draw8Bytes(ushort Address, uint fgColor, uint bgColor)
