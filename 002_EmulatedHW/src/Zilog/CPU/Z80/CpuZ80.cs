@@ -93,8 +93,9 @@ namespace Emulated.HW.Zilog.CPU.Z80
         /// </summary>
         public void Step()
         {
-            // Step runs as many ticks as the peeked instruction's base T-states. The instruction
-            // is fetched and executed inside the first Tick that finds _clockCycles at zero.
+            // Step runs the peeked instruction's base T-states and then any extra ones it took,
+            // so each Step is one instruction. It is fetched and executed inside the first Tick
+            // that finds _clockCycles at zero.
             if (!regs.IsHalted)
             {
                 // This works on a copy of PC, so peeking here leaves regs.PC unchanged.
@@ -102,7 +103,7 @@ namespace Emulated.HW.Zilog.CPU.Z80
                 byte code = Memory.ReadMemory(address);
                 (byte, Instruction, int) inst = PeekNextInstruction(code, ref address);
                 int ticks = inst.Item2.TStates;
-                for (int i = 0; i < ticks; i++)
+                for (int i = 0; i < ticks || regs._clockCycles > 0; i++)
                 {
                     Tick();
                 }

@@ -10,7 +10,7 @@ namespace EmulatedUtilities.Sinclair.Snapshot
 
         /// <summary>
         /// Register block starts with I, then the alternate set L', H', E', D', C', B', F', A' as
-        /// single bytes at offsets 0 to 8.
+        /// single bytes at offsets 0 to 8, then HL DE BC IY IX, IFF2, R, AF, SP, IM and border.
         /// </summary>
         public override bool LoadToMemory(CpuZ80 cpu, byte[] bytes, out string snapInformation)
         {
@@ -27,9 +27,24 @@ namespace EmulatedUtilities.Sinclair.Snapshot
             regs.B1 = bytes[6];
             regs.F1 = (Registers.Flags)bytes[7];
             regs.A1 = bytes[8];
-            // PC is not stored in the header; it is read as the word at the stack pointer.
+            regs.L = bytes[9]; regs.H = bytes[10];
+            regs.E = bytes[11]; regs.D = bytes[12];
+            regs.C = bytes[13]; regs.B = bytes[14];
+            regs.IY = (ushort)(bytes[15] | (bytes[16] << 8));
+            regs.IX = (ushort)(bytes[17] | (bytes[18] << 8));
+            regs.IFF1 = regs.IFF2 = (bytes[19] & 0x04) != 0;
+            regs.R = bytes[20];
+            regs.F = (Registers.Flags)bytes[21];
+            regs.A = bytes[22];
+            regs.SP = (ushort)(bytes[23] | (bytes[24] << 8));
+            regs.InterruptMode = (InterruptMode)(bytes[25] & 3);
+            // The 48 KB of RAM from 0x4000 follow the 27-byte header.
+            for (int i = 27; i < bytes.Length && i < 27 + 0xC000; i++)
+                cpu.Memory.WriteMemory((uint)(0x4000 + i - 27), bytes[i]);
+            // PC is not stored in the header; it is popped from the stack.
             ushort w = cpu.Memory.ReadMemoryW((ushort)regs.SP);
             regs.PC = w;
+            regs.SP += 2;
             return (true);
         }
 
