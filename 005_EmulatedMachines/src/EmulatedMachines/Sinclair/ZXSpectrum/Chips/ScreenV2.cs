@@ -192,12 +192,11 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum.Chips
 
         private void GetColorsFromAttribute(byte Attribute, bool FlashReversed, out uint Foreground, out uint Background)
         {
-            // Ink uses bits 0-2 only, so it always comes from the first eight table entries.
-            uint Index = Attribute & 7u;
+            // Ink is bits 0-2; BRIGHT (bit 6) selects the second table row, as for paper.
+            uint Index = (Attribute & 7u) | (((uint)Attribute >> 3) & 8u);
             Foreground = Table_Colors[Index];
 
-            // Paper bits 3-5 plus bit 6 give 0..15, so bit 6 selects the second table row for
-            // paper only.
+            // Paper bits 3-5 plus bit 6 give 0..15.
             uint IndexBack = ((uint)Attribute >> 3) & 15u;
             Background = Table_Colors[IndexBack];
 
