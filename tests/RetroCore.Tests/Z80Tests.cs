@@ -67,7 +67,7 @@ namespace RetroCore.Tests
         }
 
         [Fact]
-        public void SpectrumStartsOnItsBlankPlaceholdersAndShowsScreenAndKeys()
+        public void SpectrumStartsOnItsBlankPlaceholdersAndShowsScreenKeysAndSound()
         {
             var zx = new SpeccyMachine(MachineEnvironment.GRAPHICS);
             Assert.False(new SnapshotManager().LoadSnapshotFromArray((CpuZ80)zx.cpu, Games.manicMiner, SnapshotFormat.Z80, out string info));
@@ -84,6 +84,13 @@ namespace RetroCore.Tests
             Assert.Equal(0xFF0000CDu, screen[0]);                   // red border
             Assert.Equal(0xFF00FFFFu, screen[20 * 296 + 20]);        // bright yellow ink
             Assert.Equal(0xFFFF0000u, screen[20 * 296 + 24]);        // bright blue paper
+
+            // LD A,18; OUT (FE),A; JR $: the speaker bit (4) goes high, MIC (3) too, and the beeper's samples follow it.
+            float loudest = 0;
+            zx.OnAudioAvailable += (s, e) => loudest = Math.Max(loudest, e.Samples.Max());
+            zx.cpu.Load(Convert.FromHexString("3E18D3FE18FE"), 0x6000);
+            zx.Run(0x6000, 20000);
+            Assert.True(loudest > 0.2f);
         }
 
         [Fact]

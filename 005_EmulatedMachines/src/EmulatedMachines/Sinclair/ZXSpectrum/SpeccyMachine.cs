@@ -46,6 +46,8 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum
             cpuZ80 = (CpuZ80)cpu;
             cpuZ80.regs.Z80ClockSpeed = 3.5e6f;
             cycles_pr_frame = 69888;
+            // The data bus floats high while an interrupt is acknowledged: RST 38 in IM 0, vector xxFF in IM 2.
+            cpuZ80.regs.InterruptData = new List<byte> { 0xFF };
 
             beeper = new Beeper();
             beeper.beeper_init((int)cpuZ80.regs.Z80ClockSpeed, 44000, 0.25f);
