@@ -1742,9 +1742,7 @@ namespace Emulated.Debugger
 
         internal void InitializeZ80(string[] cmd)
         {
-#if Z80 // waits for the issue "Zilog Z80"
             InitializeMachine(new MachineZ80(currentMachineEnvironment, ""));
-#endif
         }
         internal void InitializeZ80CPM(string[] cmd)
         {
@@ -1760,9 +1758,7 @@ namespace Emulated.Debugger
         }
         internal void InitializeZXSpectrum(string[] cmd)
         {
-#if Z80 // waits for the issue "Zilog Z80"
             InitializeMachine(new SpeccyMachine(currentMachineEnvironment, ""));
-#endif
 
         }
 

@@ -7,6 +7,7 @@ using EmulatedMachines.AcornBBC;
 using Emulated.Machines.RiscV.RV32I;
 using Emulated.Machines.Intel.Generic8080;
 using EmulatedMachines.DragonData.Dragon32;
+using EmulatedMachines.Sinclair.ZXSpectrum;
 
 namespace EmulatedMachines.Machine
 {
@@ -43,6 +44,8 @@ namespace EmulatedMachines.Machine
                     return new Dragon32Machine(env, configID);
                 case RetroMachine.Dragon64:
                     return new Dragon64Machine(env, configID);
+                case RetroMachine.Spectrum48:
+                    return new SpeccyMachine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;

@@ -93,8 +93,9 @@ namespace Emulated.HW.Zilog.CPU.Z80
         /// </summary>
         public void Step()
         {
-            // Step runs as many ticks as the peeked instruction's base T-states. The instruction
-            // is fetched and executed inside the first Tick that finds _clockCycles at zero.
+            // Step runs the peeked instruction's base T-states and then any extra ones it took,
+            // so each Step is one instruction. It is fetched and executed inside the first Tick
+            // that finds _clockCycles at zero.
             if (!regs.IsHalted)
             {
                 // This works on a copy of PC, so peeking here leaves regs.PC unchanged.
@@ -102,7 +103,7 @@ namespace Emulated.HW.Zilog.CPU.Z80
                 byte code = Memory.ReadMemory(address);
                 (byte, Instruction, int) inst = PeekNextInstruction(code, ref address);
                 int ticks = inst.Item2.TStates;
-                for (int i = 0; i < ticks; i++)
+                for (int i = 0; i < ticks || regs._clockCycles > 0; i++)
                 {
                     Tick();
                 }
@@ -110,7 +111,9 @@ namespace Emulated.HW.Zilog.CPU.Z80
             }
             else
             {
-                //If halted and doesn't take interrupt, consume a NOP
+                //If halted and doesn't take interrupt, consume a NOP; its ticks still clock the machine
+                for (int i = 0; i < 4; i++) ExecuteClockOut();
+                regs.TotalTStates += 4;
                 Wait(4); //NOP takes 4 ticks
 
             }
@@ -245,8 +248,8 @@ namespace Emulated.HW.Zilog.CPU.Z80
             {
                 sbyte value = (sbyte)Memory.ReadMemory(address++);
                 // The target is shown relative to the instruction start. A byte 0x05 becomes $+7
-                // and 0xFB becomes $-7.
-                int calculatedValue = (value > 0 ? value + 2 : value - 2);
+                // and 0xFB becomes $-3.
+                int calculatedValue = value + 2;
                 line = line.Replace("+d", value.ToString("+0;-#", c));
                 line = line.Replace("e", "$" + calculatedValue.ToString("+0;-#", c));
             }
