@@ -11,6 +11,7 @@ namespace Emulated.HW.IEC
         DATA,
         RESET,
         SRQIN,
-        LAST_LINE
+        LAST_LINE,
+        BusLines = LAST_LINE
     }
 }

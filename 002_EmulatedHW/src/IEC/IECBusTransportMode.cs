@@ -6,6 +6,7 @@ namespace Emulated.HW.IEC
     public enum IECBusTransportMode
     {
         SelectMode = 0,
-        DataMode = 1
+        DataMode = 1,
+        IECBusSlow = SelectMode, IECBusFast = DataMode
     }
 }

@@ -11,9 +11,7 @@ using Emulated.Lib;
 using Emulated.HW.Peripherals;
 using Newtonsoft.Json;
 using static SDL2.SDL;
-#if C64 // waits for the issue "Commodore 64"
-using Emulated.Machines.Commodore.C64;
-#endif
+using EmulatedMachines.Commodore.C64;
 using Emulated.Machines;
 using Emulated.HW.Peripherals.Keyboard;
 using System.Reflection.Metadata;
@@ -435,19 +433,17 @@ namespace Emulated.UI.Console.Emulation
             // Unpaused again after the first frame; InitSDL already started the device.
             SDL.SDL_PauseAudioDevice(audioDevice, 0);
 
-#if C64 // waits for the issue "Commodore 64"
             if (machine is C64Machine)
             {
-                // For a C64 this path is always read before the loop starts, so a missing file
-                // throws an exception that nothing here catches.
-                byte[] json = System.IO.File.ReadAllBytes(@"E:\\Dev\\Repos\\Ixviro\\RetroCore\\Emulated.UI.Blazor\\wwwroot\\Drive\\commando.prg.json");
+                // For a C64 this file beside the program is always read before the loop starts (it
+                // ships as a blank placeholder: a load address and no bytes).
+                byte[] json = System.IO.File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "commando.prg.json"));
                 ((C64Machine)machine).LoadByteArrayProgramToRAM(json, json.Length, true);
                 if (!string.IsNullOrEmpty(programName))
                     ((C64Machine)machine).SetStartupProgram(programName);
 
             }
 
-#endif
             while (run)
             {
                 try

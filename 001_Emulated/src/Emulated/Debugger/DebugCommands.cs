@@ -1861,9 +1861,7 @@ namespace Emulated.Debugger
 
         internal void InitializeC64(string[] cmd)
         {
-#if C64 // waits for the issue "Commodore 64"
             InitializeMachine(new C64Machine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void C64Diag(string[] cmd)
@@ -1873,13 +1871,11 @@ namespace Emulated.Debugger
         {
         }
 
-#if C64 // waits for the issue "Commodore 64"
         internal void C64LOAD(string[] cmd)
         {
 
             LoadC64Prog(cmd[1]);
         }
-#endif
 
         internal void InitializeC128(string[] cmd)
         {
@@ -2036,7 +2032,6 @@ namespace Emulated.Debugger
         }
 
 
-#if C64 // waits for the issue "Commodore 64"
         public void LoadC64Prog(string fname)
         {
             if (!(machine is C64Machine))
@@ -2059,7 +2054,6 @@ namespace Emulated.Debugger
             // byte first.
             DebuggerOut($"Loaded PRG into memory ${data[1]:X2}{data[0]:X2}");
         }
-#endif
 
         private void LoadBin(string fname, ushort address)
         {

@@ -181,9 +181,9 @@ namespace Emulated.HW.MOS.CIA
 
         public override byte Read(uint address)
         {
-            // Only the low address bits select a register; the adapter has 16 registers, so
-            // addresses 0x10..0x1F fall to the default case and read 0xFF.
-            address &= 31;
+            // Only the low four address bits select a register, so the 16 registers repeat
+            // through the page.
+            address &= 15;
             byte active = _m6526_read(state, (byte)(address));
 
             return active;
@@ -192,7 +192,7 @@ namespace Emulated.HW.MOS.CIA
         public override void Write(uint address, byte value)
         {
 
-            address = (ushort)(address & 31);
+            address = (ushort)(address & 15);
 
             _m6526_write(state, (byte)address, value);
 
@@ -200,9 +200,12 @@ namespace Emulated.HW.MOS.CIA
 
         public override void Reset()
         {
-            // A fresh State drops the port event subscriptions made in the constructor, so the
-            // port events no longer fire after Reset.
+            // A fresh State needs the port event subscriptions again.
             state = new State();
+            state.pa.OnPortRead += OnPortReadHandler;
+            state.pa.OnPortWrite += OnPortWriteHandler;
+            state.pb.OnPortRead += OnPortReadHandler;
+            state.pb.OnPortWrite += OnPortWriteHandler;
         }
 
 

@@ -8,5 +8,6 @@ namespace Emulated.HW.MOS.CIAv2
         CIA6526R1,
         CIA6526R2,
         CIA8520,
+        CIA6526 = CIA6526R1,
     }
 }

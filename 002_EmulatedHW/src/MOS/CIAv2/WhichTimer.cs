@@ -7,5 +7,6 @@ namespace Emulated.HW.MOS.CIAv2
     {
         TimerA,
         TimerB,
+        TIMER_A = TimerA,
     }
 }

@@ -12,6 +12,8 @@ namespace EmulatedMachines.Machine
         {
             switch (machine)
             {
+                case RetroMachine.Commodore64:
+                    return new EmulatedMachines.Commodore.C64.C64Machine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;

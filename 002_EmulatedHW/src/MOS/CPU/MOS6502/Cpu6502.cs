@@ -141,16 +141,18 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                         regs.FetchedName = Memory.GetMemoryName(regs.AddressAbsolute);
                     }
                 }
-                instructions.fetch();
+                // Stores ($80-$9F, except immediates) do not read their target first.
+                if ((opc & 0xE0) != 0x80 || regs.CurrentInstruction.Adressingmode == AdressingMode.Immediate)
+                    instructions.fetch();
 
                 if (Debugger != null)
                 {
                     DumpTrace(addr,regs.Cycles, false);
                 }
-                // Execute reports extra cycles, for example for a page crossing or a taken branch.
-                // These are added on top of the table's base count.
-                byte ExraCyclesRequired = regs.CurrentInstruction.Execute();
-                regs.Cycles += ExraCyclesRequired;
+                // Execute returns 1 for the instructions that may take a page-crossing cycle; that
+                // cycle is already counted in CalculateAbsoluteAddress, and a taken branch adds its
+                // own, so the return value is not added.
+                regs.CurrentInstruction.Execute();
 
                 if (Debugger != null)
                 {

@@ -514,7 +514,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                 // 0x2108, which costs one extra cycle.
                 case AdressingMode.IndirectY:
                     byte t = Memory.ReadMemory(regs.PC++);
-                    ushort lo4 = Memory.ReadMemoryW(t);
+                    ushort lo4 = (ushort)(Memory.ReadMemory(t) | (Memory.ReadMemory((byte)(t + 1)) << 8));
                     regs.AddressAbsolute = (ushort)(lo4 + (ushort)regs.Y);
                     if (MemoryHelpers.HI(regs.AddressAbsolute) != MemoryHelpers.HI(lo4))
                     {
@@ -1211,7 +1211,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
 				regs.I = true;
 				regs.AddressAbsolute = 0xFFFE;
 				regs.PC = Memory.ReadMemoryW(regs.AddressAbsolute);
-				regs.Cycles = 1;
+				regs.Cycles = 7;
 			}
 			return 0;
 		}

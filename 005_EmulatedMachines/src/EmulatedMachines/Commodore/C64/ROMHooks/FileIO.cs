@@ -55,7 +55,7 @@ namespace EmulatedMachines.Commodore.C64.ROMHooks
 
         private string GetRootPath()
         {
-            return $"{_RootFileSystem}{kernal_device_number}\\";
+            return $"{_RootFileSystem}{kernal_device_number}{Path.DirectorySeparatorChar}";
         }
 
         public MemoryHookInfo OPEN()
@@ -165,13 +165,15 @@ namespace EmulatedMachines.Commodore.C64.ROMHooks
             //Open the file.
             try
             {
+                Directory.CreateDirectory(GetRootPath());
                 using (var outStream = File.Create(fileName))
                 {
                     //Write the starting address
                     outStream.WriteByte(LO(startAddr));
                     outStream.WriteByte(HI(startAddr));
 
-                    while (startAddr <= endAddr)
+                    // The end address is the first byte after the saved area.
+                    while (startAddr < endAddr)
                     {
                         outStream.WriteByte(cpu.Memory.ReadMemory(startAddr));
                         startAddr++;
