@@ -115,11 +115,11 @@ namespace RetroCore.Tests
         public void EmuNeedsAGraphicsMachineAndOffersTheMachineMenu()
         {
             using var rc = new RetroCoreRunner();
-            string output = rc.Run("6502\nEMU\nCLEAR\nEMU\n1\nQ\n");
+            string output = rc.Run("6502\nEMU\nCLEAR\nEMU\n3\nQ\n");
 
             Assert.Contains("Machine hasnt been initialized with graphics", output);
             Assert.Contains("Select machine..", output);
-            Assert.Contains(" 1  Commodore64", output);
+            Assert.Contains(" 3  CommodoreLCD", output);
             Assert.Contains("Failed to initialize CPU and HW Engine", output);
         }
     }
