@@ -266,6 +266,7 @@ namespace RetroCore.Tests
             C64Machine machine = Machine(Convert.FromHexString("b1ff8d0ddc02"));
             machine.mem.WriteMemory(0xFF, 0x00);
             machine.mem.WriteMemory(0x00, 0x2F);    // pointer high byte at $00: the 6510 DDR
+            machine.mem.WriteMemory(0x2F00, 0x77);
             var cpu = (Emulated.HW.MOS.CPU.MOS6502.Cpu6502)machine.cpu;
             machine.mem.WriteMemory(0xDC0D, 0x7F);
             machine.mem.WriteMemory(0xDC04, 1);
@@ -276,7 +277,7 @@ namespace RetroCore.Tests
             machine.Run(cpu.CpuRegisters.PC, 1, false, false, -1, true);
 
             Assert.Equal(5, afterLoad);
-            Assert.Equal(0x2F00u, (uint)(machine.mem.ReadMemory(0xFF) | machine.mem.ReadMemory(0) << 8));
+            Assert.Equal(0x77, cpu.regs.A);
             Assert.Equal(0x01, machine.mem.ReadMemory(0xDC0D) & 0x01);
         }
     }
