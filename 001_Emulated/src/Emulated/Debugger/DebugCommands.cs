@@ -16,9 +16,7 @@ using EmulatedMachines.CPM.Tiki100;
 using EmulatedMachines.Commodore.C128;
 #endif
 using EmulatedMachines.Commodore.C64;
-#if VIC20 // waits for the issue "Commodore VIC-20"
 using EmulatedMachines.Commodore.Vic20;
-#endif
 using EmulatedMachines.Machine;
 using EmulatedMachines.Sinclair.ZXSpectrum;
 using System;
@@ -27,13 +25,9 @@ using System.IO;
 using System.Text;
 using Emulated.Machines.Intel.Generic8080;
 using static Emulated.HW.Common.Network.NetworkServer;
-#if APPLE_BBC // waits for the issue "Apple I, Apple II, BBC Micro and Commodore LCD"
 using EmulatedMachines.AcornBBC;
-#endif
 using System.Diagnostics;
-#if RISCV // waits for the issue "RISC-V"
 using Emulated.Machines.RiscV.RV32I;
-#endif
 #if TERMINALS // waits for the issue "Terminals"
 using Emulated.Machines.ND.TDV2200;
 #endif
@@ -42,9 +36,7 @@ using Emulated.Machines.ND.ND100;
 using Emulated.Machines.Terminals;
 #endif
 using Emulated.Machines.Intel.Generic8086;
-#if PDP11 // waits for the issue "DEC PDP-11"
 using Emulated.Machines.Digital.PDP11;
-#endif
 
 
 namespace Emulated.Debugger
@@ -1269,13 +1261,11 @@ namespace Emulated.Debugger
             }
 
             // Use remote ND110X debugger instead of local execution			
-#if ND100 // waits for the issue "ND-100"
             if (!(machine is Emulated.Machines.ND.ND100.ND100Machine))
             {
                 DebuggerOut("Local machine is not ND100!??");
                 return false;
             }
-#endif
 
             if (isConnected == false)
             {
@@ -1700,7 +1690,6 @@ namespace Emulated.Debugger
         {
             ClearMachine();
 
-#if PDP11 // waits for the issue "DEC PDP-11"
             if (cmd.Length >= 2)
             {
                 string machineconfig = cmd[1].Trim();
@@ -1710,7 +1699,6 @@ namespace Emulated.Debugger
             {
                 InitializeMachine(new Emulated.Machines.Digital.PDP11.PDP11Machine(currentMachineEnvironment, ""));
             }
-#endif
 
 
         }
@@ -1722,7 +1710,6 @@ namespace Emulated.Debugger
         {
             ClearMachine();
 
-#if ND100 // waits for the issue "ND-100"
             if (cmd.Length >= 2)
             {
                 string machineconfig = cmd[1].Trim();
@@ -1732,7 +1719,6 @@ namespace Emulated.Debugger
             {
                 InitializeMachine(new Emulated.Machines.ND.ND100.ND100Machine(currentMachineEnvironment, ""));
             }
-#endif
         }
 
         private void Initialize6809(string[] cmd)
@@ -1816,16 +1802,12 @@ namespace Emulated.Debugger
         }
         internal void InitializeGeneric8086(string[] cmd)
         {
-#if I8086 // waits for the issue "Intel 8086"
             InitializeMachine(new Generic8086Machine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeGenericRisc(string[] cmd)
         {
-#if RISCV // waits for the issue "RISC-V"
             InitializeMachine(new GenericRiscV(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeTerminalEmu(string[] cmd)
@@ -1850,9 +1832,7 @@ namespace Emulated.Debugger
 
         internal void InitializeVic20(string[] cmd)
         {
-#if VIC20 // waits for the issue "Commodore VIC-20"
             InitializeMachine(new Vic20Machine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void Vic20Diag(string[] cmd)
@@ -1886,16 +1866,12 @@ namespace Emulated.Debugger
 
         internal void InitializeBBC(string[] cmd)
         {
-#if APPLE_BBC // waits for the issue "Apple I, Apple II, BBC Micro and Commodore LCD"
             InitializeMachine(new EmulatedMachines.AcornBBC.BBCMachine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeAppleII(string[] cmd)
         {
-#if APPLE_BBC // waits for the issue "Apple I, Apple II, BBC Micro and Commodore LCD"
             InitializeMachine(new AppleIIMachine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void Reset(string[] cmd)
@@ -2376,9 +2352,12 @@ namespace Emulated.Debugger
                     prog.Code.Seek(512 + 131072, System.IO.SeekOrigin.Begin);
                     while (wlen > 0)
                     { 
-                        // In bank 2 an early EOF goes unchecked. A negative word from ReadWord is
-                        // cast to ushort and written like data.
                         w = prog.ReadWord(prog.Code);
+                        if (w < 0)
+                        {
+                            Emulated.Lib.Logger.Dbg($"[ERROR] Unexpected EOF at word {wlen}");
+                            return;
+                        }
                         (machine.cpu as CpuND100).WriteVirtualMemory(p, (ushort)w, CpuND100.PageTable.PAGE1, Emulated.HW.ND.CPU.ND100.CpuND100.WriteMode.WORD);
                         p++;
                         wlen--;
@@ -2418,6 +2397,11 @@ namespace Emulated.Debugger
             }
 
             int entry = machine.LoadBootStrapperFromDevice(cmd[1]);
+            if (entry < 0)
+            {
+                DebuggerOut("Boot from '" + cmd[1] + "' failed");
+                return;
+            }
 
             // Any argument after the device name loads the bootstrapper without starting it.
             if (cmd.Length > 2)
@@ -2426,7 +2410,7 @@ namespace Emulated.Debugger
                 return;
             }
             // Run the loaded bootstrapper
-            machine.Run((UInt16)(ushort)entry);
+            currentAddress = machine.Run((UInt16)(ushort)entry);
         }
 
         internal void LoadPapertape(string[] cmd)

@@ -1,5 +1,10 @@
 using Emulated.Lib;
 using Emulated.Machines;
+using EmulatedMachines.Commodore.Vic20;
+using Emulated.Machines.Apple.Apple_I;
+using Emulated.Machines.Commodore.CommodoreLCD;
+using EmulatedMachines.AcornBBC;
+using Emulated.Machines.RiscV.RV32I;
 
 namespace EmulatedMachines.Machine
 {
@@ -14,6 +19,24 @@ namespace EmulatedMachines.Machine
             {
                 case RetroMachine.Commodore64:
                     return new EmulatedMachines.Commodore.C64.C64Machine(env, configID);
+                case RetroMachine.Vic20:
+                    return new Vic20Machine(env, configID);
+                case RetroMachine.AppleI:
+                    return new AppleIMachine(env, configID);
+                case RetroMachine.AppleII:
+                    return new AppleIIMachine(env, configID);
+                case RetroMachine.BBC:
+                    return new BBCMachine(env, configID);
+                case RetroMachine.CommodoreLCD:
+                    return new CommodoreLCDMachine(env, configID);
+                case RetroMachine.GenericRiscV:
+                    return new GenericRiscV(env, configID);
+                case RetroMachine.ND100:
+                    return new Emulated.Machines.ND.ND100.ND100Machine(env, configID);
+                case RetroMachine.Generic8086:
+                    return new Emulated.Machines.Intel.Generic8086.Generic8086Machine(env, configID);
+                case RetroMachine.PDP11:
+                    return new Emulated.Machines.Digital.PDP11.PDP11Machine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;
