@@ -20,6 +20,8 @@ namespace EmulatedMachines.Machine
         {
             switch (machine)
             {
+                case RetroMachine.Commodore64:
+                    return new EmulatedMachines.Commodore.C64.C64Machine(env, configID);
                 case RetroMachine.Vic20:
                     return new Vic20Machine(env, configID);
                 case RetroMachine.AppleI:
