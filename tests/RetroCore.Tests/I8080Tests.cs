@@ -52,7 +52,7 @@ namespace RetroCore.Tests
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
             };
-            psi.Environment["DISPLAY"] = Environment.GetEnvironmentVariable("DISPLAY") ?? ":99";
+            psi.Environment["SDL_VIDEODRIVER"] = "offscreen";
             psi.Environment["SDL_AUDIODRIVER"] = "dummy";
             var output = new StringBuilder();
             var ran = new TaskCompletionSource();
