@@ -16,6 +16,7 @@ using EmulatedMachines.CPM.Tiki100;
 using EmulatedMachines.Commodore.C128;
 #endif
 using EmulatedMachines.Commodore.C64;
+using EmulatedMachines.DragonData.Dragon32;
 using EmulatedMachines.Commodore.Vic20;
 using EmulatedMachines.Machine;
 using EmulatedMachines.Sinclair.ZXSpectrum;
@@ -27,9 +28,7 @@ using Emulated.Machines.Intel.Generic8080;
 using static Emulated.HW.Common.Network.NetworkServer;
 using EmulatedMachines.AcornBBC;
 using System.Diagnostics;
-#if RISCV // waits for the issue "RISC-V"
 using Emulated.Machines.RiscV.RV32I;
-#endif
 #if TERMINALS // waits for the issue "Terminals"
 using Emulated.Machines.ND.TDV2200;
 #endif
@@ -38,9 +37,7 @@ using Emulated.Machines.ND.ND100;
 using Emulated.Machines.Terminals;
 #endif
 using Emulated.Machines.Intel.Generic8086;
-#if PDP11 // waits for the issue "DEC PDP-11"
 using Emulated.Machines.Digital.PDP11;
-#endif
 
 
 namespace Emulated.Debugger
@@ -1265,13 +1262,11 @@ namespace Emulated.Debugger
             }
 
             // Use remote ND110X debugger instead of local execution			
-#if ND100 // waits for the issue "ND-100"
             if (!(machine is Emulated.Machines.ND.ND100.ND100Machine))
             {
                 DebuggerOut("Local machine is not ND100!??");
                 return false;
             }
-#endif
 
             if (isConnected == false)
             {
@@ -1696,7 +1691,6 @@ namespace Emulated.Debugger
         {
             ClearMachine();
 
-#if PDP11 // waits for the issue "DEC PDP-11"
             if (cmd.Length >= 2)
             {
                 string machineconfig = cmd[1].Trim();
@@ -1706,7 +1700,6 @@ namespace Emulated.Debugger
             {
                 InitializeMachine(new Emulated.Machines.Digital.PDP11.PDP11Machine(currentMachineEnvironment, ""));
             }
-#endif
 
 
         }
@@ -1718,7 +1711,6 @@ namespace Emulated.Debugger
         {
             ClearMachine();
 
-#if ND100 // waits for the issue "ND-100"
             if (cmd.Length >= 2)
             {
                 string machineconfig = cmd[1].Trim();
@@ -1728,40 +1720,29 @@ namespace Emulated.Debugger
             {
                 InitializeMachine(new Emulated.Machines.ND.ND100.ND100Machine(currentMachineEnvironment, ""));
             }
-#endif
         }
 
         private void Initialize6809(string[] cmd)
         {
-#if MOTOROLA // waits for the issue "Motorola"
             InitializeMachine(new Machine6809(currentMachineEnvironment, ""));
-#endif
         }
 
         private void InitializeDragon32(string[] cmd)
         {
-#if MOTOROLA // waits for the issue "Motorola"
             InitializeMachine(new Dragon32Machine(currentMachineEnvironment, ""));
-#endif
         }
         internal void InitializeDragon64(string[] cmd)
         {
-#if MOTOROLA // waits for the issue "Motorola"
             InitializeMachine(new Dragon64Machine(currentMachineEnvironment, ""));
-#endif
         }
         private void Initialize68000(string[] cmd)
         {
-#if MOTOROLA // waits for the issue "Motorola"
             InitializeMachine(new Machine68000(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeZ80(string[] cmd)
         {
-#if Z80 // waits for the issue "Zilog Z80"
             InitializeMachine(new MachineZ80(currentMachineEnvironment, ""));
-#endif
         }
         internal void InitializeZ80CPM(string[] cmd)
         {
@@ -1777,9 +1758,7 @@ namespace Emulated.Debugger
         }
         internal void InitializeZXSpectrum(string[] cmd)
         {
-#if Z80 // waits for the issue "Zilog Z80"
             InitializeMachine(new SpeccyMachine(currentMachineEnvironment, ""));
-#endif
 
         }
 
@@ -1792,16 +1771,12 @@ namespace Emulated.Debugger
 
         internal void InitializeGeneric8080(string[] cmd)
         {
-#if I8080 // waits for the issue "Intel 8080/8085"
             InitializeMachine(new Emulated.Machines.Intel.Generic8080.Generic8080Machine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeGeneric8085(string[] cmd)
         {
-#if I8080 // waits for the issue "Intel 8080/8085"
-            InitializeMachine(new Emulated.Machines.Intel.Generic8080.Generic8080Machine(currentMachineEnvironment, ""));
-#endif
+            InitializeMachine(new Emulated.Machines.Intel.Generic8080.Generic8080Machine(currentMachineEnvironment, "8085"));
         }
 
         internal void InitializeGenericTDV2200(string[] cmd)
@@ -1812,16 +1787,12 @@ namespace Emulated.Debugger
         }
         internal void InitializeGeneric8086(string[] cmd)
         {
-#if I8086 // waits for the issue "Intel 8086"
             InitializeMachine(new Generic8086Machine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeGenericRisc(string[] cmd)
         {
-#if RISCV // waits for the issue "RISC-V"
             InitializeMachine(new GenericRiscV(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeTerminalEmu(string[] cmd)
@@ -1855,9 +1826,7 @@ namespace Emulated.Debugger
 
         internal void InitializeC64(string[] cmd)
         {
-#if C64 // waits for the issue "Commodore 64"
             InitializeMachine(new C64Machine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void C64Diag(string[] cmd)
@@ -1867,13 +1836,11 @@ namespace Emulated.Debugger
         {
         }
 
-#if C64 // waits for the issue "Commodore 64"
         internal void C64LOAD(string[] cmd)
         {
 
             LoadC64Prog(cmd[1]);
         }
-#endif
 
         internal void InitializeC128(string[] cmd)
         {
@@ -2026,7 +1993,6 @@ namespace Emulated.Debugger
         }
 
 
-#if C64 // waits for the issue "Commodore 64"
         public void LoadC64Prog(string fname)
         {
             if (!(machine is C64Machine))
@@ -2049,7 +2015,6 @@ namespace Emulated.Debugger
             // byte first.
             DebuggerOut($"Loaded PRG into memory ${data[1]:X2}{data[0]:X2}");
         }
-#endif
 
         private void LoadBin(string fname, ushort address)
         {
@@ -2372,9 +2337,12 @@ namespace Emulated.Debugger
                     prog.Code.Seek(512 + 131072, System.IO.SeekOrigin.Begin);
                     while (wlen > 0)
                     { 
-                        // In bank 2 an early EOF goes unchecked. A negative word from ReadWord is
-                        // cast to ushort and written like data.
                         w = prog.ReadWord(prog.Code);
+                        if (w < 0)
+                        {
+                            Emulated.Lib.Logger.Dbg($"[ERROR] Unexpected EOF at word {wlen}");
+                            return;
+                        }
                         (machine.cpu as CpuND100).WriteVirtualMemory(p, (ushort)w, CpuND100.PageTable.PAGE1, Emulated.HW.ND.CPU.ND100.CpuND100.WriteMode.WORD);
                         p++;
                         wlen--;
@@ -2414,6 +2382,11 @@ namespace Emulated.Debugger
             }
 
             int entry = machine.LoadBootStrapperFromDevice(cmd[1]);
+            if (entry < 0)
+            {
+                DebuggerOut("Boot from '" + cmd[1] + "' failed");
+                return;
+            }
 
             // Any argument after the device name loads the bootstrapper without starting it.
             if (cmd.Length > 2)
@@ -2422,7 +2395,7 @@ namespace Emulated.Debugger
                 return;
             }
             // Run the loaded bootstrapper
-            machine.Run((UInt16)(ushort)entry);
+            currentAddress = machine.Run((UInt16)(ushort)entry);
         }
 
         internal void LoadPapertape(string[] cmd)

@@ -4,6 +4,10 @@ using EmulatedMachines.Commodore.Vic20;
 using Emulated.Machines.Apple.Apple_I;
 using Emulated.Machines.Commodore.CommodoreLCD;
 using EmulatedMachines.AcornBBC;
+using Emulated.Machines.RiscV.RV32I;
+using Emulated.Machines.Intel.Generic8080;
+using EmulatedMachines.DragonData.Dragon32;
+using EmulatedMachines.Sinclair.ZXSpectrum;
 
 namespace EmulatedMachines.Machine
 {
@@ -16,6 +20,8 @@ namespace EmulatedMachines.Machine
         {
             switch (machine)
             {
+                case RetroMachine.Commodore64:
+                    return new EmulatedMachines.Commodore.C64.C64Machine(env, configID);
                 case RetroMachine.Vic20:
                     return new Vic20Machine(env, configID);
                 case RetroMachine.AppleI:
@@ -26,6 +32,22 @@ namespace EmulatedMachines.Machine
                     return new BBCMachine(env, configID);
                 case RetroMachine.CommodoreLCD:
                     return new CommodoreLCDMachine(env, configID);
+                case RetroMachine.GenericRiscV:
+                    return new GenericRiscV(env, configID);
+                case RetroMachine.ND100:
+                    return new Emulated.Machines.ND.ND100.ND100Machine(env, configID);
+                case RetroMachine.Generic8086:
+                    return new Emulated.Machines.Intel.Generic8086.Generic8086Machine(env, configID);
+                case RetroMachine.PDP11:
+                    return new Emulated.Machines.Digital.PDP11.PDP11Machine(env, configID);
+                case RetroMachine.Generic8080:
+                    return new Generic8080Machine(env, configID);
+                case RetroMachine.Dragon32:
+                    return new Dragon32Machine(env, configID);
+                case RetroMachine.Dragon64:
+                    return new Dragon64Machine(env, configID);
+                case RetroMachine.Spectrum48:
+                    return new SpeccyMachine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;

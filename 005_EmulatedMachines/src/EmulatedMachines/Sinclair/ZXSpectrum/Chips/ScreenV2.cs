@@ -6,7 +6,7 @@ using System.IO;
 
 namespace EmulatedMachines.Sinclair.ZXSpectrum.Chips
 {
-    internal class ScreenV2
+    internal class Screen
     {
         int bordertop = 20;
         int borderbottom = 20;
@@ -32,10 +32,10 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum.Chips
         uint BackColor = 0;
 
 
-        public ScreenV2(CpuBase cpu, bool renderBorder, bool switchColors, int borderTop=48, int borderBottom=56, int borderSide=64)
+        public Screen(CpuBase cpu, bool portisScreenmode, bool isletBoxes, int borderTop=48, int borderBottom=56, int borderSide=64)
         {
-            this.RenderBorder = renderBorder;
-            if (renderBorder)
+            this.RenderBorder = portisScreenmode;
+            if (portisScreenmode)
             {
                 bordertop = borderTop;
                 borderbottom = borderBottom;
@@ -91,6 +91,8 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum.Chips
         public uint[] drawScreen(bool flash)
         {
             FlashStateInverse = flash;
+            // The border takes the colour last written to port FE; the 256x192 picture sits inside it.
+            Array.Fill(screen, BackColor);
             Refresh(flash);
             return screen;
         }
@@ -122,9 +124,9 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum.Chips
                     SetPixel(px, y, Background);
             }
         }
-        internal void Output(ushort iOPort, byte iOValue, int totalTStates)
+        internal void Output(ushort iOPort, ushort iOValue, int totalTStates)
         {
-            WritePort(iOPort, iOValue);            
+            WritePort(iOPort, (byte)iOValue);            
         }
 
 
@@ -156,7 +158,7 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum.Chips
 
         private void SetPixel(byte x, byte y, uint fgColor)
         {
-            screen[x + (y * Width)] = fgColor;
+            screen[x + bordersides + ((y + bordertop) * Width)] = fgColor;
         }
 
         public void Draw8Bytes(ushort Address, uint fgColor, uint bgColor)
@@ -190,12 +192,11 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum.Chips
 
         private void GetColorsFromAttribute(byte Attribute, bool FlashReversed, out uint Foreground, out uint Background)
         {
-            // Ink uses bits 0-2 only, so it always comes from the first eight table entries.
-            uint Index = Attribute & 7u;
+            // Ink is bits 0-2; BRIGHT (bit 6) selects the second table row, as for paper.
+            uint Index = (Attribute & 7u) | (((uint)Attribute >> 3) & 8u);
             Foreground = Table_Colors[Index];
 
-            // Paper bits 3-5 plus bit 6 give 0..15, so bit 6 selects the second table row for
-            // paper only.
+            // Paper bits 3-5 plus bit 6 give 0..15.
             uint IndexBack = ((uint)Attribute >> 3) & 15u;
             Background = Table_Colors[IndexBack];
 
