@@ -19,6 +19,7 @@ namespace Emulated.HW.Intel.PIT
 
         
         internal ushort Counter { get; set; }
+        private ushort initialCount;
 
 
 
@@ -69,22 +70,36 @@ namespace Emulated.HW.Intel.PIT
                     break;
                 case ReadLoad.Lsb:
                     DoLatch(value, false);
+                    StartCounting();
                     break;
                 case ReadLoad.Msb:
                     DoLatch(value, true);
+                    StartCounting();
                     break;
                 case ReadLoad.LsbMsb:
                     // write next out of two bytes
                     if (LatchLSB)
                         DoLatch(value, false);
                     else
+                    {
                         DoLatch(value, true);
+                        StartCounting();
+                    }
                     LatchLSB = !LatchLSB;
                     break;
                 case ReadLoad.Latch:
                     // Nothing is gained, due to the latch-mechanism is handled while reading 
                     break;
             }
+        }
+
+        /// <summary>
+        /// A complete count starts the counter; it is also the value modes 2 and 3 reload.
+        /// </summary>
+        private void StartCounting()
+        {
+            initialCount = Counter;
+            Enabled = true;
         }
 
         private byte DoRead(bool isMSB)
@@ -113,15 +128,26 @@ namespace Emulated.HW.Intel.PIT
         {
             ReadLoadMode = (ReadLoad)(value >> 4 & 0x3);
             CounterMode = (Mode)(value >> 1 & 0x07);
+            // A new mode stops the counter until its count is loaded; a latch command does not.
+            if (ReadLoadMode != ReadLoad.Latch)
+                Enabled = false;
             if (ReadLoadMode == ReadLoad.Latch || ReadLoadMode == ReadLoad.LsbMsb)
                 LatchLSB = true;
             else LatchLSB = false;
 
         }
 
+        /// <summary>
+        /// Counts down once per clock from the loaded count; at terminal count modes 2 and 3
+        /// reload it, the other modes run on from 0xFFFF.
+        /// </summary>
         internal void Clock(InterruptInfo ii)
         {
-
+            if (!Enabled)
+                return;
+            Counter--;
+            if (Counter == 0 && (CounterMode == Mode.Mode2 || CounterMode == Mode.Mode3 || CounterMode == Mode.Mode2x || CounterMode == Mode.Mode3x))
+                Counter = initialCount;
         }
     }
 

@@ -5,9 +5,9 @@ namespace Emulated.HW.Intel.PIT
     /// </summary>
     internal enum Registers
     {
-        Counter_0,
-        Counter_1,
-        Counter_2,
+        Counter0,
+        Counter1,
+        Counter2,
         ControlWord,
     }
 }

@@ -8,6 +8,7 @@ namespace Emulated.HW.Intel.PIT
         SelectCounter0,
         SelectCounter1,
         SelectCounter2,
+        Counter2 = SelectCounter2,
         Illegal,
     }
 }
