@@ -29,13 +29,9 @@ using static Emulated.HW.Common.Network.NetworkServer;
 using EmulatedMachines.AcornBBC;
 using System.Diagnostics;
 using Emulated.Machines.RiscV.RV32I;
-#if TERMINALS // waits for the issue "Terminals"
 using Emulated.Machines.ND.TDV2200;
-#endif
 using Emulated.Machines.ND.ND100;
-#if TERMINALS // waits for the issue "Terminals"
 using Emulated.Machines.Terminals;
-#endif
 using Emulated.Machines.Intel.Generic8086;
 using Emulated.Machines.Digital.PDP11;
 
@@ -1781,9 +1777,7 @@ namespace Emulated.Debugger
 
         internal void InitializeGenericTDV2200(string[] cmd)
         {
-#if TERMINALS // waits for the issue "Terminals"
             InitializeMachine(new TDV2200Machine(currentMachineEnvironment, ""));
-#endif
         }
         internal void InitializeGeneric8086(string[] cmd)
         {
@@ -1797,7 +1791,6 @@ namespace Emulated.Debugger
 
         internal void InitializeTerminalEmu(string[] cmd)
         {
-#if TERMINALS // waits for the issue "Terminals"
             if (cmd.Length >= 2)
             {
                 string machineconfig = cmd[1].Trim();
@@ -1807,7 +1800,6 @@ namespace Emulated.Debugger
             {
                 InitializeMachine(new TerminalEmuMachine(currentMachineEnvironment, ""));
             }
-#endif
         }
 
         internal void Initialize6502(string[] cmd)

@@ -42,6 +42,10 @@ namespace EmulatedMachines.Machine
                     return new Emulated.Machines.Digital.PDP11.PDP11Machine(env, configID);
                 case RetroMachine.Generic8080:
                     return new Generic8080Machine(env, configID);
+                case RetroMachine.VT100:
+                    return new Emulated.Machines.Terminals.TerminalEmuMachine(env, configID);
+                case RetroMachine.TDV2200:
+                    return new Emulated.Machines.ND.TDV2200.TDV2200Machine(env, configID);
                 case RetroMachine.Dragon32:
                     return new Dragon32Machine(env, configID);
                 case RetroMachine.Dragon64:

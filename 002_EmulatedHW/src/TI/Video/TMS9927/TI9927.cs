@@ -203,9 +203,9 @@ public class TI9927 : IOMemoryBase
                     {
 
                         // Character RAM is laid out 256 bytes per row, whatever the row width;
-                        // column 5 of row 2 is at address 517.
+                        // column 5 of row 2 is at offset 517.
                         uint charAddress = (charCol + ((uint)charRow * 256u));
-                        charData = _characterRam.Read(charAddress);
+                        charData = _characterRam.ReadZ(charAddress);
                         // The font ROM holds 16 bytes per glyph, indexed by the low four bits of
                         // the scan line; character 0x41 scan line 3 is at 0x413.
                         uint fontaddress = ((scanLine & 0xF) | ((uint)charData << 4));
