@@ -57,7 +57,7 @@ namespace Emulated.HW.Common.Display.Terminals
         internal int[,] consoleAttributes;
         internal int[,] consoleFont;
 
-        private ColorStyle currentColorStyle;
+        protected ColorStyle currentColorStyle;
         private bool isBlinkOn = false;
         private int blinkChange;
         private readonly int BLINK_FREQUENCY = 50;
@@ -91,6 +91,14 @@ namespace Emulated.HW.Common.Display.Terminals
             int nextIndex = (currentIndex + 1) % colorStyles.Length;
 
             return (ColorStyle)colorStyles.GetValue(nextIndex);
+        }
+
+        /// <summary>
+        /// The display buffer holds red in the low byte, so a Color's red and blue change places.
+        /// </summary>
+        protected static int ToScreenColor(Color c)
+        {
+            return Color.FromArgb(c.A, c.B, c.G, c.R).ToArgb();
         }
 
         /// <summary>
@@ -1022,6 +1030,8 @@ namespace Emulated.HW.Common.Display.Terminals
                         // Process sequence
                         if (c == 'm')   // Different code for the command shuch as color
                         {
+                            // "ESC[m" is "ESC[0m".
+                            if (parameters.Count == 0) parameters.Add(0);
                             ProcessSGR(parameters);
                         }
                         else

@@ -219,6 +219,7 @@ namespace Emulated.HW.Common.Display.Terminals
 				{
 					case 0:		// normal
 						SetAttribute(ConsoleAttribute.CLEAR);
+						SetColor(currentColorStyle);
 						break;
 					case 1:     //bold
 						SetAttribute(ConsoleAttribute.Bright);
@@ -239,52 +240,52 @@ namespace Emulated.HW.Common.Display.Terminals
 						SetAttribute(ConsoleAttribute.Hidden);
 						break;
 					case 30:    //Foreground black
-						this.foregroundColor = Color.Black.ToArgb();
+						this.foregroundColor = ToScreenColor(Color.Black);
 						break;
 					case 31:    //Foreground red
-						this.foregroundColor = Color.Red.ToArgb();
+						this.foregroundColor = ToScreenColor(Color.Red);
 						break;
 					case 32:    //Foreground green
-						this.foregroundColor = Color.Green.ToArgb();
+						this.foregroundColor = ToScreenColor(Color.Green);
 						break;
 					case 33:    //Foreground yellow
-						this.foregroundColor = Color.Yellow.ToArgb();
+						this.foregroundColor = ToScreenColor(Color.Yellow);
 						break;
 					case 34:    //Foreground blue
-						this.foregroundColor = Color.Blue.ToArgb();
+						this.foregroundColor = ToScreenColor(Color.Blue);
 						break;
 					case 35:    //Foreground magenta
-						this.foregroundColor = Color.Magenta.ToArgb();
+						this.foregroundColor = ToScreenColor(Color.Magenta);
 						break;
 					case 36:    //Foreground cyan
-						this.foregroundColor = Color.Cyan.ToArgb();
+						this.foregroundColor = ToScreenColor(Color.Cyan);
 						break;
 					case 37:    //Foreground white
-						this.foregroundColor = Color.White.ToArgb();
+						this.foregroundColor = ToScreenColor(Color.White);
 						break;
 					case 40:    //Background black
-						this.backgroundColor = Color.Black.ToArgb();
+						this.backgroundColor = ToScreenColor(Color.Black);
 						break;
 					case 41:    //Background red
-						this.backgroundColor = Color.Red.ToArgb();
+						this.backgroundColor = ToScreenColor(Color.Red);
 						break;
 					case 42:    //Background green
-						this.backgroundColor = Color.Green.ToArgb();
+						this.backgroundColor = ToScreenColor(Color.Green);
 						break;
 					case 43:    //Background yellow
-						this.backgroundColor = Color.Yellow.ToArgb();
+						this.backgroundColor = ToScreenColor(Color.Yellow);
 						break;
 					case 44:    //Background blue
-						this.backgroundColor = Color.Blue.ToArgb();
+						this.backgroundColor = ToScreenColor(Color.Blue);
 						break;
 					case 45:    //Background magenta
-						this.backgroundColor = Color.Magenta.ToArgb();
+						this.backgroundColor = ToScreenColor(Color.Magenta);
 						break;
 					case 46:    //Background cyan
-						this.backgroundColor = Color.Cyan.ToArgb();
+						this.backgroundColor = ToScreenColor(Color.Cyan);
 						break;
 					case 47:    //Background white
-						this.backgroundColor = Color.White.ToArgb();
+						this.backgroundColor = ToScreenColor(Color.White);
 
 						break;
 					//unused:
