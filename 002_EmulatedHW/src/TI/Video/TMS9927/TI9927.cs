@@ -49,7 +49,7 @@ public class TI9927 : IOMemoryBase
     };
 
     /// <summary>
-    /// Indexed by bits 5..7 of LCR2, so any value in 0..7 selects one of the eight row widths.
+    /// Indexed by bits 0..2 of LCR2, so any value in 0..7 selects one of the eight row widths.
     /// </summary>
     readonly byte[] active_chars_per_row = { 20, 32, 40, 64, 72, 80, 96, 132 };
     readonly byte[] sync_n_blank_delat_value = { 0, 2, 1, 2 };
@@ -65,7 +65,7 @@ public class TI9927 : IOMemoryBase
 
     //LCR2
     uint SCANS_PER_DATA_ROW         => (uint)(((m_reg[2] >> 3) & 0xF) + 1);
-    byte CHARS_PER_DATA_ROW         => active_chars_per_row[((m_reg[2] >> 5) & 0x7)];
+    byte CHARS_PER_DATA_ROW         => active_chars_per_row[((m_reg[2] >> 0) & 0x7)];
 
     //LCR3
     byte SKEW_BITS                  => skew_bits_value[(m_reg[3] >> 6) & 0x3];
