@@ -1,0 +1,240 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Emulated.HW.Common.Display.Terminals;
+using Emulated.HW.Intel.PIT;
+using Emulated.HW.Memory;
+using Emulated.HW.TI.Video.TMS9927;
+using Emulated.Machines;
+using Emulated.Machines.Terminals;
+using EmulatedMachines.Machine;
+using SDL2;
+
+namespace RetroCore.Tests
+{
+    /// <summary>
+    /// The terminal emulator on a TCP line, the TDV-2200's hardware, and the rules they rest on:
+    /// the escape sequences, the termcap, the 8253's counting and the TMS9927's geometry.
+    /// </summary>
+    public class TerminalsTests
+    {
+        [Fact]
+        public void TerminalTalksToAPeerOnTheConfiguredHostAndPort()
+        {
+            // At the prompt: the config names the kind, the settings point at the peer.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            using (var rc = new RetroCoreRunner())
+            {
+                string output = rc.Run($"TERMINAL TDV2200\nSET host 127.0.0.1\nSET port {port}\nRun\nQ\n");
+                Assert.Contains("Initialized machine TDV2200 Terminal", output);
+                Assert.Contains($"Connected successfullt to 127.0.0.1:{port}", output);
+                listener.AcceptSocket().Dispose();
+            }
+
+            // As the EMU window builds it: text from the peer lands on the screen, keys reach the peer.
+            var machine = (TerminalEmuMachine)MachineFactory.CreateMachine(RetroMachine.VT100, MachineEnvironment.GRAPHICS, "");
+            machine.SetConfig("host", "127.0.0.1");
+            machine.SetConfig("port", port.ToString());
+            machine.Run(0);
+            using Socket peer = listener.AcceptSocket();
+            listener.Stop();
+            peer.Send(Encoding.ASCII.GetBytes("\x1b[2J\x1b[3;5HAB\x1b[41mC"));
+            TerminalBase t = machine.terminal;
+            var watch = Stopwatch.StartNew();
+            while (t.consoleBuffer[6, 2] != 'C' && watch.ElapsedMilliseconds < 5000)
+                machine.Run(0, 0, true);
+            Assert.Equal("ABC", Encoding.ASCII.GetString([t.consoleBuffer[4, 2], t.consoleBuffer[5, 2], t.consoleBuffer[6, 2]]));
+            Assert.Equal((7, 2), (t.consoleX, t.consoleY));
+            // Red, with red in the low byte, fills the cell of C in the window's buffer.
+            Assert.Equal(0xFF0000FFu, machine.GetDisplayBuffer()[2 * 16 * 640 + 6 * 8]);
+
+            machine.AddKeyboardChar('x');
+            machine.SDLKeyDown(new SDL.SDL_Keysym { sym = SDL.SDL_Keycode.SDLK_RETURN });
+            machine.Run(0);
+            var buf = new byte[8];
+            peer.ReceiveTimeout = 5000;
+            int n = peer.Receive(buf);
+            Assert.Equal("x\r", Encoding.ASCII.GetString(buf, 0, n));
+        }
+
+        // MVI A,n; OUT p for the TMS9927 (80 x 25 rows of 12 scan lines, cursor at column 5) and the
+        // 8253 (counter 0 in mode 2 from 0x1000); then "HELLO TDV" into the character RAM; then
+        // IN 10h twice into 4100/4101; JMP $ at 404F.
+        static readonly byte[] TdvProgram = Convert.FromHexString(
+            "3e63d3003e00d3013e5dd3023e18d3033e20d3043e10d3053e18d3063e05d30c3e00d30d3e00d30e" +
+            "3e34d3133e00d3103e10d3102100801152401ab7ca4540772313c33a40db10320041db10320141c34f40" +
+            "48454c4c4f2054445600");
+
+        [Fact]
+        public void TdvRunsALoadedProgramThatFillsTheCharacterRamAndProgramsTheTimer()
+        {
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("tdv.bin", TdvProgram);
+            string output = rc.Run("TDV\nLOAD tdv.bin 4000\nBP 404F\nRun 4000\nM 8000 10\nM 4100 2\nQ\n");
+
+            Assert.Contains("Initialized machine Tandberg TDV-2200", output);
+            Assert.Contains("[8000] 48 45 4C 4C 4F 20 54 44 56 00", output);
+            // The counter has run down from 0x1000 while the program ran.
+            Assert.Contains("[4100] 1D 0E", output);
+        }
+
+        [Fact]
+        public void EmuMenuOpensTheVt100AndTdv2200Windows()
+        {
+            foreach (string pick in new[] { "9", "10" })
+            {
+                using var rc = new RetroCoreRunner();
+                var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "RetroCore"))
+                {
+                    WorkingDirectory = rc.Folder,
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                };
+                psi.Environment["SDL_VIDEODRIVER"] = "offscreen";
+                psi.Environment["SDL_AUDIODRIVER"] = "dummy";
+                using Process p = Process.Start(psi);
+                var output = new StringBuilder();
+                p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                p.BeginOutputReadLine();
+                p.StandardInput.Write($"EMU\n{pick}\n");
+                p.StandardInput.Flush();
+                // The window's loop keeps running the machine; a failure would end it at once.
+                Thread.Sleep(3000);
+                bool running = !p.HasExited;
+                p.Kill(true);
+                p.WaitForExit();
+                string text;
+                lock (output) text = output.ToString();
+                Assert.Contains(pick == "9" ? " 9  VT100" : " 10  TDV2200", text);
+                Assert.True(running, text);
+                Assert.DoesNotContain("Failed", text);
+                Assert.DoesNotContain("xception", text);
+            }
+        }
+
+        static TerminalVT100 Vt100(string received)
+        {
+            var t = new TerminalVT100();
+            t.StringReceived(received);
+            return t;
+        }
+
+        static string Row(TerminalBase t, int y, int from, int count)
+        {
+            var sb = new StringBuilder();
+            for (int x = from; x < from + count; x++)
+                sb.Append(t.consoleBuffer[x, y] == 0 ? '.' : (char)t.consoleBuffer[x, y]);
+            return sb.ToString();
+        }
+
+        [Fact]
+        public void CursorPositionAndEraseRules()
+        {
+            // CUP is row;column from 1, a missing or 0 parameter is 1.
+            var t = Vt100("\x1b[5;10H");
+            Assert.Equal((9, 4), (t.consoleX, t.consoleY));
+            t.StringReceived("\x1b[;3H");
+            Assert.Equal((2, 0), (t.consoleX, t.consoleY));
+
+            // EL 0 erases from the cursor on, EL 1 up to and with it, VT52 ESC K like EL 0.
+            t = Vt100("ABCDEF\x1b[1;3H\x1b[K");
+            Assert.Equal("AB....", Row(t, 0, 0, 6));
+            t = Vt100("ABCDEF\x1b[1;3H\x1b[1K");
+            Assert.Equal("...DEF", Row(t, 0, 0, 6));
+            t = Vt100("ABCDEF\x1b[1;5H\x1bK");
+            Assert.Equal("ABCD..", Row(t, 0, 0, 6));
+
+            // ED 0 clears the rows below the cursor, ED 2 the whole screen.
+            t = Vt100("AA\r\nBB\r\nCC\x1b[2;1H\x1b[J");
+            Assert.Equal(("AA", "BB", ".."), (Row(t, 0, 0, 2), Row(t, 1, 0, 2), Row(t, 2, 0, 2)));
+            t.StringReceived("\x1b[2J");
+            Assert.Equal(("..", ".."), (Row(t, 0, 0, 2), Row(t, 1, 0, 2)));
+        }
+
+        [Fact]
+        public void SgrSetsAttributesAndColoursAndResetClearsBoth()
+        {
+            var t = Vt100("\x1b[1;7;44mA\x1b[mB\x1b[5mC\x1b[0mD");
+            // Bright (1) and Reverse (5) as bits of the attribute mask; blue with red in the low byte.
+            Assert.Equal(1 << 1 | 1 << 5, t.consoleAttributes[0, 0]);
+            Assert.Equal((uint)Color.FromArgb(255, 255, 0, 0).ToArgb(), t.consoleBackgroundColour[0, 0]);
+            // ESC[m is ESC[0m: no attributes and the style's black background again.
+            Assert.Equal(0, t.consoleAttributes[1, 0]);
+            Assert.Equal((uint)Color.Black.ToArgb(), t.consoleBackgroundColour[1, 0]);
+            Assert.Equal(1 << 4, t.consoleAttributes[2, 0]);
+            Assert.Equal(0, t.consoleAttributes[3, 0]);
+        }
+
+        [Fact]
+        public void LineFeedMovesDownAndScrollsAtTheBottomWhileCrOnlyReturns()
+        {
+            // VT100 has 24 rows: the LF on the last row moves everything up one.
+            var t = Vt100("TOP\n" + new string('\n', 22) + "END\r\nX");
+            Assert.Equal("...", Row(t, 0, 0, 3));
+            Assert.Equal("END", Row(t, 22, 0, 3));
+            Assert.Equal("X", Row(t, 23, 0, 1));
+
+            // A bare CR stays on the row, a bare LF goes down; the same on the TDV-2200 and writing
+            // past the last of its 80 columns wraps.
+            var tdv = new TerminalTDV2200();
+            tdv.StringReceived("AB\rC\nD" + new string('-', 79) + "E");
+            Assert.Equal("CB", Row(tdv, 0, 0, 2));
+            Assert.Equal("D", Row(tdv, 1, 0, 1));
+            Assert.Equal("E", Row(tdv, 2, 0, 1));
+        }
+
+        [Fact]
+        public void TermcapLookupsDecodeNumbersStringsFlagsAndKeys()
+        {
+            var tc = new Termcap();
+            tc.LoadTermcapDefinition("d0|vt100|DEC VT100:\\\n\t:co#80:li#24:am:cl=\\E[H\\E[J:kb=^H:\\\n\t:ku=\\EOA:k1=\\EOP:nl=\\012:");
+            Assert.Equal(("80", "24", "true", ""), (tc.GetCapability("co"), tc.GetCapability("li"), tc.GetCapability("am"), tc.GetCapability("xx")));
+            Assert.Equal(("\x1b[H\x1b[J", "\b", "\n"), (tc.GetCapability("cl"), tc.GetCapability("kb"), tc.GetCapability("nl")));
+            Assert.Equal("\x1bOA", tc.MapKeyToAnsi(new ConsoleKeyInfo('\0', ConsoleKey.UpArrow, false, false, false)));
+            Assert.Equal("\x1bOP", tc.MapKeyToAnsi(new ConsoleKeyInfo('\0', ConsoleKey.F1, false, false, false)));
+            Assert.Equal("q", tc.MapKeyToAnsi(new ConsoleKeyInfo('q', ConsoleKey.Q, false, false, false)));
+            // A terminal sizes its grid from its entry: 80 x 24 cells of 8 x 16.
+            Assert.Equal((640, 384), (new TerminalVT100().ScreenWidth, new TerminalVT100().ScreenHeight));
+        }
+
+        [Fact]
+        public void TimerCountsDownOncePerClockAndMode2ReloadsAtTerminalCount()
+        {
+            var pit = new I8253(0x10, 4, "8253");
+            var ii = new InterruptInfo();
+            pit.Write(0x13, 0x34);      // counter 0, low then high byte, mode 2
+            pit.Write(0x10, 0x03);
+            pit.Write(0x10, 0x00);
+            pit.Clock(ii);
+            Assert.Equal((2, 0), (pit.Read(0x10), pit.Read(0x10)));
+            pit.Clock(ii);
+            pit.Clock(ii);              // terminal count: back to 3
+            Assert.Equal(3, pit.Read(0x10));
+            pit.Read(0x10);
+
+            pit.Write(0x13, 0x10);      // counter 0, low byte only, mode 0: stopped until loaded
+            pit.Clock(ii);
+            pit.Write(0x10, 0x01);
+            pit.Clock(ii);
+            pit.Clock(ii);              // mode 0 runs on past 0
+            Assert.Equal(0xFF, pit.Read(0x10));
+        }
+
+        [Fact]
+        public void Tms9927TakesRowWidthAndScanLinesFromSeparateFieldsOfLcr2()
+        {
+            var crtc = new TI9927(0, 16, "TMS9927");
+            crtc.AttachMemory(new ROM(0, 0x1000, new byte[0x1000], "chars"), new RAM(0x8000, 0x4000, "char RAM"), new RAM(0xC000, 0x4000, "attr RAM"));
+            byte[] lcr = [0x63, 0x00, 0x5D, 0x18, 0x20, 0x10, 0x18];
+            for (uint r = 0; r < lcr.Length; r++)
+                crtc.Write(r, lcr[r]);
+            // 80 columns (code 5) of 8 pixels, 25 rows of 12 scan lines (code 11).
+            Assert.Equal(640 * 300, crtc.GetScreen().Length);
+            Assert.Equal((640u, 300u), (crtc.Width, crtc.Height));
+        }
+    }
+}
