@@ -10,9 +10,9 @@ namespace ND110Debugger
 {
     public class DebuggerService : IDebuggerService
     {
-        static readonly object sync = new object();
-        static SyncRequest registers = new SyncRequest();
-        static readonly Dictionary<int, ushort> memory = new Dictionary<int, ushort>();
+        readonly object sync = new object();
+        SyncRequest registers = new SyncRequest();
+        readonly Dictionary<int, ushort> memory = new Dictionary<int, ushort>();
 
         public ValueTask<SyncResponse> Sync(SyncRequest request)
         {
@@ -56,6 +56,7 @@ namespace ND110Debugger
             var builder = WebApplication.CreateBuilder(args);
             builder.WebHost.ConfigureKestrel(k => k.ListenLocalhost(9000, o => o.Protocols = HttpProtocols.Http2));
             builder.Services.AddCodeFirstGrpc();
+            builder.Services.AddSingleton<DebuggerService>(); // one ND-110 per server
             var app = builder.Build();
             app.MapGrpcService<DebuggerService>();
             return app;

@@ -91,7 +91,7 @@ namespace Emulated.Debugger
 
                 // The local instruction must run before CheckRegisters, which compares against the
                 // response the remote step just returned.
-                machine.Run(currentAddress, 1, false, false, -1, true);
+                currentAddress = (ushort)machine.Run(currentAddress, 1, false, false, -1, true);
 
                 if (!client.Step(1, rtcInterrupt))
                 {

@@ -18,9 +18,10 @@ namespace Emulated.Debugger.GRPC.ND110
         {
             try
             {
-                // The channel is created without contacting the server, so success here does not
-                // mean the remote debugger is reachable; failures surface on the first call.
+                // The channel is created without contacting the server, so it is connected here:
+                // an unreachable remote debugger fails within five seconds.
                 channel = GrpcChannel.ForAddress("http://localhost:9000");
+                channel.ConnectAsync(new CancellationTokenSource(5000).Token).Wait();
                 client = channel.CreateGrpcService<IDebuggerService>();
             }
             catch (Exception ex)
