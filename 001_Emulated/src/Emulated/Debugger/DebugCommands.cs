@@ -12,9 +12,7 @@ using Emulated.Utilities.ND.FileSystem;
 using EmulatedMachines.CPM.GenericZ80;
 using EmulatedMachines.CPM.Tiki100;
 #endif
-#if C128 // waits for the issue "Commodore 128"
 using EmulatedMachines.Commodore.C128;
-#endif
 using EmulatedMachines.Commodore.C64;
 using EmulatedMachines.DragonData.Dragon32;
 using EmulatedMachines.Commodore.Vic20;
@@ -1844,9 +1842,7 @@ namespace Emulated.Debugger
 
         internal void InitializeC128(string[] cmd)
         {
-#if C128 // waits for the issue "Commodore 128"
             InitializeMachine(new C128Machine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeBBC(string[] cmd)

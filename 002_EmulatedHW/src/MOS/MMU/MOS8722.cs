@@ -101,6 +101,7 @@ namespace Emulated.HW.MOS.MMU
 
         public override void Reset()
         {
+            Array.Clear(registers500);
         }
 
 

@@ -22,6 +22,8 @@ namespace EmulatedMachines.Machine
             {
                 case RetroMachine.Commodore64:
                     return new EmulatedMachines.Commodore.C64.C64Machine(env, configID);
+                case RetroMachine.Commodore128:
+                    return new EmulatedMachines.Commodore.C128.C128Machine(env, configID);
                 case RetroMachine.Vic20:
                     return new Vic20Machine(env, configID);
                 case RetroMachine.AppleI:

@@ -37,6 +37,7 @@ namespace EmulatedMachines.Commodore.C128
 
             cpu = new Cpu6502(mem);
             cpu6502 = (Cpu6502)cpu;
+            cpu.ClockSpeed = 985248;
 
             // hook into cpu to synchronize devices
             cpu.OnClockOut += Cpu_OnClockOut;
@@ -49,17 +50,19 @@ namespace EmulatedMachines.Commodore.C128
             AddHooks();
 
             mem.AttachKeyboard(this.kbd);
-            this.mem.InitializeKeyboardMapping(this.kbd, isC128: false);
+            this.mem.InitializeKeyboardMapping(this.kbd, isC128: true);
 
             WindowTitle = "C128 Emulator";
             ScreenWidth = mem.VicII.DisplayWidth();
             ScreenHeight = mem.VicII.DisplayHeight();
             xFactor = 2;
             yFactor = 2;
+            cycles_pr_frame = Emulated.HW.MOS.VIC_II.MOS6569.CYCLES_PER_LINE * Emulated.HW.MOS.VIC_II.MOS6569.LINES_PER_FRAME;
         }
 
         public override void Reset()
         {
+            mem.Reset();
             cpu.SetIrqFlag(IrqType.Reset);
         }
 
@@ -72,7 +75,12 @@ namespace EmulatedMachines.Commodore.C128
 
         private void AddHooks()
         {
-            fileio = new FileIO(cpu6502, "D:\\C64\\");
+            fileio = new FileIO(cpu6502, Path.Combine(AppContext.BaseDirectory, "C64"));
+            cpu.AddMemoryHook(0xFFBA, "SETLFS", fileio.SETLFS);
+            cpu.AddMemoryHook(0xFFBD, "SETNAM", fileio.SETNAM);
+            cpu.AddMemoryHook(0xFFC0, "OPEN", fileio.OPEN);
+            cpu.AddMemoryHook(0xFFD5, "LOAD", fileio.LOAD);
+            cpu.AddMemoryHook(0xFFD8, "SAVE", fileio.SAVE);
         }
 
         /// <summary>

@@ -246,23 +246,23 @@ namespace EmulatedMachines.Commodore.C128
             switch (wrap_bank)
             {
                 case 0x01:
-                    if (address <= wrapSize)
+                    if (address < wrapSize)
                     {
                         mem = _ram_block0;
                     }
                     break;
                 case 0x02:
-                    if (address >= (0xffff - wrapSize))
+                    if (address > (0xffff - wrapSize))
                     {
                         mem = _ram_block0;
                     }
                     break;
                 case 0x03:
-                    if (address <= wrapSize)
+                    if (address < wrapSize)
                     {
                         mem = _ram_block0;
                     }
-                    if (address >= (0xffff - wrapSize))
+                    if (address > (0xffff - wrapSize))
                     {
                         mem = _ram_block0;
                     }
@@ -447,7 +447,7 @@ namespace EmulatedMachines.Commodore.C128
                     {
                         if (_char_rom != null)
                         {
-                            return _kernal_rom.Read((uint)vaddr);
+                            return _char_rom.Read((uint)vaddr);
                         }
                     }
                     break;
