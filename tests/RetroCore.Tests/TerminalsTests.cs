@@ -225,16 +225,25 @@ namespace RetroCore.Tests
         }
 
         [Fact]
-        public void Tms9927TakesRowWidthAndScanLinesFromSeparateFieldsOfLcr2()
+        public void Tms9927TakesRowWidthAndScanLinesFromSeparateFieldsOfLcr2AndScrollsUp()
         {
             var crtc = new TI9927(0, 16, "TMS9927");
-            crtc.AttachMemory(new ROM(0, 0x1000, new byte[0x1000], "chars"), new RAM(0x8000, 0x4000, "char RAM"), new RAM(0xC000, 0x4000, "attr RAM"));
+            var font = new byte[0x1000];
+            font[0x41 << 4] = 0xFF;                 // 'A': its top scan line set
+            var charRam = new RAM(0x8000, 0x4000, "char RAM");
+            charRam.Write(0x8000 + 256, 0x41);      // 'A' in column 0 of row 1
+            crtc.AttachMemory(new ROM(0, 0x1000, font, "chars"), charRam, new RAM(0xC000, 0x4000, "attr RAM"));
             byte[] lcr = [0x63, 0x00, 0x5D, 0x18, 0x20, 0x10, 0x18];
             for (uint r = 0; r < lcr.Length; r++)
                 crtc.Write(r, lcr[r]);
             // 80 columns (code 5) of 8 pixels, 25 rows of 12 scan lines (code 11).
             Assert.Equal(640 * 300, crtc.GetScreen().Length);
             Assert.Equal((640u, 300u), (crtc.Width, crtc.Height));
+            Assert.Equal(((uint)crtc.backgroundColor, (uint)crtc.foregroundColor), (crtc.GetScreen()[0], crtc.GetScreen()[12 * 640]));
+
+            // An up-scroll shows row 1 of the character RAM on the top row.
+            crtc.Write(0x0B, 0);
+            Assert.Equal((uint)crtc.foregroundColor, crtc.GetScreen()[0]);
         }
     }
 }

@@ -203,8 +203,8 @@ public class TI9927 : IOMemoryBase
                     {
 
                         // Character RAM is laid out 256 bytes per row, whatever the row width;
-                        // column 5 of row 2 is at offset 517.
-                        uint charAddress = (charCol + ((uint)charRow * 256u));
+                        // column 5 of row 2 is at offset 517. Up-scrolls move the first row shown.
+                        uint charAddress = (charCol + ((charRow + m_start_datarow) % DATA_ROWS_PER_FRAME) * 256u);
                         charData = _characterRam.ReadZ(charAddress);
                         // The font ROM holds 16 bytes per glyph, indexed by the low four bits of
                         // the scan line; character 0x41 scan line 3 is at 0x413.
