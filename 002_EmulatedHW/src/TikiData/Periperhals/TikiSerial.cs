@@ -250,15 +250,13 @@ public class TikiSerial
         ref serParams sp1p = ref (port == 0 ? ref serAParams : ref serBParams);
 
         sp1p.rxa = true;
-        sp1p.newChar = true;
         if (sp1p.sav)
             this.intVector = (byte)((this.intVector & 0xF1) | (port == 1 ? 0x00 : 8) | 4);
         // If interrupts enabled then interrupt
         switch (sp1p.rxi)
         {
             case rxiType.RXI_FIRST:
-                // newChar was set just above, so this branch never raises an interrupt as the code
-                // stands.
+                // Only the first character since the last reset interrupts.
                 if (sp1p.newChar == false)
                 {
                     z80cpu.regs.InterruptData = (new List<byte>() { intVector });
@@ -271,6 +269,7 @@ public class TikiSerial
                 z80cpu.SetIrqFlag(IrqType.IRQ);
                 break;
         }
+        sp1p.newChar = true;
 
     }
 

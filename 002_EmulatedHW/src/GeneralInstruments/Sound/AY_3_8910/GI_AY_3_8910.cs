@@ -74,7 +74,7 @@ public class GI_AY_3_8910 : IOMemoryBase
                                 {
                                     if ((this.state.regs.enable & 0x80) != 0)
                                     {
-                                        data = RaiseEventReadPort(Consts.AY38910_PORT_A);
+                                        data = RaiseEventReadPort(Consts.AY38910_PORT_B);
                                     }
 
                                     break;
@@ -107,8 +107,8 @@ public class GI_AY_3_8910 : IOMemoryBase
 
     public override void Write(uint address, byte value)
     {
-        // Offset 16 passes this check but matches no case, so it has no effect.
-        if (address > 16)
+        // Offsets 0 and 1 are the chip's; like Read, 16 and above are ignored.
+        if (address >= 16)
         {
             return;
         }

@@ -134,7 +134,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
                 throw new Exception("mk68564 is not yet ported to C#");
             }
             m_uart = device;
-            if (channel == CHANNEL.CHANNEL_A)
+            if (channel == CHANNEL.A)
             {
                 m_tag = "cha";
                 m_index = 0;
@@ -212,7 +212,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
             reset_ext_status();
             // The interrupt daisy-chain state is shared by both channels, so only a channel A
             // reset clears it.
-            if (m_index == (byte)CHANNEL.CHANNEL_A)
+            if (m_index == (byte)CHANNEL.A)
             {
                 m_uart.reset_interrupts();
             }
@@ -786,7 +786,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
                     Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} Return from interrupt");
                     // Return-from-interrupt is shared by both channels and is acted on only when
                     // written to channel A.
-                    if (m_index == (byte)CHANNEL.CHANNEL_A)
+                    if (m_index == (byte)CHANNEL.A)
                     {
                         m_uart.return_from_interrupt();
                     }
