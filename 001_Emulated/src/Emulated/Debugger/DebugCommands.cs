@@ -8,10 +8,8 @@ using Emulated.HW.ND.CPU.ND100;
 using Emulated.Lib;
 using Emulated.Utilities.ND.FileLoader;
 using Emulated.Utilities.ND.FileSystem;
-#if CPM_TIKI // waits for the issue "Z80 with CP/M and the Tiki-100"
 using EmulatedMachines.CPM.GenericZ80;
 using EmulatedMachines.CPM.Tiki100;
-#endif
 #if C128 // waits for the issue "Commodore 128"
 using EmulatedMachines.Commodore.C128;
 #endif
@@ -1746,15 +1744,11 @@ namespace Emulated.Debugger
         }
         internal void InitializeZ80CPM(string[] cmd)
         {
-#if CPM_TIKI // waits for the issue "Z80 with CP/M and the Tiki-100"
             InitializeMachine(new GenericZ80Machine(currentMachineEnvironment, ""));
-#endif
         }
         internal void InitializeTiki100(string[] cmd)
         {
-#if CPM_TIKI // waits for the issue "Z80 with CP/M and the Tiki-100"
             InitializeMachine(new Tiki100Machine(currentMachineEnvironment, ""));
-#endif
         }
         internal void InitializeZXSpectrum(string[] cmd)
         {

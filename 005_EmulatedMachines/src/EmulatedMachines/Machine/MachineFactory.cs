@@ -48,6 +48,10 @@ namespace EmulatedMachines.Machine
                     return new Dragon64Machine(env, configID);
                 case RetroMachine.Spectrum48:
                     return new SpeccyMachine(env, configID);
+                case RetroMachine.GenericZ80:
+                    return new EmulatedMachines.CPM.GenericZ80.GenericZ80Machine(env, configID);
+                case RetroMachine.Tiki100:
+                    return new EmulatedMachines.CPM.Tiki100.Tiki100Machine(env, configID);
                 default:
                     Logger.Dbg($"Machine {machine} is not built yet");
                     return null;

@@ -1037,6 +1037,8 @@ namespace Emulated.HW.Zilog.SIO.SIO2
         {
             byte data = 0;
             var reg = (byte)(m_wr0 & WR0_REGPT_MASK);
+            // As after a write, the pointer returns to register 0.
+            m_wr0 = (byte)(m_wr0 & ~WR0_REGPT_MASK);
 
             switch ((ReadRegisters)reg)
             {
