@@ -195,5 +195,35 @@ namespace RetroCore.Tests
             Reg(SioPort.Channel_B_Command, 1, 0x01);
             Assert.Equal(0x40, sio.read_vector());
         }
+
+        [Fact]
+        public void SioReceivesACharacterAndVectorsToChannelAReceive()
+        {
+            var sio = new Z80SIO2();
+            void Reg(SioPort port, byte reg, byte value)
+            {
+                sio.Write(port, reg);
+                sio.Write(port, value);
+            }
+            Reg(SioPort.Channel_B_Command, 2, 0x40);
+            Reg(SioPort.Channel_B_Command, 1, 0x04);         // status affects vector
+            Reg(SioPort.Channel_A_Command, 4, 0x44);         // x16 clock, 1 stop bit
+            Reg(SioPort.Channel_A_Command, 3, 0xC1);         // receive 8 bits
+            Reg(SioPort.Channel_A_Command, 1, 0x10);         // interrupt on every character
+
+            // Idle, start bit, 0x5A LSB first, stop bit; 16 receive clocks a bit.
+            foreach (int bit in new[] { 1, 1, 0, 0, 1, 0, 1, 1, 0, 1, 0, 1, 1 })
+            {
+                sio.rxd_w(CHANNEL.A, bit);
+                for (int i = 0; i < 16; i++)
+                {
+                    sio.rxc_w(CHANNEL.A, 0);
+                    sio.rxc_w(CHANNEL.A, 1);
+                }
+            }
+            Assert.Equal(0x4C, sio.read_vector());
+            Assert.Equal(0x5A, sio.Read(SioPort.Channel_A_Data));
+            Assert.Equal(0x46, sio.read_vector());
+        }
     }
 }

@@ -73,11 +73,8 @@ namespace Emulated.HW.Zilog.SIO.SIO2
         }
 
         public void rxd_w(CHANNEL channel, int state) => Channel(channel).m_rxd = state;
-        public void cts_w(CHANNEL channel, int state) => Channel(channel).cts_w(state);
         public void dcd_w(CHANNEL channel, int state) => Channel(channel).dcd_w(state);
-        public void sync_w(CHANNEL channel, int state) => Channel(channel).sync_w(state);
         public void rxc_w(CHANNEL channel, int state) => Channel(channel).rxc_w(state);
-        public void txc_w(CHANNEL channel, int state) => Channel(channel).txc_w(state);
 
         internal void trigger_interrupt(byte index, byte type)
         {
