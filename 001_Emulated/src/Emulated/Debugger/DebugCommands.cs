@@ -1764,9 +1764,7 @@ namespace Emulated.Debugger
 
         internal void InitializeZ80_ND3201(string[] cmd)
         {
-#if NDFS_SCSI // waits for the issue "ND file system and SCSI"
             InitializeMachine(new ND3201Machine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeGeneric8080(string[] cmd)
@@ -2141,7 +2139,6 @@ namespace Emulated.Debugger
 
             string fname = cmd[1];
 
-#if NDFS_SCSI // waits for the issue "ND file system and SCSI"
             NordFileSystem fs = new NordFileSystem();
             if (cmd.Length > 2)
             {
@@ -2149,7 +2146,10 @@ namespace Emulated.Debugger
                 Stream? fsi = fs.ReadNordFile(fname, dname);
                 dname = dname.Trim();
 
-                string outname = "D:\\E\\" + dname;
+                // Exported files go to the folder E beside the program.
+                string outdir = Path.Combine(AppContext.BaseDirectory, "E");
+                Directory.CreateDirectory(outdir);
+                string outname = Path.Combine(outdir, dname);
                 if (fsi == null)
                 {
                     DebuggerOut($"Unable to export {dname}");
@@ -2189,7 +2189,6 @@ namespace Emulated.Debugger
             }
 
             fs.Dispose();
-#endif
         }
 
         private void bpun2Mem(BPUN bpun)

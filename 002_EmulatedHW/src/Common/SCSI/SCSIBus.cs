@@ -1,3 +1,4 @@
+using Emulated.HW.Common.IO;
 using Emulated.Lib;
 
 namespace Emulated.HW.Common.SCSI
@@ -232,9 +233,39 @@ namespace Emulated.HW.Common.SCSI
             scsi_ctrl = 0;
         }
     }
+    /// <summary>
+    /// A SCSI disk target: it answers a selection of its id, takes the command block, decodes it
+    /// (TEST UNIT READY, REQUEST SENSE, INQUIRY, READ CAPACITY, READ/WRITE 6 and 10, MODE SENSE),
+    /// moves the data with REQ/ACK handshakes and ends with status and COMMAND COMPLETE. The blocks
+    /// (512 bytes) come from the attached image.
+    /// </summary>
     public class SCSIHDD : SCSIDevice
     {
         private HDDRegisters regs;
+
+        public const int BlockSize = 512;
+
+        /// <summary>
+        /// The disk image; null until a file is attached (the disk then reports NOT READY).
+        /// </summary>
+        internal IODevice? Image;
+
+        private enum TargetPhase { BusFree, Selected, MessageOut, Command, DataIn, DataOut, Status, MessageIn }
+        private TargetPhase phase = TargetPhase.BusFree;
+        private byte[] cdb = new byte[12];
+        private int cdbLength;
+        private byte[] buffer = Array.Empty<byte>();
+        private int count;
+        private bool ackSeen;
+        private bool dataIn;
+        private SCSIStatus status;
+        private SCSISenseKeys senseKey;
+        private SCSIAdditionalSenseCodes senseCode;
+
+        /// <summary>
+        /// The data of the last command: what a data-in command returns or a data-out command takes.
+        /// </summary>
+        internal byte[] Data => buffer;
 
         /// <summary>
         /// Registers with the bus first so the reference id is known before ConnectToBus and the
@@ -260,6 +291,7 @@ namespace Emulated.HW.Common.SCSI
             this.scsi_bus?.ControlWrite(scsi_refid, SCSIControl.S_PHASE_DATA_OUT, SCSIControl.S_ALL);
             regs.scsi_ctrl = 0;
             this.scsi_bus?.ControlWait(scsi_refid, SCSIControl.S_ALL, SCSIControl.S_ALL);
+            phase = TargetPhase.BusFree;
         }
 
         public override void DeviceStart()
@@ -267,10 +299,310 @@ namespace Emulated.HW.Common.SCSI
             Log("Device start"); 
         }
 
+        /// <summary>
+        /// Follows the initiator: a selection of this id, then ACK rising (a byte is taken or
+        /// given) and ACK falling (the next byte or the next phase).
+        /// </summary>
         public override void scsi_ctrl_changed()
         {
             uint lines = scsi_bus.ControlRead();
             Log($"SCSI control changed: 0x{lines:X4}");
+            SCSIControl ctrl = (SCSIControl)lines;
+
+            if ((ctrl & SCSIControl.S_RST) != 0)
+            {
+                DeviceReset();
+                return;
+            }
+
+            switch (phase)
+            {
+                case TargetPhase.BusFree:
+                    if ((ctrl & SCSIControl.S_SEL) != 0 && (ctrl & SCSIControl.S_BSY) == 0 && (scsi_bus.DataRead() & (1 << scsi_id)) != 0)
+                    {
+                        Log("selected");
+                        phase = TargetPhase.Selected;
+                        scsi_bus.ControlWrite(scsi_refid, SCSIControl.S_BSY, SCSIControl.S_BSY);
+                    }
+                    return;
+                case TargetPhase.Selected:
+                    if ((ctrl & SCSIControl.S_SEL) == 0)
+                    {
+                        if ((ctrl & SCSIControl.S_ATN) != 0)
+                            StartPhase(TargetPhase.MessageOut, 0);
+                        else
+                            StartPhase(TargetPhase.Command, 0);
+                    }
+                    return;
+            }
+
+            if (!ackSeen && (ctrl & SCSIControl.S_ACK) != 0 && ((SCSIControl)regs.scsi_ctrl & SCSIControl.S_REQ) != 0)
+            {
+                ackSeen = true;
+                if (!IsInputPhase())
+                    TakeByte(scsi_bus.DataRead());
+                regs.scsi_ctrl &= ~(int)SCSIControl.S_REQ;
+                scsi_bus.ControlWrite(scsi_refid, 0, SCSIControl.S_REQ);
+            }
+            else if (ackSeen && (ctrl & SCSIControl.S_ACK) == 0)
+            {
+                ackSeen = false;
+                NextByte(ctrl);
+            }
+        }
+
+        private bool IsInputPhase()
+        {
+            return phase == TargetPhase.DataIn || phase == TargetPhase.Status || phase == TargetPhase.MessageIn;
+        }
+
+        private void TakeByte(byte b)
+        {
+            switch (phase)
+            {
+                case TargetPhase.MessageOut:
+                    Log($"message out 0x{b:X2}");
+                    break;
+                case TargetPhase.Command:
+                    if (count == 0)
+                        cdbLength = CommandLength(b);
+                    cdb[count] = b;
+                    break;
+                case TargetPhase.DataOut:
+                    buffer[count] = b;
+                    break;
+            }
+            count++;
+        }
+
+        private void NextByte(SCSIControl ctrl)
+        {
+            if (!IsInputPhase() && phase != TargetPhase.DataOut)
+            {
+                // Message out goes on while ATN is held; the command ends with its group's length.
+                if (phase == TargetPhase.MessageOut)
+                {
+                    StartPhase((ctrl & SCSIControl.S_ATN) != 0 ? TargetPhase.MessageOut : TargetPhase.Command, 0);
+                    return;
+                }
+                if (count < cdbLength)
+                {
+                    Request(0);
+                    return;
+                }
+                ExecuteCommand(cdb);
+                if (status == SCSIStatus.SS_GOOD && buffer.Length > 0)
+                    StartPhase(dataIn ? TargetPhase.DataIn : TargetPhase.DataOut, 0);
+                else
+                    StartPhase(TargetPhase.Status, (byte)status);
+                return;
+            }
+
+            switch (phase)
+            {
+                case TargetPhase.DataIn:
+                    if (count < buffer.Length)
+                        Request(buffer[count]);
+                    else
+                        StartPhase(TargetPhase.Status, (byte)status);
+                    break;
+                case TargetPhase.DataOut:
+                    if (count < buffer.Length)
+                        Request(0);
+                    else
+                    {
+                        WriteBlocks();
+                        StartPhase(TargetPhase.Status, (byte)status);
+                    }
+                    break;
+                case TargetPhase.Status:
+                    StartPhase(TargetPhase.MessageIn, (byte)SCSIMessages.SM_COMMAND_COMPLETE);
+                    break;
+                case TargetPhase.MessageIn:
+                    Log("bus free");
+                    phase = TargetPhase.BusFree;
+                    regs.scsi_ctrl = 0;
+                    scsi_bus.DataWrite(scsi_refid, 0);
+                    scsi_bus.ControlWrite(scsi_refid, SCSIControl.S_PHASE_DATA_OUT, SCSIControl.S_ALL);
+                    break;
+            }
+        }
+
+        private void StartPhase(TargetPhase newPhase, byte firstByte)
+        {
+            phase = newPhase;
+            count = 0;
+            SCSIControl lines = newPhase switch
+            {
+                TargetPhase.MessageOut => SCSIControl.S_PHASE_MSG_OUT,
+                TargetPhase.Command => SCSIControl.S_PHASE_COMMAND,
+                TargetPhase.DataIn => SCSIControl.S_PHASE_DATA_IN,
+                TargetPhase.Status => SCSIControl.S_PHASE_STATUS,
+                TargetPhase.MessageIn => SCSIControl.S_PHASE_MSG_IN,
+                _ => SCSIControl.S_PHASE_DATA_OUT,
+            };
+            scsi_bus.ControlWrite(scsi_refid, lines, SCSIControl.S_PHASE_MASK);
+            Request(newPhase == TargetPhase.DataIn ? buffer[0] : firstByte);
+        }
+
+        /// <summary>
+        /// Puts the byte on the data lines in an input phase (releases them otherwise) and raises REQ.
+        /// </summary>
+        private void Request(byte b)
+        {
+            scsi_bus.DataWrite(scsi_refid, IsInputPhase() ? b : (byte)0);
+            regs.scsi_ctrl |= (int)SCSIControl.S_REQ;
+            scsi_bus.ControlWrite(scsi_refid, SCSIControl.S_REQ, SCSIControl.S_REQ);
+        }
+
+        /// <summary>
+        /// The length of a command block from its group code: group 0 has 6 bytes, groups 1 and 2
+        /// have 10 and group 5 has 12.
+        /// </summary>
+        internal static int CommandLength(byte opcode)
+        {
+            return (opcode >> 5) switch
+            {
+                1 or 2 => 10,
+                5 => 12,
+                _ => 6,
+            };
+        }
+
+        private long Blocks => Image == null ? 0 : Image.FileLength / BlockSize;
+
+        /// <summary>
+        /// Decodes a command block. Afterwards Data holds what a data-in command returns, or the room
+        /// for what a data-out command takes; a failing command leaves CHECK CONDITION with its sense.
+        /// Returns true when the status is GOOD.
+        /// </summary>
+        internal bool ExecuteCommand(byte[] cdb)
+        {
+            SCSICommands command = (SCSICommands)cdb[0];
+            buffer = Array.Empty<byte>();
+            dataIn = true;
+            status = SCSIStatus.SS_GOOD;
+            Log($"command {command} ({cdb[0]:X2})");
+
+            switch (command)
+            {
+                case SCSICommands.SC_TEST_UNIT_READY:
+                    CheckReady();
+                    break;
+                case SCSICommands.SC_REQUEST_SENSE:
+                    byte[] sense = new byte[18];
+                    sense[0] = 0x70;
+                    sense[2] = (byte)senseKey;
+                    sense[7] = 10;
+                    sense[12] = (byte)((uint)senseCode >> 8);
+                    sense[13] = (byte)senseCode;
+                    buffer = sense.Take(Math.Min((int)cdb[4], sense.Length)).ToArray();
+                    senseKey = SCSISenseKeys.SK_NO_SENSE;
+                    senseCode = SCSIAdditionalSenseCodes.SKC_NO_ADDITIONAL_SENSE_INFORMATION;
+                    return true;
+                case SCSICommands.SC_INQUIRY:
+                    byte[] inquiry = new byte[36];
+                    inquiry[2] = 2; // SCSI-2
+                    inquiry[3] = 2; // response data format
+                    inquiry[4] = 31; // additional length
+                    System.Text.Encoding.ASCII.GetBytes("RETROCOR" + "SCSI DISK       " + "1.0 ").CopyTo(inquiry, 8);
+                    buffer = inquiry.Take(Math.Min((int)cdb[4], inquiry.Length)).ToArray();
+                    break;
+                case SCSICommands.SC_READ_CAPACITY:
+                    if (CheckReady())
+                        buffer = BigEndian((uint)(Blocks - 1), 4).Concat(BigEndian(BlockSize, 4)).ToArray();
+                    break;
+                case SCSICommands.SC_MODE_SENSE_6:
+                    if (CheckReady())
+                    {
+                        // Header and one block descriptor; nothing can be changed.
+                        bool changeable = (SCSIModeSense)(cdb[2] >> 6) == SCSIModeSense.SPC_CHANGEABLE_VALUES;
+                        byte[] mode = new byte[12];
+                        mode[0] = 11;
+                        mode[2] = (byte)(Image.read_only ? 0x80 : 0);
+                        mode[3] = 8;
+                        if (!changeable)
+                        {
+                            BigEndian((uint)Blocks, 3).CopyTo(mode, 5);
+                            BigEndian(BlockSize, 3).CopyTo(mode, 9);
+                        }
+                        buffer = mode.Take(Math.Min((int)cdb[4], mode.Length)).ToArray();
+                    }
+                    break;
+                case SCSICommands.SC_READ_6:
+                case SCSICommands.SC_WRITE_6:
+                case SCSICommands.SC_READ_10:
+                case SCSICommands.SC_WRITE_10:
+                    bool group0 = cdb[0] < 0x20;
+                    // READ/WRITE 6: a 21-bit block address and 0 meaning 256 blocks; the 10-byte
+                    // forms have a 32-bit address and a 16-bit count.
+                    uint lba = group0 ? (uint)(((cdb[1] & 0x1F) << 16) | (cdb[2] << 8) | cdb[3]) : (uint)((cdb[2] << 24) | (cdb[3] << 16) | (cdb[4] << 8) | cdb[5]);
+                    int blocks = group0 ? (cdb[4] == 0 ? 256 : cdb[4]) : (cdb[7] << 8) | cdb[8];
+                    if (!CheckReady())
+                        break;
+                    if (lba + (long)blocks > Blocks)
+                    {
+                        Fail(SCSISenseKeys.SK_ILLEGAL_REQUEST, SCSIAdditionalSenseCodes.SKC_LOGICAL_BLOCK_ADDRESS_OUT_OF_RANGE);
+                        break;
+                    }
+                    writeAddress = lba * (long)BlockSize;
+                    buffer = new byte[blocks * BlockSize];
+                    dataIn = command == SCSICommands.SC_READ_6 || command == SCSICommands.SC_READ_10;
+                    if (dataIn)
+                    {
+                        Image.Seek(writeAddress);
+                        for (int i = 0; i < buffer.Length; i++)
+                            buffer[i] = (byte)Math.Max(Image.ReadByte(), 0);
+                    }
+                    break;
+                default:
+                    Fail(SCSISenseKeys.SK_ILLEGAL_REQUEST, SCSIAdditionalSenseCodes.SKC_INVALID_COMMAND_OPERATION_CODE);
+                    break;
+            }
+            return status == SCSIStatus.SS_GOOD;
+        }
+
+        private long writeAddress;
+
+        /// <summary>
+        /// Writes the data a WRITE command took to the image; a write-protected image gives DATA
+        /// PROTECT.
+        /// </summary>
+        private void WriteBlocks()
+        {
+            Image.Seek(writeAddress);
+            foreach (byte b in buffer)
+            {
+                if (!Image.WriteByte(b))
+                {
+                    Fail(SCSISenseKeys.SK_DATA_PROTECT, SCSIAdditionalSenseCodes.SKC_NO_ADDITIONAL_SENSE_INFORMATION);
+                    return;
+                }
+            }
+        }
+
+        private bool CheckReady()
+        {
+            if (Image != null)
+                return true;
+            Fail(SCSISenseKeys.SK_NOT_READY, SCSIAdditionalSenseCodes.SKC_MEDIUM_NOT_PRESENT);
+            return false;
+        }
+
+        private void Fail(SCSISenseKeys key, SCSIAdditionalSenseCodes code)
+        {
+            status = SCSIStatus.SS_CHECK_CONDITION;
+            senseKey = key;
+            senseCode = code;
+            buffer = Array.Empty<byte>();
+        }
+
+        private static byte[] BigEndian(uint value, int bytes)
+        {
+            byte[] b = new byte[bytes];
+            for (int i = 0; i < bytes; i++)
+                b[i] = (byte)(value >> (8 * (bytes - 1 - i)));
+            return b;
         }
 
         internal override void Clock()

@@ -13,13 +13,14 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
 
         private string[] nscsi_phase = { "DATA OUT", "DATA IN", "COMMAND", "STATUS", "*", "*", "MESSAGE OUT", "MESSAGE IN" };
 
-        public NCR5380SCSI(bool hasLbs = false)
+        public NCR5380SCSI(SCSIBus bus, bool hasLbs = false)
         {
             device_name = "NCR5380";
             regs = new Registers();
             regs.Clear();
             regs.has_lbs = hasLbs;
-            scsi_bus = new SCSIBus();
+            scsi_bus = bus;
+            scsi_refid = bus.AddDevice(this);
         }
 
         /// <summary>
@@ -56,26 +57,25 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
             switch (offset)
             {
                 case RegistersRead5380.CurrentData:
-                    scsi_bus.DataRead();
-                    break;
+                    return scsi_bus.DataRead();
 
                 case RegistersRead5380.InitiatorCommand:
 
                     byte nicmd = (byte)regs.icmd;
 
-                    break;
+                    return nicmd;
 
                 case RegistersRead5380.Mode:
 
                     var r = regs.mode;
 
-                    break;
+                    return (byte)r;
 
                 case RegistersRead5380.TargetCommand:
 
                     var t = regs.tcmd;
 
-                    break;
+                    return (byte)t;
 
                 case RegistersRead5380.CurrentSCSIBusStatus:
                     scsi_ctrl = (SCSIControl)scsi_bus.ControlRead();
@@ -101,7 +101,7 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
 
                     csstat = (csstat_mask)((byte)(csstat_ior | csstat_sel));
 
-                    break;
+                    return (byte)csstat;
                 case RegistersRead5380.BusAndStatus:
                     scsi_ctrl = (SCSIControl)scsi_bus.ControlRead();
 
@@ -112,10 +112,10 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
                     bas_mask bas_ack = scsi_ctrl.HasFlag(SCSIControl.S_ACK) ? bas_mask.BAS_ACK : 0;
 
                     bas_mask b = regs.bas | bas_phase_match | bas_atn | bas_ack;
-                    break;
+                    return (byte)b;
                 case RegistersRead5380.InputData:
                     byte b1 = regs.idata;
-                    break;
+                    return b1;
                 case RegistersRead5380.ResetParityInterrupts:
                     regs.bas &= bas_mask.BAS_ENDOFDMA
                                | bas_mask.BAS_DMAREQUEST
@@ -283,7 +283,7 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
                     scsi_data_w(newicmd.HasFlag(icmd_mask.IC_DBUS) ? regs.odata : (byte)0);
 
                 var newstate = (byte)((byte)newicmd & (byte)(icmd_mask.IC_WRITE));
-                newstate = (byte)(newstate & (byte)(~icmd_mask.IC_DBUS));
+                newstate = (byte)(newstate & unchecked((byte)~icmd_mask.IC_DBUS));
                 var cur = regs.icmd & icmd_mask.IC_PHASE;
                 if (((byte)newstate != (byte)((byte)cur)))
                 {

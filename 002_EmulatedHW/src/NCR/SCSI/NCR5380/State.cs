@@ -13,6 +13,8 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
         DMA_IN_ACK,
         DMA_OUT_REQ,
         DMA_OUT_DRQ,
-        DMA_OUT_ACK
+        DMA_OUT_ACK,
+        // After an input byte the chip waits for the next REQ again.
+        DMA_IN_DRQ = DMA_IN_REQ
     }
 }

@@ -9,13 +9,13 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
     internal enum csstat_mask : byte
     {
 /* offset 04 */
-        ST_RST = (1 << 7), // =reset
-        ST_BSY = (1 << 6), // =busy
-        ST_REQ = (1 << 5), // =req
-        ST_MSG = (1 << 4), // =msg
-        ST_CD = (1 << 3), // =cd
-        ST_IO = (1 << 2), // =io
-        ST_SEL = (1 << 1), // =sel
-        ST_DBP = (1 << 0) // =dbp
+        CS_RST = (1 << 7), // =reset
+        CS_BSY = (1 << 6), // =busy
+        CS_REQ = (1 << 5), // =req
+        CS_MSG = (1 << 4), // =msg
+        CS_CD = (1 << 3), // =cd
+        CS_IO = (1 << 2), // =io
+        CS_SEL = (1 << 1), // =sel
+        CS_DBP = (1 << 0) // =dbp
     }
 }

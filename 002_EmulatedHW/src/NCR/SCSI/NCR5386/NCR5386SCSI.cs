@@ -778,7 +778,7 @@ public class NCR5386SCSI : SCSIDevice
 
         regs.int_reg |= InterruptRegisterFlags.FunctionComplete;
         regs.int_reg |= InterruptRegisterFlags.Selected;
-        var cflags = (SCSIControl.S_SEL | SCSIControl.S_IO);
+        var cflags = (SCSIControl.S_SEL | SCSIControl.S_INP);
         scsi_bus?.ControlWrite(regs.id_register, cflags, cflags);
 
         regs.ChipState = ChipState.Initiator;

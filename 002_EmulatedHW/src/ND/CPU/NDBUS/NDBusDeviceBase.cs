@@ -263,7 +263,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
             return "";
         }
 
-        public bool StreamSeek(byte unit, long file_pos, bool extend_file = false)
+        public virtual bool StreamSeek(byte unit, long file_pos, bool extend_file = false)
         {
             long _diskPos = -1;
             var ioper = GetIODevice(unit);
@@ -311,7 +311,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
         /// Returns -1 both for a missing unit and a failed read, so callers test for -1 before
         /// casting.
         /// </summary>
-        public int StreamReadWord(byte unit)
+        public virtual int StreamReadWord(byte unit)
         {
             var ioper = GetIODevice(unit);
             if (ioper != null)

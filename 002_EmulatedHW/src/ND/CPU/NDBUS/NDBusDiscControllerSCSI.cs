@@ -24,6 +24,8 @@ namespace Emulated.HW.ND.CPU.NDBUS
         private const int DataBufferSize = 1024;
         private NCR5386SCSI ncr5386;
         private SCSIBus scsi_bus;
+        private SCSIHDD hdd1;
+        private long bootPosition;
 
         private Registers regs = new Registers();
         private readonly int BUFFER_MAX = DataBufferSize - 1;
@@ -76,9 +78,8 @@ namespace Emulated.HW.ND.CPU.NDBUS
             // because the chip receives regs.TW1 as a value at construction.
             this.SetSCSIIdNumber(7); // Controller ID
             scsi_bus = new SCSIBus();
-            // The drive is created with the bus and ID 0 and is not kept in a field here, so it
-            // stays reachable only through whatever the bus holds.
-            var hdd1 = new SCSIHDD(scsi_bus, 0);
+            // The drive (ID 0) reads the image attached to unit 0.
+            hdd1 = new SCSIHDD(scsi_bus, 0);
             this.ncr5386 = new NCR5386SCSI(scsi_bus, regs.TW1);
             this.ncr5386.OnInterrupt += this.Ncr5386_OnInterrupt;
             // 0x3F covers offsets 0x00 to 0x3F, which spans the highest register, WTCL at 0x3D.
@@ -361,6 +362,35 @@ namespace Emulated.HW.ND.CPU.NDBUS
                     ncr5386.Write(14, (byte)value);
                     break;
             }
+        }
+
+        public override bool AttachFile(byte unit, string fileName, bool cache = true, bool read_only = true, byte[]? data = null)
+        {
+            bool attached = base.AttachFile(unit, fileName, cache, read_only, data);
+            if (unit == 0)
+                hdd1.Image = GetIODevice(unit);
+            return attached;
+        }
+
+        /// <summary>
+        /// The bootstrap is read through the SCSI target: each word comes from a READ(6) of the
+        /// block that holds it.
+        /// </summary>
+        public override bool StreamSeek(byte unit, long file_pos, bool extend_file = false)
+        {
+            bootPosition = file_pos;
+            return unit == 0 && hdd1.Image != null;
+        }
+
+        public override int StreamReadWord(byte unit)
+        {
+            long block = bootPosition / SCSIHDD.BlockSize;
+            byte[] read6 = { (byte)SCSICommands.SC_READ_6, (byte)((block >> 16) & 0x1F), (byte)(block >> 8), (byte)block, 1, 0 };
+            if (unit != 0 || !hdd1.ExecuteCommand(read6))
+                return -1;
+            int offset = (int)(bootPosition % SCSIHDD.BlockSize);
+            bootPosition += 2;
+            return (hdd1.Data[offset] << 8) | hdd1.Data[offset + 1];
         }
 
         private void ResetSCSIBus()

@@ -100,9 +100,7 @@ namespace Emulated.Machines.ND.ND100
                     case "SMD": NDBus.AddIODevice(new NDBusDiscControllerSMD(ControllerType.ECC_DISC_CONTR, param), deviceType); break;
                     case "HAWK": NDBus.AddIODevice(new NDBusDiscControllerHawk(param), deviceType); break;
                     case "WINCHESTER": NDBus.AddIODevice(new NDBusDiscControllerWinchester(param), deviceType); break;
-#if NDFS_SCSI // waits for the issue "ND file system and SCSI"
                     case "SCSI": NDBus.AddIODevice(new NDBusDiscControllerSCSI(param), deviceType); break;
-#endif
                     case "FLOPPY": NDBus.AddIODevice(new NDBusFloppyPIO(param), deviceType); break;
                     case "FLOPPYDMA": NDBus.AddIODevice(new NDBusFloppyDMA(param), deviceType); break;
                     case "PAPERTAPE": NDBus.AddIODevice(new NDBusPapertapeReader(param), deviceType); break;

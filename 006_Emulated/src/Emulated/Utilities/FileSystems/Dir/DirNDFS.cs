@@ -5,7 +5,6 @@ using Emulated.Utilities.ND.FileSystem.FSElement;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection.Metadata.Ecma335;
 using System.Text;
-using static Emulated.Utilities.ND.FileSystem.FSElement.Enum;
 
 namespace Emulated.Utilities.FileSystems.Dir
 {
@@ -161,7 +160,7 @@ namespace Emulated.Utilities.FileSystems.Dir
         /// </summary>
         public Stream GetSelectedFileBytes()
         {
-            FileInfoBase selected = Files[SelectedItem];
+            FileInfoBase selected = (FileInfoBase)Files[SelectedItem];
 
             if (selected is FileInfoND)
             {
@@ -173,7 +172,7 @@ namespace Emulated.Utilities.FileSystems.Dir
 
         public ObjectEntry GetSelectedFileAsObjectEntry()
         {
-            FileInfoBase selected = Files[SelectedItem];
+            FileInfoBase selected = (FileInfoBase)Files[SelectedItem];
 
             if (selected is FileInfoND)
             {
