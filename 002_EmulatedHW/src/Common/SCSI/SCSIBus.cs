@@ -341,6 +341,8 @@ namespace Emulated.HW.Common.SCSI
                 ackSeen = true;
                 if (!IsInputPhase())
                     TakeByte(scsi_bus.DataRead());
+                else
+                    count++;
                 regs.scsi_ctrl &= ~(int)SCSIControl.S_REQ;
                 scsi_bus.ControlWrite(scsi_refid, 0, SCSIControl.S_REQ);
             }

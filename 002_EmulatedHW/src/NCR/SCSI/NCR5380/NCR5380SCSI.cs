@@ -637,7 +637,7 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
 
             if (scsi_ctrl.HasFlag(SCSIControl.S_RST))
             {
-                Log($"scsi_ctrl_changed 0x{scsi_ctrl:X4} BUS RESET");
+                Log($"scsi_ctrl_changed 0x{(uint)scsi_ctrl:X4} BUS RESET");
             }
             else if (scsi_ctrl.HasFlag(SCSIControl.S_BSY) && !scsi_ctrl.HasFlag(SCSIControl.S_SEL))
             {
@@ -645,11 +645,11 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
                 var phase = nscsi_phase[(uint)phs];
                 var req = scsi_ctrl.HasFlag(SCSIControl.S_REQ) ? "REQ" : " ";
                 var ack = scsi_ctrl.HasFlag(SCSIControl.S_ACK) ? "ACK" : " ";
-                Log($"scsi_ctrl_changed 0x{scsi_ctrl:X4} phase {phase} {req}{ack}");
+                Log($"scsi_ctrl_changed 0x{(uint)scsi_ctrl:X4} phase {phase} {req}{ack}");
             }
             else if (scsi_ctrl.HasFlag(SCSIControl.S_BSY))
             {
-                Log($"scsi_ctrl_changed 0x{scsi_ctrl:X4} arbitration/selection");
+                Log($"scsi_ctrl_changed 0x{(uint)scsi_ctrl:X4} arbitration/selection");
             }
             else
             {
