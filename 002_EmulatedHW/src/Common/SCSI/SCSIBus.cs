@@ -547,12 +547,12 @@ namespace Emulated.HW.Common.SCSI
                         Fail(SCSISenseKeys.SK_ILLEGAL_REQUEST, SCSIAdditionalSenseCodes.SKC_LOGICAL_BLOCK_ADDRESS_OUT_OF_RANGE);
                         break;
                     }
-                    writeAddress = lba * (long)BlockSize;
+                    transferAddress = lba * (long)BlockSize;
                     buffer = new byte[blocks * BlockSize];
                     dataIn = command == SCSICommands.SC_READ_6 || command == SCSICommands.SC_READ_10;
                     if (dataIn)
                     {
-                        Image.Seek(writeAddress);
+                        Image.Seek(transferAddress);
                         for (int i = 0; i < buffer.Length; i++)
                             buffer[i] = (byte)Math.Max(Image.ReadByte(), 0);
                     }
@@ -564,7 +564,7 @@ namespace Emulated.HW.Common.SCSI
             return status == SCSIStatus.SS_GOOD;
         }
 
-        private long writeAddress;
+        private long transferAddress;
 
         /// <summary>
         /// Writes the data a WRITE command took to the image; a write-protected image gives DATA
@@ -572,7 +572,7 @@ namespace Emulated.HW.Common.SCSI
         /// </summary>
         private void WriteBlocks()
         {
-            Image.Seek(writeAddress);
+            Image.Seek(transferAddress);
             foreach (byte b in buffer)
             {
                 if (!Image.WriteByte(b))
