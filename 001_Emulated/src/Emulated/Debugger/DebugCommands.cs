@@ -8,10 +8,8 @@ using Emulated.HW.ND.CPU.ND100;
 using Emulated.Lib;
 using Emulated.Utilities.ND.FileLoader;
 using Emulated.Utilities.ND.FileSystem;
-#if CPM_TIKI // waits for the issue "Z80 with CP/M and the Tiki-100"
 using EmulatedMachines.CPM.GenericZ80;
 using EmulatedMachines.CPM.Tiki100;
-#endif
 using EmulatedMachines.Commodore.C128;
 using EmulatedMachines.Commodore.C64;
 using EmulatedMachines.DragonData.Dragon32;
@@ -1740,15 +1738,11 @@ namespace Emulated.Debugger
         }
         internal void InitializeZ80CPM(string[] cmd)
         {
-#if CPM_TIKI // waits for the issue "Z80 with CP/M and the Tiki-100"
             InitializeMachine(new GenericZ80Machine(currentMachineEnvironment, ""));
-#endif
         }
         internal void InitializeTiki100(string[] cmd)
         {
-#if CPM_TIKI // waits for the issue "Z80 with CP/M and the Tiki-100"
             InitializeMachine(new Tiki100Machine(currentMachineEnvironment, ""));
-#endif
         }
         internal void InitializeZXSpectrum(string[] cmd)
         {
@@ -1758,9 +1752,7 @@ namespace Emulated.Debugger
 
         internal void InitializeZ80_ND3201(string[] cmd)
         {
-#if NDFS_SCSI // waits for the issue "ND file system and SCSI"
             InitializeMachine(new ND3201Machine(currentMachineEnvironment, ""));
-#endif
         }
 
         internal void InitializeGeneric8080(string[] cmd)
@@ -2129,7 +2121,6 @@ namespace Emulated.Debugger
 
             string fname = cmd[1];
 
-#if NDFS_SCSI // waits for the issue "ND file system and SCSI"
             NordFileSystem fs = new NordFileSystem();
             if (cmd.Length > 2)
             {
@@ -2137,7 +2128,10 @@ namespace Emulated.Debugger
                 Stream? fsi = fs.ReadNordFile(fname, dname);
                 dname = dname.Trim();
 
-                string outname = "D:\\E\\" + dname;
+                // Exported files go to the folder E beside the program.
+                string outdir = Path.Combine(AppContext.BaseDirectory, "E");
+                Directory.CreateDirectory(outdir);
+                string outname = Path.Combine(outdir, dname);
                 if (fsi == null)
                 {
                     DebuggerOut($"Unable to export {dname}");
@@ -2177,7 +2171,6 @@ namespace Emulated.Debugger
             }
 
             fs.Dispose();
-#endif
         }
 
         private void bpun2Mem(BPUN bpun)
