@@ -49,6 +49,7 @@ public class TDV2200Machine : MachineBase
         xFactor = 1;
         yFactor = 2;
         // A 3 MHz clock at 60 frames a second.
+        cpu.ClockSpeed = 3000000;
         cycles_pr_frame = 50000;
     }
 
