@@ -81,28 +81,8 @@ namespace RetroCore.Tests
         public void EmuMenuOpensTheC128Window()
         {
             using var rc = new RetroCoreRunner();
-            var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "RetroCore"))
-            {
-                WorkingDirectory = rc.Folder,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            psi.Environment["SDL_VIDEODRIVER"] = "offscreen";
-            psi.Environment["SDL_AUDIODRIVER"] = "dummy";
-            using Process p = Process.Start(psi);
-            var output = new System.Text.StringBuilder();
-            p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            p.BeginOutputReadLine();
-            p.StandardInput.Write("EMU\n2\n");
-            p.StandardInput.Flush();
-
             // While the window's loop runs the machine, the prompt does not come back.
-            Thread.Sleep(5000);
-            bool running = !p.HasExited;
-            p.Kill(true);
-            p.WaitForExit();
-
-            string text = output.ToString();
+            var (text, running) = rc.RunWindow("EMU\n2\n", null, 5000);
             Assert.Contains(" 2  Commodore128", text);
             Assert.True(running);
             Assert.DoesNotContain("#[-]", text.Substring(text.IndexOf("UNKNOWN")));

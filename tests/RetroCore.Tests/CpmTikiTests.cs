@@ -65,36 +65,10 @@ namespace RetroCore.Tests
         [InlineData(RetroMachine.Tiki100, null)]
         public void EmuMenuOpensTheWindow(RetroMachine machine, string sign)
         {
-            var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "RetroCore"))
-            {
-                WorkingDirectory = Path.GetTempPath(),
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            psi.Environment["SDL_VIDEODRIVER"] = "offscreen";
-            psi.Environment["SDL_AUDIODRIVER"] = "dummy";
-            using Process p = Process.Start(psi);
-            var output = new StringBuilder();
-            p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            p.BeginOutputReadLine();
-            p.StandardInput.Write($"EMU\n{(int)machine + 1}\n");
-            p.StandardInput.Flush();
-
+            using var rc = new RetroCoreRunner();
             // The Z80 CP/M machine runs its blank RAM from 0x100 to the exit at 0; the Tiki-100
             // keeps running its blank ROM in the window's loop.
-            var watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < (sign == null ? 4000 : 20000) && !p.HasExited)
-            {
-                lock (output)
-                    if (sign != null && output.ToString().Contains(sign)) break;
-                Thread.Sleep(100);
-            }
-            bool running = !p.HasExited;
-            p.Kill(true);
-            p.WaitForExit();
-
-            string text;
-            lock (output) text = output.ToString();
+            var (text, running) = rc.RunWindow($"EMU\n{(int)machine + 1}\n", sign, sign == null ? 4000 : 20000);
             Assert.Contains($" {(int)machine + 1}  {machine}", text);
             Assert.DoesNotContain("Failed", text);
             Assert.DoesNotContain("not built", text);

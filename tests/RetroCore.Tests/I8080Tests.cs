@@ -44,30 +44,12 @@ namespace RetroCore.Tests
         }
 
         [Fact]
-        public async Task EmuMenuOpensTheGeneric8080Window()
+        public void EmuMenuOpensTheGeneric8080Window()
         {
-            var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "RetroCore"))
-            {
-                WorkingDirectory = Path.GetTempPath(),
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            psi.Environment["SDL_VIDEODRIVER"] = "offscreen";
-            psi.Environment["SDL_AUDIODRIVER"] = "dummy";
-            var output = new StringBuilder();
-            var ran = new TaskCompletionSource();
-            using Process p = Process.Start(psi);
-            p.OutputDataReceived += (s, e) =>
-            {
-                lock (output) output.AppendLine(e.Data);
-                // The blank RAM runs from 0x100 to the exit hook at 0 once the window is up.
-                if (e.Data?.Contains("Stopping after 65280 clock cycles") == true) ran.TrySetResult();
-            };
-            p.BeginOutputReadLine();
-            p.StandardInput.Write("EMU\n8\n");
-            bool opened = await Task.WhenAny(ran.Task, Task.Delay(20000)) == ran.Task;
-            p.Kill(true);
-            lock (output) Assert.True(opened, output.ToString());
+            using var rc = new RetroCoreRunner();
+            // The blank RAM runs from 0x100 to the exit hook at 0 once the window is up.
+            var (text, _) = rc.RunWindow("EMU\n8\n", "Stopping after 65280 clock cycles", 20000);
+            Assert.Contains("Stopping after 65280 clock cycles", text);
         }
 
         /// <summary>

@@ -116,29 +116,8 @@ namespace RetroCore.Tests
         public void EmuMenuOpensTheNd100WindowWaitingInOpcom()
         {
             using var rc = new RetroCoreRunner();
-            var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "RetroCore"))
-            {
-                WorkingDirectory = rc.Folder,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            psi.Environment["SDL_VIDEODRIVER"] = "offscreen";
-            psi.Environment["SDL_AUDIODRIVER"] = "dummy";
-            using Process p = Process.Start(psi);
-            var output = new System.Text.StringBuilder();
-            p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            p.BeginOutputReadLine();
-            p.StandardInput.Write("EMU\n19\n");
-            p.StandardInput.Flush();
-
             // OPCOM's prompt comes through the console terminal once the window's loop runs the machine.
-            var watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < 20000 && !output.ToString().Contains("? ") && !p.HasExited)
-                Thread.Sleep(100);
-            p.Kill(true);
-            p.WaitForExit();
-
-            string text = output.ToString();
+            var (text, _) = rc.RunWindow("EMU\n19\n", "? ", 20000);
             Assert.Contains(" 19  ND100", text);
             Assert.DoesNotContain("Failed", text);
             Assert.Contains("? ", text);

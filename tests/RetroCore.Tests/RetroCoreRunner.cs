@@ -50,6 +50,43 @@ namespace RetroCore.Tests
             return output.Result + error.Result;
         }
 
+        /// <summary>
+        /// Types the lines at the program started on SDL's offscreen window driver, waits until its
+        /// output holds `until` (with null: the whole time) or the program ends, then stops it.
+        /// Returns what it printed and whether it was still running.
+        /// </summary>
+        public (string Output, bool Running) RunWindow(string input, string until, int milliseconds)
+        {
+            var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "RetroCore"))
+            {
+                WorkingDirectory = Folder,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            psi.Environment["SDL_VIDEODRIVER"] = "offscreen";
+            psi.Environment["SDL_AUDIODRIVER"] = "dummy";
+            using Process p = Process.Start(psi);
+            var output = new System.Text.StringBuilder();
+            p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            p.BeginOutputReadLine();
+            p.StandardInput.Write(input);
+            p.StandardInput.Flush();
+
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < milliseconds && !p.HasExited)
+            {
+                lock (output)
+                    if (until != null && output.ToString().Contains(until))
+                        break;
+                Thread.Sleep(100);
+            }
+            bool running = !p.HasExited;
+            p.Kill(true);
+            p.WaitForExit();
+            lock (output)
+                return (output.ToString(), running);
+        }
+
         public void Dispose()
         {
             Directory.Delete(Folder, true);

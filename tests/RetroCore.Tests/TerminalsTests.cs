@@ -88,27 +88,8 @@ namespace RetroCore.Tests
             foreach (string pick in new[] { "9", "10" })
             {
                 using var rc = new RetroCoreRunner();
-                var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "RetroCore"))
-                {
-                    WorkingDirectory = rc.Folder,
-                    RedirectStandardInput = true,
-                    RedirectStandardOutput = true,
-                };
-                psi.Environment["SDL_VIDEODRIVER"] = "offscreen";
-                psi.Environment["SDL_AUDIODRIVER"] = "dummy";
-                using Process p = Process.Start(psi);
-                var output = new StringBuilder();
-                p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-                p.BeginOutputReadLine();
-                p.StandardInput.Write($"EMU\n{pick}\n");
-                p.StandardInput.Flush();
                 // The window's loop keeps running the machine; a failure would end it at once.
-                Thread.Sleep(3000);
-                bool running = !p.HasExited;
-                p.Kill(true);
-                p.WaitForExit();
-                string text;
-                lock (output) text = output.ToString();
+                var (text, running) = rc.RunWindow($"EMU\n{pick}\n", null, 3000);
                 Assert.Contains(pick == "9" ? " 9  VT100" : " 10  TDV2200", text);
                 Assert.True(running, text);
                 Assert.DoesNotContain("Failed", text);
