@@ -32,6 +32,20 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void BdosTailCallThatReturnsToZeroEndsTheProgram()
+        {
+            using var rc = new RetroCoreRunner();
+            // MVI C,9; LXI D,0116; CALL 5; LXI H,0; PUSH H; MVI C,9; LXI D,0116; JMP 5; "HI$" at 0116
+            byte[] tail = [0x0E, 0x09, 0x11, 0x16, 0x01, 0xCD, 0x05, 0x00, 0x21, 0x00, 0x00, 0xE5, 0x0E, 0x09,
+                0x11, 0x16, 0x01, 0xC3, 0x05, 0x00, 0x00, 0x00, .. Encoding.ASCII.GetBytes("HI$")];
+            rc.WriteFile("tail.bin", tail);
+            string output = rc.Run("8080\nLOAD tail.bin 100\nRun 100\nRegs\nQ\n");
+
+            Assert.Contains("] HIHIStopping after", output);
+            Assert.Contains("PC    [0x00000000]", output);
+        }
+
+        [Fact]
         public void Machine8085RunsSimAndRim()
         {
             using var rc = new RetroCoreRunner();

@@ -135,20 +135,20 @@ namespace Emulated.HW.Intel.CPU.i8080
                 MemoryHookInfo runMemHook = RunMemoryHook();
                 switch (runMemHook)
                 {
-                    // A hook can replace the routine at PC by performing a RET, so the fetch below
-                    // starts from the popped return address.
+                    // A hook can replace the routine at PC by performing a RET. Nothing is fetched
+                    // on this tick, so the next one first runs the hook at the popped address.
                     case MemoryHookInfo.ReturnWithRTS:
                         Logger.Log("Executing Memoryhook RET", Logger.LogLevel.Trace);
                         instructions.RET();
-                        break;
+                        return;
                     case MemoryHookInfo.ReturnWithRTSEnableDebuglog:
                         Logger.Log("Executing Memoryhook RET", Logger.LogLevel.Trace);
                         instructions.RET();
-                        break;
+                        return;
 
                     case MemoryHookInfo.StopExecuting:
                         regs.Crashed = true;
-                        break;
+                        return;
 
                     case MemoryHookInfo.EverythingOK:
                         break;
