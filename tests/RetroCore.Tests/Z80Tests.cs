@@ -67,6 +67,19 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void SpectrumStaysHaltedWhenInterruptsAreOff()
+        {
+            using var rc = new RetroCoreRunner();
+            // DI; LD A,2; OUT (FE),A; HALT; LD A,4; OUT (FE),A; JR $: the border stays red.
+            rc.WriteFile("halt.bin", Convert.FromHexString("F33E02D3FE763E04D3FE18FE"));
+            // Step 8000 (hex) runs more halted steps than one frame has T-states for.
+            string output = rc.Run("ZX\nLOAD halt.bin 5B00\nRun 5B00\nStep 8000\nRegs\nQ\n");
+
+            Assert.Contains("PC    [0x00005B05]", output);
+            Assert.Contains("A     [0x02]", output);
+        }
+
+        [Fact]
         public void SpectrumStartsOnItsBlankPlaceholdersAndShowsScreenKeysAndSound()
         {
             var zx = new SpeccyMachine(MachineEnvironment.GRAPHICS);

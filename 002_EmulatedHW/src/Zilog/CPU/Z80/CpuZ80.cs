@@ -426,10 +426,10 @@ namespace Emulated.HW.Zilog.CPU.Z80
         /// </summary>
         public void Interrupt()
         {
-            // HALT is released even when IFF1 masks the interrupt.
-            UnhaltIfHalted();
+            // Only an accepted interrupt releases HALT; with IFF1 clear the CPU stays halted.
             if (regs.IFF1)
             {
+                UnhaltIfHalted();
                 // Both flip-flops are cleared on acceptance, so the handler starts with maskable
                 // interrupts off.
                 regs.IFF1 = regs.IFF2 = false;
