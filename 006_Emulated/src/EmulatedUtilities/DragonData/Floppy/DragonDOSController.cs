@@ -74,8 +74,7 @@ public class DragonDOSController : IOMemoryBase
         }
         // Removing first lets a new image replace one already in the drive.
         this.drives[deviceID].RemoveFloppy();
-        this.drives[deviceID].InsertFloppyFile(fname, copyToMemory, writeProtect, data);
-        return true;
+        return this.drives[deviceID].InsertFloppyFile(fname, copyToMemory, writeProtect, data);
 
     }
     public override void DeattachDeviceFile(int deviceID)
