@@ -71,6 +71,21 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void Machine6809DaaNegPcRelativeAndCwai()
+        {
+            using var rc = new RetroCoreRunner();
+            // DAA after 55+55 and 99+99, NEGA of 80 after CLRB, each stored with TFR CC,B; STD;
+            // BRA over 42; LDA -4,PCR; LDB -8,PCR (16 bit); STD $1106; LDS #$2000; CWAI #$FF
+            rc.WriteFile("prog.bin", Hex("86558B55191FA9FD1100 86998B99191FA9FD1102 86805F401FA9FD1104" +
+                "200142A68CFCE68DFFF8FD1106 10CE20003CFF"));
+            string output = rc.Run("6809\nLOAD prog.bin 1000\nPC 1000\nStep 20\nRegs\nM 1100 8\nM 1FF4 C\nQ\n");
+
+            Assert.Contains("[1100] 10 53 98 7B 80 7B 42 42 ", output);
+            Assert.Contains("S     [0x1FF4]", output);
+            Assert.Contains("[1FF4] F1 42 42 00 00 00 00 00 00 00 10 30 ", output);
+        }
+
+        [Fact]
         public void Dragon64ReadsADragonDosSectorThroughTheWD2797()
         {
             using var rc = new RetroCoreRunner();

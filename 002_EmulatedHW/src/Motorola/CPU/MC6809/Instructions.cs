@@ -299,7 +299,7 @@ namespace Emulated.HW.Motorola.CPU.MC6809
 
         /// <summary>
         /// Decimal adjust after an addition that used H and C. A correction of 6 or 0x60 is added
-        /// to each digit, and C is taken from bit 8 of the adjusted sum.
+        /// to each digit, and C is set by bit 8 of the adjusted sum and stays set once set.
         /// </summary>
         public byte DAA()
         {
@@ -311,15 +311,11 @@ namespace Emulated.HW.Motorola.CPU.MC6809
             {
                 Acc += 6;
             }
-            if ((highorder > 0x80) && (loworder > 9))
+            if ((highorder > 0x90) || regs.CC_C || ((highorder > 0x80) && (loworder > 9)))
             {
                 Acc += 0x60;
             }
-            if ((highorder > 0x90) || regs.CC_C)
-            {
-                Acc += 0x60;
-            }
-            regs.CC_C = (Acc & 0x100) != 0;
+            regs.CC_C |= (Acc & 0x100) != 0;
             regs.A = (byte)Acc;
             SetNZ(regs.A);
             return 0;
@@ -503,14 +499,9 @@ namespace Emulated.HW.Motorola.CPU.MC6809
         /// </summary>
         private void DoNEG(ref byte inout)
         {
-            if (inout == 0x80)
-            {
-                regs.CC_V = true;
-                return;
-            }
             int a = 0;
             a = a - inout;
-            regs.CC_V = false;
+            regs.CC_V = (inout == 0x80);
             regs.CC_C = (inout != 0);
             inout = (byte)(a);
             SetNZ(inout);
@@ -1545,7 +1536,7 @@ namespace Emulated.HW.Motorola.CPU.MC6809
                 case 0x1C:
                     regs.cycles++;
                     regs.AddressAbsolute = (ushort)Extend8(Memory.ReadMemory(regs.PC++));
-                    regs.AddressAbsolute += regs.PC;
+                    regs.AddressAbsolute = (ushort)(regs.AddressAbsolute + regs.PC);
                     break;
                 // PC-relative with a 16-bit offset. PC is advanced past both offset bytes before
                 // it is added.
@@ -1554,7 +1545,7 @@ namespace Emulated.HW.Motorola.CPU.MC6809
                     regs.cycles += 3;
                     regs.AddressAbsolute = Memory.ReadMemoryW(regs.PC);
                     regs.PC += 2;
-                    regs.AddressAbsolute += regs.PC;
+                    regs.AddressAbsolute = (ushort)(regs.AddressAbsolute + regs.PC);
                     break;
                 // Extended indirect. The word after the postbyte is an address, and because bit 4
                 // is set the indirection step below then reads the effective address from it.
@@ -2376,13 +2367,15 @@ namespace Emulated.HW.Motorola.CPU.MC6809
         }
 
         /// <summary>
-        /// The immediate byte is ANDed into CC, as in ANDCC, and the CPU is marked as waiting. The
-        /// interrupt entry points check that mark before pushing.
+        /// The immediate byte is ANDed into CC, as in ANDCC, the entire state is pushed with E set
+        /// and the CPU is marked as waiting. The interrupt entry points check that mark and push
+        /// nothing more.
         /// </summary>
         public byte CWAI()
         {
             byte val = Fetch();
             regs.SetFlagsFromByte((byte)(val & regs.CalculateFlagsToByte()));
+            PushRegistersIRQ(true);
             regs.WaitingForCWAI = true;
             return 0;
         }
