@@ -61,6 +61,26 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void SingleStepTrapsAfterEachInstructionAndModRMAddressesWrapAt1MB()
+        {
+            // mov sp,1000; mov di,400; mov word [4],130; mov byte [10],5A; pushf; pop ax; or ah,1;
+            // push ax; popf; mov dx,FFFF; mov ds,dx; mov bl,[0020]; hlt
+            // 0130 (INT 1): mov bp,sp; mov ax,[bp]; stosw; iret (logs the return IP at 0400)
+            var prog = new byte[0x37];
+            new byte[] { 0xBC, 0x00, 0x10, 0xBF, 0x00, 0x04, 0xC7, 0x06, 0x04, 0x00, 0x30, 0x01, 0xC6, 0x06, 0x10, 0x00, 0x5A,
+                0x9C, 0x58, 0x80, 0xCC, 0x01, 0x50, 0x9D, 0xBA, 0xFF, 0xFF, 0x8E, 0xDA, 0x8A, 0x1E, 0x20, 0x00, 0xF4 }.CopyTo(prog, 0);
+            new byte[] { 0x89, 0xE5, 0x8B, 0x46, 0x00, 0xAB, 0xCF }.CopyTo(prog, 0x30);
+
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("trap.bin", prog);
+            // Step 18 (hex): nine instructions, then three traced ones with four handler steps each.
+            string output = rc.Run("8086\nLOAD trap.bin 100\nPC 100\nStep 18\nRegs\nM 400 8\nQ\n");
+
+            Assert.Contains("[0400] 1B 01 1D 01 21 01 00 00 ", output);
+            Assert.Contains("BX    [0x005A]", output);
+        }
+
+        [Fact]
         public void EmuMenuMachineStartsFromTheResetVectorOnABlankBios()
         {
             MachineBase m = MachineFactory.CreateMachine(RetroMachine.Generic8086, MachineEnvironment.GRAPHICS, "");

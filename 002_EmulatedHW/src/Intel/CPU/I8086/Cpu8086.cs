@@ -82,16 +82,12 @@ namespace Emulated.HW.Intel.CPU.I8086
                 // Per-instruction scratch values are reset first, so the trace and the store step
                 // do not see data left from the previous instruction.
                 regs.ClearExecutingTempRegs();
-                if (regs.TF)
-                {
-                    // A set trap flag requests vector 1 before the next fetch. Execution then goes
-                    // on here instead of stopping.
-                    ExecuteIRQ(0x01);
-                    // .. continue on execution
-                }
 
                 // Check for any delayed interrupts/traps
                 CheckDelayedInterrupts();
+                // A trap flag set when the instruction starts requests vector 1 after it, so one
+                // instruction runs per trap.
+                bool trap = regs.TF;
 
                 // fetch instruction from memory
                 uint originalPC = regs.PC;
@@ -136,6 +132,10 @@ namespace Emulated.HW.Intel.CPU.I8086
 
                 // Dump trace after executing it
                 DumpTrace(regs.CurrentInstruction, originalPC, true);
+                if (trap)
+                {
+                    ExecuteIRQ(0x01);
+                }
             }
             else
             {
@@ -685,9 +685,9 @@ namespace Emulated.HW.Intel.CPU.I8086
             }
 
 
-            // The physical address is segment*16 + offset. For example, 0x1234:0x0010 gives
-            // 0x12350.
-            return (uint)((segment << 4) + (offset & 0xFFFF));
+            // The physical address is segment*16 + offset, cut to 20 bits. For example,
+            // 0x1234:0x0010 gives 0x12350.
+            return (uint)(((segment << 4) + (offset & 0xFFFF)) & 0xFFFFF);
         }
 
         #endregion
