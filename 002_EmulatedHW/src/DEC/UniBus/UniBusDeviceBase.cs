@@ -290,6 +290,43 @@ public abstract class UniBusDeviceBase : MemoryBase32
 
                     break;
 
+                case DiskIOFunc.WriteCheck: //compare disk words with memory
+                    dataWord = StreamReadWord(unit);
+
+                    if (dataWord == -1)
+                    {
+                        DiskIOEnd(IoErr.ReadWriteError, unit, position, address, count);
+
+                        return;
+                    }
+
+                    var memoryWord = -1;
+
+                    if (OnReadWordByVirtualAddress != null)
+                    {
+                        OnReadWordByVirtualAddress(RemapUniBusAddress(address, false), out memoryWord);
+                    }
+
+                    if (memoryWord < 0)
+                    {
+                        DiskIOEnd(IoErr.NoneExistentMemory, unit, position, address, count);
+
+                        return;
+                    }
+
+                    if (memoryWord != dataWord)
+                    {
+                        DiskIOEnd(IoErr.CompareError, unit, position, address, count);
+
+                        return;
+                    }
+
+                    address += 2;
+                    count--;
+                    position += 2; //move to next word
+
+                    break;
+
                 case DiskIOFunc.AccumulateRecordCount: //accumulate record count to upper 16 bits of address
                     dataWord = StreamReadWord(unit);
 

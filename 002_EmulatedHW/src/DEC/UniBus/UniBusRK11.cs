@@ -248,6 +248,9 @@ namespace Emulated.HW.DEC.UniBus
 		{
 			rkdsSetDriveID((byte)drive);
 			SetBit((uint)Register.RKCS, RKCS_RDY);
+			// ERR sums up every RKER bit, HE the hard errors in bits 5 to 15.
+			SetBitBoolean((uint)Register.RKCS, RKCS_ERR, ReadRegisterW((uint)Register.RKER) != 0);
+			SetBitBoolean((uint)Register.RKCS, RKCS_HE, (ReadRegisterW((uint)Register.RKER) & 0xFFE0) != 0);
 			return IsBitSet((uint)Register.RKCS, RKCS_IE);
 		}
 
@@ -261,9 +264,9 @@ namespace Emulated.HW.DEC.UniBus
 			SetBitBoolean((uint)Register.RKCS, RKCS_MEX1, (address >> 17 & 1) != 0);
 			SetBit(2, 13);  // Set search complete
 
-			// Word count is stored as a two's complement negative; 256 bytes left gives 0x10000 -
+			// Word count is stored as a two's complement negative; 128 words left gives 0x10000 -
 			// 128 = 0xFF80.
-			ushort word_count = (ushort)((0x10000 - (count >> 1)) & 0xFFFF);// in words
+			ushort word_count = (ushort)((0x10000 - count) & 0xFFFF);// in words
 			WriteRegisterW(3, word_count);// word count register
 			ushort cda = (ushort)(position / 512);  // current disk addr
 
