@@ -175,11 +175,9 @@ namespace Emulated.HW.DEC.UniBus
 		{
 			if (Logger.IsLogEnabled(Logger.LogLevel.Debug))
 				Logger.Log($"{MemoryName}: FinishFunction, drive={drive}", Logger.LogLevel.Debug);
-			// CPU expects RDY=1 on return.
-			if (IsBitSet(0, 6))
+			// CPU expects RDY=1 on return, and the interrupt when IE is set.
+			if (CommandEnd(drive))
 				GenerateInterrupt();
-			else
-				CommandEnd(drive);
 		}
 
 		internal override void DiskIOEnd(UniBusDeviceBase.IoErr err, byte drive, uint position, uint address, uint count)
@@ -202,9 +200,9 @@ namespace Emulated.HW.DEC.UniBus
 
 			dar_internal = (ushort)temp;
 
-			// Words left are stored negated, like the guest wrote them; 512 bytes left gives
+			// Words left are stored negated, like the guest wrote them; 256 words left gives
 			// 0xFF00.
-			ushort word_count = (ushort)((0x10000 - (count >> 1)) & 0xFFFF);// in words
+			ushort word_count = (ushort)((0x10000 - count) & 0xFFFF);// in words
 			WriteRegisterW((uint)Register.mpr, word_count);  // word count
 
 			if (debug)
@@ -243,13 +241,8 @@ namespace Emulated.HW.DEC.UniBus
 			switch (function)
 			{
 				case DriveFunction.GetStatus:
-					// Bit 3 of MPR asks for an error reset along with status, which clears CSR
-					// bits 6 and 7 here.
-					if (IsBitSet((uint)Register.mpr, 3))
-					{
-						ClearBit((uint)Register.csr, 6);
-						ClearBit((uint)Register.csr, 7);
-					}
+					// Bit 3 of DAR asks for a reset of the drive's errors; the status words hold
+					// none, so it changes nothing here.
 					// Bit 6 of the current position marks the head selected, merged into the fixed
 					// status word for the drive.
 					mpr = (ushort)(STATUS[drive] | (dar_internal & 64));
