@@ -265,8 +265,8 @@ namespace Emulated.HW.DEC.UniBus {
             // processing etc. Need return an error to files on read past EOF. If 
             // this completed without an error. We need to search for an EOF.
             if(address==0 || address>0x80000000) { 
-               // At the EOF Mark.
-               tm11_position[drive]=(uint)((position+1) & 0xfffffffffffffffe);
+               // At the EOF Mark; space reverse ends before the mark, the others after it.
+               tm11_position[drive]=(uint)((position+1) & 0xfffffffffffffffe)-(tm11_command[drive]==DriveFunction.SpaceReverse ? 4u : 0);
                SetBit((uint)Register.MTS,MTS_EOF);
             } else {
                // Still have more data to read past the 4 byte block header.
@@ -294,7 +294,7 @@ namespace Emulated.HW.DEC.UniBus {
                      uint mtcma=ReadRegisterW((uint)Register.MTCMA);
                      // MTC bits 4-5 supply bus address bits 16-17 above the 16-bit MTCMA value.
                      address=((tm11_mtc & 0x30) << 12)|mtcma;
-                     ExecuteDiskIO(DiskIOFunc.Read,drive,position,address,count>>1);
+                     ExecuteDiskIO(DiskIOFunc.Read,drive,position,address,(count+1)>>1);
                      return;
                   case DriveFunction.SpaceForward:
                      position=(uint)((position+4+address+1) & 0xfffffffffffffffe);
@@ -310,9 +310,9 @@ namespace Emulated.HW.DEC.UniBus {
                      }
                      break;
                   case DriveFunction.SpaceReverse:
-                     // Steps back over the trailing length, data and leading length: record length
-                     // 10 at position 22 gives (22-8-10+1)&~1 = 4.
-                     position=(uint)((position-8-address+1) & 0xfffffffffffffffe);
+                     // Steps back over the trailing length, data with its pad byte and leading
+                     // length: record length 11 at position 24 gives 24-8-((11+1)&~1) = 4.
+                     position=(uint)(position-8-((address+1) & 0xfffffffffffffffe));
                      tm11_position[drive]=position;
                      mtbrc=ReadRegisterW((uint)Register.MTBRC);
                      mtbrc=(mtbrc+1) & 0xffff;
