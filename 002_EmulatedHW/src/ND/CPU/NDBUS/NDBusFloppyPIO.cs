@@ -440,10 +440,9 @@ namespace Emulated.HW.ND.CPU.NDBUS {
                             return;
                         }
 
-                        // Formatting starts one sector length into the track, not at the track
-                        // start, and then fills every sector of the track with the 0xDEAD fill
-                        // word.
-                        wpos = bytes_pr_sector + (track * (bytes_pr_sector * sectors_pr_track));
+                        // Formatting starts at the track start and fills every sector of the
+                        // track with the 0xDEAD fill word.
+                        wpos = track * (bytes_pr_sector * sectors_pr_track);
                         if (!StreamSeek(drive, wpos, false)) {
                             Logger.Log("Unable to seek floppy", Logger.LogLevel.ERROR);
                             rsr2sectorMissing = true;
