@@ -52,11 +52,10 @@ namespace Emulated.HW.ND.CPU.NDBUS
         bool hardwareError;
 
         /// <summary>
-        /// Geometry used for the block number: 30 sectors per track and one head counted per
-        /// cylinder.
+        /// Geometry used for the block number: 30 sectors per track and two heads per cylinder.
         /// </summary>
         int sectorsPrTrack = 30;
-        int headsPrCylinder = 1;
+        int headsPrCylinder = 2;
         uint coreAddress;
         ushort wordCounter;
         long sectorCounter;
@@ -267,7 +266,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
             // The all-zero case gives 0 under the formula too, so this return changes nothing.
             if ( cylinder ==0 && head ==0 && sector==0)
                 return 0;
-            // Example: cylinder 2, head 1, sector 5 gives (2*1+1)*30+5 = 95.
+            // Example: cylinder 2, head 1, sector 5 gives (2*2+1)*30+5 = 155.
             return ((cylinder * headsPrCylinder + head) * sectorsPrTrack) + sector;
         }
         /// <summary>
