@@ -212,5 +212,43 @@ namespace RetroCore.Tests
             Assert.Contains("DEPOSIT 002003 042104", output);
             Assert.Contains("DEPOSIT 002004 000000", output);
         }
+
+        [Fact]
+        public void HawkBlockAddressHeadBitSelectsTheSecondHead()
+        {
+            using var rc = new RetroCoreRunner();
+            byte[] image = new byte[16384];
+            Words(new[] { 0x1111 }).CopyTo(image, 30 * 256);
+            Words(new[] { 0x2222 }).CopyTo(image, 60 * 256);
+            rc.WriteFile("hawk0.img", image);
+            // Core address 02000, 1 word; block 040 (head 1), activate read; block 0400 (cylinder 1),
+            // activate read; WAIT.
+            string deposits = string.Join("", new[] { "044015", "0164501", "0170401", "0164507", "0170440", "0164503", "0170404", "0164505",
+                "044006", "0164503", "0170404", "0164505", "0151000", "02000", "0400" }
+                .Select((w, i) => i == 0 ? $"Deposit 0400 {w}\n" : $"Deposit {w}\n"));
+
+            string output = rc.Run("ND100 ND100-HAWK\n" + deposits + "Run 0400\n!Deposit 02000 02001\nQ\n");
+
+            Assert.Contains("DEPOSIT 002000 010421", output);
+            Assert.Contains("DEPOSIT 002001 021042", output);
+        }
+
+        [Fact]
+        public void FloppyFormatTrackFillsTheTrackFromItsFirstSector()
+        {
+            using var rc = new RetroCoreRunner();
+            byte[] image = new byte[8192];
+            Words(new[] { 0x1234 }).CopyTo(image, 0);
+            rc.WriteFile("floppy.img", image);
+            // Drive 0, 128 x 26; format track 0; read sector 1 of track 0 from buffer address 0;
+            // clear the buffer address; its first word to 0415; WAIT.
+            string deposits = string.Join("", new[] { "0170401", "0165565", "044011", "0165563", "044010", "0165563", "0170440", "0165563",
+                "0165560", "004004", "0151000", "0400", "010040" }
+                .Select((w, i) => i == 0 ? $"Deposit 0400 {w}\n" : $"Deposit {w}\n"));
+
+            string output = rc.Run("ND100 ND100-FLOPPY\nAttach FLOPPY floppy.img\n" + deposits + "Run 0400\n!Deposit 0415 0415\nQ\n");
+
+            Assert.Contains("DEPOSIT 000415 157255", output);  // the 0xDEAD fill word
+        }
     }
 }

@@ -13,6 +13,8 @@ namespace RetroCore.Tests
     {
         static byte[] Words(params int[] words) => words.SelectMany(w => new[] { (byte)w, (byte)(w >> 8) }).ToArray();
 
+        static byte[] Octal(string words) => Words(words.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => Convert.ToInt32(w, 8)).ToArray());
+
         // At origin: MOV #msg,R0; loop: MOVB (R0)+,R1; BEQ done; TSTB @#177564; BPL .-4;
         // MOVB R1,@#177566; BR loop; done: HALT; msg at origin+030
         static byte[] PrintProgram(int origin, string text) => Words(
@@ -167,6 +169,69 @@ namespace RetroCore.Tests
             {
                 File.Delete(image);
             }
+        }
+
+        [Fact]
+        public void Rk11ErrorsReachRkcsWriteCheckComparesAndShortReadLeavesItsWords()
+        {
+            using var rc = new RetroCoreRunner();
+            byte[] disk = new byte[512 * 3];
+            for (int i = 1024; i < 1536; i++)
+                disk[i] = (byte)(i * 7);
+            rc.WriteFile("disk.rk05", disk);
+            // RKDA, RKBA = 010000, RKWC, RKCS = function + GO; TSTB RKCS; BPL .-4
+            string Go(string da, string wc, string f) => $"12737 {da} 177412 12737 10000 177410 12737 {wc} 177406 12737 {f} 177404 105737 177404 100375 ";
+            // Read sector 14 (none); RESET; read 512 words from block 2 of 3; RESET; write check
+            // block 2 (as read), then block 0 (differs); RKCS, RKER and RKWC go to 002000 up.
+            rc.WriteFile("prog.bin", Octal(Go("16", "177400", "5") + "13737 177404 2000 13737 177402 2002 5 " + Go("2", "177000", "5") +
+                "13737 177406 2004 5 " + Go("2", "177400", "7") + "13737 177404 2006 " + Go("0", "177400", "7") + "13737 177404 2010 13737 177402 2012 0"));
+
+            string output = rc.Run("PDP RK05\nAttach RK0 disk.rk05\nLOAD prog.bin 1000\nRun 1000\n!Deposit 2000 2012\nQ\n");
+
+            Assert.Contains("DEPOSIT 002000 140204", output);  // RKCS: ERR, HE, RDY, read
+            Assert.Contains("DEPOSIT 002002 100040", output);  // RKER: DRE, NXS
+            Assert.Contains("DEPOSIT 002004 177400", output);  // 256 words not moved
+            Assert.Contains("DEPOSIT 002006 020206", output);  // write check matches
+            Assert.Contains("DEPOSIT 002010 160206", output);  // mismatch: ERR, HE
+            Assert.Contains("DEPOSIT 002012 100001", output);  // RKER: DRE, WCE
+        }
+
+        [Fact]
+        public void Rl11WithInterruptsOnComesBackReadyAndShortReadLeavesItsWords()
+        {
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("disk.rl01", new byte[512]);
+            // Priority 7; DAR = 3, CSR = IE + Get Status twice, CSR to 002000 and 002002; then read
+            // 256 words from sector 1 of 2 with IE to 010000, wait for CRDY, MPR to 002004.
+            rc.WriteFile("prog.bin", Octal("12737 340 177776 12737 3 174404 12737 104 174400 13737 174400 2000 12737 104 174400 13737 174400 2002 " +
+                "12737 1 174404 12737 10000 174402 12737 177400 174406 12737 114 174400 105737 174400 100375 13737 174406 2004 0"));
+
+            string output = rc.Run("PDP RL01\nAttach RL0 disk.rl01\nLOAD prog.bin 1000\nRun 1000\n!Deposit 2000 2004\nQ\n");
+
+            Assert.Contains("DEPOSIT 002000 000305", output);
+            Assert.Contains("DEPOSIT 002002 000305", output);
+            Assert.Contains("DEPOSIT 002004 177600", output);  // 128 words not moved
+        }
+
+        [Fact]
+        public void Tm11SpacesBackOverAnOddRecordAndATapeMarkAndReadsTheOddByte()
+        {
+            using var rc = new RetroCoreRunner();
+            byte[] Record(string text) => BitConverter.GetBytes(text.Length).Concat(System.Text.Encoding.ASCII.GetBytes(text))
+                .Concat(new byte[text.Length % 2]).Concat(BitConverter.GetBytes(text.Length)).ToArray();
+            rc.WriteFile("tape.tap", Record("HELLO WORLD").Concat(new byte[4]).Concat(Record("NEXT")).Concat(new byte[4]).ToArray());
+            // MTBRC, MTC = function + GO; TSTB MTC; BPL .-4
+            string Go(string count, string f) => $"12737 {count} 172524 12737 {f} 172522 105737 172522 100375 ";
+            // RESET; space forward 1, space reverse 1, MTS to 002000; read to 010000; read (tape
+            // mark); space reverse 1; read to 020000, MTS to 002002.
+            rc.WriteFile("prog.bin", Octal("5 " + Go("177777", "11") + Go("177777", "13") + "13737 172520 2000 12737 10000 172526 " +
+                Go("177764", "3") + Go("177764", "3") + Go("177777", "13") + "12737 20000 172526 " + Go("177764", "3") + "13737 172520 2002 0"));
+
+            string output = rc.Run("PDP TM11\nAttach TM0 tape.tap\nLOAD prog.bin 1000\nRun 1000\n!Deposit 2000 2002\n!Deposit 10012 10012\nQ\n");
+
+            Assert.Contains("DEPOSIT 002000 000145", output);  // at BOT
+            Assert.Contains("DEPOSIT 010012 000104", output);  // 'D', the eleventh byte
+            Assert.Contains("DEPOSIT 002002 040105", output);  // the tape mark again: EOF
         }
     }
 }
