@@ -91,7 +91,7 @@ namespace Emulated.HW.ND.CPU.ND100
     public SintranLayer sintran;
     public CpuType cpuType = CpuType.ND100;
 
-    NDBusMaster NDBus;
+    internal NDBusMaster NDBus;
 
     private readonly int MAX_MEMORY = 0x0FFFFFF;  // Maks 16M memory in one box.
 
@@ -237,7 +237,7 @@ namespace Emulated.HW.ND.CPU.ND100
       regs.runState = Registers.STATE.HALT;
     }
 
-    private void TickCpu() // One clock cycle 
+    internal void TickCpu() // One clock cycle 
     {
       try
       {
@@ -278,6 +278,9 @@ namespace Emulated.HW.ND.CPU.ND100
 
         regs.fetchedInstructionRef = FetchInstruction(regs.PC);
         ExecuteDecodedInstruction(regs.fetched);
+        // A running program that reaches an execution breakpoint stops there in OPCOM.
+        if (regs.runState == Registers.STATE.RUN && IsBreakpoint(regs.PC, Common.CPU.BreakpointType.Execution))
+          opcom.StopAtBreakpoint();
       }
 
       if (regs.Cycles > 0)

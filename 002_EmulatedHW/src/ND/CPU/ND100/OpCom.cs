@@ -1,4 +1,5 @@
 using Emulated.Lib;
+using Emulated.Utilities.ND.FileLoader;
 using System;
 using System.Linq;
 
@@ -28,7 +29,8 @@ namespace Emulated.HW.ND.CPU.ND100
             WaitingForMemoryDeposit = 2,
             WaitingForRegisterDeposit = 3,
             WaitingForInternalRegisterDeposit = 4,
-            ExecutingUntilKeyPress = 5
+            ExecutingUntilKeyPress = 5,
+            WaitingForIODeposit = 6
         }
         OpComMode ocMode = OpComMode.Init;
 
@@ -38,6 +40,7 @@ namespace Emulated.HW.ND.CPU.ND100
 
         Int32 registerID = -1;
         Int32 registerLevel = -1;
+        UInt16 ioAddress = 0;
 
         public OpCom(CpuND100 cpu)
         {
@@ -77,6 +80,7 @@ namespace Emulated.HW.ND.CPU.ND100
                 case OpComMode.WaitingForMemoryDeposit:
                 case OpComMode.WaitingForRegisterDeposit:
                 case OpComMode.WaitingForInternalRegisterDeposit:
+                case OpComMode.WaitingForIODeposit:
                     {
                         int inp = GetByteFromConsole();
                         if (inp > 0)
@@ -333,8 +337,8 @@ namespace Emulated.HW.ND.CPU.ND100
         }
 
         /// <summary>
-        /// Handles deposits for both general and internal registers, using ocMode to choose the
-        /// target. Unlike memory deposit, any completed line returns to command mode.
+        /// Handles deposits for general and internal registers and for an IOX address, using ocMode
+        /// to choose the target. Unlike memory deposit, any completed line returns to command mode.
         /// </summary>
         private void ProcessDepositRegistryKey(char c)
         {
@@ -357,6 +361,10 @@ namespace Emulated.HW.ND.CPU.ND100
                         else if (ocMode == OpComMode.WaitingForInternalRegisterDeposit)
                         {
                             WriteInternalRegisterValue((UInt16)depVal);
+                        }
+                        else if (ocMode == OpComMode.WaitingForIODeposit)
+                        {
+                            _cpu.IOPort.WriteIOPort(ioAddress, (UInt16)depVal);
                         }
                         SendStringToConsole("", true);
                         ocMode = OpComMode.WaitingForInput;
@@ -531,8 +539,8 @@ namespace Emulated.HW.ND.CPU.ND100
         private void StartProgram(string input)
         {
             var pc_s = Numeric.ParseIntValue(input);
-            // Zero or an unparsable address keeps the current PC and just sets the CPU running.
-            if (pc_s > 0) _cpu.regs.PC = (UInt16) pc_s;
+            // An empty or unparsable address keeps the current PC and just sets the CPU running.
+            if (pc_s >= 0) _cpu.regs.PC = (UInt16) pc_s;
             _cpu.regs.runState = Registers.STATE.RUN;
         }
 
@@ -541,16 +549,28 @@ namespace Emulated.HW.ND.CPU.ND100
             SendStringToConsole(Numeric.Num2Str(currentLocationCounter,4, false) ?? "", true);
         }
 
+        /// <summary>
+        /// "nIO": IOX n reads the device register and shows it; a value typed after it is written
+        /// with IOX to the same address.
+        /// </summary>
         private void SingleIO(string input)
         {
+            int addr = Numeric.ParseIntValue(input.Substring(0, input.Length - 2));
+            if (addr < 0)
+            {
+                SendStringToConsole("INVALID", true);
+                return;
+            }
+            ioAddress = (UInt16)addr;
+            SendStringToConsole(Numeric.Num2Str(_cpu.IOPort.ReadIOPort(ioAddress), 4, false).Trim() + " ", false);
+            ocMode = OpComMode.WaitingForIODeposit;
         }
 
         private bool InspectMemory(string input)
         {
             int addr = Numeric.ParseIntValue(input);
-            // Address 0 is rejected along with parse failures, because only a positive result is
-            // accepted.
-            if(addr > 0)
+            // Only an empty or unparsable address is rejected; 0 is an address.
+            if(addr >= 0)
             {
                 currentLocationCounter = (UInt32) addr;
 
@@ -567,21 +587,42 @@ namespace Emulated.HW.ND.CPU.ND100
             int bootAddr = Numeric.ParseIntValue(input);
             if (bootAddr <= 0) bootAddr = _cpu.regs.ALD;
 
-            // Bit 0x2000 of the address, for example 0x2000 | 0x0500, picks the binary-load
-            // message over bootstrap. An empty or unparsable address falls back to the ALD
+            // Bit 0x2000 of the address, for example 0x2000 | 0x0500, picks a binary load (a BPUN
+            // program, as the BPUN command loads it, started at its start address) over a bootstrap
+            // (the first block to 0, as Boot reads it, started at 0) from unit 0 of the device at
+            // the rest of the address. An empty or unparsable address falls back to the ALD
             // register.
             bool isBinary = (bootAddr & 0x2000) != 0;
-            string loadType = "Bootstrap";
-            if(isBinary) loadType = "Binary load";
-
-            SendStringToConsole(loadType + " from " + Numeric.Num2Str(bootAddr, 4, false) + ".. or not.. TBD", true);
+            var device = _cpu.NDBus?.FindBusDevice(bootAddr & ~0x2000);
+            if (device == null)
+            {
+                SendStringToConsole("No device at " + Numeric.Num2Str(bootAddr & ~0x2000, 4, false), true);
+                return;
+            }
+            var bpun = new BPUN();
+            bool loaded = isBinary ? bpun.LoadBPUN(device.GetAttachedFilename(0)) && bpun.Code != null
+                                   : _cpu.NDBus.ReadBootStrap(device.DeviceType, 0) >= 0;
+            if (!loaded)
+            {
+                SendStringToConsole("Load from " + device.MemoryName + " failed", true);
+                return;
+            }
+            if (isBinary)
+            {
+                // BPUN addresses count words; memory is written in bytes.
+                byte[] code = bpun.Code.ToArray();
+                for (uint i = 0; i < code.Length; i++) _cpu.Memory.WriteMemory(bpun.Address * 2 + i, code[i]);
+            }
+            _cpu.regs.PC = isBinary ? (UInt16)bpun.Boot : (UInt16)0;
+            _cpu.regs.runState = Registers.STATE.RUN;
         }
 
         private void InstructionBreakpoint(string input)
         {
             int addr = Numeric.ParseIntValue(input);
-            if (addr > 0)
+            if (addr >= 0)
             {
+                _cpu.AddBreakpoint((uint)addr, Common.CPU.BreakpointType.Execution);
                 SendStringToConsole("Set breakpoint at " + Numeric.Num2Str(addr, 4, false), true);
             }
             else
@@ -589,6 +630,16 @@ namespace Emulated.HW.ND.CPU.ND100
                 SendStringToConsole("Invalid address for breakpoint", true);
             }
         }
+        /// <summary>
+        /// The CPU calls this when a running program reaches an execution breakpoint: the CPU
+        /// stops in OPCOM, which prompts again.
+        /// </summary>
+        internal void StopAtBreakpoint()
+        {
+            _cpu.regs.runState = Registers.STATE.OPCOM;
+            SendStringToConsole("? ", false);
+        }
+
         private void HandleESC()
         {
             if (_cpu.regs.runState != Registers.STATE.STOP) _cpu.regs.runState = Registers.STATE.RUN;
@@ -597,7 +648,10 @@ namespace Emulated.HW.ND.CPU.ND100
         private void SingleInstructionCommand(string input)
         {
             int n = Numeric.ParseIntValue(input);
-            SendStringToConsole($"Execute {n} of instructions. TBD!!", true);
+            // An empty count runs one instruction from the current P; P is shown after them.
+            if (n < 0) n = 1;
+            for (int i = 0; i < n; i++) _cpu.TickCpu();
+            SendStringToConsole(Numeric.Num2Str(_cpu.regs.PC, 4, false).Trim(), true);
         }
 
         private void ManualInstruction(string input)
