@@ -123,6 +123,63 @@ namespace RetroCore.Tests
             Assert.Contains("? ", text);
         }
 
+        /// <summary>
+        /// Types the input at RetroCore on script's pseudo-terminal, so the keys after ResetRun
+        /// reach the console terminal (OPCOM), and returns what it printed.
+        /// </summary>
+        static string RunOnTerminal(RetroCoreRunner rc, string input)
+        {
+            var psi = new ProcessStartInfo("script", new[] { "-qfec", $"'{Path.Combine(AppContext.BaseDirectory, "RetroCore")}'", "/dev/null" })
+            {
+                WorkingDirectory = rc.Folder,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            using Process p = Process.Start(psi);
+            var output = p.StandardOutput.ReadToEndAsync();
+            p.StandardInput.Write(input);
+            p.StandardInput.Close();
+            if (!p.WaitForExit(30000))
+            {
+                p.Kill(true);
+                Assert.Fail("RetroCore did not stop");
+            }
+            return output.Result;
+        }
+
+        [Fact]
+        public void OpcomStepsBreaksStartsAtZeroAndLoadsFromADevice()
+        {
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("hi.bpun", Bpun(0, Printer("HI\r\n")));
+            rc.WriteFile("ok.bpun", Bpun(O("400"), Printer("OK\r\n")));
+            byte[] image = new byte[4096];
+            Words(Printer("BT")).CopyTo(image, 0);
+            rc.WriteFile("boot.img", image);
+            // Examine 0, step 2, breakpoint at 4, start at 0; then no device at 0700, a binary load
+            // (bit 020000) and a bootstrap from the paper tape reader at 0400.
+            string output = RunOnTerminal(rc, "ND100\nBPUN hi.bpun\nResetRun\n0/x2Z4.0!Attach PAPERTAPE ok.bpun\nResetRun\n" +
+                "0700&020400&Attach PAPERTAPE boot.img\nResetRun\n0400&Q\n");
+
+            Assert.Contains("0/170510 ", output);
+            Assert.Contains("2ZH000002", output);
+            Assert.Contains("Set breakpoint at 000004", output);
+            Assert.Contains("0!HI? ", output);
+            Assert.Contains("No device at 000700", output);
+            Assert.Contains("0400!OK", output);
+            Assert.Contains("BT? ", output);
+        }
+
+        [Fact]
+        public void OpcomIoExamineShowsTheValueIoxReads()
+        {
+            using var rc = new RetroCoreRunner();
+            // 0306: the terminal's output status, ready.
+            string output = RunOnTerminal(rc, "ND100\nDeposit 0 0151000\nResetRun\n0306IO/x0!Q\n");
+
+            Assert.Contains("0306IO/000010 ", output);
+        }
+
         [Fact]
         public void BpunChecksumIsTheSixteenBitSumOfTheDataWords()
         {
