@@ -43,6 +43,17 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void LinePrinterIsReadyStraightAfterTheMachineIsBuilt()
+        {
+            using var rc = new RetroCoreRunner();
+            // TSTB @#177514; BPL .-4; MOVB #'L',@#177516; HALT
+            rc.WriteFile("lp.bin", Words(0x8BDF, 0xFF4C, 0x80FD, 0x95DF, 'L', 0xFF4E, 0));
+            string output = rc.Run("PDP\nLOAD lp.bin 1000\nRun 1000\nQ\n");
+
+            Assert.Contains("LCPU Halted", output);
+        }
+
+        [Fact]
         public void KeyReachesTheConsoleWhileTheProgramWaits()
         {
             var m = new PDP11Machine(MachineEnvironment.Console, "");

@@ -17,6 +17,7 @@ public class UniBusLP11 : UniBusDeviceBase
     {
         InterruptPriority = 4;
         InterruptVector = 128;
+        Reset();
     }
 
     public override uint ReadW(uint address)
