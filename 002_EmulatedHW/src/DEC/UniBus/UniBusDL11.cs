@@ -309,7 +309,7 @@ public class UniBusDL11 : UniBusDeviceBase
         {
             // Shift and the 1111 code only update the flags and return; they never reach the
             // receiver.
-            case 0x40000e1 when keyDown:
+            case 0x400000e1 when keyDown:
 
             {
                 _shift_pressed = keyDown;
@@ -322,7 +322,7 @@ public class UniBusDL11 : UniBusDeviceBase
 
                 return;
 
-            case 0x40000e5 when keyDown:
+            case 0x400000e5 when keyDown:
                 _shift_pressed = keyDown;
 
                 return;
