@@ -54,6 +54,18 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void ByteInstructionsOnARegisterWorkOnItsLowByte()
+        {
+            using var rc = new RetroCoreRunner();
+            // MOV #400,R0; ASRB R0; SEC; SBCB R0; HALT
+            rc.WriteFile("b.bin", Words(0x15C0, 0x100, 0x8C80, 0x00B1, 0x8B80, 0));
+            string output = rc.Run("PDP\nLOAD b.bin 1000\nRun 1000\nRegs\nQ\n");
+
+            Assert.Contains("FLAGS [M0 P0 tNzvC]", output);
+            Assert.Contains("R0    [000777 ]", output);
+        }
+
+        [Fact]
         public void KeyReachesTheConsoleWhileTheProgramWaits()
         {
             var m = new PDP11Machine(MachineEnvironment.Console, "");

@@ -551,7 +551,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
 
                 if (regs.fetched.SourceOperand.mode == AdressingMode.Register)
                 {
-                    regs.SourceValue = regs.R[regs.fetched.SourceOperand.register_addr];
+                    regs.SourceValue = regs.R[regs.fetched.SourceOperand.register_addr] & (regs.fetched.Instruction.ByteWide ? 0xFF : 0xFFFF);
                     // For a register operand the register value stands in as the "address" for
                     // tracing.
                     regs.SourceAddressAbsolute = regs.SourceValue;
@@ -597,7 +597,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
                 {
                     if (regs.fetched.DestinationOperand.mode == AdressingMode.Register)
                     {
-                        regs.DestinationValue = regs.R[regs.fetched.DestinationOperand.register_addr];
+                        regs.DestinationValue = regs.R[regs.fetched.DestinationOperand.register_addr] & (regs.fetched.Instruction.ByteWide ? 0xFF : 0xFFFF);
                         regs.DestinationAddressAbsolute = regs.DestinationValue;
                         regs.DestinationMemoryName = Registers.registerName[(int)regs.fetched.DestinationOperand.register_addr] ?? "";
                         regs.DestinationReadFlag = true;
