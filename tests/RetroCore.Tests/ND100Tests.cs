@@ -113,6 +113,25 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void JumpsSkipAddAndRmpyKeepTheStatusAndSigns()
+        {
+            using var rc = new RetroCoreRunner();
+            // LDA 100000; SAT 1; SKP IF DA LSS ST; SAB 1; SAT -2; SAX 3; RMPY ST DX; BSET ONE SSO;
+            // JMP *2; JMP *2; JAN -1; WAIT; SAA 1; AAA 1; BSET ONE SSC; JAZ *2; WAIT; 100000
+            string deposits = string.Join("", new[] { "044021", "0171001", "0142465", "0170001", "0171376", "0171403", "0141267", "0174250",
+                "0124002", "0124002", "0130777", "0151000", "0170401", "0172401", "0174260", "0131002", "0151000", "0100000" }
+                .Select((w, i) => i == 0 ? $"Deposit 0100 {w}\n" : $"Deposit {w}\n"));
+
+            string[] regs = rc.Run("ND100\n" + deposits + "Run 0100\nRegs\nRun\nRegs\nQ\n").Split("Register info");
+
+            Assert.Contains("FLAGS [ptkzqOcm]", regs[1]);
+            Assert.Contains("A     [177777 ]", regs[1]);
+            Assert.Contains("D     [177772 ]", regs[1]);
+            Assert.Contains("B     [000001 ]", regs[1]);
+            Assert.Contains("FLAGS [ptkzqOCm]", regs[2]);
+        }
+
+        [Fact]
         public void EmuMenuOpensTheNd100WindowWaitingInOpcom()
         {
             using var rc = new RetroCoreRunner();

@@ -1700,7 +1700,7 @@ namespace Emulated.HW.ND.CPU.ND100
         private ushort doAdd(ushort regValue, ushort addValue, ushort carry = 0)
         {
             // C reflects a carry out of bit 15. O and Q are set when both operands have the same
-            // sign and the result's sign differs. Unlike MPY, a non-overflowing add clears O.
+            // sign and the result's sign differs; like MPY, a non-overflowing add keeps O.
             int result = regValue + addValue + carry;
             if ((result & 0xFFFF0000) != 0)
             {
@@ -1721,7 +1721,6 @@ namespace Emulated.HW.ND.CPU.ND100
             else
             {
                 regs.currentRegisters.STS.Q = false;
-                regs.currentRegisters.STS.O = false;
             }
 
             return (ushort)result;
@@ -2700,8 +2699,8 @@ namespace Emulated.HW.ND.CPU.ND100
 
             if (carry == 1)
             {
-                regs.currentRegisters.A = (ushort)((short)((result >> 16) & 0xffff) * (-1) & 0x3ff);
-                regs.currentRegisters.D = (ushort)((short)(result & 0xffff) * (-1));
+                regs.currentRegisters.A = (ushort)(-result >> 16);
+                regs.currentRegisters.D = (ushort)(-result);
             }
             else
             {
@@ -2901,8 +2900,6 @@ namespace Emulated.HW.ND.CPU.ND100
 
         private void JAZ()
         {
-            // JAZ also copies its own condition into C.
-            cpu.regs.currentRegisters.STS.C = regs.currentRegisters.A == 0;
             CJP(regs.currentRegisters.A == 0);
         }
 
@@ -2941,10 +2938,10 @@ namespace Emulated.HW.ND.CPU.ND100
         private void CJP(bool condition)
         {
             // P already points past the jump, so P-1 is the jump itself. The signed 8-bit
-            // displacement is added to it. The sum goes through doAdd, so C, O and Q change on a
-            // taken jump. A jump at 0x0100 with displacement -2 lands at 0x00FE.
+            // displacement is added to it; the status is left alone. A jump at 0x0100 with
+            // displacement -2 lands at 0x00FE.
             if (condition)
-                regs.PC = doAdd((ushort)(regs.PC - 1), (ushort)regs.fetched.mriDisplacement);
+                regs.PC = (ushort)(regs.PC - 1 + regs.fetched.mriDisplacement);
         }
 
         //------------------------------------------------------------------------------
@@ -3151,7 +3148,7 @@ namespace Emulated.HW.ND.CPU.ND100
                     break;
 
                 case SkipCondition.LSS:
-                    skipResult = dst < src;
+                    if (flag_AA != 0) skipResult = true;
                     break;
 
                 case SkipCondition.LST:
