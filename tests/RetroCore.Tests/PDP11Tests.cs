@@ -45,6 +45,29 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void LinePrinterIsReadyStraightAfterTheMachineIsBuilt()
+        {
+            using var rc = new RetroCoreRunner();
+            // TSTB @#177514; BPL .-4; MOVB #'L',@#177516; HALT
+            rc.WriteFile("lp.bin", Words(0x8BDF, 0xFF4C, 0x80FD, 0x95DF, 'L', 0xFF4E, 0));
+            string output = rc.Run("PDP\nLOAD lp.bin 1000\nRun 1000\nQ\n");
+
+            Assert.Contains("LCPU Halted", output);
+        }
+
+        [Fact]
+        public void ByteInstructionsOnARegisterWorkOnItsLowByte()
+        {
+            using var rc = new RetroCoreRunner();
+            // MOV #400,R0; ASRB R0; SEC; SBCB R0; HALT
+            rc.WriteFile("b.bin", Words(0x15C0, 0x100, 0x8C80, 0x00B1, 0x8B80, 0));
+            string output = rc.Run("PDP\nLOAD b.bin 1000\nRun 1000\nRegs\nQ\n");
+
+            Assert.Contains("FLAGS [M0 P0 tNzvC]", output);
+            Assert.Contains("R0    [000777 ]", output);
+        }
+
+        [Fact]
         public void KeyReachesTheConsoleWhileTheProgramWaits()
         {
             var m = new PDP11Machine(MachineEnvironment.Console, "");
