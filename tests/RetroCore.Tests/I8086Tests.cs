@@ -48,8 +48,8 @@ namespace RetroCore.Tests
             string output = rc.Run("8086\nLOAD prog.bin 300\nLOAD data.bin 400\nD 300 20\nPC 300\nS\nS 3\nBP 314\nRun 300\nRegs\n!BP 314\nRun\nRegs\nM 500 5\nM 600 3\nQ\n");
 
             Assert.Contains("Initialized machine 8086 Emulator", output);
-            Assert.Contains("0x0000:0x0312 E2 FC              LOOP 0xFC", output);
-            Assert.Contains("0x0000:0x031E F3 A4              MOVSB", output);
+            Assert.Contains("0x0000:0x0312 E2 FC              LOOP 0x0310", output);
+            Assert.Contains("0x0000:0x031E F3 A4              REP MOVSB", output);
             Assert.Contains("#[0x0303] #[0x030B] ", output);
             Assert.Contains("#[0x0314] Register info", output);
             Assert.Contains("DX    [0x0030]", output);
@@ -58,6 +58,23 @@ namespace RetroCore.Tests
             Assert.Contains("SP    [0x9000]", output);
             Assert.Contains("[0500] 48 45 4C 4C 4F", output);
             Assert.Contains("[0600] 0C 00 77", output);
+        }
+
+        [Fact]
+        public void DisassemblyShowsModRMOperandsGroupMembersRepAndBranchTargets()
+        {
+            // nop; nop; xor ax,ax; mov ds,ax; mul bx; mov [0500],ax; mov ax,[bx+si+4]; rep movsb; loop 010E
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("prog.bin", new byte[] { 0x90, 0x90, 0x31, 0xC0, 0x8E, 0xD8, 0xF7, 0xE3, 0xA3, 0x00, 0x05, 0x8B, 0x40, 0x04, 0xF3, 0xA4, 0xE2, 0xFC });
+            string output = rc.Run("8086\nLOAD prog.bin 100\nD 100 12\nQ\n");
+
+            Assert.Contains("0x0102 31 C0              XOR AX, AX", output);
+            Assert.Contains("0x0104 8E D8              MOV DS, AX", output);
+            Assert.Contains("0x0106 F7 E3              MUL BX", output);
+            Assert.Contains("0x0108 A3 00 05           MOV [0500], AX", output);
+            Assert.Contains("0x010B 8B 40 04           MOV AX, [BX+SI+04]", output);
+            Assert.Contains("0x010E F3 A4              REP MOVSB", output);
+            Assert.Contains("0x0110 E2 FC              LOOP 0x010E", output);
         }
 
         [Fact]

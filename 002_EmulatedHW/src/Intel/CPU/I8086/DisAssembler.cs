@@ -58,20 +58,64 @@ namespace Emulated.HW.Intel.CPU.I8086
             switch (fieldOprType)
             {
                 case OperatorType.NONE: return "";
-                case OperatorType.M8: return $"0x{di.immediate16:X4} //M8";
-                case OperatorType.M16: return $"0x{di.immediate16:X4} //M16";
+                case OperatorType.M8:
+                case OperatorType.M16:
+                case OperatorType.RM8:
+                case OperatorType.RM16: return getMemoryOperand(di, fieldOprType, oprId);
+                // Branches show their target: the offset after the instruction plus the displacement.
+                case OperatorType.I8 when isRelative(di): return $"0x{(ushort)(di.StartAddress + di.InstructionSize + (sbyte)di.immediate8):X4}";
+                case OperatorType.I16 when isRelative(di): return $"0x{(ushort)(di.StartAddress + di.InstructionSize + di.immediate16):X4}";
                 case OperatorType.I8: return $"0x{di.immediate8:X2}";
                 case OperatorType.I16: return $"0x{di.immediate16:X4} //I16";
-                case OperatorType.R8: return (di.getRegisterField().ToString() + "  //R8");
-                case OperatorType.R16: return (di.getRegisterField().ToString() + "  //R16");
-                // The RM forms show immediate16 and not the decoded ModRM address, so the
-                // bracketed value is not an effective address.
-                case OperatorType.RM8: return $"[{di.immediate16:X2}] //RM8";
-                case OperatorType.RM16: return $"[{di.immediate16:X4}] //RM16";
-                case OperatorType.SEG: return "SEG";
+                case OperatorType.R8: return di.getRegisterField().ToString();
+                case OperatorType.R16: return di.getRegisterField().ToString();
+                case OperatorType.SEG: return di.modRM == null ? "SEG" : SegmentNames[di.modRM.REG & 3];
             }
 
             return fieldOprType.ToString();
+        }
+
+        static readonly string[] SegmentNames = { "ES", "CS", "SS", "DS" };
+        static readonly string[] BaseIndexNames = { "BX+SI", "BX+DI", "BP+SI", "BP+DI", "SI", "DI", "BP", "BX" };
+
+        // Group opcodes are named by the REG field of their ModRM byte.
+        static readonly Dictionary<string, string[]> GroupNames = new Dictionary<string, string[]>
+        {
+            ["GRP1"] = new[] { "ADD", "OR", "ADC", "SBB", "AND", "SUB", "XOR", "CMP" },
+            ["GRP2"] = new[] { "ROL", "ROR", "RCL", "RCR", "SHL", "SHR", "SAL", "SAR" },
+            ["GRP3"] = new[] { "TEST", "TEST", "NOT", "NEG", "MUL", "IMUL", "DIV", "IDIV" },
+            ["GRP4"] = new[] { "INC", "DEC", "GRP4", "GRP4", "GRP4", "GRP4", "GRP4", "GRP4" },
+            ["GRP5"] = new[] { "INC", "DEC", "CALL", "CALL FAR", "JMP", "JMP FAR", "PUSH", "GRP5" },
+        };
+
+        // Jcc, JMP/CALL near and short (not the far EA) and LOOP/LOOPZ/LOOPNZ/JCXZ (E0-E3).
+        static bool isRelative(DecodedInstruction di)
+        {
+            return (di.CpuInstruction?.Type == InstructionType.Branch && di.OpCode != 0xEA) || (di.OpCode >= 0xE0 && di.OpCode <= 0xE3);
+        }
+
+        /// <summary>
+        /// A register for mod 3, otherwise [base+index+disp], or [addr] for a direct address (mod 0
+        /// rm 6, or the A0-A3 forms with no ModRM byte).
+        /// </summary>
+        string getMemoryOperand(DecodedInstruction di, OperatorType oprType, int oprId)
+        {
+            if (di.modRM == null)
+                return $"[{(oprId == 1 ? di.Pointer1 : di.Pointer2):X4}]";
+
+            if (di.modRM.MOD == ModMode.RegisterOnly)
+                return di.modRM.getRMRegister(oprType == OperatorType.RM8 || oprType == OperatorType.M8 ? DataSize.Bits8 : DataSize.Bits16).ToString();
+
+            if (di.modRM.MOD == ModMode.MemoryMode0 && di.modRM.RM == 6)
+                return $"[{(ushort)di.Displacement:X4}]";
+
+            string disp = "";
+            if (di.modRM.MOD == ModMode.MemoryMode8)
+                disp = (di.Displacement < 0 ? "-" : "+") + $"{Math.Abs(di.Displacement):X2}";
+            else if (di.modRM.MOD == ModMode.MemodyMode16)
+                disp = $"+{(ushort)di.Displacement:X4}";
+
+            return $"[{BaseIndexNames[di.modRM.RM]}{disp}]";
         }
 
         public string DissasmLine(DecodedInstruction di, uint address)
@@ -91,6 +135,10 @@ namespace Emulated.HW.Intel.CPU.I8086
             if (di.instruction != null)
             {
                 name = di.instruction.OpCodeName;
+                if (di.modRM != null && GroupNames.TryGetValue(name, out var members))
+                    name = members[di.modRM.REG];
+                if (di.RepeatMode != RepeatMode.NONE)
+                    name = di.RepeatMode + " " + name;
             }
 
             // Raw bytes of the instruction
