@@ -55,6 +55,19 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void DisassemblyListsTheIndexedImmediateLoadAsOneInstruction()
+        {
+            // LD (IY+16),5A; LD (IX+16),5A; HALT
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("prog.bin", new byte[] { 0xFD, 0x36, 0x10, 0x5A, 0xDD, 0x36, 0x10, 0x5A, 0x76 });
+            string output = rc.Run("Z80\nLOAD prog.bin 200\nD 200 9\nQ\n");
+
+            Assert.Contains("0x0200 FD 36 10 5A        LD (IY+16),&5A", output);
+            Assert.Contains("0x0204 DD 36 10 5A        LD (IX+16),&5A", output);
+            Assert.Contains("0x0208 76                 HALT", output);
+        }
+
+        [Fact]
         public void SpectrumRunsALoadedProgramThatFillsTheScreen()
         {
             using var rc = new RetroCoreRunner();

@@ -252,6 +252,12 @@ namespace Emulated.HW.Zilog.CPU.Z80
                 int calculatedValue = value + 2;
                 line = line.Replace("+d", value.ToString("+0;-#", c));
                 line = line.Replace("e", "$" + calculatedValue.ToString("+0;-#", c));
+                // LD (IX+d),n and LD (IY+d),n: the immediate byte follows the displacement.
+                if (line.Contains('n'))
+                {
+                    string t1 = Memory.ReadMemory(address++).ToString("X2", c);
+                    line = line.Replace("n", "&" + t1);
+                }
             }
             else if (inst.AddressingMode1 == instructions.RELS)
             {
