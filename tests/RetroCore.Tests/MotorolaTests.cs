@@ -71,6 +71,21 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void Disassembly6809ShowsWordOperandsInMemoryOrderAndNamesYInThePostByte()
+        {
+            // LDS #$7F00; PSHS Y; PULS Y; JSR $0420; LBSR $050E
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("prog.bin", Hex("10CE7F00 3420 3520 BD0420 170100"));
+            string output = rc.Run("6809\nLOAD prog.bin 400\nD 400 E\nQ\n");
+
+            Assert.Contains("$0400   10 CE 7F 00        LDS #$7F00", output);
+            Assert.Contains("$0404   34 20              PSHS Y", output);
+            Assert.Contains("$0406   35 20              PULS Y", output);
+            Assert.Contains("$0408   BD 04 20           JSR $0420", output);
+            Assert.Contains("$040B   17 01 00           LBSR $050E", output);
+        }
+
+        [Fact]
         public void Dragon64ReadsADragonDosSectorThroughTheWD2797()
         {
             using var rc = new RetroCoreRunner();

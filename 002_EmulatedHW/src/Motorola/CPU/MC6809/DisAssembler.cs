@@ -86,9 +86,7 @@ namespace Emulated.HW.Motorola.CPU.MC6809
                         {
                             ushort t = Memory.ReadMemoryW(address);
                             address += 2;
-                            // Operand bytes are shown low byte first here. Indexed 16-bit offsets
-                            // are shown high byte first.
-                            opcodes += $"{LO(t):X2} {HI(t):X2} ";
+                            opcodes += $"{HI(t):X2} {LO(t):X2} ";
                             opname += $"#${t:X4}";
                             break;
                         }
@@ -222,7 +220,7 @@ namespace Emulated.HW.Motorola.CPU.MC6809
                                 target = (ushort)(address + w);
                             }
                             opname += $"${target:X4}";
-                            opcodes += $"{LO(w):X2} {HI(w):X2} ";
+                            opcodes += $"{HI(w):X2} {LO(w):X2} ";
                             break;
                         }
                     case AdressingMode.Relative:
@@ -247,7 +245,7 @@ namespace Emulated.HW.Motorola.CPU.MC6809
                     case AdressingMode.ExtendedW:
                         {
                             ushort w = Memory.ReadMemoryW(address);
-                            opcodes += $"{LO(w):X2} {HI(w):X2} ";
+                            opcodes += $"{HI(w):X2} {LO(w):X2} ";
                             address++;
                             address++;
                             opname += $"${w:X4}";

@@ -2090,7 +2090,7 @@ namespace Emulated.HW.Motorola.CPU.MC6809
         public static string DecodePullPushPostByte(Stack s, byte b)
         {
             string str = "";
-            string[] regs = { "CC", "A", "B", "DP", "X", "U", "STACK", "PC"};
+            string[] regs = { "CC", "A", "B", "DP", "X", "Y", "STACK", "PC"};
             // For the user stack, bit 6 is reported under the other pointer's name.
             if (s == Stack.UserStack)
             {
