@@ -210,23 +210,23 @@ namespace Emulated.Lib
         {
             string ret = "";
 
-            // The value is masked to size bits; the shifts are on a 32-bit int, so size 32 wraps.
-            UInt32 mask = (UInt32)((1 << size) - 1);
-            UInt32 negative = (UInt32)1 << size;
+            // The value is masked to size bits; the shift is on 64 bits, so size 32 keeps all 32.
+            UInt32 mask = (UInt32)((1UL << size) - 1);
+            UInt32 negative = (UInt32)1 << (size - 1);
          
             bool isNeg = false;
             val &= mask; //Make sure val is not larger than SIZE bits
 
             mask= (UInt32)((1 << (size - 1)) - 1);
 
-            // The test compares against bit "size", which the mask above has already cleared, so
-            // this branch is reached only when val masks to zero.
+            // The sign bit alone is the most negative value, shown as -$80, -$8000 or -$80000000.
             if(val == negative)
             {
                 isNeg = true;
             } else
             if ( (val & negative) != 0)
             {
+                isNeg = true;
                 val = (0 - val) & mask; //KEEP SIZE_1 bits
             }
             else

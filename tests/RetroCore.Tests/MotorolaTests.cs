@@ -138,8 +138,27 @@ namespace RetroCore.Tests
             Assert.Contains("D2    [0x0000FFFF]", output);
             Assert.Contains("A7    [0x00001000]", output);
             Assert.Contains("[0500] 00 00 00 0A ", output);
-            Assert.Contains("MOVEA.l #$1000", output);
+            Assert.Contains("MOVEA.l #$00001000, A7", output);
             Assert.Contains("JSR.w $430.l", output);
+        }
+
+        [Fact]
+        public void Disassembly68000ShowsSourceDestinationImmediatesAndBranchTargets()
+        {
+            // MOVEA.L #$8000,A7; MOVE.L D0,D1; ADD.W (A0)+,D0; MULU #3,D0; NOP; DBRA D1,$100E;
+            // DIVU #7,D0; MOVE.W (-2,A0),D0; NOP; NOP; BRA.W $1032
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("prog.bin", Hex("2E7C00008000 2200 D058 C0FC0003 4E71 51C9FFFC 80FC0007 3028FFFE 4E71 4E71 60000010"));
+            string output = rc.Run("68000\nLOAD prog.bin 1000\nD 1000 24\nQ\n");
+
+            Assert.Contains("2E 7C 00 00 80 00                    MOVEA.l #$00008000, A7", output);
+            Assert.Contains("22 00                                MOVE.l D0, D1", output);
+            Assert.Contains("D0 58                                ADD.w (A0)+, D0", output);
+            Assert.Contains("C0 FC 00 03                          MULU.w #$0003, D0", output);
+            Assert.Contains("$00001010  51 C9 FF FC                          DBcc.w D1, $0000100E", output);
+            Assert.Contains("$00001014  80 FC 00 07                          DIVU.w #$0007, D0", output);
+            Assert.Contains("30 28 FF FE                          MOVE.w (-$0002,A0), D0", output);
+            Assert.Contains("$00001020  60 00 00 10                          BRA.w $00001032", output);
         }
 
         [Fact]

@@ -321,18 +321,41 @@ switch (result.OperationSize)
                 }
             }
 
+            // With HasSourceEA, and in lines 8-D (ADD, SUB, AND, OR, CMP) with bit 8 clear, the EA
+            // is the source and Dn (bits 11..9) the destination.
+            bool destIsDn = i.EAFlags.HasFlag(EAFlag.DestEA_D) && (i.EAFlags.HasFlag(EAFlag.HasSourceEA) || ((w >> 12) >= 8 && (w & 0x0100) == 0));
+            // Bcc/BRA/BSR take an 8-bit displacement from the opcode, or a displacement word when
+            // that byte is 0; DBcc always has the word. immediateValue holds the target: the
+            // opcode address + 2 plus the displacement.
+            if (i.EAFlags.HasFlag(EAFlag.ReadDisplacementWordIf0) || i.OpCodeName == "DBcc")
+            {
+                int displacement = (sbyte)w;
+                if (displacement == 0 || i.OpCodeName == "DBcc")
+                {
+                    displacement = (short)readNextWord(address);
+                    address += 2;
+                }
+                result.immediateValue = (uint)(result.StartAddress + 2 + displacement);
+            }
             // The source EA words come after any immediate, so this order matches their order in
-            // memory. A DestEA_D instruction's only EA is its destination, read once below.
-            if (!i.EAFlags.HasFlag(EAFlag.DestEA_D))
+            // memory. Any other DestEA_D instruction's only EA is its destination, read once below.
+            else if (!i.EAFlags.HasFlag(EAFlag.DestEA_D) || destIsDn)
                 address = ReadAdressingModeData(result, address, EAFlag.HasSourceEA);
-            if (i.EAFlags.HasFlag(EAFlag.DestEA_D))
+            if (destIsDn)
+            {
+                result.destAddressMode = AdressingMode.DataRegisterDirect;
+            } else if (i.EAFlags.HasFlag(EAFlag.DestEA_D))
             {
                 address = ReadAdressingModeData(result, address, EAFlag.DestEA_D);
             } else if (i.EAFlags.HasFlag(EAFlag.DestEA_XR))
             {
                 // Uses the swapped destination bits yet stores into destinationExtended, like a
-                // DestEA_D operand.
+                // DestEA_D operand. Modes 0-6 keep only their mode bits; mode 7 keeps all six.
+                result.destAddressMode = (AdressingMode)(result.ReversedEAModeBits >= 0b111000 ? result.ReversedEAModeBits : result.ReversedEAModeBits & 0b111000);
                 address = ReadAdressingModeData(result, address, EAFlag.DestEA_D, true);
+            } else if (i.EAFlags.HasFlag(EAFlag.DestEA_A))
+            {
+                result.destAddressMode = AdressingMode.AddressRegisterDirect;
             }
             // Byte count from the opcode to the end of the last extension word, e.g. 2 for the
             // bare opcode plus 4 for an absolute long gives 6.
@@ -351,7 +374,7 @@ switch (result.OperationSize)
             // We got whole EA field, can decode address mode here.
             // Read addiitonal, like immediate operands in case they are needed.
             ulong opValue = 0;
-            switch ((AdressingMode)((useReverseEA  == false)? di.EAModeBits : di.ReversedEAModeBits))
+            switch ((useReverseEA  == false)? (AdressingMode)di.EAModeBits : di.destAddressMode)
             {
                 case AdressingMode.DataRegisterDirect: 
                 case AdressingMode.AddressRegisterDirect:
@@ -381,11 +404,11 @@ switch (result.OperationSize)
                 case AdressingMode.Immediate:
                     switch (di.OperationSize)
                     {
-                        // A byte immediate here advances only one byte, unlike the word-sized read
-                        // in the R_IMM path.
+                        // A byte immediate takes a whole word and keeps its low 8 bits, as in
+                        // the R_IMM path.
                         case OperationSize.Byte:
-                            opValue = readNextByte(address);
-                            address += 1;
+                            opValue = readNextWord(address) & 255u;
+                            address += 2;
                             break;
                         case OperationSize.Word:
                             opValue = readNextWord(address);

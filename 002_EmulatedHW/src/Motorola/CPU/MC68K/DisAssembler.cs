@@ -134,12 +134,9 @@ namespace Emulated.HW.Motorola.CPU.MC68K
                         operandString = temp;
                     }
 
-                    // destAddressMode keeps its NOT_USED default in the shown code, so a
-                    // destination operand is added only where another part sets it.
+                    // FetchInstruction sets destAddressMode for instructions with a second operand.
                     if (di.destAddressMode != AdressingMode.NOT_USED )
                     {
-                        // The destination flag is passed, but the decoder reads only the source EA
-                        // fields, so the same text comes out again.
                         string destExpression = DecodeAdressingMode(di, address, true);
                         operandString = operandString + ", " + destExpression;
                     }
@@ -245,8 +242,8 @@ namespace Emulated.HW.Motorola.CPU.MC68K
 
        
         /// <summary>
-        /// Turns the source EA field into assembler syntax; isDestination does not change the
-        /// result.
+        /// Turns the source EA field into assembler syntax, or with isDestination the destination:
+        /// destAddressMode, the register in bits 11..9 and destinationExtended.
         /// </summary>
         private string DecodeAdressingMode(FetchedInstruction di, uint addresse, bool isDestination)
         {
@@ -254,37 +251,42 @@ namespace Emulated.HW.Motorola.CPU.MC68K
             // Read addiitonal, like immediate operands in case they are needed.
             string result = "";
             ulong opValue = 0;
-            switch ((AdressingMode)(di.EAModeBits))
+            // Branches show their target address; DBcc names its counter register first.
+            if (!isDestination && (di.Instruction.EAFlags.HasFlag(EAFlag.ReadDisplacementWordIf0) || di.Instruction.OpCodeName == "DBcc"))
+                return (di.Instruction.OpCodeName == "DBcc" ? $"D{di.Register}, " : "") + Num2Str(di.immediateValue, (byte)8, false);
+            int register = isDestination ? di.ReversedEAModeBits & 0b111 : di.Register;
+            ulong value = isDestination ? di.destinationExtended : di.immediateValue;
+            switch (isDestination ? di.destAddressMode : (AdressingMode)(di.EAModeBits))
             {
                 case AdressingMode.DataRegisterDirect:
-                    result = $"D{di.Register}";
+                    result = $"D{register}";
                     break;
                 case AdressingMode.AddressRegisterDirect:
-                    result = $"A{di.Register}";
+                    result = $"A{register}";
                     break;
                 case AdressingMode.AddressIndirect:
-                    result = $"(A{di.Register})";
+                    result = $"(A{register})";
                     break;
                 case AdressingMode.AddressIndirectPostIncrement:
-                    result = $"(A{di.Register})+";
+                    result = $"(A{register})+";
                     break;
                 case AdressingMode.AddressIndirectPostDecrement:
-                    result = $"-(A{di.Register})";
+                    result = $"-(A{register})";
                     break;
 
                 case AdressingMode.AddressRegisterIndirectwithDisplacement:
-                    // The displacement is shown signed at the operation width.
-                    result = $"({Num2SignedString(di.immediateValue, di.OperationBits)},A{di.Register})";
+                    // The displacement is a signed word.
+                    result = $"({Num2SignedString(value, 16)},A{register})";
                     break;
                 case AdressingMode.AbsoluteShort:
-                    result = Num2Str(di.immediateValue, di.OperationBits, false) + ".w";
+                    result = Num2Str(value, di.OperationBits, false) + ".w";
                     break;
                 case AdressingMode.AbsLong:
-                    result = Num2Str(di.immediateValue, di.OperationBits, false) + ".l";
+                    result = Num2Str(value, di.OperationBits, false) + ".l";
                     break;
                 case AdressingMode.PCRelativewithDisplacement:
-                    opValue = di.immediateValue;
-                    result = "(" + Num2SignedString(opValue, di.OperationBits) + ",PC)";
+                    opValue = value;
+                    result = "(" + Num2SignedString(opValue, 16) + ",PC)";
                     break;
 
                 case AdressingMode.AddressRegisterIndirectwithIndex:
@@ -403,10 +405,10 @@ namespace Emulated.HW.Motorola.CPU.MC68K
                             } else
                             if (di.iext.Displacement == 0)
                             {
-                                result = $"(A{di.Register}, {di.iext.AddressingModeAsText}";
+                                result = $"(A{register}, {di.iext.AddressingModeAsText}";
                             } else
                             {
-                                result = $"({Num2SignedString(di.iext.Displacement, 8)},A{di.Register},{di.iext.AddressingModeAsText}";
+                                result = $"({Num2SignedString(di.iext.Displacement, 8)},A{register},{di.iext.AddressingModeAsText}";
                             }
 
                             if (di.iext.Scale > 0)
@@ -421,7 +423,7 @@ namespace Emulated.HW.Motorola.CPU.MC68K
                     
                     break;
                 case AdressingMode.Immediate:
-                    result = "#" + Num2Str(di.immediateValue, di.OperationBits, false);
+                    result = "#" + Num2Str(value, (byte)(di.OperationBits / 4), false);
                    
                     break;
      

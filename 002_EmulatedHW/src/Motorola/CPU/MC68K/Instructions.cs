@@ -291,7 +291,7 @@ namespace Emulated.HW.Motorola.CPU.MC68K
             AddToDictionary(new Instruction(12, 0x0000, 0x0000, "AND", NOP, EAFlag.DestEA_D | EAFlag.ModeBit4));
             // === Add === (rien)
             // ADDA - Add address
-            AddToDictionary(new Instruction(13, 0x00C0, 0x00C0, "ADDA", NOP, EAFlag.HasSourceEA | EAFlag.DestEA_D | EAFlag.OpSizeBit_8));
+            AddToDictionary(new Instruction(13, 0x00C0, 0x00C0, "ADDA", NOP, EAFlag.HasSourceEA | EAFlag.DestEA_A | EAFlag.OpSizeBit_8));
             // ADDX - Add with extend
             AddToDictionary(new Instruction(13, 0x0100, 0x0130, "ADDX", NOP, EAFlag.DestEA_X | EAFlag.ModeBit4));
             // ADD - Add binary
