@@ -211,6 +211,7 @@ namespace Emulated.HW.Common.Display.Terminals
             consoleX = 0;
             consoleY = 0;
             consoleAttribute = 0;
+            SaveCursorPosition();
 
             ClearScreen();
         }
@@ -512,8 +513,7 @@ namespace Emulated.HW.Common.Display.Terminals
         /// </summary>
         internal void AddCharacterToInternalBuf(char c, int charset = 0)
         {
-            // Clamps first because cursor movement such as CursorForward can leave consoleX equal
-            // to consoleWidth.
+            // Clamps first in case the cursor was left outside the grid.
             ValidateXY();
             consoleBuffer[consoleX, consoleY] = (byte)c;
             consoleAttributes[consoleX, consoleY] = consoleAttribute;
@@ -660,11 +660,11 @@ namespace Emulated.HW.Common.Display.Terminals
         }
 
         /// <summary>
-        /// Also returns to column 0, so it acts as CR+LF.
+        /// Also returns to column 0, so it acts as CR+LF, unless keepColumn is set (as on the VT100).
         /// </summary>
-        internal void LineFeed()
+        internal void LineFeed(bool keepColumn = false)
         {
-            consoleX = 0;
+            if (!keepColumn) consoleX = 0;
             consoleY++;
             if (consoleY >= consoleHeight)
             {
@@ -697,13 +697,13 @@ namespace Emulated.HW.Common.Display.Terminals
                 return;
             }
 
-            // Tab stops are columns divisible by 7 (7, 14, 21...). With no stop to the right the
+            // Tab stops are every 8 columns (0-based 8, 16, 24...). With no stop to the right the
             // cursor stays where it is.
             for (int i = 0; i < cnt; i++)
             {
                 for (int newTabPosition = consoleX + 1; newTabPosition < consoleWidth; newTabPosition++)
                 {
-                    if (newTabPosition % 7 == 0)
+                    if (newTabPosition % 8 == 0)
                     {
                         consoleX = newTabPosition;
                         break;
@@ -750,9 +750,7 @@ namespace Emulated.HW.Common.Display.Terminals
             consoleX = consoleX + cnt;
             if (consoleX >= consoleWidth)
             {
-                // Clamps to consoleWidth, not consoleWidth-1, so the cursor can sit one past the
-                // last column until the next write clamps it in ValidateXY.
-                consoleX = consoleWidth;
+                consoleX = consoleWidth - 1;
             }
         }
 
@@ -854,19 +852,21 @@ namespace Emulated.HW.Common.Display.Terminals
         }
 
         /// <summary>
-        /// 0 clears only the rows below the cursor row and 1 only the rows above it; the cursor row
-        /// itself is left as is. 2 clears all.
+        /// 0 clears from the cursor to the end of the screen and 1 from the start of the screen
+        /// through the cursor. 2 clears all.
         /// </summary>
         internal void EraseScreen(int cnt)
         {
             switch (cnt)
             {
                 case 0:
-                    // Clear the lines below the cursor
+                    // Clear from the cursor to the end of the screen
+                    EraseText(0);
                     for (int y = consoleY + 1; y < consoleHeight; y++)  { clearLine(y); }
                     break;
                 case 1:
                     for (int y = 0; y < consoleY; y++)  { clearLine(y); }
+                    EraseText(1);
                     break;
                 case 2:
                     for (int y = 0; y < consoleHeight; y++) { clearLine(y); }
@@ -946,12 +946,16 @@ namespace Emulated.HW.Common.Display.Terminals
             BottomMargin = consoleHeight -1;
         }
 
+        private (int x, int y, int attribute, int background, int foreground) savedCursor;
+
         internal void SaveCursorPosition()
         {
+            savedCursor = (consoleX, consoleY, consoleAttribute, backgroundColor, foregroundColor);
         }
 
         internal void UnsaveCursorPosition()
         {
+            (consoleX, consoleY, consoleAttribute, backgroundColor, foregroundColor) = savedCursor;
         }
 
         public void LoadTermcapDefinition(string termcapDefinition)

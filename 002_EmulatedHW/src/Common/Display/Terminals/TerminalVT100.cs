@@ -68,7 +68,7 @@ namespace Emulated.HW.Common.Display.Terminals
 					Tab(1);
 					break;
 				case 0x0A: //LF
-					LineFeed();
+					LineFeed(true);
 					break;
 				case 0x0D: //CR
 					CarriageReturn();
