@@ -7,8 +7,8 @@ namespace Emulated.HW.Common.Display.Terminals
     {
 
         /// <summary>
-        /// Returns true when the character was consumed. Tab returns false after moving the cursor,
-        /// so the base class also prints the tab as text.
+        /// Returns true when the character was consumed. Tab, LF and CR return false after moving
+        /// the cursor, so the base class also writes them to the console as text.
         /// </summary>
         protected override bool ProcessControlCharacter(char c)
         {
@@ -22,10 +22,10 @@ namespace Emulated.HW.Common.Display.Terminals
                     break;
                 case '\n':
                     LineFeed();
-                    return true;
+                    break;
                 case '\r':
                     consoleX = 0;
-                    return true;
+                    break;
             }
             return false;
         }
