@@ -173,8 +173,8 @@ public class TI9927 : IOMemoryBase
         uint px;
         byte charData = 0;
 
-        // Rows run from 0 up to LAST_DISP_DATA_ROW exclusive, so that row itself is not drawn.
-        for (uint charRow = 0; charRow < LAST_DISP_DATA_ROW; charRow++)
+        // Rows run from 0 up to and with LAST_DISP_DATA_ROW.
+        for (uint charRow = 0; charRow <= LAST_DISP_DATA_ROW; charRow++)
         {                                       // iterate over the visible display height
             for (uint scanLine = 0; scanLine < SCANS_PER_DATA_ROW; scanLine++)
             {
