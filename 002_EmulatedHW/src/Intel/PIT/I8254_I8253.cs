@@ -20,6 +20,8 @@ namespace Emulated.HW.Intel.PIT
         
         internal ushort Counter { get; set; }
         private ushort initialCount;
+        private bool latched;
+        private ushort latchedCount;
 
 
 
@@ -55,6 +57,9 @@ namespace Emulated.HW.Intel.PIT
                     LatchLSB = !LatchLSB;
                     break;
             }
+            // A latched count is held until it has been read in the counter's access mode.
+            if (ReadLoadMode != ReadLoad.LsbMsb || LatchLSB)
+                latched = false;
             return val;
         }
 
@@ -104,9 +109,10 @@ namespace Emulated.HW.Intel.PIT
 
         private byte DoRead(bool isMSB)
         {
+            ushort count = latched ? latchedCount : Counter;
             if (isMSB)
-                return (byte)(Counter >> 8);
-            else return (byte)Counter;
+                return (byte)(count >> 8);
+            else return (byte)count;
         }
 
         /// <summary>
@@ -121,11 +127,18 @@ namespace Emulated.HW.Intel.PIT
         }
 
         /// <summary>
-        /// Bits 4-5 select the access mode and bits 1-3 the counting mode; latch and two-byte modes
-        /// restart at the low byte.
+        /// Bits 4-5 select the access mode and bits 1-3 the counting mode; two-byte modes restart at
+        /// the low byte. A latch command keeps both modes and holds the count for the next reads.
         /// </summary>
         internal void WriteControl(byte value)
         {
+            if ((ReadLoad)(value >> 4 & 0x3) == ReadLoad.Latch)
+            {
+                latchedCount = Counter;
+                latched = true;
+                LatchLSB = true;
+                return;
+            }
             ReadLoadMode = (ReadLoad)(value >> 4 & 0x3);
             CounterMode = (Mode)(value >> 1 & 0x07);
             // A new mode stops the counter until its count is loaded; a latch command does not.
