@@ -129,11 +129,57 @@ namespace RetroCore.Tests
             t = Vt100("ABCDEF\x1b[1;5H\x1bK");
             Assert.Equal("ABCD..", Row(t, 0, 0, 6));
 
-            // ED 0 clears the rows below the cursor, ED 2 the whole screen.
+            // ED 0 clears from the cursor to the end of the screen, ED 2 the whole screen.
             t = Vt100("AA\r\nBB\r\nCC\x1b[2;1H\x1b[J");
-            Assert.Equal(("AA", "BB", ".."), (Row(t, 0, 0, 2), Row(t, 1, 0, 2), Row(t, 2, 0, 2)));
+            Assert.Equal(("AA", "..", ".."), (Row(t, 0, 0, 2), Row(t, 1, 0, 2), Row(t, 2, 0, 2)));
             t.StringReceived("\x1b[2J");
             Assert.Equal(("..", ".."), (Row(t, 0, 0, 2), Row(t, 1, 0, 2)));
+        }
+
+        [Fact]
+        public void Vt100SavesTheCursorErasesInDisplayTabsByEightStopsAtTheEdgeAndKeepsTheColumnOnLf()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var machine = (TerminalEmuMachine)MachineFactory.CreateMachine(RetroMachine.VT100, MachineEnvironment.GRAPHICS, "");
+            machine.SetConfig("host", "127.0.0.1");
+            machine.SetConfig("port", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+            machine.Run(0);
+            using Socket peer = listener.AcceptSocket();
+            listener.Stop();
+            peer.Send(Encoding.ASCII.GetBytes("AAAA\r\nBBBB\r\nCCCC\r\nDDDD\x1b[2;3H\x1b[1J\x1b[3;3H\x1b[J" +
+                "\x1b[6;1Hab\nc\x1b[8;1H\tT\x1b[9;1HX\x1b[200C\x1b[1KY" +
+                "\x1b[22;1H\x1b[7;41m\u001b7\x1b[0m\x1b[1;70H\u001b8S"));
+            TerminalBase t = machine.terminal;
+            var watch = Stopwatch.StartNew();
+            while (t.consoleBuffer[0, 21] != 'S' && watch.ElapsedMilliseconds < 5000)
+                machine.Run(0, 0, true);
+
+            // ED 1 up to and with the cursor, ED 0 from it on; LF keeps the column; TAB to column 9.
+            Assert.Equal(("....", "...B", "CC..", "...."), (Row(t, 0, 0, 4), Row(t, 1, 0, 4), Row(t, 2, 0, 4), Row(t, 3, 0, 4)));
+            Assert.Equal(("..c", "........T"), (Row(t, 6, 0, 3), Row(t, 7, 0, 9)));
+            // CUF stops at column 80, where EL 1 clears the whole row.
+            Assert.Equal(("..", 'Y'), (Row(t, 8, 0, 2), (char)t.consoleBuffer[79, 8]));
+            // ESC 8 brings back row 22, column 1 with reverse and the red background.
+            Assert.Equal(('S', 1 << 5, 0xFF0000FFu), ((char)t.consoleBuffer[0, 21], t.consoleAttributes[0, 21], t.consoleBackgroundColour[0, 21]));
+        }
+
+        [Fact]
+        public void Tdv1200WritesTheHostsLineBreaksToTheConsole()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            _ = Task.Run(() =>
+            {
+                using Socket s = listener.AcceptSocket();
+                s.Send(Encoding.ASCII.GetBytes("ab\r\ncd\r\nef"));
+                Thread.Sleep(3000);
+            });
+            using var rc = new RetroCoreRunner();
+            var (text, _) = rc.RunWindow($"GRAPHICS\nTERMINAL TDV1200\nSET host 127.0.0.1\nSET port {port}\nEMU\n", "cd", 5000);
+            listener.Stop();
+            Assert.Contains("ab\ncd\nef", text);
         }
 
         [Fact]
@@ -154,7 +200,7 @@ namespace RetroCore.Tests
         public void LineFeedMovesDownAndScrollsAtTheBottomWhileCrOnlyReturns()
         {
             // VT100 has 24 rows: the LF on the last row moves everything up one.
-            var t = Vt100("TOP\n" + new string('\n', 22) + "END\r\nX");
+            var t = Vt100("TOP\r\n" + new string('\n', 22) + "END\r\nX");
             Assert.Equal("...", Row(t, 0, 0, 3));
             Assert.Equal("END", Row(t, 22, 0, 3));
             Assert.Equal("X", Row(t, 23, 0, 1));
@@ -203,6 +249,19 @@ namespace RetroCore.Tests
             pit.Clock(ii);
             pit.Clock(ii);              // mode 0 runs on past 0
             Assert.Equal(0xFF, pit.Read(0x10));
+        }
+
+        [Fact]
+        public void TimerLatchHoldsTheCountForALowAndAHighReadAndKeepsTheMode()
+        {
+            // Counter 0 in mode 2 from 0361h, latch, IN 10h twice into 4100/4101; then a new count
+            // 01xxh (the high byte lands while the low one counts down), IN 10h twice into
+            // 4102/4103; JMP $ at 402C.
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("latch.bin", Convert.FromHexString("3e34d3133e61d3103e03d3103e00d313db10320041db10320141" +
+                "3e00d3103e01d310db10320241db10320341c32c40"));
+            string output = rc.Run("TDV\nLOAD latch.bin 4000\nBP 402C\nRun 4000\nM 4100 4\nQ\n");
+            Assert.Contains("[4100] 50 03 E5 01", output);
         }
 
         [Fact]
