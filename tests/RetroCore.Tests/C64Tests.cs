@@ -280,5 +280,53 @@ namespace RetroCore.Tests
             Assert.Equal(0x77, cpu.regs.A);
             Assert.Equal(0x01, machine.mem.ReadMemory(0xDC0D) & 0x01);
         }
+
+        [Fact]
+        public void TimeOfDayIsSetWhileHaltedKeepsItsRateBitRollsAtNoonAndAlarmsOnEqual()
+        {
+            // 50 Hz; 05:30:15.7 into the halted clock, read to $10; 60 Hz, read to $14; 11:59:59.9 and
+            // 12:59:59.9, hours and tenths to $18 and $1A after a tenth; alarm 00:00:00.5 and clock
+            // 00:00:00.0, ICR to $1C after 0.3 s and to $1D after 0.6 s; JAM.
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("tod.bin", Convert.FromHexString(
+                "a9808d0edca9008d0fdca9058d0bdca9308d0adca9158d09dca9078d08dcad0bdc8510ad0adc8511ad09dc8512ad08dc8513" +
+                "a9008d0edcad0bdc8514ad0adc8515ad09dc8516ad08dc8517" +
+                "a9118d0bdca9598d0adca9598d09dca9098d08dca250a00088d0fdcad0f8ad0bdc8518ad08dc8519" +
+                "a9128d0bdca9598d0adca9598d09dca9098d08dca250a00088d0fdcad0f8ad0bdc851aad08dc851b" +
+                "a9808d0fdca9008d0bdca9008d0adca9008d09dca9058d08dca9008d0fdca9008d0bdca9008d0adca9008d09dca9008d08dc" +
+                "ad0ddca2e6a00088d0fdcad0f8ad0ddc851ca2e6a00088d0fdcad0f8ad0ddc851d02"));
+            string output = rc.Run("C64\nLOAD tod.bin C000\nRun C000\nM 10 E\nQ\n");
+
+            Assert.Contains("[0010] 05 30 15 07 05 30 15 07 92 00 81 00 00 04 ", output);
+        }
+
+        [Fact]
+        public void SidDecayFallsToSustainInThreeTimesTheAttack()
+        {
+            // Voice 3: AD $00, SR $00, sawtooth + gate; about 12800 cycles; envelope to $10; JAM.
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("env.bin", Convert.FromHexString("a9008d13d4a9008d14d4a9218d12d4a20aa00088d0fdcad0f8ad1cd4851002"));
+            string output = rc.Run("C64\nLOAD env.bin C000\nRun C000\nM 10 1\nQ\n");
+
+            Assert.Contains("[0010] 00 ", output);
+        }
+
+        [Fact]
+        public void ZaxxonCartridgeMapsItsMirroredRomAndFirstBank()
+        {
+            static byte[] Chip(int bank, int load, int size, byte fill) =>
+                [.. "CHIP"u8, 0, 0, (byte)((size + 16) >> 8), (byte)(size + 16), 0, 0, 0, (byte)bank, (byte)(load >> 8), 0, (byte)(size >> 8), 0, .. Enumerable.Repeat(fill, size)];
+            byte[] header = new byte[0x40];
+            "C64 CARTRIDGE   "u8.ToArray().CopyTo(header, 0);
+            header[19] = 0x40;
+            header[23] = 18;    // Zaxxon; GAME and EXROM 0
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("zaxxon.crt", [.. header, .. Chip(0, 0x8000, 0x1000, 0x11), .. Chip(0, 0xA000, 0x2000, 0x22), .. Chip(1, 0xA000, 0x2000, 0x33)]);
+            string output = rc.Run("C64\nAttach CART zaxxon.crt\nM 0x8000 1\nM 0x9000 1\nM 0xA000 1\nQ\n");
+
+            Assert.Contains("[8000] 11 ", output);
+            Assert.Contains("[9000] 11 ", output);
+            Assert.Contains("[A000] 22 ", output);
+        }
     }
 }

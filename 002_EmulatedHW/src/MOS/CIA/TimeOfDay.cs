@@ -37,9 +37,8 @@ namespace Emulated.HW.MOS.CIA
             const uint maxFramesPrMinute = 60 * 50;
             const uint maxFramesPrSecond = 50;
 
-            // The hour is scaled by clockRate/50; at 50 Hz, 186170 frames gives hour 1, and the
-            // remainder 6170 gives minute 2, second 3, tenth 4.
-            uint calculatedHour = (vicFrames * clockRate) / maxFramesPrHour / maxFramesPrSecond;
+            // 186170 frames gives hour 1, and the remainder 6170 gives minute 2, second 3, tenth 4.
+            uint calculatedHour = vicFrames / maxFramesPrHour;
             vicFrames -= (calculatedHour * maxFramesPrHour);
 
             uint calculatedMinute = vicFrames / maxFramesPrMinute;
@@ -145,8 +144,7 @@ namespace Emulated.HW.MOS.CIA
             else
             {
                 //reset counting, recalculate frames based on current tod without changes.
-                if (!timeOfDayValues.halt)
-                    timeOfDayValues.CalculateTimeOfDayFromFrames(timeOfDateCycleCount, timeOfDateClockRate);
+                timeOfDayValues.CalculateTimeOfDayFromFrames(timeOfDateCycleCount, timeOfDateClockRate);
 
 
                 switch (register)
@@ -168,8 +166,7 @@ namespace Emulated.HW.MOS.CIA
                 }
 
 
-                if (!timeOfDayValues.halt)
-                    timeOfDateCycleCount = timeOfDayValues.CalculateFramesFromTimeOfDay();
+                timeOfDateCycleCount = timeOfDayValues.CalculateFramesFromTimeOfDay();
 
                 //start writer as soon the tenths value is set, all other registers can be manipulated while clock runs.
                 if (register == TimeOfDayRegister.Tenths)
@@ -258,9 +255,7 @@ namespace Emulated.HW.MOS.CIA
                 //1 frame = 1/50 or 1/60 s (PAL or NTSC)
                 timeOfDateCycleCount++;
 
-                // The alarm condition is "count at or below the alarm", so after it is reached the
-                // interrupt is raised again every frame.
-                if (alarmCycleCount >= timeOfDateCycleCount)
+                if (alarmCycleCount == timeOfDateCycleCount)
                     pendingIrq = true;
 
                 //frames per half day at 50Hz
@@ -268,8 +263,10 @@ namespace Emulated.HW.MOS.CIA
                 if (timeOfDateCycleCount == (12 * 60 * 60 * 50) ) 
                 {
                     timeOfDayValues.ampm_flag ^= 0x80;
-                    timeOfDateCycleCount = 0;
                 }
+                // 12:59:59.9 goes on to 1 o'clock.
+                if (timeOfDateCycleCount == (13 * 60 * 60 * 50))
+                    timeOfDateCycleCount = 60 * 60 * 50;
             }
         }
 

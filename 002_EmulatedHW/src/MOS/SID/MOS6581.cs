@@ -11,7 +11,7 @@ namespace Emulated.HW.MOS.SID
     {
         /// <summary>
         /// Cycles per envelope step for the 16 attack values; decay and release use the same
-        /// table, three times slower.
+        /// table, and their slower steps at the low levels make them three times as long.
         /// </summary>
         static readonly ushort[] rate_periods = { 9, 32, 63, 95, 149, 220, 267, 313, 392, 977, 1954, 3126, 3907, 11720, 19532, 31251 };
 
@@ -88,10 +88,10 @@ namespace Emulated.HW.MOS.SID
                         period = rate_periods[attack_decay >> 4];
                         break;
                     case _m6581_env_state_t.M6581_ENV_DECAY:
-                        period = rate_periods[attack_decay & 15] * 3;
+                        period = rate_periods[attack_decay & 15];
                         break;
                     case _m6581_env_state_t.M6581_ENV_RELEASE:
-                        period = rate_periods[sustain_release & 15] * 3;
+                        period = rate_periods[sustain_release & 15];
                         break;
                     default:
                         return;

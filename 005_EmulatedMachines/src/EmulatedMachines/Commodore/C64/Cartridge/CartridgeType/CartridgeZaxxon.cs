@@ -6,12 +6,22 @@ namespace EmulatedMachines.Commodore.C64.Cartridge.CartridgeType
     {
         /// <summary>
         /// Skips the base chip reading because the first chip must be mirrored; exactly three chips
-        /// are read.
+        /// are read. The rest is as in the base class.
         /// </summary>
         public override bool Initialize(CartridgeHeader header, byte[] data)
         {
             this.header = header;
-            return initZaxxonCartridge(data);
+            if (!initZaxxonCartridge(data))
+            {
+                return false;
+            }
+
+            header.cartridgeValid = true;
+            GAME = (header.cartridgePortGAME == 0);
+            EXROM = (header.cartridgePortEXROM == 0);
+            EnableBank(0);
+            Enabled = true;
+            return true;
         }
 
         private bool initZaxxonCartridge(byte[] data)
