@@ -199,5 +199,34 @@ namespace RetroCore.Tests
             Assert.Equal(0x5A, sio.Read(SioPort.Channel_A_Data));
             Assert.Equal(0x46, sio.read_vector());
         }
+
+        [Fact]
+        public void TikiCtcReadsItsDownCounterTakesVectorWritesAndCountsTimeConstant0As256()
+        {
+            // IM 2 with the table at 9010. Channel 0: A5h, 64h (25600 T-states), count to 9100, vector
+            // 10h; ~90000 T-states counting its interrupts in 9101; stopped (03h). Channel 1: A7h, 00h,
+            // its interrupt (no EI) counted in 9102, copied to 9103 after ~40000 T-states; ~40000 more.
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("ctc.bin", Convert.FromHexString(
+                "f331009f3e90ed47ed5e215580221090215e802212903ea5d3183e64d318db183200913e10d318fb01840d0b78b120fb" +
+                "f33e03d3183ea7d319afd319fb0100060b78b120fb3a02913203910100060b78b120fbf376" +
+                "e521019134e1fbed4d" + "e521029134e1ed4d"));
+            string output = rc.Run("TIKI\nLOAD ctc.bin 8000\nRun 8000\nM 0x9100 4\nQ\n");
+
+            Assert.Contains("[9100] 64 03 01 00 ", output);
+        }
+
+        [Fact]
+        public void TikiAyReadsPortAByItsDirectionAndIsDeselectedFrom16()
+        {
+            // R7=3Fh: R14 to 9100; R7=7Fh, R14=55h: R14 to 9101; R8=0Fh, select 18h, write 00h: R8 to 9102.
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("ay.bin", Convert.FromHexString(
+                "3e07d3163e3fd3173e0ed316db173200913e07d3163e7fd3173e0ed3163e55d317db17320191" +
+                "3e08d3163e0fd3173e18d3163e00d3173e08d316db1732029176"));
+            string output = rc.Run("TIKI\nLOAD ay.bin 8000\nRun 8000\nM 0x9100 3\nQ\n");
+
+            Assert.Contains("[9100] FF 55 0F ", output);
+        }
     }
 }

@@ -292,8 +292,8 @@ public class TikiSerial
     // Recalc baud information for USART given new counter value
     public void recalcBaud()
     {
-        // The values come from readCtc, which returns the remaining count divided by the input
-        // rate, not the programmed period.
+        // The values come from readCtc, which returns the remaining down-count, not the programmed
+        // period.
         int ctc0 = ctc.readCtc(0);
         int ctc1 = ctc.readCtc(1);
         int ctc2 = ctc.readCtc(2);

@@ -67,14 +67,15 @@ namespace Emulated.HW.TikiData.RTC
 
             ctcParams cip = ctcparams[channel];
             // A control word with bit 2 set makes the next write to the same channel its time
-            // constant, which also enables the channel.
+            // constant, which also enables the channel. Otherwise a write with bit 0 clear is the
+            // interrupt vector, not a control word; the vectors stay those of updateCTC.
             if (cip.writeTk)
             {
                 cip.writeTk = false;
                 cip.timeConst = value;
                 cip.enable = true;
             }
-            else
+            else if ((value & 0x01) != 0)
             {
                 cip.interrupt = ((value & 0x80) != 0);
                 // Bit 6 selects counter mode, driven by the channel input at scale 1; otherwise
@@ -107,8 +108,8 @@ namespace Emulated.HW.TikiData.RTC
             {
                 ctcParams cip = ctcparams[i];
                 // Period in cycles; for example a time constant of 10 in timer mode with prescale
-                // 16 gives 160.
-                cip.cntOut = (cip.timeConst * cip.scale * (cip.use4MHz ? 1 : cip.cntin));
+                // 16 gives 160, and a time constant of 0 counts as 256.
+                cip.cntOut = ((cip.timeConst == 0 ? 256 : cip.timeConst) * cip.scale * (cip.use4MHz ? 1 : cip.cntin));
                 cip.count = cip.cntOut;
             }
         }
@@ -118,10 +119,12 @@ namespace Emulated.HW.TikiData.RTC
         {
             if (channel >= MAX_CHANNELS)
                 return 0x00;
-            if (ctcparams[channel].cntin == 0)
+            int unit = ctcparams[channel].scale * (ctcparams[channel].use4MHz ? 1 : ctcparams[channel].cntin);
+            if (unit == 0)
                 return 0x00;
-            // Returns the remaining count in units of the channel input, truncated to one byte.
-            return (byte)(ctcparams[channel].count / ctcparams[channel].cntin);
+            // Returns the down-counter: the remaining count in units of the prescaled input, from
+            // the time constant down to 1 (256 reads as 0).
+            return (byte)((ctcparams[channel].count + unit - 1) / unit);
         }
 
         // Update CTC

@@ -60,11 +60,15 @@ public class GI_AY_3_8910 : IOMemoryBase
                         {
                             case Registers.AY38910_REG_IO_PORT_A:
                                 {
-                                    // Enable bits 0x40 and 0x80 gate ports A and B; when a bit is
-                                    // clear the read returns 0.
-                                    if ((this.state.regs.enable & 0x40) != 0)
+                                    // Enable bit 0x40 clear makes port A an input, read from its
+                                    // pins; set, it is an output and reads the value written.
+                                    if ((this.state.regs.enable & 0x40) == 0)
                                     {
                                         data = RaiseEventReadPort(Consts.AY38910_PORT_A);
+                                    }
+                                    else
+                                    {
+                                        data = this.state.regs.read_reg(this.state.addr);
                                     }
 
                                     break;
@@ -117,18 +121,20 @@ public class GI_AY_3_8910 : IOMemoryBase
         {
             case 0:
                 {
-                    // Addresses of 16 or more are ignored and the previous selection is kept,
-                    // which keeps the mask index in range.
-                    if (value < 16)
-                    {
-                        this.state.addr = value;
-                    }
+                    // Addresses of 16 or more deselect the chip: data writes are ignored until a
+                    // register is selected again.
+                    this.state.addr = value;
 
                     break;
                 }
 
             case 1:
                 {
+                    if (this.state.addr >= 16)
+                    {
+                        break;
+                    }
+
                     // The mask is applied before storing, but the I/O port events below receive
                     // the unmasked value.
                     this.state.regs.write_reg(this.state.addr, (byte)(value & _ay38910_reg_mask[this.state.addr]));
