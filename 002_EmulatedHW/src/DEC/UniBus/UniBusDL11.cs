@@ -299,17 +299,12 @@ public class UniBusDL11 : UniBusDeviceBase
     /// </summary>
     public void key_pressed(int keycode, bool keyDown)
     {
-        if (!keyDown)
-        {
-            return;
-        } //ignore key up for now
-
         //----update ctrl, alt & shift flags
         switch (keycode)
         {
-            // Shift and the 1111 code only update the flags and return; they never reach the
-            // receiver.
-            case 0x400000e1 when keyDown:
+            // Shift and the 1111 code only update the flags, down and up, and return; they never
+            // reach the receiver.
+            case 0x400000e1:
 
             {
                 _shift_pressed = keyDown;
@@ -322,16 +317,26 @@ public class UniBusDL11 : UniBusDeviceBase
 
                 return;
 
-            case 0x400000e5 when keyDown:
+            case 0x400000e5:
                 _shift_pressed = keyDown;
 
                 return;
         }
 
+        if (!keyDown)
+        {
+            return;
+        } //ignore other key ups
+
         //----now process other keys
         try
         {
             _key_code = _key_conversion_map[keycode];
+            // The key codes of letters are lower case; Shift makes them upper case.
+            if (_shift_pressed && _key_code >= 'a' && _key_code <= 'z')
+            {
+                _key_code -= 0x20;
+            }
         }
         catch (Exception)
         {

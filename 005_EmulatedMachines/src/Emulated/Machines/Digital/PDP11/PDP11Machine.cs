@@ -255,5 +255,10 @@ namespace Emulated.Machines.Digital.PDP11
         {
             console?.key_pressed((int)key.sym, true);
         }
+
+        public override void SDLKeyUp(SDL.SDL_Keysym key)
+        {
+            console?.key_pressed((int)key.sym, false);
+        }
     }
 }
