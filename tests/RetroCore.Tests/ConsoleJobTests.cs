@@ -86,6 +86,17 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void Machine6502AssemblesLabelsAtTheirAddresses()
+        {
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("sum.asm", "*=$0340\nLDX #$05\nLDA #$00\nloop:\nCLC\nADC #$03\nDEX\nBNE loop\nSTA $0200\nJMP done\nNOP\ndone:\nBRK\n");
+            string output = rc.Run("6502\nASM sum.asm\nM 348 8\nBP 351\nRun 340\nM 200 1\nQ\n");
+
+            Assert.Contains("[0348] D0 FA 8D 00 02 4C 51 03", output);
+            Assert.Contains("[0200] 0F", output);
+        }
+
+        [Fact]
         public void Machine6502NumberBasesTraceSettingsAndReset()
         {
             using var rc = new RetroCoreRunner();

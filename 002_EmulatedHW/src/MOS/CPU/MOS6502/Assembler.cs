@@ -59,7 +59,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
 
             Target target = AssembleSourceCode(source);
 
-            if (binFile.Length > 0)
+            if (binFile.Length > 0 && target.exe != null)
             {
                 LogMessage($"Writing bin file {binFile}, {target.exe.Length} bytes");
                 // The written file includes the two-byte load address that assemble puts in front
@@ -84,6 +84,8 @@ namespace Emulated.HW.MOS.CPU.MOS6502
 
         private ushort startAddress = 0x0801;
         ushort currentAddress = 0x0801;
+        // Set while Preprosess compiles the lines for their lengths, so their errors are told once.
+        bool firstPass = false;
 
         public Assembler(Dictionary<byte, Instruction> instructionDictionary)
         {
@@ -144,7 +146,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
         public SourceMap Preprosess(string sourceCode)
         {
             SourceMap sMap = new SourceMap();
-            ushort memoryAddress = 0;
+            ushort memoryAddress = startAddress;
             ushort lineNumber = 1;
 
             // split lines
@@ -172,9 +174,12 @@ namespace Emulated.HW.MOS.CPU.MOS6502
 
                     case "instruction":
                         sMap.instructions.Add(new InstructionInfo { lineNumber = lineNumber, address = memoryAddress, raw = raw });
-                        // Every instruction is counted as 2 bytes, whatever its real length of 1-3
-                        // bytes. Label addresses are therefore only estimates.
-                        memoryAddress += 2;
+                        // Each line advances by its compiled length; a "*=" line moves to its address.
+                        currentAddress = memoryAddress;
+                        firstPass = true;
+                        Translate(tokenize(raw), sMap.labels);
+                        firstPass = false;
+                        memoryAddress = currentAddress;
                         break;
                 }
             }
@@ -263,11 +268,11 @@ namespace Emulated.HW.MOS.CPU.MOS6502
             // first handle translation of pre-assembler instructions
 
             // set-start
-            if (instruction.opCode == "*" || instruction.opCode == "*=")
+            if (instruction.opCode.StartsWith("*"))
             {
-                // Accepts both "* = $C000" and "*=$C000". Left-over "=" characters are stripped
+                // Accepts both "* = $C000" and "*=$C000". The "*" and "=" characters are stripped
                 // from the address.
-                string addrStr = instruction.args[0].Replace("=", "");
+                string addrStr = (instruction.opCode + string.Concat(instruction.args)).Replace("*", "").Replace("=", "");
                 startAddress = parseVal(addrStr);
                 currentAddress = startAddress;
 
@@ -298,7 +303,6 @@ namespace Emulated.HW.MOS.CPU.MOS6502
             compiled.opCode = ((Instruction)compiled.instr).OpCode;
 
             compiled.memoryAddress = currentAddress;
-            // The real address advances by the compiled length, not by Preprosess's fixed 2.
             currentAddress += compiled.instructionLength;
 
             instruction.compiledResult = compiled;
@@ -410,7 +414,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                     }
                     else
                     {
-                        Logger.Dbg("Invalid arg value for " + instruction.opCode + " at line " + instruction.LineNo + " : " + instruction.args[0], Logger.LogLevel.Error);
+                        if (!firstPass) Logger.Dbg("Invalid arg value for " + instruction.opCode + " at line " + instruction.LineNo + " : " + instruction.args[0], Logger.LogLevel.Error);
                         return null;
                     }
 
@@ -466,13 +470,13 @@ namespace Emulated.HW.MOS.CPU.MOS6502
             }
 
             // Check for Absolute - down the bunny hole - or still 16 bits value
-            if ((stringValue.Length > 3) && ((uint)(checkedValue & 0xff) != checkedValue) && (!stringValue.Contains("(")))
+            if ((stringValue.Length > 3 || checkedValue == -1) && ((uint)(checkedValue & 0xff) != checkedValue) && (!stringValue.Contains("(")))
             {
-                // Label operands are emitted as 0 with the label name kept in opCode_label.
+                // Label operands take the label's address, with the label name kept in opCode_label.
                 if (checkedValue == -1)
                 {
                     compiledInstruction.opCode_label = stringValue;
-                    compiledInstruction.opCode_value = 0x00;
+                    compiledInstruction.opCode_value = getAddr(stringValue, labels);
                 }
                 else
                 {
@@ -612,8 +616,9 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                 }
                 catch (Exception)
                 {
+                    // A label branches by its distance from the next instruction.
                     compiledInstruction.opCode_label = stringValue;
-                    checkedValue = -1;
+                    checkedValue = getAddr(stringValue, labels) - (currentAddress + 2);
                 }
 
 
@@ -629,7 +634,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
 
             }
 
-            Logger.Dbg($"Invalid instruction {instruction.opCode} at line {instruction.LineNo}", Logger.LogLevel.Error);
+            if (!firstPass) Logger.Dbg($"Invalid instruction {instruction.opCode} at line {instruction.LineNo}", Logger.LogLevel.Error);
             return null;
         }
 
@@ -677,15 +682,19 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                 // start address is defines as 16bit value in the first 2 bytes
                 mem.Write(Uint8Array(startAddress));
 
+                bool failed = false;
                 foreach (InstructionInfo ii in sMap.instructions)
                 {
                     currentLine = ii.lineNumber;
+                    currentAddress = ii.address;
                     AssemblyInstruction instruction = tokenize(ii.raw);
 
                     instruction.LineNo = ii.lineNumber;
 
                     // compile each individual instruction
                     byte[] compiled = Translate(instruction, sMap.labels);
+                    // A line giving no bytes failed, unless it is a "*=" line.
+                    failed |= compiled == null && !instruction.opCode.StartsWith("*");
 
                     mem.Write(compiled);
                 }
@@ -695,7 +704,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                 mem.Position = 0;
                 mem.Write(Uint8Array(startAddress));
 
-                target.exe = mem.ToArray();
+                target.exe = failed ? null : mem.ToArray();
             }
 
             //assembling list of instruction and memory location and assign the debug tokens coming from the compile process
@@ -705,8 +714,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
             {
                 target.pdb[i] = new Emulated.HW.Common.Asm.DebugInfo();
 
-                // Debug addresses are the Preprosess estimates, relative to 0, not the final
-                // emitted addresses.
+                // Debug addresses are the addresses Preprosess gave the lines.
                 target.pdb[i].address = sMap.instructions[i].address;
                 target.pdb[i].info = sMap.instructions[i];
             }
