@@ -858,6 +858,7 @@ namespace Emulated.Debugger
             }
 
             DebuggerOut("Assembled file OK, size = " + res.Length.ToString());
+            theParser.SetSourceCode(File.ReadAllText(fname));
 
             if (loadToMemory)
             {
@@ -926,6 +927,7 @@ namespace Emulated.Debugger
             {
                 DebuggerOut("Loading source code file: '" + fname + "'");
                 string asmData = File.ReadAllText(fname);
+                theParser.SetSourceCode(asmData);
                 return;
             }
 
