@@ -67,7 +67,7 @@ namespace Emulated.UI.Console.FileSelectorGui
             }
             UpdateVisualList();
 
-            if (selectedList > filtered_floppy_list.Count)
+            if (selectedList >= filtered_floppy_list.Count)
             {
                 SelectedItem = 0;
             }
