@@ -24,13 +24,13 @@ namespace Emulated.Lib
             value = value.Trim();
              try
             { 
-                // Prefix order sets priority: "d" forces decimal, then "0x" or hex mode, then "$"
-                // or CmbHex mode, then "o" for octal.
+                // Prefix order sets priority: "d" forces decimal, then "0x" or hex mode (but not "$"),
+                // then "$" or CmbHex mode, then "o" for octal.
                 if (value.StartsWith("d") | value.StartsWith("D"))
                 {
                     return int.Parse(value.Substring(1), System.Globalization.NumberStyles.Integer);
                 }
-                else if (value.StartsWith("0x") | value.StartsWith("0X") || currentNumericPresentation == NumericPresentation.Hex)
+                else if (value.StartsWith("0x") | value.StartsWith("0X") || (currentNumericPresentation == NumericPresentation.Hex && !value.StartsWith("$")))
                 {
 
                     if (value.Length <= 1)

@@ -102,9 +102,10 @@ namespace RetroCore.Tests
             using var rc = new RetroCoreRunner();
             rc.WriteFile("prog.bin", Program6502);
             rc.WriteFile("vector.bin", new byte[] { 0x00, 0x03 });
-            string output = rc.Run("6502\nLOAD prog.bin 300\nLOAD vector.bin FFFC\nTrace ON 10\nResetRun\nTrace\nDEC\nRegs\nOCT\nRegs\nHEX\nSET speed 2\nSET speed\nSET\nReset\nDebugLog\nNoLog\nQ\n");
+            string output = rc.Run("6502\nLOAD prog.bin 300\nLOAD vector.bin FFFC\nTrace ON 10\nResetRun\nTrace\nM $300 2\nDEC\nRegs\nOCT\nRegs\nHEX\nSET speed 2\nSET speed\nSET\nReset\nDebugLog\nNoLog\nQ\n");
 
             Assert.Contains("$0307   CA        DEX", output);
+            Assert.Contains("[0300] A9 41 ", output);
             Assert.Contains("A     [65]", output);
             Assert.Contains("A     [000101 ]", output);
             Assert.Contains("speed = 2", output);

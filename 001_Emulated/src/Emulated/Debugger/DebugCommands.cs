@@ -1002,8 +1002,8 @@ namespace Emulated.Debugger
                         if (val > 0)
                         {
                             machine.cpu.AddSymbol((UInt32)val, sym);
+                            cnt++;
                         }
-                        cnt++;
                     }
                 }
             }
@@ -1135,14 +1135,14 @@ namespace Emulated.Debugger
 
         internal void SetBreakpoint(string[] cmd)
         {
-            UInt16 address = 0;
+            int address = 0;
             BreakpointType breaktype = BreakpointType.EXEC;
             string desc = string.Empty;
 
             if (cmd.Length >= 2)
             {
-                // The address is cut to 16 bits. With no argument the breakpoint goes at 0.
-                address = (UInt16)Lib.Numeric.ParseIntValue(cmd[1]);
+                // With no argument the breakpoint goes at 0.
+                address = Lib.Numeric.ParseIntValue(cmd[1]);
             }
 
             if (cmd.Length >= 3)
@@ -1161,7 +1161,7 @@ namespace Emulated.Debugger
                 return;
             }
 
-            machine.cpu.AddBreakpoint(address, breaktype, desc);
+            machine.cpu.AddBreakpoint((UInt32)address, breaktype, desc);
 
             DebuggerOut($"Added breakpoint {breaktype} at {Lib.Numeric.Num2Str(address, 4, false)}");
 
