@@ -115,6 +115,15 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void EndOfInputEndsTheProgramAsQDoes()
+        {
+            using var rc = new RetroCoreRunner();
+            string output = rc.Run("6502\n");
+
+            Assert.Contains("Initialized machine Generic 6502 Emulator", output);
+        }
+
+        [Fact]
         public void GuiIsRefusedWithoutAMachine()
         {
             using var rc = new RetroCoreRunner();

@@ -82,10 +82,11 @@ namespace ConsoleUI
                 // Ctrl+C is let through as a break signal only while waiting for a line, and is
                 // read as input again while commands run.
                 Console.TreatControlCAsInput = false;
-                string line = Console.ReadLine() ?? "";
+                string? line = Console.ReadLine();
                 Console.TreatControlCAsInput = true;
 
-                exitLoop = parseCommand(line);
+                // The end of standard input ends the program as Q does.
+                exitLoop = line == null || parseCommand(line);
             }
         }
         /// <summary>
