@@ -1250,16 +1250,16 @@ namespace Emulated.Debugger
         /// </summary>
         private bool AutoNDConnect()
         {
-            if (isConnected == true)
-            {
-                return true;
-            }
-
             // Use remote ND110X debugger instead of local execution			
             if (!(machine is Emulated.Machines.ND.ND100.ND100Machine))
             {
                 DebuggerOut("Local machine is not ND100!??");
                 return false;
+            }
+
+            if (isConnected == true)
+            {
+                return true;
             }
 
             if (isConnected == false)
