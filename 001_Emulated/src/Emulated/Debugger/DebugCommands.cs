@@ -2056,7 +2056,7 @@ namespace Emulated.Debugger
                 fsi.Seek(0, SeekOrigin.Begin);
                 var length = fsi.Length;
 
-                DumpOut(@"MEMORY 0 " + Numeric.Num2Str((UInt32)length, 4, true) + "\r\n", fso);
+                DumpOut(@"MEMORY 0 " + Numeric.Num2Str((UInt32)length, 4, Numeric.NumericPresentation.Octal, true) + "\r\n", fso);
 
                 DumpOut("LOOK MEMORY 0/", fso);
 
@@ -2072,7 +2072,7 @@ namespace Emulated.Debugger
                     // Words are read big-endian, high byte first. A trailing odd byte is dropped.
                     int v = (int)((hi << 8) | lo);
                     cnt++;
-                    DumpOut($"" + Numeric.Num2Str((UInt32)v, 4, true) + "\r\n", fso);
+                    DumpOut($"" + Numeric.Num2Str((UInt32)v, 4, Numeric.NumericPresentation.Octal, true) + "\r\n", fso);
                     hi = fsi.ReadByte();
                     lo = fsi.ReadByte();
                 }
@@ -2083,11 +2083,10 @@ namespace Emulated.Debugger
                 var dossname = Path.GetFileNameWithoutExtension(fname);
                 var ext = Path.GetExtension(fname);
                 var attr = dossname;
-                // The DUMP name is the base name plus ':' and the extension. The extension keeps
-                // its leading dot from Path.GetExtension.
+                // The DUMP name is the base name plus ':' and the extension without its dot.
                 if (!string.IsNullOrEmpty(ext))
                 {
-                    attr = attr + ":" + ext;
+                    attr = attr + ":" + ext.Substring(1);
                 }
 
                 DumpOut($"@DUMP \"" + attr + "\" 0 1", fso);
