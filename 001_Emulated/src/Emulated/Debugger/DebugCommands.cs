@@ -593,6 +593,8 @@ namespace Emulated.Debugger
 
             string s = string.Empty;
             string asciiData = string.Empty;
+            // On the ND-100 an address counts words of two bytes.
+            UInt32 step = machine.cpu is CpuND100 ? 2u : 1u;
 
             // Default length is 256 bytes. The parsed length is cut to 16 bits.
             UInt16 len = 256;
@@ -617,8 +619,7 @@ namespace Emulated.Debugger
                     if (machine.cpu is CpuND100)
                     {
                         // On the ND-100 the start address is a word index doubled into a byte
-                        // offset, while i counts bytes. The row label still adds i bytes to the
-                        // word address.
+                        // offset, while i counts bytes.
                         OP = machine.cpu.Memory.ReadMemoryW((dumpAddress<<1) + i);
                     }
                     else
@@ -643,7 +644,7 @@ namespace Emulated.Debugger
 
                     if (s.Length == 0)
                     {
-                        s += "[" + Lib.Numeric.Num2Str((UInt32)dumpAddress + i, 8, false) + "] ";
+                        s += "[" + Lib.Numeric.Num2Str((UInt32)dumpAddress + i / step, 8, false) + "] ";
                     }
 
                     s += Lib.Numeric.Num2Str((UInt16)OP, 8, false) + " ";
@@ -672,12 +673,12 @@ namespace Emulated.Debugger
                 for (int i = 0; i < len; i++)
                 {
 
-                    byte OP = machine.cpu.Memory.ReadMemory(dumpAddress + (UInt32)i);
+                    byte OP = machine.cpu.Memory.ReadMemory(dumpAddress * step + (UInt32)i);
                     char ch = (char)OP;
 
                     if (s.Length == 0)
                     {
-                        s += $"[{(dumpAddress + i):X4}] ";
+                        s += $"[{(dumpAddress + i / step):X4}] ";
                     }
 
                     s += $"{OP:X2} ";
@@ -707,7 +708,7 @@ namespace Emulated.Debugger
             DebuggerOut("");
             // The next address is cut to 16 bits, so a dump near the top wraps to the bottom on
             // the next repeat.
-            currentMemAddress = (UInt16)(dumpAddress + len);
+            currentMemAddress = (UInt16)(dumpAddress + len / step);
 
             // Save last command for "repeat" activation
             setLastCommand(cmd);
