@@ -1170,12 +1170,12 @@ namespace Emulated.Debugger
 
         internal void RemoveBreakpoint(string[] cmd)
         {
-            UInt16 address = 0;
+            int address = 0;
             BreakpointType breaktype = BreakpointType.EXEC;
 
             if (cmd.Length >= 2)
             {
-                address = (UInt16)Lib.Numeric.ParseIntValue(cmd[1]);
+                address = Lib.Numeric.ParseIntValue(cmd[1]);
             }
 
             if (cmd.Length >= 3)
@@ -1183,15 +1183,13 @@ namespace Emulated.Debugger
                 breaktype = ParseBreakpointType(cmd[2]);
             }
 
-            // Address 0 is refused, so a breakpoint at address 0 cannot be removed with this
-            // command.
-            if (address == 0)
+            if (address < 0)
             {
                 DebuggerOut("Breakpoint needs valid address");
                 return;
             }
 
-            if (machine.cpu.RemoveBreakpoint(address, breaktype))
+            if (machine.cpu.RemoveBreakpoint((UInt32)address, breaktype))
             {
                 DebuggerOut($"Removed breakpoint {breaktype} at {Lib.Numeric.Num2Str(address, 4, false)}");
             }
