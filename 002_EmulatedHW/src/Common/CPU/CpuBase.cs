@@ -211,8 +211,8 @@ namespace Emulated.HW.Common.CPU
         public bool CpuTraceEnabled { get; internal set; } = false;
 
         /// <summary>
-        /// Appends a trace entry and throws away the oldest ones. The trimming runs before the add,
-        /// so the buffer can hold cpuTraceLen + 1 entries.
+        /// Appends a trace entry and throws away the oldest ones, so the buffer holds at most
+        /// cpuTraceLen entries.
         /// </summary>
         internal void CpuTrace(ExecutionTrace t)
         {
@@ -222,7 +222,7 @@ namespace Emulated.HW.Common.CPU
                 return;
             }
 
-            while (traces.Count > cpuTraceLen)
+            while (traces.Count >= cpuTraceLen)
             {
                 traces.RemoveAt(0);
             }
