@@ -587,7 +587,7 @@ namespace Emulated.HW.Common.CPU
                             Debugger.DebugROM = true;
                             goto case MemoryHookInfo.EverythingOK;
                         case MemoryHookInfo.StopExecuting:
-                            Logger.Dbg($"Stopping after {CpuRegisters.TotalInstructionsExecuted} clock cycles");
+                            Logger.Dbg($"Stopping after {CpuRegisters.TotalInstructionsExecuted} instructions");
                             CpuRegisters.Crashed = true;
                             goto case MemoryHookInfo.EverythingOK;
                         // Any value not handled above, including NoHookFound, throws.
