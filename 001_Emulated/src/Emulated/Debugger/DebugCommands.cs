@@ -325,12 +325,12 @@ namespace Emulated.Debugger
 
         internal void SetPC(string[] cmd)
         {
-            // Without an argument PC defaults to 0x0200. Any value is cut to 16 bits.
-            UInt16 pc = 0x0200;
+            // Without an argument PC defaults to 0x0200.
+            UInt32 pc = 0x0200;
 
             if (cmd.Length >= 2)
             {
-                pc = (UInt16)Lib.Numeric.ParseIntValue(cmd[1]);
+                pc = (UInt32)Lib.Numeric.ParseIntValue(cmd[1]);
             }
 
             // Both display cursors follow the new PC, so the next D or M starts there.
@@ -706,9 +706,7 @@ namespace Emulated.Debugger
             }
 
             DebuggerOut("");
-            // The next address is cut to 16 bits, so a dump near the top wraps to the bottom on
-            // the next repeat.
-            currentMemAddress = (UInt16)(dumpAddress + len / step);
+            currentMemAddress = dumpAddress + len / step;
 
             // Save last command for "repeat" activation
             setLastCommand(cmd);
