@@ -48,8 +48,8 @@ namespace RetroCore.Tests
         {
             using var rc = new RetroCoreRunner();
             // The blank RAM runs from 0x100 to the exit hook at 0 once the window is up.
-            var (text, _) = rc.RunWindow("EMU\n8\n", "Stopping after 65280 clock cycles", 20000);
-            Assert.Contains("Stopping after 65280 clock cycles", text);
+            var (text, _) = rc.RunWindow("EMU\n8\n", "Stopping after 65280 instructions", 20000);
+            Assert.Contains("Stopping after 65280 instructions", text);
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ namespace RetroCore.Tests
 
             rc.Run("ND100\nDUMP prog.bin prog.dump\nQ\n");
 
-            Assert.Equal("MEMORY 0 5\r\nLOOK MEMORY 0/11064\r\n177777\r\n.\r\n\r\n@DUMP \"prog:.bin\" 0 1",
+            Assert.Equal("MEMORY 0 5\r\nLOOK MEMORY 0/11064\r\n177777\r\n.\r\n\r\n@DUMP \"prog:bin\" 0 1",
                 File.ReadAllText(Path.Combine(rc.Folder, "prog.dump")));
         }
 
