@@ -86,20 +86,41 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void Machine6502AssemblesLabelsAtTheirAddresses()
+        {
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("sum.asm", "*=$0340\nLDX #$05\nLDA #$00\nloop:\nCLC\nADC #$03\nDEX\nBNE loop\nSTA $0200\nJMP done\nNOP\ndone:\nBRK\n");
+            string output = rc.Run("6502\nASM sum.asm\nM 348 8\nBP 351\nRun 340\nM 200 1\nQ\n");
+
+            Assert.Contains("[0348] D0 FA 8D 00 02 4C 51 03", output);
+            Assert.Contains("[0200] 0F", output);
+        }
+
+        [Fact]
         public void Machine6502NumberBasesTraceSettingsAndReset()
         {
             using var rc = new RetroCoreRunner();
             rc.WriteFile("prog.bin", Program6502);
             rc.WriteFile("vector.bin", new byte[] { 0x00, 0x03 });
-            string output = rc.Run("6502\nLOAD prog.bin 300\nLOAD vector.bin FFFC\nTrace ON 10\nResetRun\nTrace\nDEC\nRegs\nOCT\nRegs\nHEX\nSET speed 2\nSET speed\nSET\nReset\nDebugLog\nNoLog\nQ\n");
+            string output = rc.Run("6502\nLOAD prog.bin 300\nLOAD vector.bin FFFC\nTrace ON 10\nResetRun\nTrace\nM $300 2\nDEC\nRegs\nOCT\nRegs\nHEX\nSET speed 2\nSET speed\nSET\nReset\nDebugLog\nNoLog\nQ\n");
 
             Assert.Contains("$0307   CA        DEX", output);
+            Assert.Contains("[0300] A9 41 ", output);
             Assert.Contains("A     [65]", output);
             Assert.Contains("A     [000101 ]", output);
             Assert.Contains("speed = 2", output);
             Assert.Contains("Enabled CONSOLE logging", output);
             Assert.Contains("Disabled logging", output);
             Assert.Contains("#[0x0300] ", output);
+        }
+
+        [Fact]
+        public void EndOfInputEndsTheProgramAsQDoes()
+        {
+            using var rc = new RetroCoreRunner();
+            string output = rc.Run("6502\n");
+
+            Assert.Contains("Initialized machine Generic 6502 Emulator", output);
         }
 
         [Fact]

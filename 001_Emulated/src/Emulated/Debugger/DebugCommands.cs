@@ -325,12 +325,12 @@ namespace Emulated.Debugger
 
         internal void SetPC(string[] cmd)
         {
-            // Without an argument PC defaults to 0x0200. Any value is cut to 16 bits.
-            UInt16 pc = 0x0200;
+            // Without an argument PC defaults to 0x0200.
+            UInt32 pc = 0x0200;
 
             if (cmd.Length >= 2)
             {
-                pc = (UInt16)Lib.Numeric.ParseIntValue(cmd[1]);
+                pc = (UInt32)Lib.Numeric.ParseIntValue(cmd[1]);
             }
 
             // Both display cursors follow the new PC, so the next D or M starts there.
@@ -593,6 +593,8 @@ namespace Emulated.Debugger
 
             string s = string.Empty;
             string asciiData = string.Empty;
+            // On the ND-100 an address counts words of two bytes.
+            UInt32 step = machine.cpu is CpuND100 ? 2u : 1u;
 
             // Default length is 256 bytes. The parsed length is cut to 16 bits.
             UInt16 len = 256;
@@ -617,8 +619,7 @@ namespace Emulated.Debugger
                     if (machine.cpu is CpuND100)
                     {
                         // On the ND-100 the start address is a word index doubled into a byte
-                        // offset, while i counts bytes. The row label still adds i bytes to the
-                        // word address.
+                        // offset, while i counts bytes.
                         OP = machine.cpu.Memory.ReadMemoryW((dumpAddress<<1) + i);
                     }
                     else
@@ -643,7 +644,7 @@ namespace Emulated.Debugger
 
                     if (s.Length == 0)
                     {
-                        s += "[" + Lib.Numeric.Num2Str((UInt32)dumpAddress + i, 8, false) + "] ";
+                        s += "[" + Lib.Numeric.Num2Str((UInt32)dumpAddress + i / step, 8, false) + "] ";
                     }
 
                     s += Lib.Numeric.Num2Str((UInt16)OP, 8, false) + " ";
@@ -672,12 +673,12 @@ namespace Emulated.Debugger
                 for (int i = 0; i < len; i++)
                 {
 
-                    byte OP = machine.cpu.Memory.ReadMemory(dumpAddress + (UInt32)i);
+                    byte OP = machine.cpu.Memory.ReadMemory(dumpAddress * step + (UInt32)i);
                     char ch = (char)OP;
 
                     if (s.Length == 0)
                     {
-                        s += $"[{(dumpAddress + i):X4}] ";
+                        s += $"[{(dumpAddress + i / step):X4}] ";
                     }
 
                     s += $"{OP:X2} ";
@@ -705,9 +706,7 @@ namespace Emulated.Debugger
             }
 
             DebuggerOut("");
-            // The next address is cut to 16 bits, so a dump near the top wraps to the bottom on
-            // the next repeat.
-            currentMemAddress = (UInt16)(dumpAddress + len);
+            currentMemAddress = dumpAddress + len / step;
 
             // Save last command for "repeat" activation
             setLastCommand(cmd);
@@ -858,6 +857,7 @@ namespace Emulated.Debugger
             }
 
             DebuggerOut("Assembled file OK, size = " + res.Length.ToString());
+            theParser.SetSourceCode(File.ReadAllText(fname));
 
             if (loadToMemory)
             {
@@ -926,6 +926,7 @@ namespace Emulated.Debugger
             {
                 DebuggerOut("Loading source code file: '" + fname + "'");
                 string asmData = File.ReadAllText(fname);
+                theParser.SetSourceCode(asmData);
                 return;
             }
 
@@ -1000,8 +1001,8 @@ namespace Emulated.Debugger
                         if (val > 0)
                         {
                             machine.cpu.AddSymbol((UInt32)val, sym);
+                            cnt++;
                         }
-                        cnt++;
                     }
                 }
             }
@@ -1133,14 +1134,14 @@ namespace Emulated.Debugger
 
         internal void SetBreakpoint(string[] cmd)
         {
-            UInt16 address = 0;
+            int address = 0;
             BreakpointType breaktype = BreakpointType.EXEC;
             string desc = string.Empty;
 
             if (cmd.Length >= 2)
             {
-                // The address is cut to 16 bits. With no argument the breakpoint goes at 0.
-                address = (UInt16)Lib.Numeric.ParseIntValue(cmd[1]);
+                // With no argument the breakpoint goes at 0.
+                address = Lib.Numeric.ParseIntValue(cmd[1]);
             }
 
             if (cmd.Length >= 3)
@@ -1159,7 +1160,7 @@ namespace Emulated.Debugger
                 return;
             }
 
-            machine.cpu.AddBreakpoint(address, breaktype, desc);
+            machine.cpu.AddBreakpoint((UInt32)address, breaktype, desc);
 
             DebuggerOut($"Added breakpoint {breaktype} at {Lib.Numeric.Num2Str(address, 4, false)}");
 
@@ -1167,12 +1168,12 @@ namespace Emulated.Debugger
 
         internal void RemoveBreakpoint(string[] cmd)
         {
-            UInt16 address = 0;
+            int address = 0;
             BreakpointType breaktype = BreakpointType.EXEC;
 
             if (cmd.Length >= 2)
             {
-                address = (UInt16)Lib.Numeric.ParseIntValue(cmd[1]);
+                address = Lib.Numeric.ParseIntValue(cmd[1]);
             }
 
             if (cmd.Length >= 3)
@@ -1180,15 +1181,13 @@ namespace Emulated.Debugger
                 breaktype = ParseBreakpointType(cmd[2]);
             }
 
-            // Address 0 is refused, so a breakpoint at address 0 cannot be removed with this
-            // command.
-            if (address == 0)
+            if (address < 0)
             {
                 DebuggerOut("Breakpoint needs valid address");
                 return;
             }
 
-            if (machine.cpu.RemoveBreakpoint(address, breaktype))
+            if (machine.cpu.RemoveBreakpoint((UInt32)address, breaktype))
             {
                 DebuggerOut($"Removed breakpoint {breaktype} at {Lib.Numeric.Num2Str(address, 4, false)}");
             }
@@ -1248,16 +1247,16 @@ namespace Emulated.Debugger
         /// </summary>
         private bool AutoNDConnect()
         {
-            if (isConnected == true)
-            {
-                return true;
-            }
-
             // Use remote ND110X debugger instead of local execution			
             if (!(machine is Emulated.Machines.ND.ND100.ND100Machine))
             {
                 DebuggerOut("Local machine is not ND100!??");
                 return false;
+            }
+
+            if (isConnected == true)
+            {
+                return true;
             }
 
             if (isConnected == false)
@@ -2054,7 +2053,7 @@ namespace Emulated.Debugger
                 fsi.Seek(0, SeekOrigin.Begin);
                 var length = fsi.Length;
 
-                DumpOut(@"MEMORY 0 " + Numeric.Num2Str((UInt32)length, 4, true) + "\r\n", fso);
+                DumpOut(@"MEMORY 0 " + Numeric.Num2Str((UInt32)length, 4, Numeric.NumericPresentation.Octal, true) + "\r\n", fso);
 
                 DumpOut("LOOK MEMORY 0/", fso);
 
@@ -2070,7 +2069,7 @@ namespace Emulated.Debugger
                     // Words are read big-endian, high byte first. A trailing odd byte is dropped.
                     int v = (int)((hi << 8) | lo);
                     cnt++;
-                    DumpOut($"" + Numeric.Num2Str((UInt32)v, 4, true) + "\r\n", fso);
+                    DumpOut($"" + Numeric.Num2Str((UInt32)v, 4, Numeric.NumericPresentation.Octal, true) + "\r\n", fso);
                     hi = fsi.ReadByte();
                     lo = fsi.ReadByte();
                 }
@@ -2081,11 +2080,10 @@ namespace Emulated.Debugger
                 var dossname = Path.GetFileNameWithoutExtension(fname);
                 var ext = Path.GetExtension(fname);
                 var attr = dossname;
-                // The DUMP name is the base name plus ':' and the extension. The extension keeps
-                // its leading dot from Path.GetExtension.
+                // The DUMP name is the base name plus ':' and the extension without its dot.
                 if (!string.IsNullOrEmpty(ext))
                 {
-                    attr = attr + ":" + ext;
+                    attr = attr + ":" + ext.Substring(1);
                 }
 
                 DumpOut($"@DUMP \"" + attr + "\" 0 1", fso);
