@@ -114,7 +114,7 @@ namespace EmulatedMachines.Commodore.C64.Cartridge.CartridgeCommon
         /// Reads chip packets back to back until the data ends; any bad packet fails the whole
         /// read, leaving earlier chips in the list.
         /// </summary>
-        public bool ReadAllChips(byte[] data)
+        public virtual bool ReadAllChips(byte[] data)
             {
                 int pos = header.fileHeaderLength;
                 int length = -1;

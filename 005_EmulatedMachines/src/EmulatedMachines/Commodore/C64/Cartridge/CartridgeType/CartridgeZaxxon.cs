@@ -5,23 +5,12 @@ namespace EmulatedMachines.Commodore.C64.Cartridge.CartridgeType
     public class CartridgeZaxxon : CartridgeBase
     {
         /// <summary>
-        /// Skips the base chip reading because the first chip must be mirrored; exactly three chips
-        /// are read. The rest is as in the base class.
+        /// Replaces the base chip reading because the first chip must be mirrored; exactly three
+        /// chips are read. Initialize is the base class's.
         /// </summary>
-        public override bool Initialize(CartridgeHeader header, byte[] data)
+        public override bool ReadAllChips(byte[] data)
         {
-            this.header = header;
-            if (!initZaxxonCartridge(data))
-            {
-                return false;
-            }
-
-            header.cartridgeValid = true;
-            GAME = (header.cartridgePortGAME == 0);
-            EXROM = (header.cartridgePortEXROM == 0);
-            EnableBank(0);
-            Enabled = true;
-            return true;
+            return initZaxxonCartridge(data);
         }
 
         private bool initZaxxonCartridge(byte[] data)
