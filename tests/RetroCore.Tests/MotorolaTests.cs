@@ -177,6 +177,24 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void Disassembly68000NamesSourceModesByTheirModeBits()
+        {
+            // MOVE.L D2,$3004; MOVE.L D2,D3; ADD.L D4,D4; MOVE.W D2,D0; MOVE.L (A1),D0; MOVE.W (-2,A1),D3;
+            // ADD.L -(A3),D2; MOVE.B (A5)+,D1; NOP
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("prog.bin", Hex("23C200003004 2602 D884 3002 2011 3629FFFE D4A3 121D 4E71"));
+            string output = rc.Run("68000\nLOAD prog.bin 1000\nD 1000 18\nQ\n");
+
+            Assert.Contains("MOVE.l D2, $3004.l", output);
+            Assert.Contains("ADD.l D4, D4", output);
+            Assert.Contains("MOVE.l (A1), D0", output);
+            Assert.Contains("36 29 FF FE                          MOVE.w (-$0002,A1), D3", output);
+            Assert.Contains("ADD.l -(A3), D2", output);
+            Assert.Contains("MOVE.b (A5)+, D1", output);
+            Assert.Contains("$00001016  4E 71                                NOP", output);
+        }
+
+        [Fact]
         public void TheEmuMenuBuildsBothDragonsThatRunOnBlankRoms()
         {
             foreach (var kind in new[] { RetroMachine.Dragon32, RetroMachine.Dragon64 })

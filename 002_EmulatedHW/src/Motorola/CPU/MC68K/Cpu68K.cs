@@ -219,7 +219,13 @@ namespace Emulated.HW.Motorola.CPU.MC68K
             // Low six bits are the mode and register fields of the effective address, e.g. 0x0038
             // gives 0b111000.
             result.EAModeBits = (byte)(w & 0b00111111);
-            result.AddressingMode = (AdressingMode)result.EAModeBits;
+            // Modes 0-6 are named by the mode bits alone; mode 7 needs the register bits too. The
+            // low bits are no EA where the table gives no EA flag and in LINK/STOP; a register
+            // shift names its data register there.
+            bool noEA = i.EAFlags == EAFlag.None || (i.EAFlags.HasFlag(EAFlag.ReadExtensionWordBit8) && !i.EAFlags.HasFlag(EAFlag.DestEA_D));
+            bool registerShift = i.EAFlags.HasFlag(EAFlag.Rotation) && (w & 0b11000000) != 0b11000000;
+            result.AddressingMode = registerShift ? AdressingMode.DataRegisterDirect : noEA ? AdressingMode.NOT_USED
+                : (AdressingMode)(result.EAModeBits >= 0b111000 ? result.EAModeBits : result.EAModeBits & 0b111000);
             // Moves the destination EA to mode-then-register order: bits 8..6 become 5..3 and bits
             // 11..9 become 2..0, e.g. w=0x2E00 gives 0b000111.
             result.ReversedEAModeBits = (byte)(((w >> 3) & 0b00111000)|((w >> 9) & 0b00000111));
@@ -238,11 +244,10 @@ namespace Emulated.HW.Motorola.CPU.MC68K
             if (i.EAFlags.HasFlag(EAFlag.ModeBit4))
             {  // This bit is set in all SHIFTS etc.
                 // Bits 7..6 hold the size; the value that maps to MemoryShift means a memory
-                // operand, whose EA words are read here and whose size is then fixed at Word.
+                // operand, whose EA words are read with the source EA and whose size is Word.
                 result.OperationSize = (OperationSize)(byte)((w & 0b11000000) >> 6);
                 if (result.OperationSize == OperationSize.MemoryShift)
                 {
-                    address = ReadAdressingModeData(result, address, EAFlag.HasSourceEA);
                     result.OperationSize = OperationSize.Word ;
                 }
             } else
@@ -374,7 +379,7 @@ switch (result.OperationSize)
             // We got whole EA field, can decode address mode here.
             // Read addiitonal, like immediate operands in case they are needed.
             ulong opValue = 0;
-            switch ((useReverseEA  == false)? (AdressingMode)di.EAModeBits : di.destAddressMode)
+            switch ((useReverseEA  == false)? di.AddressingMode : di.destAddressMode)
             {
                 case AdressingMode.DataRegisterDirect: 
                 case AdressingMode.AddressRegisterDirect:

@@ -256,7 +256,7 @@ namespace Emulated.HW.Motorola.CPU.MC68K
                 return (di.Instruction.OpCodeName == "DBcc" ? $"D{di.Register}, " : "") + Num2Str(di.immediateValue, (byte)8, false);
             int register = isDestination ? di.ReversedEAModeBits & 0b111 : di.Register;
             ulong value = isDestination ? di.destinationExtended : di.immediateValue;
-            switch (isDestination ? di.destAddressMode : (AdressingMode)(di.EAModeBits))
+            switch (isDestination ? di.destAddressMode : di.AddressingMode)
             {
                 case AdressingMode.DataRegisterDirect:
                     result = $"D{register}";
