@@ -98,6 +98,20 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void DisassemblyShowsTheGroup3ImmediateForTestAlone()
+        {
+            // not bl; div bl; test bx,0001; test bl,05
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("prog.bin", new byte[] { 0xF6, 0xD3, 0xF6, 0xF3, 0xF7, 0xC3, 0x01, 0x00, 0xF6, 0xC3, 0x05 });
+            string output = rc.Run("8086\nLOAD prog.bin 100\nD 100 B\nQ\n");
+
+            Assert.Contains("0x0100 F6 D3              NOT BL\n", output.ReplaceLineEndings("\n"));
+            Assert.Contains("0x0102 F6 F3              DIV BL\n", output.ReplaceLineEndings("\n"));
+            Assert.Contains("0x0104 F7 C3 01 00        TEST BX, 0x0001", output);
+            Assert.Contains("0x0108 F6 C3 05           TEST BL, 0x05", output);
+        }
+
+        [Fact]
         public void EmuMenuMachineStartsFromTheResetVectorOnABlankBios()
         {
             MachineBase m = MachineFactory.CreateMachine(RetroMachine.Generic8086, MachineEnvironment.GRAPHICS, "");
