@@ -285,14 +285,14 @@ namespace RetroCore.Tests
         public void TimeOfDayIsSetWhileHaltedKeepsItsRateBitRollsAtNoonAndAlarmsOnEqual()
         {
             // 50 Hz; 05:30:15.7 into the halted clock, read to $10; 60 Hz, read to $14; 11:59:59.9 and
-            // 12:59:59.9, hours and tenths to $18 and $1A after a tenth; alarm 00:00:00.5 and clock
+            // 12:59:59.9 PM, hours and tenths to $18 and $1A after a tenth; alarm 00:00:00.5 and clock
             // 00:00:00.0, ICR to $1C after 0.3 s and to $1D after 0.6 s; JAM.
             using var rc = new RetroCoreRunner();
             rc.WriteFile("tod.bin", Convert.FromHexString(
                 "a9808d0edca9008d0fdca9058d0bdca9308d0adca9158d09dca9078d08dcad0bdc8510ad0adc8511ad09dc8512ad08dc8513" +
                 "a9008d0edcad0bdc8514ad0adc8515ad09dc8516ad08dc8517" +
                 "a9118d0bdca9598d0adca9598d09dca9098d08dca250a00088d0fdcad0f8ad0bdc8518ad08dc8519" +
-                "a9128d0bdca9598d0adca9598d09dca9098d08dca250a00088d0fdcad0f8ad0bdc851aad08dc851b" +
+                "a9928d0bdca9598d0adca9598d09dca9098d08dca250a00088d0fdcad0f8ad0bdc851aad08dc851b" +
                 "a9808d0fdca9008d0bdca9008d0adca9008d09dca9058d08dca9008d0fdca9008d0bdca9008d0adca9008d09dca9008d08dc" +
                 "ad0ddca2e6a00088d0fdcad0f8ad0ddc851ca2e6a00088d0fdcad0f8ad0ddc851d02"));
             string output = rc.Run("C64\nLOAD tod.bin C000\nRun C000\nM 10 E\nQ\n");

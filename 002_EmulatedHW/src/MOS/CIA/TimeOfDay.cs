@@ -57,8 +57,7 @@ namespace Emulated.HW.MOS.CIA
 
         private uint BCD2Hex(uint bcd)
         {
-            // Only the low byte is decoded, so the AM/PM bit and anything higher are ignored; 0x59
-            // gives 59.
+            // 0x59 gives 59.
             return (((bcd & 0xff) >> 4) * 10) + (bcd & 15);
         }
 
@@ -132,8 +131,9 @@ namespace Emulated.HW.MOS.CIA
                         alarmValues.minutes = (value & 0b01111111u);
                         break;
                     case TimeOfDayRegister.Hours:
-                        // Hours keep bit 7 (PM) and bits 0..4 (BCD hour).
-                        alarmValues.hours = (value & 0b10011111u);
+                        // Bits 0..4 are the BCD hour; bit 7 (PM) goes to the AM/PM flag.
+                        alarmValues.hours = (value & 0b00011111u);
+                        alarmValues.ampm_flag = (byte)(value & 0x80);
                         break;
                     default:
                         break;
@@ -159,7 +159,8 @@ namespace Emulated.HW.MOS.CIA
                         timeOfDayValues.minutes = (value & 0b01111111u);
                         break;
                     case TimeOfDayRegister.Hours:
-                        timeOfDayValues.hours = (value & 0b10011111u);
+                        timeOfDayValues.hours = (value & 0b00011111u);
+                        timeOfDayValues.ampm_flag = (byte)(value & 0x80);
                         break;
                     default:
                         break;
@@ -255,7 +256,7 @@ namespace Emulated.HW.MOS.CIA
                 //1 frame = 1/50 or 1/60 s (PAL or NTSC)
                 timeOfDateCycleCount++;
 
-                if (alarmCycleCount == timeOfDateCycleCount)
+                if (alarmCycleCount == timeOfDateCycleCount && alarmValues.ampm_flag == timeOfDayValues.ampm_flag)
                     pendingIrq = true;
 
                 //frames per half day at 50Hz
