@@ -54,7 +54,7 @@ namespace RetroCore.Tests
         {
             using var rc = new RetroCoreRunner();
             rc.WriteFile("prog.bin", Program6502);
-            string output = rc.Run("6502\nLOAD prog.bin 300\nPC 300\nS\nS 2\n\nRegs\nBP 307\nBPS\nRun 300\n!BP 307\nRun\nM 200 1\nCONT\nQ\n");
+            string output = rc.Run("6502\nLOAD prog.bin 300\nPC 300\nPC XYZ\nS\nS 2\n\nRegs\nBP 307\nBPS\nRun 300\n!BP 307\nRun\nM 200 1\nCONT\nQ\n");
 
             Assert.Contains("Initialized machine Generic 6502 Emulator", output);
             Assert.Contains("#[0x0302] ", output);

@@ -330,7 +330,13 @@ namespace Emulated.Debugger
 
             if (cmd.Length >= 2)
             {
-                pc = (UInt32)Lib.Numeric.ParseIntValue(cmd[1]);
+                int address = Lib.Numeric.ParseIntValue(cmd[1]);
+                if (address < 0)
+                {
+                    DebuggerOut("Breakpoint needs valid address");
+                    return;
+                }
+                pc = (UInt32)address;
             }
 
             // Both display cursors follow the new PC, so the next D or M starts there.
