@@ -278,7 +278,10 @@ namespace ConsoleUI
                 }
                 Console.WriteLine($"");
                 Console.Write($"#");
-                input = Console.ReadLine() ?? "";
+                // The end of input leaves the menu with no pick.
+                string? read = Console.ReadLine();
+                if (read == null) { return; }
+                input = read;
 
                 if (String.IsNullOrEmpty(input)) { continue; }
                 int num = SafeParse(input) - 1;
