@@ -499,7 +499,7 @@ namespace Emulated.HW.Intel.CPU.I8086
                     RegisterField r = regs.CurrentInstruction.modRM.getRMRegister(regs.CurrentInstruction.CpuInstruction.DataSize);
                     // Register operands are read whole. Byte registers give 0-255 and word
                     // registers give 0-65535.
-                    regs.FetchedValue = (int)getRegisterValue(r);
+                    regs.FetchedValue = (int)getRegisterValue(regs, r);
                     regs.FetchedName = RegisterFieldNames[(int)r];
                 }
                 else
@@ -546,7 +546,7 @@ namespace Emulated.HW.Intel.CPU.I8086
 
                     // The value is truncated to the target register's width: byte registers keep
                     // the low 8 bits and word registers the low 16.
-                    setRegisterValue(r, regs.StoredValue);
+                    setRegisterValue(regs, r, regs.StoredValue);
                 }
                 else
                 {
@@ -559,7 +559,7 @@ namespace Emulated.HW.Intel.CPU.I8086
             }
         }
 
-        private uint getRegisterValue(RegisterField r)
+        internal static uint getRegisterValue(Registers regs, RegisterField r)
         {
             switch(r)
             {
@@ -586,7 +586,7 @@ namespace Emulated.HW.Intel.CPU.I8086
             return 0;
         }
 
-        private void setRegisterValue(RegisterField r, int value)
+        internal static void setRegisterValue(Registers regs, RegisterField r, int value)
         {
             switch (r)
             {

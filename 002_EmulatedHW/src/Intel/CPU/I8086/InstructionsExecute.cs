@@ -57,48 +57,12 @@ namespace Emulated.HW.Intel.CPU.I8086
 
         int GetReg(RegisterField r)
         {
-            switch (r)
-            {
-                case RegisterField.AL: return regs.AL;
-                case RegisterField.CL: return regs.CL;
-                case RegisterField.DL: return regs.DL;
-                case RegisterField.BL: return regs.BL;
-                case RegisterField.AH: return regs.AH;
-                case RegisterField.CH: return regs.CH;
-                case RegisterField.DH: return regs.DH;
-                case RegisterField.BH: return regs.BH;
-                case RegisterField.AX: return regs.AX;
-                case RegisterField.CX: return regs.CX;
-                case RegisterField.DX: return regs.DX;
-                case RegisterField.BX: return regs.BX;
-                case RegisterField.SP: return regs.SP;
-                case RegisterField.BP: return regs.BP;
-                case RegisterField.SI: return regs.SI;
-                default: return regs.DI;
-            }
+            return (int)Cpu8086.getRegisterValue(regs, r);
         }
 
         void SetReg(RegisterField r, int v)
         {
-            switch (r)
-            {
-                case RegisterField.AL: regs.AL = (byte)v; break;
-                case RegisterField.CL: regs.CL = (byte)v; break;
-                case RegisterField.DL: regs.DL = (byte)v; break;
-                case RegisterField.BL: regs.BL = (byte)v; break;
-                case RegisterField.AH: regs.AH = (byte)v; break;
-                case RegisterField.CH: regs.CH = (byte)v; break;
-                case RegisterField.DH: regs.DH = (byte)v; break;
-                case RegisterField.BH: regs.BH = (byte)v; break;
-                case RegisterField.AX: regs.AX = (ushort)v; break;
-                case RegisterField.CX: regs.CX = (ushort)v; break;
-                case RegisterField.DX: regs.DX = (ushort)v; break;
-                case RegisterField.BX: regs.BX = (ushort)v; break;
-                case RegisterField.SP: regs.SP = (ushort)v; break;
-                case RegisterField.BP: regs.BP = (ushort)v; break;
-                case RegisterField.SI: regs.SI = (ushort)v; break;
-                default: regs.DI = (ushort)v; break;
-            }
+            Cpu8086.setRegisterValue(regs, r, v);
         }
 
         /// <summary>
