@@ -259,7 +259,7 @@ namespace ConsoleUI
             bool ok = false;
             int maxNumber = 0;
             Emulated.Machines.RetroMachine selectedMachine = Emulated.Machines.RetroMachine.NEC_8064;
-            string input = "";
+            string? input = "";
 
             do
             {
@@ -278,10 +278,9 @@ namespace ConsoleUI
                 }
                 Console.WriteLine($"");
                 Console.Write($"#");
+                input = Console.ReadLine();
                 // The end of input leaves the menu with no pick.
-                string? read = Console.ReadLine();
-                if (read == null) { return; }
-                input = read;
+                if (input == null) { return; }
 
                 if (String.IsNullOrEmpty(input)) { continue; }
                 int num = SafeParse(input) - 1;
