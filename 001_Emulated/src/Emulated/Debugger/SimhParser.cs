@@ -83,21 +83,21 @@ namespace Emulated.Debugger
                         var strArr = s.Split(':');
                         var str = strArr[0];
                         // Cap values to 6 digits, i.e. PC could be: "Y PC: 000000   SIMH> "
-                        var val = strArr[1].Substring(0, Math.Min(strArr[1].Length, 6));
+                        var val = strArr[1].TrimStart().Substring(0, Math.Min(strArr[1].TrimStart().Length, 6));
 
                         // parseOctVal returns 0 for text that is not octal, so a value that fails
                         // to parse is stored as 0. Example: "R3: 000017" sets R3 to 15.
                         var addr = parseOctVal(str);
                         var value = parseOctVal(val);
-                        // Known register names take precedence; any other key is tried as an octal
-                        // memory address.
+                        // Known register names take precedence; any other key that is all octal digits
+                        // is a memory address, and other keys are ignored.
                         if (regValues.ContainsKey(str))
                         {
                             regValues[str] = value;
                         }
                         else if (trackMemoryVariables)
                         {
-                            if (addr >= 0)
+                            if (addr > 0 || (str.Trim().Length > 0 && parseOctVal(str + "1") == 1))
                             {
                                 if (memValues.ContainsKey(addr))
                                 {
