@@ -1408,8 +1408,7 @@ namespace Emulated.Debugger
         }
 
         /// <summary>
-        /// Returns false if the remote sent no response. An L register difference is printed but
-        /// does not change the result.
+        /// Returns false if the remote sent no response or any compared register differs.
         /// </summary>
         private bool CheckRegisters(CpuND100 _cpu)
         {
@@ -1442,6 +1441,7 @@ namespace Emulated.Debugger
             if (_cpu.regs.currentRegisters.L != client.LastResponse.L)
             {
                 DebuggerOut("L register differ: Local= " + Lib.Numeric.Num2Str(_cpu.regs.currentRegisters.L, 4, false) + "  Remote: " + Lib.Numeric.Num2Str(client.LastResponse.L, 4, false));
+                status = false;
             }
 
             if (_cpu.regs.currentRegisters.A != client.LastResponse.A)

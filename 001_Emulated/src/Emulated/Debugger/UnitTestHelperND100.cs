@@ -141,6 +141,7 @@ namespace Emulated.Debugger
             if (_cpu.regs.currentRegisters.L != client.LastResponse.L)
             {
                 Console.WriteLine("L register differ: Local= " + _cpu.regs.currentRegisters.L.Num2Str(4) + "  Remote: " + client.LastResponse.L.Num2Str(4));
+                isOk = false;
             }
             if (_cpu.regs.currentRegisters.A != client.LastResponse.A)
             {
