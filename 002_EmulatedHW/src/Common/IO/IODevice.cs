@@ -108,7 +108,11 @@ namespace Emulated.HW.Common.IO
 
             // This Seek performs the first load: it copies the file into memory or opens the
             // FileStream, whichever mode was chosen above.
-            Seek(0);
+            if (Seek(0) < 0)
+            {
+                Deattach();
+                return false;
+            }
 
             return true;
         }
@@ -194,9 +198,9 @@ namespace Emulated.HW.Common.IO
                     return memoryStream.Seek(file_pos, System.IO.SeekOrigin.Begin);
                 }
 
-                // The file is opened for ReadWrite even when read_only is set, so the open fails
-                // on files the process may only read.
-                if (fileStream == null) fileStream = System.IO.File.Open(FileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite);
+                // The file is opened for Read only when read_only is set, and for ReadWrite
+                // otherwise.
+                if (fileStream == null) fileStream = System.IO.File.Open(FileName, System.IO.FileMode.Open, read_only ? System.IO.FileAccess.Read : System.IO.FileAccess.ReadWrite);
 
                 if (fileStream == null) return -1;
 
