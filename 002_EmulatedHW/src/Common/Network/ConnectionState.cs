@@ -123,9 +123,8 @@ namespace Emulated.HW.Common.Network
                 int num = clientSocket.Send(array);
                 sentBytes += num;
                 // Send can accept fewer bytes than requested, and the rest is kept for the next
-                // tick. Substring counts chars while num counts bytes, so the two only line up
-                // when each char encodes to one byte.
-                sendData = sendData.Substring(num);
+                // tick. The unsent bytes are decoded back to text with the same encoding.
+                sendData = num >= array.Length ? "" : (textEncoding == NetworkServer.TextEncoding.ASCII ? System.Text.Encoding.ASCII : System.Text.Encoding.UTF8).GetString(array, num, array.Length - num);
                 return true;
             }
             catch (SocketException)
