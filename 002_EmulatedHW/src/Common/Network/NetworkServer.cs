@@ -56,8 +56,8 @@ namespace Emulated.HW.Common.Network
         public delegate void DisConnected(ConnectInfo i);
 
         /// <summary>
-        /// An empty host binds to all IPv4 interfaces. Listen and socket errors are only logged,
-        /// and true is still returned.
+        /// An empty host binds to all IPv4 interfaces. Listen and socket errors are logged,
+        /// and false is returned.
         /// </summary>
         public bool StartServer(string hostIP, int port, int maxClients = DEFAULT_MAX_CONNECTIONS, TextEncoding encoding = TextEncoding.ASCII)
         {
@@ -80,7 +80,7 @@ namespace Emulated.HW.Common.Network
             }
             Logger.Dbg($"Network server listening on local address and port : {localEP.ToString()}", Logger.LogLevel.Error);
             StartListen();
-            return true;
+            return listener != null;
         }
 
 
@@ -100,6 +100,8 @@ namespace Emulated.HW.Common.Network
             catch (Exception exp)
             {
                 Logger.Dbg("StartListen, exception " + exp.ToString(), Logger.LogLevel.Error);
+                listener?.Close();
+                listener = null;
             }
         }
 
