@@ -45,29 +45,38 @@ namespace Emulated.HW.Common.Telnet
 
                     int i;
 
-                    // A Read of 0 means the client closed the connection. The loop then moves on
-                    // to accept the next one.
-                    while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
+                    try
                     {
-                        // Translate custom encoding to comprehensible ASCII
-                        data = System.Text.Encoding.ASCII.GetString(bytes, 0, i);
-                        // Show transmitting data on the console
-                        Console.WriteLine("Received: {0}", data);
+                        // A Read of 0 means the client closed the connection. The loop then moves on
+                        // to accept the next one.
+                        while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
+                        {
+                            // Translate custom encoding to comprehensible ASCII
+                            data = System.Text.Encoding.ASCII.GetString(bytes, 0, i);
+                            // Show transmitting data on the console
+                            Console.WriteLine("Received: {0}", data);
 
-                        // Replace all incoming bytes to uppercase
-                        data = data.ToUpper();
+                            // Replace all incoming bytes to uppercase
+                            data = data.ToUpper();
 
-                        // Translate ASCII to encoded bytes
-                        byte[] msg = System.Text.Encoding.ASCII.GetBytes(data);
+                            // Translate ASCII to encoded bytes
+                            byte[] msg = System.Text.Encoding.ASCII.GetBytes(data);
 
-                        // Send to client
-                        stream.Write(msg, 0, msg.Length);
-                        // Print out response bytes to the console
-                        Console.WriteLine("Sent: {0}", data);
+                            // Send to client
+                            stream.Write(msg, 0, msg.Length);
+                            // Print out response bytes to the console
+                            Console.WriteLine("Sent: {0}", data);
+                        }
                     }
-
-                    // Remove client
-                    client.Close();
+                    catch (System.IO.IOException e)
+                    {
+                        Console.WriteLine("IOException: {0}", e);
+                    }
+                    finally
+                    {
+                        // Remove client
+                        client.Close();
+                    }
                 }
             }
             catch (SocketException e)
