@@ -1033,7 +1033,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
             // nested trap pushes the original PSW.
             if (regs.trapPSW < 0)
             {
-                regs.trapPSW = (short)regs.ReadPSW();
+                regs.trapPSW = regs.ReadPSW();
             }
             else if (regs.ActiveMMUMode == 0)
             {

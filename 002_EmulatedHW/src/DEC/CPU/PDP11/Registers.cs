@@ -43,9 +43,9 @@ namespace Emulated.HW.DEC.CPU.PDP11
 
 
 		/// <summary>
-		/// Starts at -1, which no real PSW value stored as a signed short would be confused with.
+		/// Starts at -1, which no real PSW value would be confused with.
 		/// </summary>
-		public short trapPSW { get; set; }= -1;
+		public int trapPSW { get; set; }= -1;
 		public ushort[] R = new ushort[8];
 
 		public CpuTrapFlags TrapFlags = new CpuTrapFlags();
