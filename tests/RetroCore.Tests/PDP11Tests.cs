@@ -68,6 +68,20 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void LongIntegersLoadIntoSinglePrecisionRounded()
+        {
+            using var rc = new RetroCoreRunner();
+            // SETF; SETL; LDCLF @#2000,AC0; STF AC0,@#2100; LDCLF @#2004,AC0; STF AC0,@#2104; HALT
+            rc.WriteFile("f.bin", Octal("170001 170012 177037 002000 174037 002100 177037 002004 174037 002104 000000"));
+            // 16777217 and 33554431, high word first
+            rc.WriteFile("d.bin", Octal("000400 000001 000777 177777"));
+            string output = rc.Run("PDP\nLOAD f.bin 1000\nLOAD d.bin 2000\nRun 1000\nM 2100 8\nQ\n");
+
+            // 16777218.0 and 33554432.0
+            Assert.Contains("[00002100 ] 00046200  00000001  00046400  00000000", output);
+        }
+
+        [Fact]
         public void KeyReachesTheConsoleWhileTheProgramWaits()
         {
             var m = new PDP11Machine(MachineEnvironment.Console, "");

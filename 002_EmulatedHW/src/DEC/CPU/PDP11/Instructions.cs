@@ -1582,7 +1582,7 @@ public class Instructions
                 // one and the divisor is added back.
                 if (scratch != 0)
                 {
-                    if ((regs.FPP.result[word - 1] += scratch) != 0)
+                    if (word == 0 || (regs.FPP.result[word - 1] += scratch) != 0)
                     {
                         quotient--;
                         scratch = 0;
@@ -1829,9 +1829,13 @@ public class Instructions
                 {
                     if ((result & 128) != 0)
                     {
-                        if (((result = (result >> 1) + 128) & 0x80000000) == 0)
+                        if (((result = (int)((uint)result >> 1) + 128) & 0x80000000) == 0)
                         {
                             result <<= 1;
+                        }
+                        else
+                        {
+                            mask++;
                         }
                     }
                 }
@@ -1897,7 +1901,7 @@ public class Instructions
 
                 // The only value that fits at exactly full width is the most negative integer. Any
                 // other overflow gives 0 with C and Z set, and traps when FPS_IC is set.
-                if (expo == 0 && ((number.fnum[0] & RegistersFPP.FPPsignMask) != 0) && (result & 0xfffffff) == 0)
+                if (expo == 0 && ((number.fnum[0] & RegistersFPP.FPPsignMask) != 0) && (result & 0x7fffffff) == 0)
                 {
                     result = (uint)2147483648;
                     flags |= (int)FPPStatusRegiser.FPS_N;
