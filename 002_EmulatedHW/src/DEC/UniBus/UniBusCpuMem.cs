@@ -525,8 +525,8 @@ public class UniBusCpuMem : UniBusDeviceBase {
                 if (ret >= 0) {
                     if (data >= 0) {
                         // A write stores only the bits in 0xF381 and reloads LastPage from bits
-                        // 1-6.
-                        ret &= 0xF381;
+                        // 1-6; a write that freezes MMR0 keeps the live page there.
+                        ret = (ret & 0xF381) | ((ret & RegistersMMU.MMR0_FREEZE) != 0 && cpuRef.regs.MMU.MMR0_UpdateAllowed ? cpuRef.regs.MMU.LastPage << 1 : 0);
                         cpuRef.regs.MMU.MMR0 = (ushort)ret;
                         cpuRef.regs.MMU.LastPage = (ushort)(ret >> 1 & 0x3f);
                     }

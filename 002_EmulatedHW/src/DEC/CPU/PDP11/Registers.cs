@@ -385,9 +385,9 @@ namespace Emulated.HW.DEC.CPU.PDP11
 			// CPU STAT
 			PIR = 0;
 
-			// Called after R[6] is set. With PSW still at mode 0, no mode or bank swap happens, so
-			// the stack value is kept.
+			// A mode change here swaps in a saved stack pointer, so SP is set again afterwards.
 			setPSW( 0);
+			R[6] = 0xC000;
 			
 			StackLimit = 0xff;
 
@@ -854,17 +854,19 @@ namespace Emulated.HW.DEC.CPU.PDP11
             newMMR0 = (ushort)(newMMR0 & ~MMR0_UNUSED);
             if (newMMR0 != MMR0)
             {
+                ushort frozenPage = 0;
                 // On the transition into a frozen state, the live page number is captured once.
                 // Later writes while frozen do not capture it again.
                 if ((newMMR0 & MMR0_FREEZE) != 0 && MMR0_UpdateAllowed)
                 {
-                    MMR0 = (ushort)((MMR0 & 0xF381) | (LastPage << 1));
+                    frozenPage = (ushort)(LastPage << 1);
                 }
                 MMR0 = newMMR0;
-                // Masking with 0xF381 drops the page bits, so LastPage is always 0 after a write.
-                // The page field is rebuilt on read in getMMR0.
+                // Masking with 0xF381 drops the written page bits, so LastPage is 0 after a write.
+                // Unless the write froze MMR0, getMMR0 rebuilds the page field on read; a freezing
+                // write keeps the captured page in MMR0.
                 newMMR0 = (ushort)(newMMR0 & 0xF381);
-                MMR0 = newMMR0;
+                MMR0 = (ushort)(newMMR0 | frozenPage);
                 LastPage = (ushort)((newMMR0 >> 1) & 0b11_1111);
             }
         }
