@@ -4,7 +4,7 @@ using static Lib.Logger;
 
 public class UniBusLP11 : UniBusDeviceBase
 {
-    private const ushort CSR_MASK = 0b1100_0000;
+    private const ushort CSR_MASK = 0b1000_0000;
 
     internal enum Register
     {
@@ -70,8 +70,8 @@ public class UniBusLP11 : UniBusDeviceBase
         {
             case Register.LinePrinterControlStatusRegister:
                 var zoldints = IsBitSet((uint)register, 6); //store old state to see if change
-                // Bits 6 and 7 are kept, so software cannot set interrupt enable through this
-                // register; this state change can only follow from another path.
+                // Bit 7 is kept, while software can set or clear interrupt enable (bit 6)
+                // through this register.
                 WriteRegisterW((uint)register, value, CSR_MASK);
                 var znewints = IsBitSet((uint)register, 6);
 
