@@ -239,8 +239,8 @@ namespace Emulated.HW.DEC.UniBus {
                if((csr & 0x40)==0) {
                   ClearInterrupt();
                }
-               // Setting both bit 6 and bit 7 in the write raises an interrupt at once.
-               if((data & 0xc0)==0xc0) {
+               // Setting bit 6 without GO while the controller is ready raises an interrupt at once.
+               if((data & 0x41)==0x40 && (cs1 & 0x80)!=0) {
                   GenerateInterrupt(5); // Unibus interrupt BR5
                }
                WriteRegisterW((uint)reg,csr);
