@@ -38,7 +38,7 @@ namespace Emulated.HW.Intel.PIT
                 default:
                     break;
                 case ReadLoad.Latch:
-                    val = DoRead(false);
+                    val = DoRead(!LatchLSB);
                     // get the next byte from latch
                     LatchLSB = !LatchLSB;
                     // catch up LLSB then we need MSB
