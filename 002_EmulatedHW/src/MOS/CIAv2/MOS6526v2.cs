@@ -258,26 +258,33 @@ namespace Emulated.HW.MOS.CIAv2
 
         public override byte Read(uint address)
         {
-            // Registers repeat every 32 bytes of the mapped range.
-            address = (ushort)(address & 0x1f);
+            // Registers repeat every 16 bytes of the mapped range.
+            address = (ushort)(address & 0x0f);
 
             return read_cia_regs((ushort)address);
         }
 
         public override void Write(uint address, byte value)
         {
-            address = (ushort)(address & 0x1f);
+            address = (ushort)(address & 0x0f);
 
             write_cia_regs((ushort)address, value);
         }
 
         /// <summary>
-        /// Builds a fresh State, so every field not listed here starts at its default; CiaNo is
-        /// still 0 during this call, so the DDR defaults take the non-1 branch.
+        /// Builds a fresh State, keeping CiaNo and deviceType from any earlier state, so every
+        /// other field not listed here starts at its default; during the first call from the
+        /// constructor CiaNo is 0, so the DDR defaults take the non-1 branch.
         /// </summary>
         public override void Reset()
         {
+            State previous = cia_state;
             cia_state = new State();
+            if (previous != null)
+            {
+                cia_state.CiaNo = previous.CiaNo;
+                cia_state.deviceType = previous.deviceType;
+            }
 
             cia_state.portA.latch = 0;
             cia_state.portA.port_in = 0;
