@@ -4,8 +4,8 @@ using Emulated.HW.Memory;
 namespace Emulated.HW.MOS.CIAv3;
 
 /// <summary>
-/// Register-mapped chip. Read and Write decode only the low five address bits, so the register
-/// block repeats every 32 bytes across the mapped range. Clock advances the chip by one cycle.
+/// Register-mapped chip. Read and Write decode only the low four address bits, so the register
+/// block repeats every 16 bytes across the mapped range. Clock advances the chip by one cycle.
 /// </summary>
 public class MOS6526v3 : IOMemoryBase
 {
@@ -36,8 +36,8 @@ public class MOS6526v3 : IOMemoryBase
     }
     public override byte Read(uint address)
     {
-        // Only the low five bits select a register. Offset 0x21 reaches the same register as 0x01.
-        Registers reg = (Registers)(address & 0x1F);
+        // Only the low four bits select a register. Offset 0x11 reaches the same register as 0x01.
+        Registers reg = (Registers)(address & 0x0F);
         switch (reg)
         {
         case Registers.CIA_PRA:
@@ -83,7 +83,7 @@ public class MOS6526v3 : IOMemoryBase
     {
         // This uses the same decode as Read. A write to an offset with no matching register is
         // ignored.
-        Registers reg = (Registers)(address & 0x1F);
+        Registers reg = (Registers)(address & 0x0F);
         switch(reg)
         {
             case Registers.CIA_PRA:
