@@ -47,6 +47,8 @@ namespace Emulated.HW.MOS.CPU.MOS6502
         public List<string> DumpCode(uint startAddress)
         {
             Clear();
+            var savedPC = _regs.PC;
+            var savedInstruction = _regs.CurrentInstruction;
 
             uint adr = startAddress;
             uint nextAddress = 0;
@@ -129,6 +131,11 @@ namespace Emulated.HW.MOS.CPU.MOS6502
             {
                 Logger.Dbg("CodeDumper failed. " + e.ToString(), Logger.LogLevel.Error);
             }
+            finally
+            {
+                _regs.PC = savedPC;
+                _regs.CurrentInstruction = savedInstruction;
+            }
             // Returns null if anything in the trace throws.
             return null;
         }
@@ -154,8 +161,8 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                     return false;
                 }
 
-                // The operand address is resolved through the shared CPU registers, so this
-                // overwrites the live PC and current instruction.
+                // The operand address is resolved through the shared CPU registers; DumpCode
+                // restores the PC and current instruction afterwards.
                 _regs.PC = (ushort)(address + 1);
                 _instructions.CalculateAbsoluteAddress(_regs.CurrentInstruction.Adressingmode);
 
