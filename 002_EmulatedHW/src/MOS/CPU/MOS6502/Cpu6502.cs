@@ -210,7 +210,10 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                 if (clearFlagsOnInstructionClockDone)
                 {
                     clearFlagsOnInstructionClockDone = false;
+                    bool rdyHeld = regs.ReadIrqFlag(IrqType.RDY);
                     regs.ClearAllIrqFlags();
+                    if (rdyHeld)
+                        regs.SetIrqFlag(IrqType.RDY);
                 }
                 // Priority order is RESET, then NMI, then IRQ. Only one is serviced per boundary,
                 // and the lower ones stay pending until the flag clear at the next boundary.
@@ -266,8 +269,8 @@ namespace Emulated.HW.MOS.CPU.MOS6502
         }
 
         /// <summary>
-        /// RDY is stored among the interrupt flags. As a result, ClearAllIrqFlags after a serviced
-        /// interrupt also releases a pending RDY hold.
+        /// RDY is stored among the interrupt flags. The flag clear after a serviced interrupt
+        /// keeps a pending RDY hold.
         /// </summary>
         public void SetRdyFlag(bool rdy)
         {
@@ -367,12 +370,11 @@ namespace Emulated.HW.MOS.CPU.MOS6502
             byte hi = target.exe[1];
             ushort ticker = 2;
             var address = (ushort)(lo + (hi << 8));
-            // Computed in ushort, so a program reaching past $FFFF wraps the end address below the
-            // start, and the loop then writes nothing.
-            var endaddress = (ushort)(address + target.exe.Length - ticker);
+            // Computed in int, so a program ending at $FFFF gives an end address of $10000.
+            var endaddress = address + target.exe.Length - ticker;
             Logger.Log($"Loading program into memory starting at {address:X4}", Logger.LogLevel.Debug, 0, false);
-            for (ushort i = address; i < endaddress; i++, ticker++)
-                Memory.WriteMemory(i, target.exe[ticker]);
+            for (int i = address; i < endaddress; i++, ticker++)
+                Memory.WriteMemory((ushort)i, target.exe[ticker]);
             Logger.Log($"Done program into memory. Ending at {endaddress:X4}, total {ticker} bytes", Logger.LogLevel.Debug, 0, false);
         }
 
