@@ -73,9 +73,9 @@ namespace Emulated.HW.MOS.MMU
             // from a nonzero start, which Reset provides.
             if (guard_counter <= 0)
             {
-                // The deadlines are rebased here, but maincpu_clk itself is never reduced. After a
-                // rebase each deadline sits CLKGUARD_SUB_MIN cycles earlier against a clock that
-                // kept running.
+                // The clock and the deadlines are rebased together, so each deadline keeps the
+                // same distance to maincpu_clk.
+                maincpu_clk -= CLKGUARD_SUB_MIN;
                 clk_overflow_callback(CLKGUARD_SUB_MIN);
                 guard_counter = CLKGUARD_SUB_MIN;
             }
@@ -146,10 +146,10 @@ namespace Emulated.HW.MOS.MMU
         void clk_overflow_callback(uint sub)
         {
             // A deadline of 0 means it was never set and is not rebased. A deadline smaller than
-            // sub still wraps, because the field is unsigned.
+            // sub has already passed and is clamped to 0, so the next read drops the bit.
             if (data_set_clk_bit6 > 0)
             {
-                data_set_clk_bit6 -= sub;
+                data_set_clk_bit6 = data_set_clk_bit6 > sub ? data_set_clk_bit6 - sub : 0;
             }
 
             // If a rebased deadline is already behind the clock, the bit is dropped now rather
@@ -162,7 +162,7 @@ namespace Emulated.HW.MOS.MMU
 
             if (data_set_clk_bit7 > 0)
             {
-                data_set_clk_bit7 -= sub;
+                data_set_clk_bit7 = data_set_clk_bit7 > sub ? data_set_clk_bit7 - sub : 0;
             }
 
             if (data_falloff_bit7 != 0 && data_set_clk_bit7 < maincpu_clk)
