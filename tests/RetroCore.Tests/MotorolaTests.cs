@@ -180,10 +180,10 @@ namespace RetroCore.Tests
         public void Disassembly68000NamesSourceModesByTheirModeBits()
         {
             // MOVE.L D2,$3004; MOVE.L D2,D3; ADD.L D4,D4; MOVE.W D2,D0; MOVE.L (A1),D0; MOVE.W (-2,A1),D3;
-            // ADD.L -(A3),D2; MOVE.B (A5)+,D1; NOP
+            // ADD.L -(A3),D2; MOVE.B (A5)+,D1; NOP; MOVE.W (2,A0,D1.L),D0; MOVE.W (2,A0,D1.W*2),D0
             using var rc = new RetroCoreRunner();
-            rc.WriteFile("prog.bin", Hex("23C200003004 2602 D884 3002 2011 3629FFFE D4A3 121D 4E71"));
-            string output = rc.Run("68000\nLOAD prog.bin 1000\nD 1000 18\nQ\n");
+            rc.WriteFile("prog.bin", Hex("23C200003004 2602 D884 3002 2011 3629FFFE D4A3 121D 4E71 30301802 30301202"));
+            string output = rc.Run("68000\nLOAD prog.bin 1000\nD 1000 20\nQ\n");
 
             Assert.Contains("MOVE.l D2, $3004.l", output);
             Assert.Contains("ADD.l D4, D4", output);
@@ -192,6 +192,8 @@ namespace RetroCore.Tests
             Assert.Contains("ADD.l -(A3), D2", output);
             Assert.Contains("MOVE.b (A5)+, D1", output);
             Assert.Contains("$00001016  4E 71                                NOP", output);
+            Assert.Contains("MOVE.w ($02,A0,D1.l), D0", output);
+            Assert.Contains("MOVE.w ($02,A0,D1.w *2), D0", output);
         }
 
         [Fact]

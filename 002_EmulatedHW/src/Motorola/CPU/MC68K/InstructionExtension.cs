@@ -63,8 +63,8 @@ namespace Emulated.HW.Motorola.CPU.MC68K
             // Bit 8 picks the full format; clear means brief, which has an 8-bit displacement and
             // no further words.
             IsFullExtension = ((ext & 256) != 0);
-            // Both flags test the same bit 6, so they are always equal.
-            HasRegisterValue = ((ext&64) == 0 );
+            // Bit 7 suppresses the base register and bit 6 suppresses the index.
+            HasRegisterValue = ((ext&128) == 0 );
             HasIndexValue = ((ext & 64) == 0);
             // Preindex if bit 2 is set (result of 1..3)
             // Postindex cannot be if bit 2 is set (result of 4..7)
@@ -74,7 +74,7 @@ namespace Emulated.HW.Motorola.CPU.MC68K
             Scale = (byte)((ext >> 9) & 0b11);
 
             OpSize = OperationSize.Word;
-            if ((ext & 512) != 0 )
+            if ((ext & 2048) != 0 )
             {
                 OpSize = OperationSize.Long;
             }
