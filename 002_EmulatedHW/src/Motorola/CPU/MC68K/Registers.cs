@@ -82,8 +82,7 @@ namespace Emulated.HW.Motorola.CPU.MC68K
                 registerInfo.Flags = this.StatusRegister.ToString();
 
                 reg = registerInfo.GetRegisterByName("PC");
-                // PC is narrowed to 16 bits here, so higher address bits are not shown.
-                if (reg != null) { reg.registerValue = (ushort)this.PC; }
+                if (reg != null) { reg.registerValue = this.PC; }
                 reg = registerInfo.GetRegisterByName("USP");
                 if (reg != null) { reg.registerValue = this.USP; }
                 reg = registerInfo.GetRegisterByName("SSP");
