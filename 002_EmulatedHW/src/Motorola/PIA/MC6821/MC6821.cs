@@ -405,7 +405,7 @@ namespace Emulated.HW.Motorola.PIA.MC6821
       {
          registerPeripheral = (byte)(value & 0x3F);
 
-         // Enabling line 2 after line 1 means its flag decides IRQFlag whenever both are enabled.
+         // With both lines enabled, a pending flag on either line keeps IRQFlag set.
          if (InterruptEnabledControl1)
          {
             if (registerControlBit7IRQ1)
@@ -425,7 +425,7 @@ namespace Emulated.HW.Motorola.PIA.MC6821
             {
                IRQFlag = true;
             }
-            else
+            else if (!(InterruptEnabledControl1 && registerControlBit7IRQ1))
             {
                IRQFlag = false;
             }
