@@ -295,7 +295,7 @@ namespace Emulated.HW.Motorola.Video.MC6847VDG
                if (sam_video_mode == 0 && (pia_video_mode & 0x02) == 0)
                   mode = VideoMode.ALPHA_INTERNAL;
                else if (((sam_video_mode == 0) && ((pia_video_mode & 0x02) != 0)))
-                  mode = VideoMode.ALPHA_EXTERNAL;
+                  mode = VideoMode.SEMI_GRAPHICS_6;
                else if (((sam_video_mode == 0x02) && ((pia_video_mode & 0x2) == 0)))
                   mode = VideoMode.SEMI_GRAPHICS_8;
                else if (((sam_video_mode == 0x04) && ((pia_video_mode & 0x2) == 0)))
