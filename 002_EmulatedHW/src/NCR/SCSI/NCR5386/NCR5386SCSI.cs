@@ -465,9 +465,7 @@ public class NCR5386SCSI : SCSIDevice
 
     private byte ReadInterruptRegister()
     {
-        // The interrupt is raised before the register is cleared, so a handler called from here
-        // still sees the latched bits.
-        GenerateInterrupt(1);
+        // Reading services the latched bits and raises no new interrupt.
         byte ret = (byte)regs.int_reg;
         // Reading clears the latch, so each bit is seen by exactly one read.
         regs.int_reg = 0;
@@ -783,7 +781,6 @@ public class NCR5386SCSI : SCSIDevice
 
         regs.ChipState = ChipState.Initiator;
 
-        ExecuteInitiatorSendIdentify();
         return ReadEnd(drive);
     }
     internal bool SelectWithATNEnd(int drive)
