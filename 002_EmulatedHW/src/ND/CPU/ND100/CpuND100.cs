@@ -899,10 +899,11 @@ namespace Emulated.HW.ND.CPU.ND100
 
       // The page's ring sits in entry bits 25-26.
       byte pageEntryRing = (byte)((pageTableEntry >> 25) & 0x03);
-      // A fetch from ring 3 into a page of a lower ring lowers the ring bits in PCR of the current
-      // level, and the change persists for later accesses on that level. Because ring is updated
-      // too, the ring violation check below then passes for this access.
-      if (am.HasFlag(AccessMode.FETCH) && pageEntryRing < ring && ring == 3)
+      // An instruction fetch (not the READ_FETCH of an indirect read) from ring 3 into a page of a
+      // lower ring lowers the ring bits in PCR of the current level, and the change persists for
+      // later accesses on that level. Because ring is updated too, the ring violation check below
+      // then passes for this access.
+      if (am == AccessMode.FETCH && pageEntryRing < ring && ring == 3)
       {
         if (Logger.IsLogEnabled(Logger.LogLevel.Normal))
           Logger.Log("[" + regs.PIL + "] Ring Downgrade Trap. From  Ring=" + ring + " to PT-Ring=" + pageEntryRing + " Accessmode =" + am + " PGS=" + Numeric.Num2Str(regs.PGS, 4) + " PageTable=" + pageTable + " VPN=" + VPN + " PageTableEntry=0x" + pageTableEntry.ToString("X8"));
