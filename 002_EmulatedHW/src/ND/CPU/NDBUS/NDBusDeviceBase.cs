@@ -419,6 +419,28 @@ namespace Emulated.HW.ND.CPU.NDBUS
                         position += 2;
 
                         break;
+                    case DiskIOFunc.WriteCheck:
+                        val = StreamReadWord(unit);
+                        if (val == -1)
+                        {
+                            DiskIOEnd(IoErr.ReadWriteError, unit, position, address, count);
+                            return ;
+                        }
+                        int memVal = DMARead(address);
+                        if (memVal < 0)
+                        {
+                            DiskIOEnd(IoErr.NoneExistentMemory, unit, position, address, count);
+                            return ;
+                        }
+                        if (memVal != val)
+                        {
+                            DiskIOEnd(IoErr.CompareError, unit, position, address, count);
+                            return ;
+                        }
+                        address += 2;
+                        count--;
+                        position += 2;
+                        break;
                     case DiskIOFunc.AccumulateRecordCount:
                         val = StreamReadWord(unit);
                         // Shifts each read word into the upper half while the old upper half moves
