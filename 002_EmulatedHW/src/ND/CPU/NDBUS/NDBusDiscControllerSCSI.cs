@@ -263,9 +263,9 @@ namespace Emulated.HW.ND.CPU.NDBUS
                     regs.MemoryAddressLSB = value;
                     break;
                 case Register.WRDAT:
-                    // This write goes to the chip data register, not to ReadWriteData, so test
-                    // mode DMA writes send whatever ReadWriteData last held.
-                    ncr5386.Write(0, (byte)value);
+                    // This write loads ReadWriteData, which test mode DMA writes send to memory
+                    // and REDAT reads back.
+                    regs.ReadWriteData = value;
                     break;
                 case Register.WCONT: //Differs from 60166 (ND-250) where after a write word 2 is loaded with a skew 
                     string wwm = "";
