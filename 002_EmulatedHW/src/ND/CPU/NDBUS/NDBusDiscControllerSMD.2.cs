@@ -539,12 +539,19 @@ namespace Emulated.HW.ND.CPU.NDBUS
 				
 				// Write from core memory
 				case DeviceOperation.WriteTransfer:
-					// A write-protected disk returns without queuing completion or an error
-					// interrupt, leaving the controller active.
+					// A write-protected disk stops the transfer, leaves the controller inactive and
+					// raises an error interrupt when error interrupts are enabled.
 					if(regs.selectedDisk.diskIsWriteProtected)
 					{
 						Log("Disk is WRITE PROTECTED");
 						regs.selectedDisk.diskUnitNotReady = true;
+						regs.readyForTransfer = false;
+						regs.active = false;
+						regs.ClearFlipFlops();
+						if(regs.errorInterruptEnabled)
+						{
+							SetInterruptStatus(true);
+						}
 						return;
 					}
 
