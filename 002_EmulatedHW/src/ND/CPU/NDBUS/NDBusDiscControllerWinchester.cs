@@ -352,8 +352,8 @@ namespace Emulated.HW.ND.CPU.NDBUS
 						{
 							Log("Disk is WRITE PROTECTED");
 							regs.writeProtectError = true;
-							// Write protection sets a flag and leaves without queuing completion
-							// or calling HandleError.
+							// Write protection sets a flag and reports it through HandleError.
+							HandleError(1);
 							break;
 						}
 						
@@ -388,6 +388,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
 					{
 						Log("Disk is WRITE PROTECTED");
 						regs.writeProtectError = true;
+						HandleError(1);
 						break;
 					}
 	
