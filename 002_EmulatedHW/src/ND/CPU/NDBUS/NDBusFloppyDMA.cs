@@ -417,6 +417,9 @@ namespace Emulated.HW.ND.CPU.NDBUS
                             Log($"Starting CheckFloppy on drive position {calculatedOffset}");
                             QueueIODelay(IODELAY_FLOPPY, ReadEnd, driveID, this.InterruptLevel);
                             break;
+                        default:
+                            QueueIODelay(IODELAY_FLOPPY, ReadEnd, driveID, this.InterruptLevel);
+                            break;
 
                     }
                     // This status is written while the queued ReadEnd is still pending; ReadEnd
