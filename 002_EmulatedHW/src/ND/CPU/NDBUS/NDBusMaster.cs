@@ -234,7 +234,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
 
         public void ExecuteMasterClear()
         {
-            _ndBusDevices.Clear();
+            foreach (var device in _ndBusDevices) device.Reset();
             interruptBits = 0;
         }
     }
