@@ -263,7 +263,7 @@ namespace Emulated.HW.Peripherals.Keyboard
         #region External Actions
         /// <summary>
         /// Ports 1 and 2 pick a joystick list; any other value picks the keyboard. A key already in
-        /// the list only gets its tick refreshed and is not added twice.
+        /// the list gets its tick refreshed and is marked held again; it is not added twice.
         /// </summary>
         public void KeyPressed(byte port, KeyID kid)
         {
@@ -290,6 +290,7 @@ namespace Emulated.HW.Peripherals.Keyboard
                     if (key._keyID == kid)
                     {
                         key.pressed_tick = ticks;
+                        key.released = false;
                         return;
                     }
                 }
