@@ -50,7 +50,7 @@ namespace Emulated.HW.Peripherals.Keyboard
                 // Shifted characters reuse the key of their unshifted neighbour with left shift as
                 // modifier, following the layout this table encodes.
                 case '!':
-                    return new KeyEvent(KeyID.SPACE, KeyID.L_SHIFT);
+                    return new KeyEvent(KeyID.N_1, KeyID.L_SHIFT);
                 case '"':
                     // The double quote uses the keypad 2 key rather than N_2, so it differs from
                     // the other shifted digits.
