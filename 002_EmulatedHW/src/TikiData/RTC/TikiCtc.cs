@@ -101,12 +101,14 @@ namespace Emulated.HW.TikiData.RTC
         internal void recalcCtc()
         {
             // Channels are chained: channel 2 counts the output of channel 0, and channel 3 the
-            // output of channel 2; this must come before the loop so the new inputs are used.
-            ctcparams[2].cntin = ctcparams[0].cntOut;
-            ctcparams[3].cntin = ctcparams[2].cntOut;
+            // output of channel 2; each input is taken in the loop after its source period is recomputed.
             for (int i = 0; i < MAX_CHANNELS; i++)
             {
                 ctcParams cip = ctcparams[i];
+                if (i == 2)
+                    cip.cntin = ctcparams[0].cntOut;
+                else if (i == 3)
+                    cip.cntin = ctcparams[2].cntOut;
                 // Period in cycles; for example a time constant of 10 in timer mode with prescale
                 // 16 gives 160, and a time constant of 0 counts as 256.
                 cip.cntOut = ((cip.timeConst == 0 ? 256 : cip.timeConst) * cip.scale * (cip.use4MHz ? 1 : cip.cntin));
