@@ -168,6 +168,10 @@ namespace RetroCore.Tests
             // Without "status affects vector" the vector is WR2 as written.
             Reg(SioPort.Channel_B_Command, 1, 0x01);
             Assert.Equal(0x40, sio.read_vector());
+
+            // A second byte waits in the buffer while the first is sent: not empty.
+            sio.Write(SioPort.Channel_A_Data, 0x42);
+            Assert.Equal(0, sio.Read(SioPort.Channel_A_Command) & 0x04);
         }
 
         [Fact]

@@ -1008,6 +1008,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
 
             Logger.Log($"Z80SIO Channel {m_tag} : Queue Data Byte '{data:X2}'");
             m_tx_data = data;
+            set_tx_empty(get_tx_empty(), false);
 
             /* in synchronous mode the data starts a packet */
             if (0 == (m_wr4 & WR4_STOP_BITS_MASK))
@@ -1273,12 +1274,12 @@ namespace Emulated.HW.Zilog.SIO.SIO2
                                     flags |= RR1_CRC_FRM_ERR;
                                 }
 
-                                if (0 != (m_wr4 & WR4_PARITY_EVEN))
+                                if (0 == (m_wr4 & WR4_PARITY_EVEN))
                                 {
                                     m_rx_parity = !m_rx_parity;
                                 }
 
-                                if (m_rx_parity && 0 == (m_wr4 & WR4_PARITY_ENABLE))
+                                if (m_rx_parity && 0 != (m_wr4 & WR4_PARITY_ENABLE))
                                     flags |= RR1_PARITY_ERR;
 
                                 /* queue data byte */
@@ -1933,11 +1934,11 @@ namespace Emulated.HW.Zilog.SIO.SIO2
             }
         }
         /// <summary>
-        /// Receive is allowed when enabled without auto-enables, or whenever DCD is low.
+        /// Receive is allowed when enabled, and with auto-enables only while DCD is low.
         /// </summary>
         private bool receive_allowed()
         {
-            return ((WR3_RX_ENABLE & m_wr3) != 0 && 0 == (m_wr3 & WR3_AUTO_ENABLES)) || 0 == m_dcd;
+            return (WR3_RX_ENABLE & m_wr3) != 0 && (0 == (m_wr3 & WR3_AUTO_ENABLES) || 0 == m_dcd);
         }
         private bool transmit_allowed()
         {
@@ -1947,7 +1948,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
             }
             else
             {
-                return ((WR5_TRANSMIT_ENABLE & m_wr5) != 0 && 0 == (m_wr3 & WR3_AUTO_ENABLES)) || 0 == m_cts;
+                return (WR5_TRANSMIT_ENABLE & m_wr5) != 0 && (0 == (m_wr3 & WR3_AUTO_ENABLES) || 0 == m_cts);
             }
         }
         private void set_rts(byte state)
