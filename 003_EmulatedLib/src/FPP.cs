@@ -114,9 +114,9 @@ namespace Emulated.Lib
 
         public void FromLong(ulong bits)
         {
-            // Math.Pow goes through double, so lengths above 53 bits round and the masks lose low
-            // bits.
-            ulong MantissaMask  = (ulong)(Math.Pow(2, MantissaLength)-1);
+            // Math.Pow goes through double, so the exponent mask is only exact for short lengths;
+            // the mantissa mask is built by shifting.
+            ulong MantissaMask  = (1UL << MantissaLength) - 1;
             int  ExponentMask   = (int)(Math.Pow(2, ExponentLength) - 1) ;
           
 
@@ -144,7 +144,7 @@ namespace Emulated.Lib
                 }
             ulong ret = 0;
             int wordLength = ExponentLength + MantissaLength + 1;
-            ulong MantissaMask  = (ulong)(Math.Pow(2, MantissaLength) - 1);
+            ulong MantissaMask  = (1UL << MantissaLength) - 1;
             ulong ExponentMask  = (ulong)(Math.Pow(2, ExponentLength) - 1);
             ulong WordMask      = (ulong)(Math.Pow(2, wordLength) - 1);
 
@@ -200,7 +200,7 @@ namespace Emulated.Lib
         }
         public void oldFromDouble(double val)
         {
-            long MantissaMask = (long)(Math.Pow(2, MantissaLength) - 1);
+            long MantissaMask = (1L << MantissaLength) - 1;
             if (val == 0.0)
             {
                 Sign = false;
