@@ -222,8 +222,15 @@ namespace Emulated.Utilities.FileSystems.Dir
                 }
                 try
                 {
-                    // File.Move is used for both files and directories here.
-                    File.Move(fullOrgName, fullNewName);
+                    // Directories are moved with Directory.Move and files with File.Move.
+                    if (Directory.Exists(fullOrgName))
+                    {
+                        Directory.Move(fullOrgName, fullNewName);
+                    }
+                    else
+                    {
+                        File.Move(fullOrgName, fullNewName);
+                    }
                     UpdateCachedFileInfo();
                     return (true);
                 }
