@@ -42,8 +42,10 @@ namespace RetroCore.Tests
         {
             using var rc = new RetroCoreRunner();
             rc.WriteFile("hi.bpun", Bpun(O("400"), Printer("HI\r\n")));
-            string output = rc.Run("ND100\nBPUN hi.bpun\nRun\nRegs\nD 0400 2\nPC 0400\nStep 2\nBP 0404\nRun 0400\nDeposit 0500 0170501\nDeposit 0164305\n!Deposit 0500 0501\nQ\n");
+            rc.WriteFile("empty.bpun", Bpun(O("400"), new List<int>()));
+            string output = rc.Run("ND100\nBPUN empty.bpun\nBPUN hi.bpun\nRun\nRegs\nD 0400 2\nPC 0400\nStep 2\nBP 0404\nRun 0400\nDeposit 0500 0170501\nDeposit 0164305\n!Deposit 0500 0501\nQ\n");
 
+            Assert.Contains("Checksum: 000000  [OK]", output);
             Assert.Contains("Checksum: 034674  [OK]", output);
             Assert.Contains("HI\r\n", output);
             Assert.Contains("WAIT instruction ran with IONI off", output);

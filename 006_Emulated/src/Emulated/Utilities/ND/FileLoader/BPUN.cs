@@ -33,7 +33,7 @@ namespace Emulated.Utilities.ND.FileLoader
                 return false;
             }
 
-            var fs = new FileStream(fileName, FileMode.Open, FileAccess.Read );
+            using var fs = new FileStream(fileName, FileMode.Open, FileAccess.Read );
 
             return LoadStream(fs);
         }
@@ -181,7 +181,7 @@ namespace Emulated.Utilities.ND.FileLoader
                         // Count is in 16-bit words: a count of 3 reads 6 data bytes.
                         numBytes = Count << 1;
                         Code = new MemoryStream((int)numBytes);
-                        state = LoadState.Data;
+                        state = numBytes > 0 ? LoadState.Data : LoadState.Checksum;
                         break;
 
                     case LoadState.Data:
