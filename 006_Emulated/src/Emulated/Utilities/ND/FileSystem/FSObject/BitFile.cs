@@ -193,18 +193,17 @@ namespace Emulated.Utilities.ND.FileSystem.FSObject
 
         /// <summary>
         /// Finds the loaded map block and bit offset for a disk block, e.g. block 20000 gives map
-        /// block 1, offset 3616. Returns null if that map block lies beyond the loaded count.
+        /// block 1, offset 3616. Returns null if that map block is not loaded.
         /// </summary>
         internal NDDiskBlock? IdentifyBitBlock(BlockPointer bp, out int blockOffset)
         {
             uint blockID = bp.BlockID / 0x4000;
             blockOffset = (int)bp.BlockID - (int)blockID * 0x4000;
-            // Compares against the count of loaded blocks, so a gap in indexed keys can still make
-            // the lookup below throw.
-            if (blockID >= bitBlocks.Count)
+            // Looks up by key, so a gap in indexed keys gives null.
+            if (!bitBlocks.TryGetValue(blockID, out var bitBlock))
                 return null;
 
-            return bitBlocks[blockID];
+            return bitBlock;
 
         }
 
@@ -245,22 +244,26 @@ namespace Emulated.Utilities.ND.FileSystem.FSObject
 
         /// <summary>
         /// First-fit search for a clear bit across all loaded map blocks. The block is marked used
-        /// and written before it is returned. Returns null when every bit is set.
+        /// and written before it is returned. Returns null when no clear bit lies below the directory
+        /// size or the bit cannot be written.
         /// </summary>
         public BlockPointer AllocateOneBlock(BlockPointer.PointerType type)
         {
-            int pageCount = bitBlocks.Count;
+            int pageCount = (int)BitBlocks;
             for (uint page = 0; page<pageCount; page++)
             {
-                var bp = this.bitBlocks[page];
-                // Scans all 16384 bits even if the disk is smaller, so the result is not limited
-                // to DirectorySize.
+                if (!this.bitBlocks.TryGetValue(page, out var bp))
+                    continue;
+                // Scans bits only up to DirectorySize.
                 for (int bit = 0; bit < BLOCKS_PR_PAGE; bit++)
                 {
+                    if (page * BLOCKS_PR_PAGE + bit >= directorySize)
+                        return null;
                     if (!bp.IsBitSet(bit))
                     {
                         BlockPointer a = new BlockPointer((uint)(page * BLOCKS_PR_PAGE + bit), type);
-                        SetBlockUsed(a, true);
+                        if (!SetBlockUsed(a, true))
+                            return null;
                         return a;
                     }
                 }
