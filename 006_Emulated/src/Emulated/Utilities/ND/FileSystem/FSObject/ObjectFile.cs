@@ -179,6 +179,8 @@ namespace Emulated.Utilities.ND.FileSystem.FSObject
             ObjectEntry? newEntry = null;
             NDDiskBlock? blockNewEntry = null;
             int dirIndex = -1;
+            ObjectEntry? freeEntry = null;
+            NDDiskBlock? freeBlock = null;
 
             if (!sourceFile.IsValidFile())
             {
@@ -198,7 +200,7 @@ namespace Emulated.Utilities.ND.FileSystem.FSObject
                 return null;
 
             }
-            for (uint i = 0; (i < 8) && (dirIndex < 0); i++)
+            for (uint i = 0; i < 8; i++)
             {
                 blockNewEntry = null;
                 // e.g. user 3 uses index slots 24 to 31.
@@ -206,6 +208,10 @@ namespace Emulated.Utilities.ND.FileSystem.FSObject
                 var userDirectoryBlockPointer = indexBlock.GetBlockPointer(idx);
                 if (userDirectoryBlockPointer == null || userDirectoryBlockPointer.BlockID == 0)
                 {
+                    if (dirIndex >= 0)
+                    {
+                        continue;
+                    }
                     // Need new block for dir items for this user.
                     userDirectoryBlockPointer = this._bitFile.AllocateOneBlock(BlockPointer.PointerType.Contiguous);
                     if (userDirectoryBlockPointer == null || userDirectoryBlockPointer.BlockID == 0)
@@ -266,13 +272,16 @@ namespace Emulated.Utilities.ND.FileSystem.FSObject
                         continue;
                     }
                     // A clear top header bit means the slot is free. A used slot with the same
-                    // name and type aborts, but only slots scanned before the first free one are
-                    // checked.
+                    // name and type aborts; all slots are checked and the first free one is used.
                     if ((newEntry.Header & 0x8000) == 0) // HEADER.Bit0 == PERM
                     {
-                        // Entry number within the user's range, e.g. slot i=2, j=5 gives 69.
-                        dirIndex = (int)(i * 32 + j);
-                        break;
+                        if (dirIndex < 0)
+                        {
+                            // Entry number within the user's range, e.g. slot i=2, j=5 gives 69.
+                            dirIndex = (int)(i * 32 + j);
+                            freeEntry = newEntry;
+                            freeBlock = blockNewEntry;
+                        }
                     }
                     else // Slot taken. Check if by same name/type
                     {
@@ -286,6 +295,8 @@ namespace Emulated.Utilities.ND.FileSystem.FSObject
                 }
             }
 
+            newEntry = freeEntry;
+            blockNewEntry = freeBlock;
             if (dirIndex < 0)
             {
                 return null;
