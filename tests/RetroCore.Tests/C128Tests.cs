@@ -9,7 +9,7 @@ using EmulatedMachines.Machine;
 namespace RetroCore.Tests
 {
     /// <summary>
-    /// Issue 10, Commodore 128: the jobs (a program that switches banks through the MMU and draws,
+    /// Commodore 128: the jobs (a program that switches banks through the MMU and draws,
     /// in the debugger and on the window's path, with a key; the EMU menu) and the MMU's
     /// configuration register and bank mapping.
     /// </summary>

@@ -9,7 +9,7 @@ using EmulatedMachines.Machine;
 namespace RetroCore.Tests
 {
     /// <summary>
-    /// Issue 9, Commodore 64: the jobs (a program with screen, colours, sprite and raster IRQ; a
+    /// Commodore 64: the jobs (a program with screen, colours, sprite and raster IRQ; a
     /// SID tone; KERNAL LOAD/SAVE and the startup program; the keyboard; the EMU menu) and the
     /// rules they rest on.
     /// </summary>

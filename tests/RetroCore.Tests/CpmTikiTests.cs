@@ -11,7 +11,7 @@ using EmulatedMachines.Machine;
 namespace RetroCore.Tests
 {
     /// <summary>
-    /// Issue 7: the Z80 CP/M machine, the Tiki-100, the AY-3-8910 and the Z80 SIO.
+    /// The Z80 CP/M machine, the Tiki-100, the AY-3-8910 and the Z80 SIO.
     /// </summary>
     public class CpmTikiTests
     {

@@ -10,7 +10,7 @@ using EmulatedUtilities.Sinclair.Snapshot;
 namespace RetroCore.Tests
 {
     /// <summary>
-    /// Issue 4: the Z80 instruction set, the simple Z80 machine and the ZX Spectrum.
+    /// The Z80 instruction set, the simple Z80 machine and the ZX Spectrum.
     /// </summary>
     public class Z80Tests
     {
