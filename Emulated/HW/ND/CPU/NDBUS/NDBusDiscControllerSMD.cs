@@ -1,281 +1,736 @@
-using Emulated.HW.Memory;
-using Emulated.Lib;
+using Emulated.HW.Common.IO;
+using static Emulated.Lib.Logger;
+using static Emulated.Lib.Logger.LogLevel;
+using static Emulated.Lib.Numeric;
+using static Emulated.HW.ND.CPU.NDBUS.ControllerRegs;
+using System;
+using System.Collections.Concurrent;
 
 namespace Emulated.HW.ND.CPU.NDBUS
 {
-    /// <summary>
-    /// Geometry of one SMD drive; capacity follows from heads × sectors × cylinders × bytes per
-    /// sector.
-    /// </summary>
-    internal class SMDDisk
-    {
-        internal enum DiskType
-        {
-            Disk_38_MB,
-            Disk_75_MB,
-            Disk_150_MB,
-            Disk_288_MB,
-            Disk_474_MB,
-            Disk_515_MB,
-            Disk_825_MB
-        }
-        internal bool diskUnitNotReady;
-        internal bool onCylinder;
-        internal bool diskIsWriteProtected;
-        internal int bytesPrSector;
-        internal int headsPrCylinder;
-        internal int sectorsPrTrack;
-        internal int maxCylinders;
-        internal int MAX_WORDCOUNT;
-        public SMDDisk()
-        {
-            // These defaults match Disk_38_MB: 5 × 18 × 411 × 1024 is about 37.9 million bytes.
-            bytesPrSector = 1024;
-            headsPrCylinder = 5;
-            sectorsPrTrack = 18;
-            maxCylinders = 411;
-            MAX_WORDCOUNT = 4095; // 2^12- 1 the wordcounter is 12 bit
-        }
-        public void SetDiskType(DiskType dt)
-        {
-            // Only the geometry changes here; bytesPrSector stays at 1024 for every type, and an
-            // unlisted value leaves the old geometry in place.
-            switch (dt)
-            {
-                case DiskType.Disk_38_MB:
-                    this.headsPrCylinder = 5;
-                    this.sectorsPrTrack = 18;
-                    this.maxCylinders = 411;
-                    break;
-                case DiskType.Disk_75_MB:
-                    this.headsPrCylinder = 5;
-                    this.sectorsPrTrack = 18;
-                    this.maxCylinders = 823;
-                    break;
-                case DiskType.Disk_150_MB:
-                    this.headsPrCylinder = 10;
-                    this.sectorsPrTrack = 18;
-                    this.maxCylinders = 823;
-                    break;
-                case DiskType.Disk_288_MB:
-                    this.headsPrCylinder = 19;
-                    this.sectorsPrTrack = 18;
-                    this.maxCylinders = 823;
-                    break;
-                case DiskType.Disk_474_MB:
-                    this.headsPrCylinder = 20;
-                    this.sectorsPrTrack = 24;
-                    this.maxCylinders = 842;
-                    break;
-                case DiskType.Disk_515_MB:
-                    this.headsPrCylinder = 24;
-                    this.sectorsPrTrack = 26;
-                    this.maxCylinders = 711;
-                    break;
-                case DiskType.Disk_825_MB:
-                    // 16 × 44 × 1024 × 1024 bytes is about 738 million bytes at 1024 bytes per
-                    // sector.
-                    this.headsPrCylinder = 16;
-                    this.sectorsPrTrack = 44;
-                    this.maxCylinders = 1024;
-                    break;
-            }
-        }
-    }
-    /// <summary>
-    /// Register state for one SMD controller. Disks are indexed by unit number, and selectedDisk is
-    /// null when no valid unit is selected.
-    /// </summary>
-    internal class ControllerRegs
-    {
-        internal ControllerType controllerType = ControllerType.ECC_DISC_CONTR;
-        internal bool interruptEnabled;
-        internal bool errorInterruptEnabled;
-        internal bool active;
-        internal bool testMode;
-        internal bool marginalRecovery;
-        internal bool readyForTransfer;
-        internal byte selectedUnit;
-        internal int blockAddressI;
-        internal int blockAddressII;
-        internal ushort coreAddress;
-        internal ushort coreAddressHiBits;
-        internal ushort wordCounter;
-        internal ushort wordCounterHI;
-        internal ushort eccControl;
-        internal ushort eccControlHI;
-        internal ushort eccPatternRegister;
-        internal ushort eccCount;
+	/// <summary>
+	/// Emulates the SMD disk controller board: bus registers map to offsets 0-7, and work on the
+	/// selected unit runs synchronously inside a control word write, with completion deferred
+	/// through a queued I/O delay.
+	/// </summary>
+	public class NDBusDiscControllerSMD : NDBusDeviceBase
+	{
+		internal enum Register
+		{
+			ReadMemoryAddress = 0,
+			LoadMemoryAddress = 1,
+			ReadSeekCondition = 2,
+			LoadBlockAddress = 3,
+			ReadStatusRegister = 4,
+			LoadControlWord = 5,
+			ReadBlockAddress = 6,
+			LoadWordCounterRegister = 7
+		}
 
-        internal bool hardwareError;
-        internal bool illegalLoad;
-        internal bool timeOut;
-        internal bool comparerError;
-        internal bool addressMismatch;
-        internal bool writeProtectError;
-        internal bool seekError;
+		
+		private ControllerRegs regs;
 
-        internal int seekCompleteBits;
+		public NDBusDiscControllerSMD(ControllerType type, byte thumbwheel, byte maxunits = 4): 
+			base("SMD Controller", maxunits)
+		{
+			// The thumbwheel picks one of four bus address bases and ident codes; every setting
+			// uses eight registers and interrupt level 11, and any other value throws.
+			switch(thumbwheel)
+			{
+				case 0:
+					NDBusAddressBase = ParseIntValue("01540");
+					NDBusAddressLength = 8;
+					InterruptLevel = 11;
+					IdentCode = (ushort)ParseIntValue("017");
+					break;
 
-        internal bool wcwFlipFlop;
-        internal bool wcrFlipFlop;
-        internal bool wcEccwFlipFlop;
-        internal bool mawFlipFlop;
-        internal bool marFlipFlop;
-        internal bool CWRBit;
-        internal DeviceOperation deviceOperation;
+				case 1:
+					NDBusAddressBase = ParseIntValue("01550");
+					NDBusAddressLength = 8;
+					InterruptLevel = 11;
+					IdentCode = (ushort)ParseIntValue("020");
+					break;
 
-        internal SMDDisk[] disks;
-        internal SMDDisk selectedDisk;
-        public enum DeviceOperation
-        {
-            ReadTransfer,
-            WriteTransfer,
-            ReadParityTransfer,
-            CompareTransfer,
-            InitiateSeek,
-            WriteFormat,
-            SeekCompleteSearch,
-            ReturnToZeroSeek,
-            RunECCOperation,
-            SelectRelease,
-        }
+				case 2:
+					NDBusAddressBase = ParseIntValue("0540");
+					NDBusAddressLength = 8;
+					InterruptLevel = 11;
+					IdentCode = (ushort)ParseIntValue("2");
+					break;
 
-        internal void ClearErrors()
-        {
-            hardwareError = false;
-            illegalLoad = false;
-            timeOut = false;
-            comparerError = false;
-            addressMismatch = false;
-            writeProtectError = false;
-            seekError = false;
-        }
+				case 3:
+					NDBusAddressBase = ParseIntValue("0550");
+					NDBusAddressLength = 8;
+					InterruptLevel = 11;
+					IdentCode = (ushort)ParseIntValue("6");
+					break;
 
-        internal void ClearFlipFlops()
-        {
-            wcwFlipFlop = false;
-            wcEccwFlipFlop = false;
-            wcrFlipFlop = false;
-            mawFlipFlop = false;
-            marFlipFlop = false;
-        }
-        /// <summary>
-        /// Leaves active, testMode, the address and count registers, and CWRBit untouched; only the
-        /// enables, the errors and the flip-flops are reset, and the selection is dropped.
-        /// </summary>
-        internal void Reset()
-        {
-            this.interruptEnabled = false;
-            this.errorInterruptEnabled = false;
-            this.readyForTransfer = false;
-            this.ClearErrors();
-            this.ClearFlipFlops();
-            this.selectedDisk = null;
-        }
-        internal ushort ReadStatusRegister()
-        {
-            ushort status = 0;
-            if (interruptEnabled)
-                status |= 0x0001;
-            if (errorInterruptEnabled)
-                status |= 0x0002;
-            if (active)
-                status |= 0x0004;
-            if (readyForTransfer)
-                status |= 0x0008;
-            if (hardwareError)
-                status |= 0x0010;
-            if (illegalLoad)
-                status |= 0x0020;
-            if (timeOut)
-                status |= 0x0040;
-            // hardwareError drives both 0x0010 and 0x0080; seekError and writeProtectError never
-            // reach this word.
-            if (hardwareError)
-                status |= 0x0080;
-            if (addressMismatch)
-                status |= 0x0100;
-            if (comparerError)
-                status |= 0x0400;
-            // With no disk selected the unit reads as not ready, so drivers see 0x2000 instead of
-            // an undefined state.
-            if (selectedDisk != null)
-            {
-                if (selectedDisk.diskUnitNotReady)
-                    status |= 0x2000;
-                if (selectedDisk.onCylinder)
-                    status |= 0x4000;
-            }
-            else
-                status |= 0x2000;
+				default:
+					throw new Exception($"Unexpected thumbweel code {thumbwheel} in {MemoryName}");
+			}
 
-            if (CWRBit)
-                status |= 0x8000;
-            return status;
-        }
-        public ControllerRegs(ControllerType type, int maxunits, SMDDisk.DiskType defaultDiskType = SMDDisk.DiskType.Disk_38_MB)
-        {
-            this.controllerType = type;
-            this.disks = new SMDDisk[maxunits];
-            // Every unit starts with the same default geometry; units are changed later through
-            // GetDisk.
-            for (int I = 0; I < maxunits; I++)
-            {
-                this.disks[I] = new SMDDisk();
-                this.disks[I].SetDiskType(defaultDiskType);
-            }
-            this.UpdateConfigForController();
-        }
-        public SMDDisk GetDisk(int unit)
-        {
-            // An out-of-range unit gives null, so callers must check before use.
-            if ((unit >= 0) && (unit < this.disks.Length))
-                return this.disks[unit];
-            else
-                return null;
-        }
+			// Geometry is always built for the 75 MB disk type here, whatever the controller type
+			// is.
+			var dt = SMDDisk.DiskType.Disk_75_MB;
+			regs = new ControllerRegs(type, maxunits, dt);
 
-        internal void SetSelectedUnit(byte unit)
-        {
-            this.selectedDisk = null;
-            this.selectedUnit = unit;
-            // An unknown unit leaves selectedDisk null while still recording the number, so the
-            // status register then shows the not-ready bit.
-            if (selectedUnit < disks.Length)
-                this.selectedDisk = disks[selectedUnit];
-        }
-        public bool HAVE_COREMEMORY_FLIPFLOP { get; private set; }
-        public bool HAVE_WORDCOUNTRER_FLIPFLOP { get; private set; }
-        public bool HAVE_MEMORYADDRESS_FLIPFLOP { get; private set; }
-        public bool HAVE_ECC_FLIPFLOP { get; private set; }
+			string ctype = "";
+			switch(type)
+			{
+				case ControllerType.BIG_DISC_CONTR:
+					ctype = "BigDisk";
+					break;
 
-        private void UpdateConfigForController()
-        {
-            // Only the SMD 10 and 15 MHz controllers have the flip-flops; any other type keeps the
-            // properties at false.
-            switch (this.controllerType)
-            {
-                case ControllerType.BIG_DISC_CONTR:
-                    HAVE_COREMEMORY_FLIPFLOP = false;
-                    HAVE_WORDCOUNTRER_FLIPFLOP = false;
-                    HAVE_MEMORYADDRESS_FLIPFLOP = false;
-                    HAVE_ECC_FLIPFLOP = false;
-                    break;
-                case ControllerType.ECC_DISC_CONTR:
-                    HAVE_COREMEMORY_FLIPFLOP = false;
-                    HAVE_WORDCOUNTRER_FLIPFLOP = false;
-                    HAVE_MEMORYADDRESS_FLIPFLOP = false;
-                    HAVE_ECC_FLIPFLOP = false;
-                    break;
-                case ControllerType.SMD_10MHZ_CONTR:
-                case ControllerType.SMD_15MHZ_CONTR:
-                    HAVE_COREMEMORY_FLIPFLOP = true;
-                    HAVE_WORDCOUNTRER_FLIPFLOP = true;
-                    HAVE_MEMORYADDRESS_FLIPFLOP = true;
-                    HAVE_ECC_FLIPFLOP = true;
-                    break;
-            }
-        }
-    }
+				case ControllerType.ECC_DISC_CONTR:
+					ctype = "ECC";
+					break;
+
+				case ControllerType.SMD_10MHZ_CONTR:
+					ctype = "SMD 10Mhz";
+					break;
+			
+				case ControllerType.SMD_15MHZ_CONTR:
+					ctype = "SMD 15Mhz";
+					break;
+
+				default:
+					ctype = "HDD";
+					break;
+			}
+
+			SetMemoryName($"{ctype} Controller {Num2Str(thumbwheel+1, 4, true)}");
+		}
+
+		public override void Reset()
+		{
+			regs.Reset();
+		}
+
+		internal override ushort IDENT(ushort level)
+		{
+			regs.interruptEnabled = false;
+
+			var ident = base.IDENT(level);
+			return ident;
+		}
+
+		public override ushort Read(int address)
+		{
+			var register = (Register)address;
+			ushort retval = 0;
+
+			// With no selected disk, every read returns 0 and no flip-flop toggles.
+			if(regs.selectedDisk == null)
+			{
+				return 0;
+			}
+
+			switch(register)
+			{
+				case Register.ReadMemoryAddress:
+					// CWRBit, taken from bit 15 of the last control word, switches each read
+					// register to its alternate meaning.
+					if(regs.CWRBit)	// Read WCR
+					{
+						// The flip-flop makes two reads return the low word then the high word;
+						// without the flip-flop capability the low word is returned every time.
+						if(regs.wcrFlipFlop == false
+							|| !regs.HAVE_WORDCOUNTRER_FLIPFLOP)
+						{
+							retval = regs.wordCounter;
+							regs.wcrFlipFlop = true;
+						}
+						else
+						{
+							retval = regs.wordCounterHI;
+							regs.wcrFlipFlop = false;
+						}
+					}
+					else // Read MAR
+					{
+						if(regs.marFlipFlop == false
+							|| !regs.HAVE_COREMEMORY_FLIPFLOP)
+						{
+							retval = regs.coreAddress;
+							regs.marFlipFlop = true;
+						}
+						else
+						{
+							retval = regs.coreAddressHiBits;
+							regs.marFlipFlop = false;
+						}
+					}
+					break;
+
+				case Register.ReadSeekCondition:
+					if(regs.CWRBit)
+					{
+						retval = regs.eccCount;
+						Log($"Reading ECC Count = 0x{retval:X4}");
+					}
+					else // SC_Register
+					{
+						// Low four bits carry per-unit seek-complete flags; the unit number goes
+						// in bits 8-9.
+						retval = (ushort)(regs.seekCompleteBits & 0x0f);
+						retval |= (ushort)((regs.selectedUnit << 8) & 0x300);
+
+						// Must be non-zero if an error occurs
+						if(regs.seekError)
+						{
+							retval |= 0x800;
+						}
+
+						// Buffer empty
+						if(regs.controllerType == ControllerType.SMD_15MHZ_CONTR
+							|| regs.controllerType == ControllerType.SMD_10MHZ_CONTR)
+						{
+							retval |= 0x1000;
+						}
+					}
+					break;
+
+				case Register.ReadStatusRegister:
+					if(regs.CWRBit)
+					{
+						regs.eccPatternRegister = 0;
+						regs.eccPatternRegister |= 0x3800; // @11-13
+						if(regs.controllerType == ControllerType.BIG_DISC_CONTR
+							|| regs.controllerType == ControllerType.ECC_DISC_CONTR)
+						{
+							regs.eccPatternRegister |= 0x4000;	// @position 1
+						}
+
+						// This test is always true here, because the outer branch already requires
+						// CWRBit.
+						if(regs.CWRBit)
+						{
+							regs.eccPatternRegister |= 0x8000;	// @position 0
+						}
+
+						retval = regs.eccPatternRegister;
+					}
+					else
+					{
+						// Reading status also resets the flip-flops, so the next two-word read or
+						// load starts again at its first half.
+						retval = regs.ReadStatusRegister();
+						regs.ClearFlipFlops();
+					}
+					break;
+
+				case Register.ReadBlockAddress:
+					if(regs.CWRBit)	// Read Block Address II
+					{
+						retval = (ushort) regs.blockAddressII;
+					}
+					else // Read Block Address I
+					{
+						retval = (ushort) regs.blockAddressI;
+					}
+					break;
+			}
+
+			return retval;
+		}
+
+		public override void Write(int address, ushort value)
+		{
+			var register = (Register)address;
+
+			switch(register)
+			{
+				// Load TDA flipflop
+				case Register.LoadMemoryAddress:
+					// In test mode with marginal recovery, each write here steps the address up
+					// and the word counter down by one without moving data.
+					if(regs.CWRBit)	// Write ECC MASK (A trytes in the spec, only bits used. B byte is faulty)
+					{
+						if(regs.testMode && regs.marginalRecovery)
+						{
+							// Increment Address
+							regs.coreAddress++;
+							regs.wordCounter--;
+							break;
+						}
+					}
+					else // Load Memory Address
+					{
+						// Loading the memory address while a transfer is active is rejected and
+						// reported as an error.
+						if(regs.active)
+						{	
+							regs.illegalLoad = true;
+							HandleError(DiskError.ILLEGAL_WHILE_DRIVE_IS_ACTIVE);
+							break;
+						}
+
+						// The write flip-flop starts on the low word; a second write stores only
+						// the low 8 bits as the high part, then the next write is a low word
+						// again.
+						if(regs.mawFlipFlop == true
+							|| !regs.HAVE_MEMORYADDRESS_FLIPFLOP)
+						{
+							regs.coreAddress = value;
+							regs.mawFlipFlop = false;
+						}
+						else
+						{
+							regs.mawFlipFlop = true;
+							regs.coreAddressHiBits = (ushort)(value & 0x00ff);
+						}
+					}
+					break;
+				case Register.LoadBlockAddress:
+					if(regs.active)
+					{
+						// Missing from Parity Spec??
+						regs.illegalLoad = true;
+						HandleError(DiskError.ILLEGAL_WHILE_DRIVE_IS_ACTIVE);
+						break;
+					}
+
+					if(regs.CWRBit)
+					{
+						regs.blockAddressII = value;
+					}
+					else
+					{
+						regs.blockAddressI = value;
+					}
+					break;
+
+				// Load SMD Control Word
+				case Register.LoadControlWord:
+					// Control words written while active are ignored entirely, including the clear
+					// and CWRBit bits.
+					if(regs.active)
+						break;
+
+					regs.readyForTransfer = true;
+
+					regs.interruptEnabled = (value & 0x0001) != 0;
+					if(!regs.interruptEnabled)
+					{
+						SetInterruptStatus(false);
+					}
+					regs.errorInterruptEnabled = (value & 0x0002) != 0;
+					regs.active = (value & 0x0004) != 0;
+					regs.testMode = (value & 0x0008) != 0;
+					
+					// Don't enable this if memory address is 22 bits
+					if(!regs.HAVE_MEMORYADDRESS_FLIPFLOP)
+					{
+						regs.coreAddressHiBits = (ushort)((value >> 5) & 0x0003);
+					}
+
+					// Bits 7-9 select the unit, bit 10 sets marginal recovery and bits 11-14 the
+					// device operation; for example 0x1004 gives operation 2, unit 0, active.
+					regs.SetSelectedUnit((byte)((value >> 7) & 0x07));
+					regs.marginalRecovery = (value & 0x0400) != 0;
+					regs.deviceOperation = (DeviceOperation)((value >> 11) & 0x000F);
+
+                    // Clear Found Flops
+					if((value & 0x0010) != 0)
+					{
+						if(regs.selectedDisk != null)
+						{
+							regs.selectedDisk.diskUnitNotReady = false;
+						}
+                        
+						regs.seekCompleteBits |= (1 << regs.selectedUnit);
+
+						regs.active = false;
+						regs.coreAddress = 0;
+						regs.coreAddressHiBits = 0;
+						regs.blockAddressI = 0;
+						regs.blockAddressII = 0;
+						regs.wordCounter = 0;
+						regs.wordCounterHI = 0;
+						regs.readyForTransfer = false;
+						regs.ClearFlipFlops();
+						regs.ClearErrors();
+					}
+
+					// Set after the clear so the alternate register meaning follows this word even
+					// when the clear bit is set.
+					regs.CWRBit = (value & 0x8000) != 0;
+
+					if(regs.selectedDisk != null)
+					{
+						regs.selectedDisk.onCylinder = true;
+					}
+				
+					if(regs.active)
+					{
+						if(regs.selectedDisk == null)
+						{
+							regs.hardwareError = true;
+							HandleError(DiskError.DRIVE_NOT_SELECTED);
+							break;
+						}
+						regs.selectedDisk.onCylinder = true;
+						regs.selectedDisk.diskUnitNotReady = false;
+						
+						ExecuteGO();
+					}
+					else
+					{
+						// In test mode an idle control word raises the interrupt whenever
+						// interrupts are enabled; otherwise it also needs readyForTransfer.
+						if(regs.testMode)
+						{
+							SetInterruptStatus(regs.interruptEnabled);
+						}
+						else
+						{
+							SetInterruptStatus(regs.interruptEnabled && regs.readyForTransfer);
+						}
+					}
+					break;
+
+				// Set words to transfer
+				case Register.LoadWordCounterRegister:
+					if(regs.CWRBit)
+					{
+						// ECC control writes alternate low word and high byte like the word
+						// counter; bit 0 of the low word clears the ECC error count and bit 1
+						// flags a hardware error.
+						if(regs.wcEccwFlipFlop == true
+							|| !regs.HAVE_ECC_FLIPFLOP)
+						{
+							regs.eccControl = value;
+							if((regs.eccControl & 0x1) != 0)
+							{
+								regs.eccCount = 0;	// Reset ECC error counter
+							}
+							
+							if((regs.eccControl & 0x2) != 0)
+							{
+								regs.hardwareError = true;
+							}
+							// ECC_IN part
+
+							regs.wcEccwFlipFlop = false;
+						}
+						else
+						{
+							regs.eccControlHI = (ushort)(value & 0x00ff);
+							regs.wcEccwFlipFlop = true;
+						}
+					}
+					else
+					{
+						if(regs.wcwFlipFlop == true
+							|| !regs.HAVE_WORDCOUNTRER_FLIPFLOP)
+						{
+							regs.wordCounter = value;
+							regs.wcwFlipFlop = false;
+						}
+						else
+						{
+							regs.wordCounterHI = (ushort)(value & 0x00ff);
+							regs.wcwFlipFlop = true;
+						}
+					}
+					break;
+			}
+		}
+
+		/// <summary>
+		/// Returns -1 with no selected disk. Example: cylinder 2, head 1, sector 3 on 5 heads and
+		/// 32 sectors gives (2*5+1)*32+3 = 355.
+		/// </summary>
+		private long ConvertCHStoLBA(int cylinder, int head, int sector)
+		{
+			if(regs.selectedDisk == null)
+				return -1;
+
+			if(cylinder == 0 && head == 0 && sector == 0)
+				return (long)0;
+				
+			return ((cylinder * regs.selectedDisk.headsPrCylinder) + head) * regs.selectedDisk.sectorsPrTrack + sector;
+		}
+        private void ExecuteGO()
+		{
+			int retval;
+
+			if(regs.selectedDisk == null)
+			{
+				return;
+			}
+
+			var unit = GetIODevice(regs.selectedUnit);
+			if(unit == null)
+			{
+				HandleError(DiskError.NO_DISK_ATTACHED);
+				return;
+			}
+
+			regs.selectedDisk.diskIsWriteProtected = unit.read_only;
+
+			var sector = regs.blockAddressI & 0x00ff;
+			var head = (regs.blockAddressI >> 8) & 0x00ff;
+			var cylinder = regs.blockAddressII;
+
+			var pos = ConvertCHStoLBA(cylinder, head, sector);
+			long streampos = pos * regs.selectedDisk.bytesPrSector;
+
+			// Clear Seek complete flag for drive
+			regs.seekCompleteBits &= ~(1 << regs.selectedUnit);
+
+			// Validations
+			long maxStreamSize = ConvertCHStoLBA(regs.selectedDisk.maxCylinders, 
+												regs.selectedDisk.headsPrCylinder, 
+												regs.selectedDisk.sectorsPrTrack) 
+												* regs.selectedDisk.bytesPrSector;
+			if(streampos > maxStreamSize
+				|| head >= regs.selectedDisk.headsPrCylinder
+				|| sector >= regs.selectedDisk.sectorsPrTrack)
+			{
+				// In test mode an out-of-range address is let through to the seek.
+				if(!regs.testMode)
+				{
+					regs.addressMismatch = true;
+					HandleError(DiskError.ADDRESS_MISMATCH);
+					return;
+				}
+			}
+
+			// If this seek fails, bail out
+			if(!StreamSeek(regs.selectedUnit, streampos, false))
+			{
+				regs.seekError = true;
+				HandleError(DiskError.SEEK_ERROR);
+				return;
+			}
+
+			// Both 32-bit values join the high and low register halves, e.g. high 0x0001 and low
+			// 0x0002 give 0x00010002.
+			var count = (uint)regs.wordCounterHI << 16 | regs.wordCounter;
+			var address = (uint)regs.coreAddressHiBits << 16 | regs.coreAddress;
+
+			// Check Disk Activity
+			switch(regs.deviceOperation)
+			{
+				// Write to core memory
+				case DeviceOperation.ReadTransfer:
+					// A zero word count moves no data but still queues completion.
+					while(count > 0)
+					{
+						retval = StreamReadWord(regs.selectedUnit);
+						if(retval == -1)
+						{
+							//Since we read beyond what is "allocated" for this disk,
+							//return error
+							HandleError(DiskError.READ_ERROR);
+							return;
+						}
+						
+						// Transfers move one 16-bit word per step and update the registers as they
+						// go, so after an error the registers show how far the transfer got.
+						DMAWrite(address, (ushort)retval);
+						address = IncrementCoreAddress();
+						count = DecrementWordCounter();
+					}
+
+					QueueIODelay(IODELAY_HDD_SMD, new IODelayedDelegate(ReadEnd), regs.selectedUnit, InterruptLevel);
+					break;
+				
+				// Write from core memory
+				case DeviceOperation.WriteTransfer:
+					// A write-protected disk stops the transfer, leaves the controller inactive and
+					// raises an error interrupt when error interrupts are enabled.
+					if(regs.selectedDisk.diskIsWriteProtected)
+					{
+						Log("Disk is WRITE PROTECTED");
+						regs.selectedDisk.diskUnitNotReady = true;
+						regs.readyForTransfer = false;
+						regs.active = false;
+						regs.ClearFlipFlops();
+						if(regs.errorInterruptEnabled)
+						{
+							SetInterruptStatus(true);
+						}
+						return;
+					}
+
+					while(count > 0)
+					{
+						retval = DMARead(address);
+
+						if(!StreamWriteWord(regs.selectedUnit, (ushort)retval))
+						{
+							// Then it is beyond stream size
+							regs.comparerError = true;
+							HandleError(DiskError.COMPARER_ERROR);
+							return;
+						}
+
+						address = IncrementCoreAddress();
+						count = DecrementWordCounter();
+					}
+
+					QueueIODelay(IODELAY_HDD_SMD, new IODelayedDelegate(ReadEnd), regs.selectedUnit, InterruptLevel);
+					break;
+				
+				// Parity Bit Read, ignore
+				case DeviceOperation.ReadParityTransfer:
+					while(count > 0)
+					{	
+						retval = StreamReadWord(regs.selectedUnit);
+						if(retval == -1)
+						{
+							//Since we read beyond what is "allocated" for this disk,
+							//return error
+							HandleError(DiskError.READ_ERROR);
+							return;
+						}
+						
+						address   = IncrementCoreAddress();
+						count = DecrementWordCounter();
+					}
+
+					QueueIODelay(IODELAY_HDD_SMD, new IODelayedDelegate(ReadEnd), regs.selectedUnit, InterruptLevel);
+					break;
+
+				case DeviceOperation.CompareTransfer:
+					while(count > 0)
+					{
+						// The disk word is read before the stream check so the core word is always
+						// fetched too; any mismatch stops with a compare error.
+						var stream = StreamReadWord(regs.selectedUnit);
+						var core = DMARead(address);
+						if(stream == -1)
+						{
+							HandleError(DiskError.READ_ERROR);
+							return;
+						}
+
+						if(stream != core)
+						{
+							HandleError(DiskError.COMPARER_ERROR);
+							return;
+						}
+
+						address   = IncrementCoreAddress();
+						count = DecrementWordCounter();
+					}
+
+					QueueIODelay(IODELAY_HDD_SMD, new IODelayedDelegate(ReadEnd), regs.selectedUnit, InterruptLevel);
+					break;
+
+				// Seek Head
+				case DeviceOperation.InitiateSeek:
+					regs.seekError = false;
+					QueueIODelay(IODELAY_HDD_SMD, new IODelayedDelegate(ReadEnd), regs.selectedUnit, InterruptLevel);
+					break;
+
+				// Format command. Just nop it
+				case DeviceOperation.WriteFormat:
+					QueueIODelay(IODELAY_HDD_SMD, new IODelayedDelegate(ReadEnd), regs.selectedUnit, InterruptLevel);
+					break;
+
+				// Seek complete search
+				case DeviceOperation.SeekCompleteSearch:
+					regs.selectedDisk.onCylinder = true;
+					regs.seekError = false;
+					// This replaces all seek-complete bits, so only the selected unit is left
+					// marked.
+					regs.seekCompleteBits = (1 << regs.selectedUnit);
+
+					QueueIODelay(IODELAY_HDD_SMD, new IODelayedDelegate(ReadEnd), regs.selectedUnit, InterruptLevel);
+					break;
+
+				// Return to start
+				case DeviceOperation.ReturnToZeroSeek:
+					regs.seekError = false;
+					regs.selectedDisk.onCylinder = true;
+					regs.seekCompleteBits |= (1 << regs.selectedUnit);
+
+					QueueIODelay(IODELAY_HDD_SMD, new IODelayedDelegate(ReadEnd), regs.selectedUnit, InterruptLevel);
+					break;
+
+				// ECC Operation
+				case DeviceOperation.RunECCOperation:
+					break;
+			}
+		}
+
+		/// <summary>
+		/// Borrows from the high half when the low word is about to wrap, e.g. 0x0001_0000 becomes
+		/// 0x0000_FFFF; at zero both halves give 0x0000_FFFF.
+		/// </summary>
+		private uint DecrementWordCounter()
+		{
+			if(regs.wordCounter == 0xffff 
+				&& regs.wordCounterHI > 0)
+			{
+				regs.wordCounterHI--;
+			}
+			regs.wordCounter--;
+			
+			return (uint)regs.wordCounterHI << 16 | regs.wordCounter;
+		}
+
+		/// <summary>
+		/// Carries into the high bits when the low word wraps, e.g. 0x0000_FFFF becomes
+		/// 0x0001_0000.
+		/// </summary>
+		private uint IncrementCoreAddress()
+		{			
+			if(regs.coreAddress == 0xffff)
+			{
+				regs.coreAddressHiBits++;
+			}
+			regs.coreAddress++;			
+
+			return (uint)regs.coreAddressHiBits << 16 | regs.coreAddress;
+		}
+
+		/// <summary>
+		/// Completion callback: returns true only when interrupts are enabled, which is what lets
+		/// the queued delay raise the interrupt.
+		/// </summary>
+		internal bool ReadEnd(int drive)
+		{
+			regs.readyForTransfer = true;
+			regs.active = false;
+			regs.ClearFlipFlops();
+
+			//Adjust seek complete flags
+			regs.seekCompleteBits = (1 << regs.selectedUnit);
+
+			//Event completed
+			if (regs.interruptEnabled == true)
+			{
+				//To be safe, assign interrupts only under this logic
+				return true;
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Stops the transfer and marks the selected drive off-cylinder and not ready; an interrupt
+		/// is raised only when error interrupts are enabled.
+		/// </summary>
+		private void HandleError(DiskError error)
+		{
+			Log($"DISK ERROR {error}");
+			regs.readyForTransfer = false;
+			regs.active = false;
+			regs.ClearFlipFlops();
+
+			if(regs.selectedDisk != null)
+			{
+				regs.selectedDisk.onCylinder = false;
+				regs.selectedDisk.diskUnitNotReady = true;
+			}
+
+			if(regs.errorInterruptEnabled)
+			{
+				SetInterruptStatus(true);
+			}
+		}
+	}
 }
