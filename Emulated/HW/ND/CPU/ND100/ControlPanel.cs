@@ -92,11 +92,11 @@ namespace Emulated.HW.ND.CPU.ND100 {
 
 			//First check the double-use register (ND-60.012.01 pdf page 75
 			PFUNC requestedFunction=((PFUNC)(_cpu.regs.PANC >> 8) & (PFUNC)(0b0111)); //PT<2:0>
-			bool isReada= (_cpu.regs.PANC & (1 << 13)) !=0;
+			bool isRead= (_cpu.regs.PANC & (1 << 13)) !=0;
 			ushort data = (ushort)(_cpu.regs.PANC & 0xff);
 			ushort data2 = 0;
 
-			Logger.Log($"Processing terminal PANC. PANC= {requestedFunction} IsRead={isReada} WPAN={data}",Logger.LogLevel.DEBUG);
+			Logger.Log($"Processing terminal PANC. PANC= {requestedFunction} IsRead={isRead} WPAN={data}",Logger.LogLevel.DEBUG);
 			// The clock is recomputed from the host time before each command, so a value written
 			// earlier is overwritten on the next PANC.
 			_cpRegs.UpdateMachineTime();
@@ -110,7 +110,7 @@ namespace Emulated.HW.ND.CPU.ND100 {
 					_cpu.regs.PANS = 0xD300;
 					break;
 				case PFUNC.UpdateLowSeconds:
-					if (isReada) {
+					if (isRead) {
 						data2=(ushort)(_cpRegs.Seconds & 0xFF);
 						// Read replies set bit 13 (0xF4 vs 0xD4 for a write) and carry the
 						// selected byte in the low 8 bits.
@@ -126,7 +126,7 @@ namespace Emulated.HW.ND.CPU.ND100 {
 					}
 					break;
 				case PFUNC.UpdateHighSeconds:
-					if (isReada) {
+					if (isRead) {
 						data2 = (ushort)((_cpRegs.Seconds >> 8 )& 0xFF);
 						_cpu.regs.PANS = 0xF500 | data2;
 					} else {
@@ -139,7 +139,7 @@ namespace Emulated.HW.ND.CPU.ND100 {
 					}
 					break;
 				case PFUNC.UpdateLowDays:
-					if (isReada) {
+					if (isRead) {
 						data2 = (ushort)((_cpRegs.Days ) & 0xFF);
 						_cpu.regs.PANS = 0xF600 | data2;
 					} else {
@@ -151,7 +151,7 @@ namespace Emulated.HW.ND.CPU.ND100 {
 					}
 					break;
 				case PFUNC.UpdateHighDays:
-					if (isReada) {
+					if (isRead) {
 						data2 = (ushort)((_cpRegs.Days >> 8) & 0xFF);
 						_cpu.regs.PANS = 0xF700 | data2;
 					} else {

@@ -741,12 +741,12 @@ namespace Emulated.HW.ND.CPU.ND100
       // Internal Bit status update
       if (regs.currentRegisters.STS.Z)
       {
-        // IID bit 5 (ERROR_FLAG) mirrors STS.Z. 0xFFFFFFDF clears only that bit.
-        regs.IID = regs.IID | 0x20;
+        // IID bit 5 (ERROR_FLAG) mirrors STS.Z.
+        regs.IID = regs.IID | (uint)InternalInterrupt.ERROR_FLAG;
       }
       else
       {
-        regs.IID &= 0xFFFFFFDF;
+        regs.IID &= ~(uint)InternalInterrupt.ERROR_FLAG;
       }
 
       // Always more checks after a instruction has run
@@ -1090,7 +1090,7 @@ namespace Emulated.HW.ND.CPU.ND100
 
     private bool checkPageProtection(uint VPN, byte pageTable, ulong pageTableEntry, PageTable pt, AccessMode am, uint virtualAddress)
     {
-      ulong readPermissions = 0;
+      ulong requiredPermissions = 0;
       // Entry bits 29-31 are the fetch, read and write permissions. When all three are clear the
       // page counts as not in memory.
       ulong pagesInMemoryFlagmasker = 0xE0000000;
@@ -1098,15 +1098,15 @@ namespace Emulated.HW.ND.CPU.ND100
       String ptInfo = "";
       if (am.HasFlag(AccessMode.READ))
       {
-        readPermissions |= (1ul << 30);
+        requiredPermissions |= (1ul << 30);
       }
       if (am.HasFlag(AccessMode.WRITE))
       {
-        readPermissions |= (1ul << 31);
+        requiredPermissions |= (1ul << 31);
       }
       if (am.HasFlag(AccessMode.FETCH))
       {
-        readPermissions |= (1ul << 29);
+        requiredPermissions |= (1ul << 29);
       }
 
       if (Logger.IsLogEnabled(Logger.LogLevel.Error))
@@ -1125,7 +1125,7 @@ namespace Emulated.HW.ND.CPU.ND100
       }
 
       // Memory protection
-      if ((pageTableEntry & readPermissions) == 0) // Access fault when READ, WRITE, FETCH is 0
+      if ((pageTableEntry & requiredPermissions) == 0) // Access fault when READ, WRITE, FETCH is 0
       {
         if (Logger.IsLogEnabled(Logger.LogLevel.Error))
           Logger.Log("Memory protection Violation. Accessmode =" + am + " PGS=" + Numeric.Num2Str(regs.PGS, 4) + " PT=" + pageTable + " VPN=" + VPN + "  PTe=" + pageTableEntry.ToString("X8") + " (" + ptInfo + ") " + am + " ACCESS DENIED", Logger.LogLevel.Error);

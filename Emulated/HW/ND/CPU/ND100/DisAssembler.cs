@@ -114,10 +114,10 @@ namespace Emulated.HW.ND.CPU.ND100
                         opCodeName += Numeric.Num2Str((int)di.riScaling, 4, true);
                         break;
                     case InstrType.ShiftInstruction:
-                        string isNeg2 = string.Empty;
+                        string shrText = string.Empty;
                         if (di.siIsNegative)
-                            isNeg2 = "SHR ";
-                        opCodeName += Instruction.ShiftTypeText[(byte)di.siType] + isNeg2 + Numeric.Num2Str((ushort)di.siNumber, 4, true) + " ";
+                            shrText = "SHR ";
+                        opCodeName += Instruction.ShiftTypeText[(byte)di.siType] + shrText + Numeric.Num2Str((ushort)di.siNumber, 4, true) + " ";
                         break;
                     case InstrType.RegisterOperationInstruction:
                     case InstrType.RegisterOperationInstructionBinary:

@@ -1446,18 +1446,18 @@ namespace Emulated.HW.ND.CPU.ND100
             }
             else
             {
-                int shiftedExp = 0;
+                int shiftedMantissa = 0;
                 // The unbiased exponent plus the scale gives the right-shift count for the
                 // mantissa's top word. T=0x4001, A=0x8000 and scale -16 give exp=-15, so A becomes
                 // 1. A non-negative exp leaves the result at 0.
                 int exp = ((regs.currentRegisters.T & 0x7fff) - 0x4000) + regs.fetched.riScaling;
                 if (exp < 0)
                 {
-                    shiftedExp = regs.currentRegisters.A;
-                    shiftedExp >>= -exp;
+                    shiftedMantissa = regs.currentRegisters.A;
+                    shiftedMantissa >>= -exp;
                 }
 
-                if (shiftedExp > 0x7fff)
+                if (shiftedMantissa > 0x7fff)
                 {
                     regs.currentRegisters.STS.Z = true;
                 }
@@ -1466,11 +1466,11 @@ namespace Emulated.HW.ND.CPU.ND100
                 // sign.
                 if ((regs.currentRegisters.T & 32768) != 0)
                 {
-                    shiftedExp = -shiftedExp;
+                    shiftedMantissa = -shiftedMantissa;
                 }
 
                 regs.currentRegisters.T = regs.currentRegisters.D = 0;
-                regs.currentRegisters.A = (ushort)(shiftedExp);
+                regs.currentRegisters.A = (ushort)(shiftedMantissa);
             }
 
             if (Emulated.Lib.Logger.IsLogEnabled(Logger.LogLevel.DETAIL))
@@ -2748,13 +2748,13 @@ namespace Emulated.HW.ND.CPU.ND100
         {
             // The register's value is run as an instruction word. With STS as source the word
             // executed is 0.
-            ushort dest = 0;
+            ushort instructionWord = 0;
             if (regs.fetched.roSrc != ROPRegister.STS)
             {
-                dest = GetRopRegister(regs.fetched.roSrc);
+                instructionWord = GetRopRegister(regs.fetched.roSrc);
             }
 
-            FetchedInstruction executeOpcode = cpu.CreateInstruction(regs.fetched.StartAddress, dest, true);
+            FetchedInstruction executeOpcode = cpu.CreateInstruction(regs.fetched.StartAddress, instructionWord, true);
 
             // 0xC180 is the EXR opcode itself, so an EXR that executes another EXR sets Z instead
             // of recursing.
@@ -4207,7 +4207,7 @@ namespace Emulated.HW.ND.CPU.ND100
             public string ShiftBCD(string bcdValue, int shiftCount, bool rounding)
             {
                 error = false;
-                int numberOfBits = bcdValue.Length;
+                int originalLength = bcdValue.Length;
                 bool isNegative = bcdValue.EndsWith("-");
                 bcdValue = isNegative ? bcdValue.TrimEnd('-') : bcdValue.TrimEnd('+');
 
@@ -4235,7 +4235,7 @@ namespace Emulated.HW.ND.CPU.ND100
                             // Round up
                             long num = long.Parse(bcdValue);
                             num++;
-                            bcdValue = num.ToString().PadLeft(numberOfBits - 1, '0');
+                            bcdValue = num.ToString().PadLeft(originalLength - 1, '0');
                         }
                     }
                 }
@@ -4261,15 +4261,15 @@ namespace Emulated.HW.ND.CPU.ND100
                 bcdValue = bcdValue + (isNegative ? "-" : "+");
 
                 // The result is cut or padded back to the input length, sign included.
-                if (bcdValue.Length > numberOfBits)
+                if (bcdValue.Length > originalLength)
                 {
                     // Truncate to fit the original length
-                    bcdValue = bcdValue.Substring(0, numberOfBits);
+                    bcdValue = bcdValue.Substring(0, originalLength);
                 }
-                else if (bcdValue.Length < numberOfBits)
+                else if (bcdValue.Length < originalLength)
                 {
                     // Pad with leading 0 to fit the original length
-                    bcdValue = bcdValue.PadLeft(numberOfBits, '0');
+                    bcdValue = bcdValue.PadLeft(originalLength, '0');
                 }
 
                 return bcdValue;

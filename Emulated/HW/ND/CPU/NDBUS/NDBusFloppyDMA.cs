@@ -170,7 +170,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
                     // Device clear sets selectedDrive to -1 and marks the device ready. The
                     // interrupt line is then recomputed, so enabling interrupts together with
                     // ready raises it at once.
-                    if ((value & 0x0010) != 0)
+                    if ((value & WCWD_DeviceClear) != 0)
                     {
                         selectedDrive = -1;
                         readyForTransfer = true;
@@ -243,15 +243,15 @@ namespace Emulated.HW.ND.CPU.NDBUS
             UInt32 sectorCounter = (UInt32)DMARead(dmaBase + 1);
             // Word 2 holds the high 8 address bits and word 3 the low 16, so 0x0001 and 0x2000
             // give address 0x12000.
-            UInt32 computerMemoryLO = (UInt32)(DMARead(dmaBase + 2) & 0xFF);
-            UInt32 computerMemoryHI = (UInt32)DMARead(dmaBase + 3);
-            computerMemoryHI |= (computerMemoryLO << 16);
-            UInt32 computerMemory = computerMemoryHI;
-            UInt32 floppyMemoryLO = (UInt32)DMARead(dmaBase + 4);
-            bool distributeSectors = (floppyMemoryLO & 0x8000) != 0;
-            floppyMemoryLO &= 0x00FF;
-            UInt32 floppyMemoryHI = (UInt32)DMARead(dmaBase + 5);
-            UInt32 floppyMemory = (UInt32)((floppyMemoryLO << 16) | floppyMemoryHI);
+            UInt32 computerMemoryHiBits = (UInt32)(DMARead(dmaBase + 2) & 0xFF);
+            UInt32 computerMemoryLoWord = (UInt32)DMARead(dmaBase + 3);
+            computerMemoryLoWord |= (computerMemoryHiBits << 16);
+            UInt32 computerMemory = computerMemoryLoWord;
+            UInt32 floppyMemoryHiBits = (UInt32)DMARead(dmaBase + 4);
+            bool distributeSectors = (floppyMemoryHiBits & 0x8000) != 0;
+            floppyMemoryHiBits &= 0x00FF;
+            UInt32 floppyMemoryLoWord = (UInt32)DMARead(dmaBase + 5);
+            UInt32 floppyMemory = (UInt32)((floppyMemoryHiBits << 16) | floppyMemoryLoWord);
 
             // Bits 0-5 give the function, bits 6-7 the drive and bits 8-9 the sector size code.
             // With no device at that drive nothing is transferred and no status is written.
@@ -284,13 +284,13 @@ namespace Emulated.HW.ND.CPU.NDBUS
                 // The seek offset is sector counter times sector size: sector 10 with 512-byte
                 // sectors gives 5120.
                 uint calculatedOffset = sectorCounter * bytesPrSector;
-                uint filePtr = floppyMemory;
-                // filePtr is the word count for the loops. Without the distribute flag it is the
+                uint wordCount = floppyMemory;
+                // Without the distribute flag the word count for the loops is the
                 // floppy count times words per sector, so 2 with 512-byte sectors gives 512 words.
                 if (!distributeSectors)
                 {
                     //in case it is a single density floppy
-                    filePtr *= (bytesPrSector / 2);
+                    wordCount *= (bytesPrSector / 2);
                 }
 
                 errorCode = ErrorCode.TRANSFER_OK;               
@@ -312,7 +312,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
 
                     status1 = 0;
                     status2 = (UInt16)(driveID << 8);
-                    int SectorCounter = 0;
+                    int wordsTransferred = 0;
 
                     switch (this.command)
                     {
@@ -321,7 +321,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
                                 // One word per iteration. A -1 from the stream ends the command
                                 // with a CRC error, leaves the words already copied in memory and
                                 // writes no status back.
-                                while (filePtr > 0)
+                                while (wordCount > 0)
                                 {
                                     int data = this.StreamReadWord(driveID);
 
@@ -337,8 +337,8 @@ namespace Emulated.HW.ND.CPU.NDBUS
                                     DMAWrite(computerMemory, (UInt16)data);
 
                                     computerMemory += 1;
-                                    filePtr -= 1;
-                                    SectorCounter++;
+                                    wordCount -= 1;
+                                    wordsTransferred++;
                                 }
 
                                 QueueIODelay(IODELAY_FLOPPY, ReadEnd, driveID, this.InterruptLevel);
@@ -348,7 +348,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
 
                         case FloppyFunction.WriteData:
                             {
-                                while (filePtr > 0)
+                                while (wordCount > 0)
                                 {
                                     int data = this.DMARead(computerMemory);
 
@@ -362,8 +362,8 @@ namespace Emulated.HW.ND.CPU.NDBUS
                                     }
                                     computerMemory += 1;
 
-                                    filePtr -= 1;
-                                    SectorCounter++;
+                                    wordCount -= 1;
+                                    wordsTransferred++;
                                 }
                                 QueueIODelay(IODELAY_FLOPPY, ReadEnd, driveID, this.InterruptLevel);
                             }
@@ -430,8 +430,8 @@ namespace Emulated.HW.ND.CPU.NDBUS
                     DMAWrite(dmaBase + 7, status2);
                     DMAWrite(dmaBase + 8, (UInt16)((computerMemory >> 16) & 0xFF));
                     DMAWrite(dmaBase + 9, (UInt16)(computerMemory & 0xFFFF));
-                    DMAWrite(dmaBase + 10, (UInt16)((SectorCounter >> 16) & 0xFF));
-                    DMAWrite(dmaBase + 11, (UInt16)(SectorCounter & 0xFFFF));
+                    DMAWrite(dmaBase + 10, (UInt16)((wordsTransferred >> 16) & 0xFF));
+                    DMAWrite(dmaBase + 11, (UInt16)(wordsTransferred & 0xFFFF));
                 }
                 catch (Exception e)
                 {

@@ -396,11 +396,11 @@ namespace Emulated.HW.ND.CPU.NDBUS {
         void ExecuteGo(DriveCommand command) {
             ClearAllErrorFlags();
             try {
-                int ptr, data32, cnt;
+                int dataWord, wordsLeft, cnt;
                 byte drive;
                 int wpos;
                 // Words per sector; for example 256-byte sectors give 128 words.
-                data32 = (bytes_pr_sector) / 2;
+                wordsLeft = (bytes_pr_sector) / 2;
                 cnt = 0;
                 readyForTransfer = false;
                 rwComplete = false;
@@ -451,17 +451,17 @@ namespace Emulated.HW.ND.CPU.NDBUS {
                             return;
                         }
                         for (int sct = 1; sct <= sectors_pr_track; sct++) {
-                            data32 = bytes_pr_sector / 2;
+                            wordsLeft = bytes_pr_sector / 2;
 
-                            while (data32 > 0) {
-                                ptr = 0xDEAD;
-                                if (!StreamWriteWord(drive, (ushort)ptr)) {
+                            while (wordsLeft > 0) {
+                                dataWord = 0xDEAD;
+                                if (!StreamWriteWord(drive, (ushort)dataWord)) {
                                     Logger.Log($"IO error during [FORMAT] Track={track} Sector={sector}", Logger.LogLevel.ERROR);
                                     rsr2DriveNotReady = true;
                                     busy = false;
                                     return;
                                 }
-                                data32--;
+                                wordsLeft--;
                             }
                             SetSectorAsDeleted(sct, track, false);
                         }
@@ -490,17 +490,17 @@ namespace Emulated.HW.ND.CPU.NDBUS {
 
                         // The sector is written from the current buffer pointer, not from word 0,
                         // so software must clear or set the buffer address first.
-                        while (data32 > 0) {
-                            ptr = DataBuffer[bufferPointer];
+                        while (wordsLeft > 0) {
+                            dataWord = DataBuffer[bufferPointer];
                             bufferPointer = (bufferPointer + 1) & BUFFER_MAX;
-                            if (!StreamWriteWord(drive, (ushort)ptr)) {
+                            if (!StreamWriteWord(drive, (ushort)dataWord)) {
                                 Logger.Log("IO error during write", Logger.LogLevel.ERROR);
                                 rsr2DriveNotReady = true;
                                 busy = false;
                                 return;
                             }
                             cnt++;
-                            data32--;
+                            wordsLeft--;
                         }
                         SetSectorAsDeleted(sector, track, false);
                         QueueIODelay(IODELAY_FLOPPY, new IODelayedDelegate(ReadEnd), drive, InterruptLevel);
@@ -529,16 +529,16 @@ namespace Emulated.HW.ND.CPU.NDBUS {
                             return;
                         }
 
-                        while (data32 > 0) {
-                            ptr = DataBuffer[bufferPointer];
+                        while (wordsLeft > 0) {
+                            dataWord = DataBuffer[bufferPointer];
                             bufferPointer = (bufferPointer + 1) & BUFFER_MAX;
-                            if (!StreamWriteWord(drive, (ushort)ptr)) {
+                            if (!StreamWriteWord(drive, (ushort)dataWord)) {
                                 Logger.Log("IO error during write", Logger.LogLevel.ERROR);
                                 rsr2DriveNotReady = true;
                                 busy = false;
                                 return;
                             }
-                            data32--;
+                            wordsLeft--;
                         }
                         QueueIODelay(IODELAY_FLOPPY, new IODelayedDelegate(ReadEnd), drive, InterruptLevel);
                         break;
@@ -595,18 +595,18 @@ namespace Emulated.HW.ND.CPU.NDBUS {
                             deletedRecord = true;
                         }
 
-                        while (data32 > 0) {
-                            ptr = StreamReadWord(drive);
-                            if (ptr == -1) {
+                        while (wordsLeft > 0) {
+                            dataWord = StreamReadWord(drive);
+                            if (dataWord == -1) {
                                 Logger.Log("IO error during read", Logger.LogLevel.ERROR);
                                 rsr2DriveNotReady = true;
                                 busy = false;
                                 return;
                             }
                             cnt++;
-                            DataBuffer[bufferPointer] = (ushort)ptr;
+                            DataBuffer[bufferPointer] = (ushort)dataWord;
                             bufferPointer = (bufferPointer + 1) & BUFFER_MAX;
-                            data32--;
+                            wordsLeft--;
                         }
                         QueueIODelay(IODELAY_FLOPPY, new IODelayedDelegate(ReadEnd), drive, InterruptLevel);
                         break;
