@@ -250,7 +250,7 @@ public class UniBusDL11 : UniBusDeviceBase
 
     private void TransmitDataToConsole()
     {
-        var register = (Register)Register.TransmitterBufferRegister;
+        var register = Register.TransmitterBufferRegister;
         var value = ReadRegisterW((uint)register);
 
         //if data = BEL then ring the bell

@@ -493,8 +493,8 @@ public abstract class UniBusDeviceBase : MemoryBase32
         low = (byte)(word & 0xff);
         high = (byte)((word >> 8) & 0xff);
 
-        _registerRam.WriteZ((uint)address, low);
-        _registerRam.WriteZ((uint)(address + 1), high);
+        _registerRam.WriteZ(address, low);
+        _registerRam.WriteZ(address + 1, high);
 
         return true;
     }

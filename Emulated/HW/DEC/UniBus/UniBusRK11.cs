@@ -176,7 +176,7 @@ namespace Emulated.HW.DEC.UniBus
 						// A control reset must act now so the guest sees a cleared controller at
 						// once; every other function is delayed 20 ticks.
 						if (rkcsFunction() == DriveFunction.ControlReset)   // do rk_go at once
-							ExecuteGO((byte)drive);
+							ExecuteGO(drive);
 						else
 							QueueIODelay(20, ExecuteDelayedGo, drive); // others delayed
 					}
@@ -316,7 +316,7 @@ namespace Emulated.HW.DEC.UniBus
 		private bool ExecuteDelayedGo(int param)
 		{
 			var drive = (byte)param;
-			ExecuteGO((byte)drive);
+			ExecuteGO(drive);
 			// return true to stop requeing
 			return false;
 		}

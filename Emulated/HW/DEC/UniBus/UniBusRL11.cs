@@ -185,7 +185,7 @@ namespace Emulated.HW.DEC.UniBus
 			var debug = Logger.IsLogEnabled(Logger.LogLevel.Debug);
 			if (debug)
 				Logger.Log($"{MemoryName}: DiskIOEnd, err={err} drive={Numeric.Num2Str(drive, 4)} position={Numeric.Num2Str(position, 4)} address={Numeric.Num2Str(address, 4)} count={Numeric.Num2Str(count, 4)}", Logger.LogLevel.Debug);
-			uint sector = (uint)position / 0x100; // absolute 256 byte sector
+			uint sector = position / 0x100; // absolute 256 byte sector
 												  // Lower 16 bits in memory address register.
 			WriteRegisterW((uint)Register.bar, (ushort)(address & 0xFFFF));
 

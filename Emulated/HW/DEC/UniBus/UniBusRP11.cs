@@ -397,7 +397,7 @@ namespace Emulated.HW.DEC.UniBus {
          int cyl=CYLINDERS[drive]*SURFACES[drive]*SECTORS[drive];
          // Converts the byte position to a sector, rounding up: position 1024 gives sector 2,
          // position 1025 gives 3.
-         uint sector=(uint)((position+511)/512);
+         uint sector=(position+511)/512;
          // Stores the remaining count as a two's complement word count; 0 words left gives 0, 256
          // left gives 0xFF00.
          uint wc=(uint)(0x10000-count & 0xffff);

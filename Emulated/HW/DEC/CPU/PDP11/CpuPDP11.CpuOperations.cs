@@ -95,11 +95,11 @@ namespace Emulated.HW.DEC.CPU.PDP11
             uint origVal = map.ReadWord(physicalAddress, map);
             if ((physicalAddress & 1) != 0)
             {
-                tempVal = (((uint)value << 8) & 0xFF00) | (uint)(origVal & 0xFF);
+                tempVal = (((uint)value << 8) & 0xFF00) | (origVal & 0xFF);
             }
             else
             {
-                tempVal = (uint)(origVal & 0xFF00) | ((uint)value & 0xFF);
+                tempVal = (origVal & 0xFF00) | ((uint)value & 0xFF);
             }
             map.WriteWord(physicalAddress, (ushort)tempVal, map);
         }
@@ -779,7 +779,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
         private uint read_DPAR(uint address, int Mode)
         {
             uint ablock = ((address >> 1) & 7) + 8;
-            return (((uint)regs.MMU.PageAddressRegister[Mode, ablock]) >> 6);
+            return (regs.MMU.PageAddressRegister[Mode, ablock] >> 6);
         }
 
         private void write_IPAR(uint address, ushort value, int Mode)
@@ -792,7 +792,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
         private uint read_IPAR(uint address, int Mode)
         {
             uint ablock = (address >> 1) & 7;
-            return (((uint)regs.MMU.PageAddressRegister[Mode, ablock]) >> 6);
+            return (regs.MMU.PageAddressRegister[Mode, ablock] >> 6);
         }
 
         private void write_DPDR(uint address, ushort value, int Mode)

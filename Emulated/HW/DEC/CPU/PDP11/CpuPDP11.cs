@@ -130,7 +130,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
             {
                 ExecutionTrace ins = new ExecutionTrace();
                 ins.PC = this.regs.PC;
-                ins.Text = FormatTraceLine(regs.PC, (string)txt);
+                ins.Text = FormatTraceLine(regs.PC, txt);
                 CpuTrace(ins);
             }
         }
@@ -347,7 +347,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
                 // Results are written back after Execute, so executors only set DestinationValue
                 // and do not touch memory themselves.
                 StoreCalculatedData();
-                DumpTrace(regs.fetched, (uint)prevPC, true);
+                DumpTrace(regs.fetched, prevPC, true);
             }
             if (regs.Cycles > 0)
             {

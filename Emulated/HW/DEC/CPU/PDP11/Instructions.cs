@@ -599,7 +599,7 @@ public class Instructions
     public void BISB()
     {
         byte result = (byte)(regs.SourceValue | regs.DestinationValue);
-        BSetNZ((byte)result);
+        BSetNZ(result);
         regs.CC_V = false;
         // Only the low byte changes. The destination's high byte is kept.
         regs.DestinationValue = (regs.DestinationValue & 0xFF00) | result;
@@ -967,9 +967,9 @@ public class Instructions
         }
         // The result is written back to the same operand. In memory mode this goes to the address
         // saved by the earlier read.
-        if (modifyFloat((FPPNumber)regs.FPP.scratch))
+        if (modifyFloat(regs.FPP.scratch))
         {
-            fppTest((FPPNumber)regs.FPP.scratch);
+            fppTest(regs.FPP.scratch);
         }
     }
 
@@ -985,7 +985,7 @@ public class Instructions
         {
             regs.FPP.scratch.fnum[0] = (ushort)(regs.FPP.scratch.fnum[0] ^ RegistersFPP.FPPsignMask);
         }
-        if (modifyFloat((FPPNumber)regs.FPP.scratch))
+        if (modifyFloat(regs.FPP.scratch))
         {
             fppTest(regs.FPP.scratch);
         }
@@ -996,7 +996,7 @@ public class Instructions
         if (readFloatByMode(regs.FPP.scratch))
         {
             // The result is left in the accumulator chosen by the fac field.
-            fppMultiply((FPPNumber)regs.FPP.AC[regs.fetched.fac], (FPPNumber)regs.FPP.scratch);
+            fppMultiply(regs.FPP.AC[regs.fetched.fac], regs.FPP.scratch);
         }
     }
 
@@ -1013,7 +1013,7 @@ public class Instructions
             }
             else
             {
-                whole = (FPPNumber)regs.FPP.AC[regs.fetched.fac + 1];
+                whole = regs.FPP.AC[regs.fetched.fac + 1];
                 fppMODF(regs.FPP.AC[regs.fetched.fac], whole, regs.FPP.scratch);
             }
         }
@@ -1023,13 +1023,13 @@ public class Instructions
     {
         if (readFloatByMode(regs.FPP.scratch))
         {
-            fppAdd(regs.FPP.AC[regs.fetched.fac], (FPPNumber)regs.FPP.scratch);
+            fppAdd(regs.FPP.AC[regs.fetched.fac], regs.FPP.scratch);
         }
     }
 
     public void LDF()
     {
-        FPPNumber result = (FPPNumber)regs.FPP.AC[regs.fetched.fac];
+        FPPNumber result = regs.FPP.AC[regs.fetched.fac];
         if (readFloatByMode(result))
         {
             fppTest(result);
@@ -1051,7 +1051,7 @@ public class Instructions
         if (readFloatByMode(regs.FPP.scratch))
         {
             // The source is the first operand, so N set means source < accumulator.
-            fppCompare((FPPNumber)regs.FPP.scratch, regs.FPP.AC[regs.fetched.fac]);
+            fppCompare(regs.FPP.scratch, regs.FPP.AC[regs.fetched.fac]);
         }
     }
 
@@ -1065,7 +1065,7 @@ public class Instructions
         ushort expo = (ushort)regs.FPP.AC[regs.fetched.fac].fnum[0];
         if (readFloatByMode(regs.FPP.scratch))
         {
-            fppDivide((FPPNumber)regs.FPP.AC[regs.fetched.fac], (FPPNumber)regs.FPP.scratch);
+            fppDivide(regs.FPP.AC[regs.fetched.fac], regs.FPP.scratch);
         }
     }
 
@@ -1080,13 +1080,13 @@ public class Instructions
 
     public void STCFI()
     {
-        fppSTCFI((FPPNumber)regs.FPP.AC[regs.fetched.fac]);
+        fppSTCFI(regs.FPP.AC[regs.fetched.fac]);
     }
 
     public void STCFD()
     {
         int flag = 1;
-        fppCopy((FPPNumber)regs.FPP.scratch, (FPPNumber)regs.FPP.AC[regs.fetched.fac]);
+        fppCopy(regs.FPP.scratch, regs.FPP.AC[regs.fetched.fac]);
         // Toggles the precision between 2 and 4 words (6-2=4, 6-4=2), so the destination is
         // written in the other format. Every path has to toggle it back at the end.
         regs.FPP.precisionLength = 6 - regs.FPP.precisionLength;  //update to destination
@@ -1099,7 +1099,7 @@ public class Instructions
         }
         else if ((regs.FPP.FPS & (ushort)FPPStatusRegiser.FPS_T) == 0 && (regs.FPP.scratch.fnum[2] & 0x8000) != 0)
         {
-            fppIncrement((FPPNumber)regs.FPP.scratch);
+            fppIncrement(regs.FPP.scratch);
             // After rounding, fppIncrement has already set the condition codes, so fppTest is
             // skipped.
             flag = 0;
@@ -1107,7 +1107,7 @@ public class Instructions
         //Write the floating point
         if (writeFloatByMode(regs.FPP.scratch) && flag != 0)
         {
-            fppTest((FPPNumber)regs.FPP.scratch);
+            fppTest(regs.FPP.scratch);
         }
         //Restore the access
         regs.FPP.precisionLength = 6 - regs.FPP.precisionLength;  //back to source
@@ -1276,7 +1276,7 @@ public class Instructions
         }
         else
         {
-            int address = (int)cpu.CalculateAbsoluteAddress(false, 32 | 2);
+            int address = cpu.CalculateAbsoluteAddress(false, 32 | 2);
             cpu.WriteWordByVirtualAddress((uint)address, (ushort)data);
         }
     }
@@ -1342,7 +1342,7 @@ public class Instructions
         {
             regs.FPP.modeLength = regs.FPP.precisionLength;
         }
-        return (uint)cpu.CalculateAbsoluteAddress(false, (int)(regs.FPP.modeLength << 1));
+        return (uint)cpu.CalculateAbsoluteAddress(false, regs.FPP.modeLength << 1);
     }
 
     private bool writeFloatByMode(FPPNumber number)
@@ -1775,7 +1775,7 @@ public class Instructions
             {
                 size = 4;
             }
-            uint address = (uint)cpu.CalculateAbsoluteAddress(false, 16 | (int)(size));
+            uint address = (uint)cpu.CalculateAbsoluteAddress(false, 16 | size);
             scratch = cpu.ReadWordByVirtualAddress(address);
             result = scratch << RegistersFPP.FPPwordBits;
             if (size == 4)
@@ -2577,7 +2577,7 @@ public class Instructions
     private void COMB()
     {
         byte result = (byte)(regs.SourceValue ^ 0xFF);
-        BSetNZ((byte)result);
+        BSetNZ(result);
         regs.CC_V = false;
         regs.CC_C = true;
         regs.DestinationValue = (regs.SourceValue & 0xFF00) | result;
@@ -2595,7 +2595,7 @@ public class Instructions
     {
         var tempDV = (byte)(regs.DestinationValue & 0xFF);
         tempDV++;
-        BSetNZ((byte)tempDV);
+        BSetNZ(tempDV);
         regs.CC_V = tempDV == 0x80;
         regs.DestinationValue = (regs.DestinationValue & 0xFF00) | tempDV;
     }
@@ -2612,7 +2612,7 @@ public class Instructions
     {
         var tempDV = (byte)(regs.DestinationValue & 0xFF);
         tempDV--;
-        BSetNZ((byte)tempDV);
+        BSetNZ(tempDV);
         regs.CC_V = tempDV == 0x7F;
         regs.DestinationValue = (regs.DestinationValue & 0xFF00) | tempDV;
     }
@@ -2718,7 +2718,7 @@ public class Instructions
         }
         // C is taken from the original low bit, read before the destination is written.
         regs.CC_C = (regs.DestinationValue & 1) != 0;
-        BSetNZ((byte)result);
+        BSetNZ(result);
         regs.CC_V = regs.CC_N ^ regs.CC_C;
         regs.DestinationValue = (regs.DestinationValue & 0xFF00) | result;
     }
@@ -2745,7 +2745,7 @@ public class Instructions
             result |= 1;
         }
         regs.CC_C = ((regs.DestinationValue & 0x80) != 0);
-        BSetNZ((byte)result);
+        BSetNZ(result);
         regs.CC_V = regs.CC_N ^ regs.CC_C;
         regs.DestinationValue = (regs.DestinationValue & 0xFF00) | result;
     }
@@ -2756,7 +2756,7 @@ public class Instructions
         byte high = (byte)(regs.DestinationValue >> 8 & 255);
         regs.DestinationValue = (ushort)((low << 8) | high);
         // N and Z come from the new low byte, which is the old high byte.
-        BSetNZ((byte)high);
+        BSetNZ(high);
         regs.CC_V = false;
         regs.CC_C = false;
     }

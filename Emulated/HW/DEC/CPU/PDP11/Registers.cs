@@ -294,7 +294,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
 				// IRQ that is already pending.
 				TrapFlags.IRQ = true;
 			}
-			PIR = (ushort) newPIR;
+			PIR = newPIR;
 		}
 
 		#endregion
@@ -467,7 +467,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
 				R[6] = MMU.StackPointer[newMode];	// restore new mode's stack
 			}
 
-			PSW = (ushort)newPSW;
+			PSW = newPSW;
 			// All MMU contexts will use the same PS
 			CC_T = ((PSW & 0b0000_0000_0001_0000) != 0);
 			CC_N = ((PSW & 0b0000_0000_0000_1000)!=0);
@@ -728,7 +728,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
 
         public RegistersFPP()
 		{
-			this.fppInstructionPC =(uint) 0 ;
+			this.fppInstructionPC = 0 ;
 			// Seven entries: six working words plus one for the sign.
 			this.result = new int [7]; // 6 + sn 
 			scratch = new FPPNumber();

@@ -185,8 +185,7 @@ namespace Emulated.HW.Motorola.CPU.MC6809
         private void DoASR(ref byte inout)
         {
             regs.CC_C = BitTest(inout, 0);
-            byte val = (byte)((inout >> 1) | (inout & 0x80));
-            inout = val;
+            inout = (byte)((inout >> 1) | (inout & 0x80));
             SetNZ(inout);
         }
 

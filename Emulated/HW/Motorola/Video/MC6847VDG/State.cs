@@ -176,7 +176,7 @@ namespace Emulated.HW.Motorola.Video.MC6847VDG
                // doubles each pixel horizontally.
                for (i = 0; i < resolution[(byte)current_mode, RES_MEM]; i++)
                {
-                  semi_byte = (byte)mem_read(char_byte_offset + i);
+                  semi_byte = mem_read(char_byte_offset + i);
                   for (j = 0; j < 4; j++)
                   {
                      // For example byte 0xE4 gives pair values 3,2,1,0, plus 4 in each when the
@@ -201,7 +201,7 @@ namespace Emulated.HW.Motorola.Video.MC6847VDG
                // drawn black, still with full alpha.
                for (i = 0; i < resolution[(byte)current_mode, RES_MEM]; i++)
                {
-                  semi_byte = (byte)mem_read(char_byte_offset + i);
+                  semi_byte = mem_read(char_byte_offset + i);
                   for (j = 0; j < 8; j++)
                   {
                      if (((semi_byte >> (7 - j)) & 1) != 0)
