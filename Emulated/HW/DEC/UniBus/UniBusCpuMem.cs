@@ -41,7 +41,7 @@ public class UniBusCpuMem : UniBusDeviceBase {
     private int insertData(int original, int physicalAddress, int data, bool byteFlag) {
         if ((physicalAddress & 1) != 0) {
             if (!byteFlag) {
-                cpuRef.regs.CPUError |= 0x40;
+                cpuRef.regs.CPUError |= Registers.CPUError_OddAddress;
                 cpuRef.Trap(CpuBase.TrapVector.ODD_ADDRESS_EMIT_TRAP, CpuTrapFlags.Flag.NONE,
                     CpuPDP11.TrapReason.UNKNOWN);
             }
@@ -412,7 +412,7 @@ public class UniBusCpuMem : UniBusDeviceBase {
                 break;
             default:
                 //illegal
-                cpuRef.regs.CPUError |= 0x10;
+                cpuRef.regs.CPUError |= Registers.CPUError_UNIBUSTimeout;
                 cpuRef.Trap(CpuBase.TrapVector.ODD_ADDRESS_EMIT_TRAP, CpuTrapFlags.Flag.NONE,
                     CpuPDP11.TrapReason.FAULT);
                 break;
@@ -546,7 +546,7 @@ public class UniBusCpuMem : UniBusDeviceBase {
 
                 break;
             default:
-                cpuRef.regs.CPUError |= 0x10;
+                cpuRef.regs.CPUError |= Registers.CPUError_UNIBUSTimeout;
                 cpuRef.Trap(CpuBase.TrapVector.ODD_ADDRESS_EMIT_TRAP, CpuTrapFlags.Flag.NONE,
                     CpuPDP11.TrapReason.FAULT);
                 break;
@@ -586,7 +586,7 @@ public class UniBusCpuMem : UniBusDeviceBase {
             }
         } else {
             //illegal
-            cpuRef.regs.CPUError |= 0x10;
+            cpuRef.regs.CPUError |= Registers.CPUError_UNIBUSTimeout;
             cpuRef.Trap(CpuBase.TrapVector.ODD_ADDRESS_EMIT_TRAP, CpuTrapFlags.Flag.NONE,
                 CpuPDP11.TrapReason.FAULT);
         }

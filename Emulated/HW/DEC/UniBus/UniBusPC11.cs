@@ -157,14 +157,14 @@ namespace Emulated.HW.DEC.UniBus
 					{
 						// BUSY is set and DONE cleared before the transfer starts, so DiskIOEnd
 						// sees a consistent state when it reverses them.
-						SetBit(0, 11);
-						ClearBit(0, 7);
+						SetBit(0, PRS_BUSY);
+						ClearBit(0, PRS_DONE);
 						this.ExecuteDiskIO(DiskIOFunc.ReadOneByte, 0, currentPosition,0,1 );
 					}
 					break;
 
 				case Register.PRB:
-					ClearBit(0, 7);
+					ClearBit(0, PRS_DONE);
 					break;
 
 				case Register.PPS:
@@ -202,23 +202,23 @@ namespace Emulated.HW.DEC.UniBus
 		{
 			// Status is cleared before attaching so a new tape starts idle, with an empty buffer
 			// and position zero.
-			ClearBit(0, 11); // reset status
-			ClearBit(0, 7); // reset status
+			ClearBit(0, PRS_BUSY); // reset status
+			ClearBit(0, PRS_DONE); // reset status
 			WriteRegisterW(1, 0, 0);
 			currentPosition = 0;
 			var res = base.AttachFile(unit, fileName, read_only, data);
 			// A failed attach leaves ERROR set, which blocks later reads until a tape attaches
 			// successfully.
 			if (res)
-				ClearBit(0, 15);
+				ClearBit(0, PRS_ERROR);
 			else
-				SetBit(0, 15);
+				SetBit(0, PRS_ERROR);
 			return res;
 		}
 
 		internal override void DiskIOEnd(IoErr err, byte drive, uint position, uint address, uint count)
 		{
-			ClearBit(0, 11);
+			ClearBit(0, PRS_BUSY);
 
 			if (err == IoErr.NoError)
 			{
@@ -226,14 +226,14 @@ namespace Emulated.HW.DEC.UniBus
 				// The byte read arrives in the low 8 bits of the address argument and is stored in
 				// PRB.
 				WriteRegisterW(1, (byte)(address & 0xff));
-				SetBit(0, 7);
+				SetBit(0, PRS_DONE);
 			}
 			else
 			{
 				currentPosition = 0;
-				SetBit(0, 15);
+				SetBit(0, PRS_ERROR);
 			}
-			if (IsBitSet(0, 6))
+			if (IsBitSet(0, PRS_RDE_INTR_ENB))
 				GenerateInterrupt();// notify CPU the file reading has finished.
 		}
 	}

@@ -262,7 +262,7 @@ namespace Emulated.HW.DEC.UniBus
 			// transfer continues where this one ended.
 			SetBitBoolean((uint)Register.RKCS, RKCS_MEX0, (address >> 16 & 1) != 0);
 			SetBitBoolean((uint)Register.RKCS, RKCS_MEX1, (address >> 17 & 1) != 0);
-			SetBit(2, 13);  // Set search complete
+			SetBit(2, RKCS_SCP);  // Set search complete
 
 			// Word count is stored as a two's complement negative; 128 words left gives 0x10000 -
 			// 128 = 0xFF80.

@@ -212,12 +212,12 @@ namespace Emulated.HW.DEC.UniBus
 			{
 				case UniBusDeviceBase.IoErr.ReadWriteError:
 					SetBit((uint)Register.csr, 15); // error
-					SetBit((uint)Register.csr, 10); // CSR_OperationIncomplete
+					SetBit((uint)Register.csr, CSR_OperationIncomplete);
 					break;
 
 				case UniBusDeviceBase.IoErr.NoneExistentMemory:
 					SetBit((uint)Register.csr, 15); // error
-					SetBit((uint)Register.csr, 13); // NXM
+					SetBit((uint)Register.csr, NXM);
 					break;
 			}
 			this.StreamClose(drive);

@@ -479,7 +479,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
 
         private uint readR6USER(uint address, iomapper map)
         {
-            return readR6(3);
+            return readR6(Registers.User);
         }
         private void writeR6SUPER(uint address, ushort value, iomapper map)
         {

@@ -1047,7 +1047,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
                     reason = TrapReason.PANIC;
                 }
                 regs.TrapFlags.TRAP_RED = true;
-                regs.CPUError |= 4;
+                regs.CPUError |= Registers.CPUError_RedZone;
                 // A red-zone error reloads SP with 4 so the pushes below land at the bottom of
                 // memory.
                 vectorAddress = regs.R[6] = CpuPDP11.TRAP_BUS;
@@ -1143,7 +1143,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
                         Trap(TRAP_BUS, CpuTrapFlags.Flag.NONE, TrapReason.RED);
                         return;
                     }
-                    regs.CPUError |= 8;
+                    regs.CPUError |= Registers.CPUError_YellowZone;
                     regs.TrapFlags.TRAP_SP = true;
                 }
             }
@@ -1253,7 +1253,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
                 if (((physicalAddress & 1) != 0) && ((accessMask & 1) == 0))
                 {
                     regs.displayPhysical = 255;
-                    regs.CPUError |= (1 << 6);
+                    regs.CPUError |= Registers.CPUError_OddAddress;
                     Trap(TRAP_BUS, CpuTrapFlags.Flag.NONE, TrapReason.FAULT, physicalAddress);
                     return -1;
                 }
@@ -1272,14 +1272,14 @@ namespace Emulated.HW.DEC.CPU.PDP11
                         if ((physicalAddress >= 0x3BC000) && (physicalAddress < 0x3FE000))
                         {
                             regs.displayPhysical = 0xFFFF;
-                            regs.CPUError |= (1 << 4);
+                            regs.CPUError |= Registers.CPUError_UNIBUSTimeout;
                             Trap(TRAP_BUS, CpuTrapFlags.Flag.NONE, TrapReason.FAULT, physicalAddress);
                         }
                     }
                     else
                     {
                         regs.displayPhysical = 0xFFFF;
-                        regs.CPUError |= (1 << 5);
+                        regs.CPUError |= Registers.CPUError_NoneExistentMemory;
                         Trap(TRAP_BUS, CpuTrapFlags.Flag.NONE, TrapReason.FAULT, physicalAddress);
                     }
                 }
@@ -1483,7 +1483,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
         {
             if ((address & 1) != 0)
             {
-                fault(address, (1 << 6), 18);
+                fault(address, Registers.CPUError_OddAddress, 18);
             }
 
             checkBreakPoint(address, true, true);
@@ -1509,7 +1509,7 @@ namespace Emulated.HW.DEC.CPU.PDP11
 
             if ((address & 1) != 0)
             {
-                fault(address, (1 << 6), 34);
+                fault(address, Registers.CPUError_OddAddress, 34);
             }
 
             checkBreakPoint(address, true, false);

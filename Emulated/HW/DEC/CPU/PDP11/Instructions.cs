@@ -201,7 +201,7 @@ public class Instructions
         // trap through vector 8 and leaves PC unchanged.
         if (regs.fetched.DestinationOperand != null && regs.fetched.DestinationOperand.mode == AdressingMode.Register)
         {
-            cpu.Trap(8, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.ILLEGAL);
+            cpu.Trap(CpuPDP11.TRAP_ILL, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.ILLEGAL);
             return;
         }
         // The target is cut to 16 bits, so any space flag above bit 15 is dropped.
@@ -1325,7 +1325,7 @@ public class Instructions
         // it traps with code 12 and the read reports failure.
         if ((number.fnum[0] & RegistersFPP.FPPsignMask) != 0 && ((number.fnum[0] & RegistersFPP.FPPexpMask) == 0) && (regs.FPP.FPS & (ushort)FPPStatusRegiser.FPS_IUV) != 0)
         {
-            fppTrap(12);
+            fppTrap((int)FPPExceptionCodes.FEC_UNDFV);
             return false;
         }
         return true;
@@ -1357,7 +1357,7 @@ public class Instructions
             }
             else
             {
-                fppTrap(2);
+                fppTrap((int)FPPExceptionCodes.FEC_OP);
                 return false;
             }
         }
@@ -1381,7 +1381,7 @@ public class Instructions
             }
             else
             {
-                fppTrap(2);
+                fppTrap((int)FPPExceptionCodes.FEC_OP);
                 return false;
             }
         }
@@ -1405,7 +1405,7 @@ public class Instructions
             }
             else
             {
-                fppTrap(2);
+                fppTrap((int)FPPExceptionCodes.FEC_OP);
                 return false;
             }
         }
@@ -2503,8 +2503,8 @@ public class Instructions
         // vector 4.
         if (regs.ActiveMMUMode != 0)
         {
-            regs.CPUError |= 128;
-            cpu.Trap(4, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.HALT);
+            regs.CPUError |= Registers.CPUError_IllegalHalt;
+            cpu.Trap(CpuPDP11.TRAP_BUS, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.HALT);
             return;
         }
         Logger.Dbg($"CPU Halted after {regs.TotalInstructionsExecuted} ticks", Logger.LogLevel.Fatal);
@@ -2546,7 +2546,7 @@ public class Instructions
             return;
         }
         // Without MFPT support, the instruction raises the illegal-instruction trap.
-        cpu.Trap(8, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.ILLEGAL);
+        cpu.Trap(CpuPDP11.TRAP_ILL, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.ILLEGAL);
     }
 
     //operand types
@@ -2839,7 +2839,7 @@ public class Instructions
     {
         if (regs.fetched.DestinationOperand != null && regs.fetched.DestinationOperand.mode == AdressingMode.Register)
         {
-            cpu.Trap(8, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.ILLEGAL);
+            cpu.Trap(CpuPDP11.TRAP_ILL, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.ILLEGAL);
             return;
         }
         // The old register is pushed before it is overwritten with the return PC, and PC is
@@ -2898,22 +2898,22 @@ public class Instructions
 
     public void EMT()
     {
-        cpu.Trap(24, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.UNKNOWN);
+        cpu.Trap(CpuPDP11.TRAP_EMT, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.UNKNOWN);
     }
 
     public void TRAP()
     {
-        cpu.Trap(28, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.UNKNOWN);
+        cpu.Trap(CpuPDP11.TRAP_TRAP, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.UNKNOWN);
     }
 
     public void BPT()
     {
-        cpu.Trap(12, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.TRACE);
+        cpu.Trap(CpuPDP11.TRAP_TRC, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.TRACE);
     }
 
     public void IOT()
     {
-        cpu.Trap(16, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.UNKNOWN);
+        cpu.Trap(CpuPDP11.TRAP_IOT, CpuTrapFlags.Flag.NONE, CpuPDP11.TrapReason.UNKNOWN);
     }
 
     public void RTI()

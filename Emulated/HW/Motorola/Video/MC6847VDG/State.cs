@@ -83,7 +83,7 @@ namespace Emulated.HW.Motorola.Video.MC6847VDG
 
       public State()
       {
-         rgba8_buffer = new uint[256 * 192]; // Initialize the buffer
+         rgba8_buffer = new uint[SCREEN_WIDTH_PIX * SCREEN_HEIGHT_PIX]; // Initialize the buffer
          Reset();
       }
 
@@ -151,7 +151,7 @@ namespace Emulated.HW.Motorola.Video.MC6847VDG
                {
                   for (y_char = 0; y_char < SCREEN_HEIGHT_CHAR; y_char++)
                   {
-                     int screen_character = mem_read(x_char + (y_char * 32) + char_byte_offset);
+                     int screen_character = mem_read(x_char + (y_char * SCREEN_WIDTH_CHAR) + char_byte_offset);
                      vdg_draw_char(screen_character, x_char, y_char);
                   }
                }
@@ -162,7 +162,7 @@ namespace Emulated.HW.Motorola.Video.MC6847VDG
                {
                   for (y_char = 0; y_char < SCREEN_HEIGHT_CHAR; y_char++)
                   {
-                     int screen_character = mem_read(x_char + (y_char * 32) + char_byte_offset);
+                     int screen_character = mem_read(x_char + (y_char * SCREEN_WIDTH_CHAR) + char_byte_offset);
                      vdg_draw_semig6(screen_character, x_char, y_char);
                   }
                }
@@ -415,7 +415,7 @@ namespace Emulated.HW.Motorola.Video.MC6847VDG
          colorBG = 0;
          color = colors_array[c1 + (4 * (pia_video_mode & PIA_COLOR_SET))];
 
-         int indice_img = (c & 0x1f); // 0-31
+         int indice_img = (c & SEMI_GRAPH6_MASK); // 0-31
          for (line = 0; line < FONT_HEIGHT; line++)
          {
             pixels = Font.semi_graph_6[indice_img, line];
