@@ -140,7 +140,7 @@ namespace Emulated.HW.Motorola.PIA.MC6821
    /// </summary>
    public class Port
    {
-      public byte registerPeripheral;
+      public byte registerControl;
       public byte registerDDR;
       public byte registerData;
       public bool registerControlBit7IRQ1;
@@ -178,7 +178,7 @@ namespace Emulated.HW.Motorola.PIA.MC6821
 
       public void Reset()
       {
-         registerPeripheral = 0;
+         registerControl = 0;
          registerDDR = 0;
          registerData = 0;
          registerControlBit7IRQ1 = false;
@@ -386,7 +386,7 @@ namespace Emulated.HW.Motorola.PIA.MC6821
       {
          // Bits 6-7 come from the IRQ flags and are not stored, so writes to them are dropped by
          // WriteControl.
-         byte result = (byte)(registerPeripheral & 0x3F);
+         byte result = (byte)(registerControl & 0x3F);
 
          if (registerControlBit6IRQ2)
          {
@@ -403,7 +403,7 @@ namespace Emulated.HW.Motorola.PIA.MC6821
 
       internal void WriteControl(byte value)
       {
-         registerPeripheral = (byte)(value & 0x3F);
+         registerControl = (byte)(value & 0x3F);
 
          // With both lines enabled, a pending flag on either line keeps IRQFlag set.
          if (InterruptEnabledControl1)
@@ -436,8 +436,8 @@ namespace Emulated.HW.Motorola.PIA.MC6821
          if (Control2IsOutput == true)
          {
             bool value2 = false;
-            value2 = ((registerPeripheral & 0x08) != 0);
-            if ((registerPeripheral & 0x10) != 0)
+            value2 = ((registerControl & 0x08) != 0);
+            if ((registerControl & 0x10) != 0)
             {
                if (OnControlLine2Update != null)
                {
@@ -463,32 +463,32 @@ namespace Emulated.HW.Motorola.PIA.MC6821
 
       public bool InterruptEnabledControl1
       {
-         get { return ((registerPeripheral & 0x01) != 0); }
+         get { return ((registerControl & 0x01) != 0); }
       }
 
       public bool ActiveTransitionControl1
       {
-         get { return (registerPeripheral & 0x02) != 0; }
+         get { return (registerControl & 0x02) != 0; }
       }
 
       public bool DDRSelected
       {
-         get { return (registerPeripheral & 0x04) == 0; }
+         get { return (registerControl & 0x04) == 0; }
       }
 
       public bool InterruptEnabledControl2
       {
-         get { return (registerPeripheral & 0x08) != 0; }
+         get { return (registerControl & 0x08) != 0; }
       }
 
       public bool ActiveTransitionControl2
       {
-         get { return (registerPeripheral & 0x10) != 0; }
+         get { return (registerControl & 0x10) != 0; }
       }
 
       public bool Control2IsOutput
       {
-         get { return (registerPeripheral & 0x20) != 0; }
+         get { return (registerControl & 0x20) != 0; }
       }
    }
 }
