@@ -976,8 +976,8 @@ public class IECPort
     /// <summary>
     /// Indexed by the IECBusLine value cast to byte, so every line value must stay below 5.
     /// </summary>
-    private IECPortValue[] portValues = new IECPortValue[5];
-    private IECPortValue[] busValues = new IECPortValue[5];
+    private IECPortValue[] portValues = new IECPortValue[(int)IECBusLine.BusLines];
+    private IECPortValue[] busValues = new IECPortValue[(int)IECBusLine.BusLines];
 
     #region controller interface
     /// <summary>
@@ -1007,7 +1007,7 @@ public class IECPort
 
     public void Reset()
     {
-        for (int i = 0; i < 5; i++)
+        for (int i = 0; i < (int)IECBusLine.BusLines; i++)
         {
             busValues[i] = IECPortValue.VOLTAGE;
             portValues[i] = IECPortValue.VOLTAGE;

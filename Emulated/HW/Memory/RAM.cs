@@ -46,7 +46,7 @@ namespace Emulated.HW.Memory
             address = filterAddress(address);
             // The filtered address must still lie at or above the start, or the subtraction wraps
             // and the index throws.
-            var v = (byte)memory[address - StartAddress];
+            var v = memory[address - StartAddress];
             if (_dataBitsMask > 0)
                 v &= (byte)_dataBitsMask;
             return v;
@@ -61,7 +61,7 @@ namespace Emulated.HW.Memory
             address = filterAddress(address);
             try
             {
-                memory[address - StartAddress] = (byte)value;
+                memory[address - StartAddress] = value;
             }
             catch (System.Exception)
             {

@@ -50,7 +50,7 @@ namespace Emulated.HW.Memory
         {
             try
             {
-                memory[address - StartAddress] = (byte)value;
+                memory[address - StartAddress] = value;
                 return true;
             }
             catch (System.Exception)

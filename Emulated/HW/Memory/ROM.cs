@@ -19,7 +19,7 @@ namespace Emulated.HW.Memory
         public override byte Read(uint address)
         {
             address = filterAddress(address);
-            var v = (byte)memory[address - StartAddress];
+            var v = memory[address - StartAddress];
             if (_dataBitsMask > 0)
                 v &= (byte)_dataBitsMask;
             return v;

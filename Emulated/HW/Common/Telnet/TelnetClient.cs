@@ -159,7 +159,7 @@ namespace Emulated.HW.Common.Telnet
                             // Each byte is passed through as a char with no Telnet option
                             // handling.
                             Char charbuf = (char)buf[i];
-                            CharReceived?.Invoke((char)charbuf);
+                            CharReceived?.Invoke(charbuf);
                         }
                     }
                 }

@@ -133,7 +133,7 @@ namespace Emulated.HW.TikiData.RTC
         public void updateCTC(int cycles)
         {
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < MAX_CHANNELS; i++)
             {
                 ctcParams cip2 = ctcparams[i];
                 if (cip2.enable)
@@ -149,7 +149,7 @@ namespace Emulated.HW.TikiData.RTC
                     if (cip2.interrupt)
                     {
                         // Vectors are 0x10 plus twice the channel number: 0x10, 0x12, 0x14, 0x16.
-                        sbyte vector = (sbyte)(0x10 + i * 2);
+                        sbyte vector = (sbyte)(CTCVectorStart + i * 2);
                         z80cpu.regs.InterruptData = (new List<byte>() { (byte)vector });
                         z80cpu.SetIrqFlag(IrqType.IRQ);
                     }

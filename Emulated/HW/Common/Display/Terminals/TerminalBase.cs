@@ -406,12 +406,12 @@ namespace Emulated.HW.Common.Display.Terminals
                     if ((keysym.mod & (SDL.SDL_Keymod.KMOD_LSHIFT | SDL.SDL_Keymod.KMOD_RSHIFT)) != 0)
                     {
                         SendCharToHost((char)0x1b);
-                        SendCharToHost((char)'[');
+                        SendCharToHost('[');
                         SendCharToHost('Z');
                     }
                     else
                     {
-                        SendCharToHost((char)'\t');
+                        SendCharToHost('\t');
                     }
                     break;
                 case SDL.SDL_Keycode.SDLK_ESCAPE: //Escape
@@ -449,13 +449,13 @@ namespace Emulated.HW.Common.Display.Terminals
                     if ((keysym.mod & (SDL.SDL_Keymod.KMOD_LSHIFT | SDL.SDL_Keymod.KMOD_RSHIFT)) != 0)
                     {
                         SendCharToHost((char)0x1b);
-                        SendCharToHost((char)'[');
+                        SendCharToHost('[');
                         SendCharToHost('M');
                     }
                     else
                     {
                         SendCharToHost((char)0x1b);
-                        SendCharToHost((char)'[');
+                        SendCharToHost('[');
                         SendCharToHost('P');
                     }
                     break;
@@ -463,13 +463,13 @@ namespace Emulated.HW.Common.Display.Terminals
                     if ((keysym.mod & (SDL.SDL_Keymod.KMOD_LSHIFT | SDL.SDL_Keymod.KMOD_RSHIFT)) != 0)
                     {
                         SendCharToHost((char)0x1b);
-                        SendCharToHost((char)'[');
-                        SendCharToHost((char)'L');
+                        SendCharToHost('[');
+                        SendCharToHost('L');
                     }
                     else
                     {
                         SendCharToHost((char)0x1b);
-                        SendCharToHost((char)'[');
+                        SendCharToHost('[');
                         SendCharToHost('@');
                     }
                     break;

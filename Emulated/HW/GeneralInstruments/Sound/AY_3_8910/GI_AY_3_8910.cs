@@ -130,7 +130,7 @@ public class GI_AY_3_8910 : IOMemoryBase
 
             case 1:
                 {
-                    if (this.state.addr >= 16)
+                    if (this.state.addr >= Consts.AY38910_NUM_REGISTERS)
                     {
                         break;
                     }

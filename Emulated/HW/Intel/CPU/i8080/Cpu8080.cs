@@ -392,15 +392,15 @@ namespace Emulated.HW.Intel.CPU.i8080
         }
 
         /// <summary>
-        /// The names are crossed, but the effect is that the high byte goes to SP-1 and the low
-        /// byte to SP-2, matching StackPullWord which reads the low byte first.
+        /// The high byte goes to SP-1 and the low byte to SP-2, matching StackPullWord which reads
+        /// the low byte first.
         /// </summary>
         public void StackPushWord(UInt16 val)
         {
-            byte hi = Memory.GetEndianLO(val);
-            byte lo = Memory.GetEndianHI(val);
-            Memory.WriteMemory(--regs.SP, lo);
+            byte lo = Memory.GetEndianLO(val);
+            byte hi = Memory.GetEndianHI(val);
             Memory.WriteMemory(--regs.SP, hi);
+            Memory.WriteMemory(--regs.SP, lo);
         }
 
         public byte StackPopByte()

@@ -61,21 +61,15 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
 
                 case RegistersRead5380.InitiatorCommand:
 
-                    byte nicmd = (byte)regs.icmd;
-
-                    return nicmd;
+                    return (byte)regs.icmd;
 
                 case RegistersRead5380.Mode:
 
-                    var r = regs.mode;
-
-                    return (byte)r;
+                    return (byte)regs.mode;
 
                 case RegistersRead5380.TargetCommand:
 
-                    var t = regs.tcmd;
-
-                    return (byte)t;
+                    return (byte)regs.tcmd;
 
                 case RegistersRead5380.CurrentSCSIBusStatus:
                     scsi_ctrl = (SCSIControl)scsi_bus.ControlRead();
@@ -107,15 +101,14 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
 
                     uint scsi_pins = (byte)scsi_ctrl & 7u;
                     uint scsi_tcmd_phase = (byte)regs.tcmd & 7u;
-                    bas_mask bas_phase_match = (uint)(scsi_pins & scsi_tcmd_phase) != 0 ? bas_mask.BAS_PHASEMATCH : 0;
+                    bas_mask bas_phase_match = (scsi_pins & scsi_tcmd_phase) != 0 ? bas_mask.BAS_PHASEMATCH : 0;
                     bas_mask bas_atn = scsi_ctrl.HasFlag(SCSIControl.S_ATN) ? bas_mask.BAS_ATN : 0;
                     bas_mask bas_ack = scsi_ctrl.HasFlag(SCSIControl.S_ACK) ? bas_mask.BAS_ACK : 0;
 
                     bas_mask b = regs.bas | bas_phase_match | bas_atn | bas_ack;
                     return (byte)b;
                 case RegistersRead5380.InputData:
-                    byte b1 = regs.idata;
-                    return b1;
+                    return regs.idata;
                 case RegistersRead5380.ResetParityInterrupts:
                     regs.bas &= bas_mask.BAS_ENDOFDMA
                                | bas_mask.BAS_DMAREQUEST
@@ -160,7 +153,7 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
                     // write keeps its current value and replaces only the low seven bits.
                     if (regs.has_lbs)
                     {
-                        byte mask = 0x80;
+                        byte mask = (byte)tcmd_mask.TC_LBS;
                         mask = (byte)(~mask);
                         regs.tcmd = (tcmd_mask)(byte)((byte)(regs.tcmd & tcmd_mask.TC_LBS) | (byte)(data & mask));
                     }
@@ -285,7 +278,7 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
                 var newstate = (byte)((byte)newicmd & (byte)(icmd_mask.IC_WRITE));
                 newstate = (byte)(newstate & unchecked((byte)~icmd_mask.IC_DBUS));
                 var cur = regs.icmd & icmd_mask.IC_PHASE;
-                if (((byte)newstate != (byte)((byte)cur)))
+                if (newstate != (byte)cur)
                 {
                     // The mask limits the write to lines this role drives. A target leaves ATN and
                     // ACK to the initiator.
@@ -384,7 +377,7 @@ namespace Emulated.HW.NCR.SCSI.NCR5380
                     {
                         Log("arbitration: lost");
                         regs.icmd &= (icmd_mask)(~icmd_mask.IC_BSY);
-                        regs.icmd |= (icmd_mask)icmd_mask.IC_LA;
+                        regs.icmd |= icmd_mask.IC_LA;
                         regs.state = State.IDLE;
                         scsi_bus.DataWrite(scsi_refid, 0);
                         // The loser releases BSY and clears its data lines.

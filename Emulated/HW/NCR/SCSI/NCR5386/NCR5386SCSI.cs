@@ -763,7 +763,7 @@ public class NCR5386SCSI : SCSIDevice
         }
     }
 
-    private void HandleError(ErrorCode commandReceivedNotValidState, string description)
+    private void HandleError(ErrorCode errorCode, string description)
     {
 
     }

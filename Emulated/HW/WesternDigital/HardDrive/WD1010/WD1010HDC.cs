@@ -43,7 +43,7 @@ public class WD1010HDC
     /// <summary>
     /// Indexed by PhysicalDrive. Slots stay null until attached.
     /// </summary>
-    private Stream[] physicalDisc = new Stream[4];
+    private Stream[] physicalDisc = new Stream[MaxDisks];
     public WD1010HDC()
     {
         DriveBusy = false;
@@ -182,13 +182,13 @@ public class WD1010HDC
         // 3, head 3, sector 5 gives image 1 at 3×16384 + 8192 + 4×512 = 59392.
         if (head < 2)
         {
-            offset = cylinder * 16384 + head * 8192 + sector * 512;
+            offset = cylinder * 16384 + head * 8192 + sector * SectorSize;
         }
         else
         {
             PhysicalDrive = 1;
             head -= 2;
-            offset = cylinder * 16384 + head * 8192 + sector * 512;
+            offset = cylinder * 16384 + head * 8192 + sector * SectorSize;
         }
 
         return offset;
@@ -221,7 +221,7 @@ public class WD1010HDC
         // read the rest of Data keeps its previous bytes.
         if (fileStream.Seek(offset, SeekOrigin.Begin) == offset)
         {
-            fileStream.Read(Data, 0, 512);
+            fileStream.Read(Data, 0, SectorSize);
             DriveReady = true;
             return true;
         }
@@ -247,7 +247,7 @@ public class WD1010HDC
 
         if (fileStream.Seek(offset, SeekOrigin.Begin) == offset)
         {
-            fileStream.Write(Data, 0, 512);
+            fileStream.Write(Data, 0, SectorSize);
             // Each sector is flushed so the image holds it as soon as it is written.
             fileStream.Flush();
             return true;

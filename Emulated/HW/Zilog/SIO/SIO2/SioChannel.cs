@@ -375,8 +375,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
         /// </summary>
         bool get_tx_empty()
         {
-            bool sync_crc = (0 != (m_rr0 & RR0_TX_BUF_EMPTY)) && (0 == (m_tx_flags & (byte)FlagBitmap.TX_FLAG_CRC_TX));
-            return sync_crc;
+            return (0 != (m_rr0 & RR0_TX_BUF_EMPTY)) && (0 == (m_tx_flags & (byte)FlagBitmap.TX_FLAG_CRC_TX));
         }
 
 
@@ -726,47 +725,47 @@ namespace Emulated.HW.Zilog.SIO.SIO2
             m_wr0 = data;
             if ((data & (byte)WR0.WR0_COMMAND_MASK) != 0)
             {
-                Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} Reg 0 <- 0x{data:0}");
+                Logger.Log($"Z80SIO Channel {(CHANNEL)m_index} Reg 0 <- 0x{data:0}");
             }
 
             switch ((WR0)(data & (byte)WR0.WR0_COMMAND_MASK))
             {
                 case WR0.WR0_NULL:
-                    Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} Null command");
+                    Logger.Log($"Z80SIO Channel {(CHANNEL)m_index} Null command");
                     break;
                 case WR0.WR0_SEND_ABORT:
                     // Abort applies only when the mode is SDLC with the stop-bits field zero.
                     // Eight ones with the abort flag are queued.
                     if ((byte)WR4.WR4_SYNC_MODE_SDLC == (m_wr4 & (WR4_STOP_BITS_MASK | (byte)WR4.WR4_SYNC_MODE_MASK)))
                     {
-                        Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} Send abort command");
+                        Logger.Log($"Z80SIO Channel {(CHANNEL)m_index} Send abort command");
                         var prev_state = get_tx_empty();
                         tx_setup(0xff, 8, true, false, true);
                         set_tx_empty(prev_state, true);
                     }
                     else
                     {
-                        Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} Send abort command (not in SDLC mode, ignored)");
+                        Logger.Log($"Z80SIO Channel {(CHANNEL)m_index} Send abort command (not in SDLC mode, ignored)");
                     }
                     break;
                 case WR0.WR0_RESET_EXT_STATUS:
                     reset_ext_status();
-                    Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} Reset External/Status Interrupt");
+                    Logger.Log($"Z80SIO Channel {(CHANNEL)m_index} Reset External/Status Interrupt");
                     break;
                 case WR0.WR0_CHANNEL_RESET:
-                    Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} Channel Reset");
+                    Logger.Log($"Z80SIO Channel {(CHANNEL)m_index} Channel Reset");
                     device_reset();
                     break;
                 case WR0.WR0_ENABLE_INT_NEXT_RX:
-                    Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} Enable Interrupt on Next Received Character");
+                    Logger.Log($"Z80SIO Channel {(CHANNEL)m_index} Enable Interrupt on Next Received Character");
                     m_rx_first = true;
                     break;
                 case WR0.WR0_RESET_TX_INT:
-                    Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} Reset Transmitter Interrupt Pending");
+                    Logger.Log($"Z80SIO Channel {(CHANNEL)m_index} Reset Transmitter Interrupt Pending");
                     m_uart.clear_interrupt(m_index, (byte)InterruptBits.INT_TRANSMIT);
                     break;
                 case WR0.WR0_ERROR_RESET:
-                    Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} Error Reset");
+                    Logger.Log($"Z80SIO Channel {(CHANNEL)m_index} Error Reset");
                     // In first-character/special mode, an error holds the FIFO. Error reset clears
                     // the errors and then releases the held character.
                     if (WR1_RCV_INT_FIRST_SPECIAL == (m_wr1 & WR1_RCV_INT_MASK) &&
@@ -783,7 +782,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
                     }
                     break;
                 case WR0.WR0_COMMAND_MASK:
-                    Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} Return from interrupt");
+                    Logger.Log($"Z80SIO Channel {(CHANNEL)m_index} Return from interrupt");
                     // Return-from-interrupt is shared by both channels and is acted on only when
                     // written to channel A.
                     if (m_index == (byte)CHANNEL.A)
@@ -792,7 +791,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
                     }
                     break;
                 default:
-                    Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} Unsupported WR0 command 0x{data:X2} mask 0x{WR0_REGPT_MASK}");
+                    Logger.Log($"Z80SIO Channel {(CHANNEL)m_index} Unsupported WR0 command 0x{data:X2} mask 0x{WR0_REGPT_MASK}");
                     break;
             }
 
@@ -804,7 +803,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
         void do_sioreg_wr1(byte data)
         {
             m_wr1 = data;
-            Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index}");
+            Logger.Log($"Z80SIO Channel {(CHANNEL)m_index}");
             Logger.Log($" - External Interrupt Enable: {(data & WR1_EXT_INT_ENABLE) != 0}");
             Logger.Log($" - Transmit Interrupt Enable: {(data & WR1_TX_IE) != 0}");
             Logger.Log($" - Status Affects Vector: {(data & WR1_STAT_VECTOR_INCL) != 0}");
@@ -840,7 +839,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
 
         private void do_sioreg_wr3(byte data)
         {
-            Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index}");
+            Logger.Log($"Z80SIO Channel {(CHANNEL)m_index}");
             Logger.Log($" - Receiver Enable: {(data & WR3_RX_ENABLE) != 0}");
             Logger.Log($" - Sync Character Load Inhibit: {(data & WR3_SYNC_CHAR_INHIBIT) != 0}");
             Logger.Log($" - Receive CRC Enable: {(data & WR3_RX_CRC_ENABLE) != 0}");
@@ -853,7 +852,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
 
             m_wr3 = data;
 
-            Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} - Receiver Bits/Character: {get_rx_word_length()}");
+            Logger.Log($"Z80SIO Channel {(CHANNEL)m_index} - Receiver Bits/Character: {get_rx_word_length()}");
 
             if (!prev_state_rx && receive_allowed())
             {
@@ -869,7 +868,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
         private void do_sioreg_wr4(byte data)
         {
             m_wr4 = data;
-            Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index}");
+            Logger.Log($"Z80SIO Channel {(CHANNEL)m_index}");
             Logger.Log($" - Parity Enable: {(data & WR4_PARITY_ENABLE) != 0}");
             string evenOddStr = (0 != (data & WR4_PARITY_EVEN)) ? ("EVEN") : ("ODD");
             Logger.Log($" - Parity: {evenOddStr}");
@@ -895,7 +894,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
             m_wr5 = data;
 
             var transmit_enable = 0 != (data & WR5_TRANSMIT_ENABLE);
-            Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index}");
+            Logger.Log($"Z80SIO Channel {(CHANNEL)m_index}");
             Logger.Log($" - Transmitter Enable: {transmit_enable}");
             Logger.Log($" - Transmitter Bits/Character: {get_tx_word_length()}");
             Logger.Log($" - Transmit CRC Enable: {(data & WR5_TX_CRC_ENABLE) != 0}");
@@ -913,7 +912,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
 
         private void do_sioreg_wr6(byte data)
         {
-            Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index}");
+            Logger.Log($"Z80SIO Channel {(CHANNEL)m_index}");
             Logger.Log($" - Transmit Sync/Sync 1/SDLC Address: 0x{data:X2}");
             m_wr6 = data;
         }
@@ -933,7 +932,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
             /* log and return the register pointer to register 0 */
             if (0 != reg)
             {
-                Logger.Log($"Z80SIO Channel {(CHANNEL)(int)m_index} Reg {((WriteRegisters)(reg))} <- 0x{data:X2}");
+                Logger.Log($"Z80SIO Channel {(CHANNEL)m_index} Reg {((WriteRegisters)(reg))} <- 0x{data:X2}");
                 m_wr0 = (byte)(m_wr0 & ~WR0_REGPT_MASK);
             }
 
@@ -1421,11 +1420,11 @@ namespace Emulated.HW.Zilog.SIO.SIO2
 
                             if (m_rx_sync_fsm != FSMStates.SYNC_FSM_1ST_CHAR)
                             {
-                                byte flags = (0x80);  /* end of frame */
+                                byte flags = RR1_END_FRM;  /* end of frame */
                                 /* check residual on reception of flag */
                                 if (m_rx_crc != SDLC_RESIDUAL)
                                 {
-                                    flags |= (0x40); /* CRC error */
+                                    flags |= RR1_CRC_FRM_ERR; /* CRC error */
                                 }
 
                                 /* residue code from the bit count */
@@ -2130,7 +2129,7 @@ namespace Emulated.HW.Zilog.SIO.SIO2
 
         private bool BIT(int value, int bit)
         {
-            return ((int)((value >> bit) & 1)) != 0;
+            return ((value >> bit) & 1) != 0;
         }
         private bool ToBool(int state)
         {
