@@ -216,8 +216,7 @@ namespace Emulated.Debugger
         public byte[] AssembleAndLoadSource(string currentFileName)
         {
             sourceCode = System.IO.File.ReadAllText(currentFileName);
-            byte[] outputByteCode = AssembleSourceCode();
-            return outputByteCode;
+            return AssembleSourceCode();
         }
 
         public int LoadBinaryFile(string fileName, ushort loadAddress)
@@ -232,7 +231,7 @@ namespace Emulated.Debugger
                 // The sum is cast to ushort first, so a file running past 0xFFFF wraps to address
                 // 0 instead of going beyond 64K; e.g. load address 0xFFFE with 4 bytes writes
                 // 0xFFFE, 0xFFFF, 0x0000, 0x0001.
-                machine.cpu.Memory.WriteMemory((uint)(ushort)(loadAddress + i), fileContent[i]);
+                machine.cpu.Memory.WriteMemory((ushort)(loadAddress + i), fileContent[i]);
             }
             // Returns the byte count read from the file, not the highest address written.
             return fileContent.Length;  // Return resulting file size

@@ -630,7 +630,7 @@ namespace Emulated.Debugger
                     }
                     else
                     {
-                        OP = machine.cpu.Memory.ReadMemoryW((UInt32)(dumpAddress + i));
+                        OP = machine.cpu.Memory.ReadMemoryW(dumpAddress + i);
                     }
 
 
@@ -650,10 +650,10 @@ namespace Emulated.Debugger
 
                     if (s.Length == 0)
                     {
-                        s += "[" + Lib.Numeric.Num2Str((UInt32)dumpAddress + i / step, 8, false) + "] ";
+                        s += "[" + Lib.Numeric.Num2Str(dumpAddress + i / step, 8, false) + "] ";
                     }
 
-                    s += Lib.Numeric.Num2Str((UInt16)OP, 8, false) + " ";
+                    s += Lib.Numeric.Num2Str(OP, 8, false) + " ";
                     // The low byte is shown before the high byte, so the ASCII column follows the
                     // order of memory under the CPU's endianness.
                     asciiData += ch2.ToString();
@@ -742,7 +742,7 @@ namespace Emulated.Debugger
                 int vv = Lib.Numeric.ParseIntValue(cmd[2]);
                 if (vv >= 0)
                 {
-                    endaddress = (UInt32)(startaddress + (UInt32)vv);
+                    endaddress = startaddress + (UInt32)vv;
                 }
             }
 
@@ -2073,7 +2073,7 @@ namespace Emulated.Debugger
                 {
 
                     // Words are read big-endian, high byte first. A trailing odd byte is dropped.
-                    int v = (int)((hi << 8) | lo);
+                    int v = (hi << 8) | lo;
                     cnt++;
                     DumpOut($"" + Numeric.Num2Str((UInt32)v, 4, Numeric.NumericPresentation.Octal, true) + "\r\n", fso);
                     hi = fsi.ReadByte();
@@ -2207,7 +2207,7 @@ namespace Emulated.Debugger
                 UInt32 cnt = 0;
                 // BPUN addresses count 16-bit words, and memory is written in bytes, so the start
                 // is doubled and the expected byte count is Count * 2.
-                UInt32 start = (UInt32)(bpun.Address * 2);
+                UInt32 start = bpun.Address * 2;
 
                 while (b>=0)
                 {
@@ -2380,7 +2380,7 @@ namespace Emulated.Debugger
                 return;
             }
             // Run the loaded bootstrapper
-            currentAddress = machine.Run((UInt16)(ushort)entry);
+            currentAddress = machine.Run((ushort)entry);
         }
 
         internal void LoadPapertape(string[] cmd)
@@ -2503,7 +2503,7 @@ namespace Emulated.Debugger
                     break;
                     case 6:
                         // data_state
-                        machine.cpu.Memory.WriteMemory((UInt32)(ushort)addr, (byte)c);
+                        machine.cpu.Memory.WriteMemory((ushort)addr, (byte)c);
                         cksum += c;
                         cksum &= 0xFF;
                         addr++;
@@ -2720,12 +2720,12 @@ namespace Emulated.Debugger
             {
                 // int.Parse throws on a non-decimal argument. Unlike the other commands, this one
                 // does not go through Numeric.ParseIntValue.
-                int vace = int.Parse(cmd[1]);
-                if (vace > 0)
+                int stepCount = int.Parse(cmd[1]);
+                if (stepCount > 0)
                 {
-                    Lib.Logger.Dbg($"Number of steps = {vace}");
-                    steps = vace;
-                    repeat = vace;
+                    Lib.Logger.Dbg($"Number of steps = {stepCount}");
+                    steps = stepCount;
+                    repeat = stepCount;
 
                 }
                 else
@@ -2738,8 +2738,7 @@ namespace Emulated.Debugger
             {
                 // A chunk size above zero makes SIMH and the local CPU each run that many
                 // instructions before the registers are compared.
-                int vace = int.Parse(cmd[2]);
-                stepsize = vace;
+                stepsize = int.Parse(cmd[2]);
             }
 
             do

@@ -70,8 +70,7 @@ namespace Emulated.Debugger
                     // memory values.
                     if (s.StartsWith(sCheckAbort))
                     {
-                        var str = s;
-                        Logger.Dbg(str, Logger.LogLevel.TRACE, false);
+                        Logger.Dbg(s, Logger.LogLevel.TRACE, false);
                     }
 
                     // Handle normal 

@@ -148,9 +148,7 @@ namespace Emulated.Lib
             ulong ExponentMask  = (ulong)(Math.Pow(2, ExponentLength) - 1);
             ulong WordMask      = (ulong)(Math.Pow(2, wordLength) - 1);
 
-            ulong Mantissa2     = Mantissa;
-
-            ret |= Mantissa2 & MantissaMask;
+            ret |= Mantissa & MantissaMask;
 
             // The cast wraps a negative Exponent, but adding the bias and masking still gives the
             // correct biased field.
@@ -248,7 +246,7 @@ namespace Emulated.Lib
                 return 0;       }
             int shiftVal;
   
-            long exp = (long)Exponent;
+            long exp = Exponent;
             long mant = (long)Mantissa;
 
             // The exponent is rebased to the double bias of 1023 and then masked to 11 bits, so
@@ -276,8 +274,7 @@ namespace Emulated.Lib
             res |= ((exp & 0x7FFL) << 52);
             res |= (mant & ((1L << 52) - 1));
 
-            double myResult = BitConverter.Int64BitsToDouble(res);
-            return myResult;
+            return BitConverter.Int64BitsToDouble(res);
         }
 
         public double oldToDouble()

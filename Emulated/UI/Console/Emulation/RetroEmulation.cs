@@ -421,12 +421,12 @@ namespace Emulated.UI.Console.Emulation
             }
 
             bool run = true;
-            // Despite the name, this holds the machine's cycles per frame; 19656 is used when the
+            // This holds the machine's cycles per frame; 19656 is used when the
             // machine reports 0.
-            int CYCLES_PER_SECOND = machine.cycles_pr_frame;
-            if(CYCLES_PER_SECOND == 0)
-                CYCLES_PER_SECOND = 19656;
-            uint est = machine.ResetRun(CYCLES_PER_SECOND, -1);
+            int CYCLES_PER_FRAME = machine.cycles_pr_frame;
+            if(CYCLES_PER_FRAME == 0)
+                CYCLES_PER_FRAME = 19656;
+            uint est = machine.ResetRun(CYCLES_PER_FRAME, -1);
 
             UpdateDisplay();
 
@@ -452,7 +452,7 @@ namespace Emulated.UI.Console.Emulation
                     // Each pass runs up to twice the per-frame cycle budget from the current PC,
                     // then handles input, then redraws only when the machine has flagged a
                     // vertical sync.
-                    machine.Run(pc, CYCLES_PER_SECOND * 2, true);
+                    machine.Run(pc, CYCLES_PER_FRAME * 2, true);
                     run = GameLoop();
                     if(machine.FlagVSYNC)
                         UpdateDisplay();

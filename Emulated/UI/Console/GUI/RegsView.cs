@@ -77,25 +77,25 @@ namespace Emulated.UI.Console.GUI
             // Size 1 is shown as a flag: zero gives FALSE, anything else TRUE.
             if (register.registerSize == 1)
             {
-                byte v = (byte)register.getByteRegisterValue();
+                byte v = register.getByteRegisterValue();
                 regtext += (v == 0 ? "[ FALSE ]" : "[ TRUE  ]");
             }
 
             if (register.registerSize == 2)
             {
-                ushort v = (ushort)register.getByteRegisterValue();
+                ushort v = register.getByteRegisterValue();
                 string tv = Lib.Numeric.Num2Str(v, 2, false);
                 regtext+=("[" + tv + "]");
             }
 
             if (register.registerSize == 4)
             {
-                int v = (int)register.getShortRegisterValue();
+                int v = register.getShortRegisterValue();
                 Emulated.Lib.Numeric.NumericPresentation presentation = Emulated.Lib.Numeric.currentNumericPresentation;
                 // A per-register presentation wins over the global one unless it is DEFAULT.
                 if (register.registerPresentation != Emulated.Lib.Numeric.NumericPresentation.DEFAULT)
                         presentation = register.registerPresentation;
-                string tv = Lib.Numeric.Num2Str((long)v, 4, presentation, false);
+                string tv = Lib.Numeric.Num2Str(v, 4, presentation, false);
                 regtext += ("[" + tv + "]");
             }
             // Any other size yields the padded name alone.
