@@ -899,7 +899,7 @@ namespace Emulated.HW.ND.CPU.ND100
 
             FPP Tad_mem = new FPP(type);
             FPP Tad_reg = new FPP(type);
-            FPP old_reg = new FPP(type);
+            FPP result = new FPP(type);
 
             if (Emulated.Lib.Logger.IsLogEnabled(Logger.LogLevel.DETAIL))
             {
@@ -920,8 +920,8 @@ namespace Emulated.HW.ND.CPU.ND100
                 double r = a + b;
                 if (Emulated.Lib.Logger.IsLogEnabled(Logger.LogLevel.DETAIL))
                     Logger.Log($"FAD {r} = {Tad_reg.ToDouble()} + {Tad_mem.ToDouble()}", Logger.LogLevel.DETAIL);
-                old_reg.FromDouble(r);
-                long x = old_reg.ToLong();
+                result.FromDouble(r);
+                long x = result.ToLong();
                 regs.currentRegisters.A = (ushort)((x >> 16) & 0xffff);
                 regs.currentRegisters.D = (ushort)((x) & 0xffff);
             }
@@ -948,7 +948,7 @@ namespace Emulated.HW.ND.CPU.ND100
 
             FPP Tad_mem = new FPP(type);
             FPP Tad_reg = new FPP(type);
-            FPP old_reg = new FPP(type);
+            FPP result = new FPP(type);
 
             if (Emulated.Lib.Logger.IsLogEnabled(Logger.LogLevel.DETAIL))
             {
@@ -968,8 +968,8 @@ namespace Emulated.HW.ND.CPU.ND100
                 double r = b - a;
                 if (Emulated.Lib.Logger.IsLogEnabled(Logger.LogLevel.DETAIL))
                     Logger.Log($"FSB {r} = {Tad_reg.ToDouble()} - {Tad_mem.ToDouble()}", Logger.LogLevel.DETAIL);
-                old_reg.FromDouble(r);
-                long x = old_reg.ToLong();
+                result.FromDouble(r);
+                long x = result.ToLong();
                 regs.currentRegisters.A = (ushort)((x >> 16) & 0xffff);
                 regs.currentRegisters.D = (ushort)((x) & 0xffff);
             }
@@ -1000,7 +1000,7 @@ namespace Emulated.HW.ND.CPU.ND100
 
             FPP Tad_mem = new FPP(type);
             FPP Tad_reg = new FPP(type);
-            FPP old_reg = new FPP(type);
+            FPP result = new FPP(type);
 
             if (Emulated.Lib.Logger.IsLogEnabled(Logger.LogLevel.DETAIL))
             {
@@ -1017,8 +1017,8 @@ namespace Emulated.HW.ND.CPU.ND100
                 double r = a * b;
                 if (Emulated.Lib.Logger.IsLogEnabled(Logger.LogLevel.DETAIL))
                     Logger.Log($"FMU {r} = {Tad_reg.ToDouble()} * {Tad_mem.ToDouble()}", Logger.LogLevel.DETAIL);
-                old_reg.FromDouble(r);
-                long x = old_reg.ToLong();
+                result.FromDouble(r);
+                long x = result.ToLong();
                 regs.currentRegisters.A = (ushort)((x >> 16) & 0xffff);
                 regs.currentRegisters.D = (ushort)((x) & 0xffff);
             }
@@ -1067,7 +1067,7 @@ namespace Emulated.HW.ND.CPU.ND100
 
             FPP Tad_mem = new FPP(type);
             FPP Tad_reg = new FPP(type);
-            FPP old_reg = new FPP(type);
+            FPP result = new FPP(type);
 
             if (Emulated.Lib.Logger.IsLogEnabled(Logger.LogLevel.DETAIL))
             {
@@ -1104,8 +1104,8 @@ namespace Emulated.HW.ND.CPU.ND100
                 double r = a / b;
                 if (Emulated.Lib.Logger.IsLogEnabled(Logger.LogLevel.DETAIL))
                     Logger.Log($"FDV {r} = {Tad_mem.ToDouble()} / {Tad_reg.ToDouble()}", Logger.LogLevel.DETAIL);
-                old_reg.FromDouble(r);
-                long x = old_reg.ToLong();
+                result.FromDouble(r);
+                long x = result.ToLong();
                 regs.currentRegisters.A = (ushort)((x >> 16) & 0xffff);
                 regs.currentRegisters.D = (ushort)((x) & 0xffff);
             }

@@ -467,11 +467,9 @@ namespace Emulated.HW.ND.CPU.ND100
             // through ReadInternalRegister for that level.
             if (registerID == 0)
             {
-                int st_reg = _cpu.regs.generalRegisters[registerLevel].STS.ReadBits();
-                return st_reg;
+                return _cpu.regs.generalRegisters[registerLevel].STS.ReadBits();
             }
-            int regI =_cpu.regs.ReadInternalRegister((ROPRegister)registerID, (byte)registerLevel);
-            return regI;
+            return _cpu.regs.ReadInternalRegister((ROPRegister)registerID, (byte)registerLevel);
         }
 
         private void WriteRegistryValue(UInt16 value)
@@ -522,8 +520,7 @@ namespace Emulated.HW.ND.CPU.ND100
         private int ReadInternalRegisterValue()
         {
             if (registerID < 0) return -1;            
-            int regV = _cpu.regs.doTRA((AccumulatorTransferToARegister)registerID);
-            return regV;
+            return _cpu.regs.doTRA((AccumulatorTransferToARegister)registerID);
         }
 
         private void WriteInternalRegisterValue(UInt16 value)
@@ -715,9 +712,7 @@ namespace Emulated.HW.ND.CPU.ND100
         /// </summary>
         private void SendStringToConsole(string msg, bool sendLF = true)
         {
-            string s = msg;
-
-            foreach(var c in s)
+            foreach(var c in msg)
             {
                 SendCharToConsole(c);
             }
@@ -731,8 +726,7 @@ namespace Emulated.HW.ND.CPU.ND100
 
         private UInt16 GetByteFromConsole()
         {            
-            var res = _cpu.IOPort.ReadIOPort(consoleReadInputData);            
-            return res;
+            return _cpu.IOPort.ReadIOPort(consoleReadInputData);
         }
     }
 }

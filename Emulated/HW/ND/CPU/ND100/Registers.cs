@@ -502,10 +502,7 @@ namespace Emulated.HW.ND.CPU.ND100
 
         private ushort ReadMask()
         {
-            ushort result;
-            result = pic_mask;
-
-            return (result);
+            return pic_mask;
         }
 
         private void LoadMask(ushort mask)

@@ -199,11 +199,11 @@ namespace Emulated.HW.ND.CPU.NDBUS
                     // E - Error Interrupt Enable
                     // X6 - Operation Code
                     //  W - write format
-                    bool todeviceReady = interruptOnDeviceReady;
+                    bool wasInterruptOnDeviceReady = interruptOnDeviceReady;
                     // An interrupt is raised only when the ready-interrupt enable goes from off to
                     // on, not on every write with the bit set.
                     interruptOnDeviceReady = (value & 0x01) != 0;
-                    if (interruptOnDeviceReady && ! todeviceReady)
+                    if (interruptOnDeviceReady && ! wasInterruptOnDeviceReady)
                         GenerateInterrupt(InterruptLevel, true);
 
 

@@ -110,8 +110,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
 		{
 			regs.interruptEnabled = false;
 
-			var ident = base.IDENT(level);
-			return ident;
+			return base.IDENT(level);
 		}
 
 		public override ushort Read(int address)
@@ -447,7 +446,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
 				return -1;
 
 			if(cylinder == 0 && head == 0 && sector == 0)
-				return (long)0;
+				return 0;
 				
 			return ((cylinder * regs.selectedDisk.headsPrCylinder) + head) * regs.selectedDisk.sectorsPrTrack + sector;
 		}

@@ -80,8 +80,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
 		{
 			regs.interruptEnabled = false;
 
-			var ident = base.IDENT(level);
-			return ident;
+			return base.IDENT(level);
 		}
 
 		/// <summary>
@@ -261,7 +260,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
 		private long ConvertCHStoLBA(int cylinder, int head, int sector)
 		{
 			if(cylinder == 0 && head == 0 && sector == 0)
-				return (long)0;
+				return 0;
 
 			return ((cylinder * regs.headsPrCylinder) + head) * regs.sectorsPrTrack + sector;
 		}

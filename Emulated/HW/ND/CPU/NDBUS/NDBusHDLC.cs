@@ -130,8 +130,7 @@ namespace Emulated.HW.ND.CPU.NDBUS {
         }
 
         internal override ushort IDENT(ushort level) {
-            ushort ident = base.IDENT(level);
-            return ident;
+            return base.IDENT(level);
         }
 
         private class Registers {

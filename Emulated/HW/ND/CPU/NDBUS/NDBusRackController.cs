@@ -20,7 +20,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
         }
 
         int cnt = 0;
-        int iox4;
+        int controlWord;
         string name = "LOAD-FILE (FLOPPY-USER):PAGING-B.BPUN\r\n";
 
         public NDBusRackController(byte thumbwheel, byte maxunits = 1) : base("RackController", maxunits)
@@ -72,7 +72,7 @@ namespace Emulated.HW.ND.CPU.NDBUS
             if (reg == Register.IOX3_WriteControl)
             {
                 // Control words are stored but not used anywhere in this controller.
-                iox4 = value;
+                controlWord = value;
             }
             Logger.Log($"{MemoryName}: Write to {reg} value {Numeric.Num2Str(value, 4)}", Logger.LogLevel.Info);
         }
