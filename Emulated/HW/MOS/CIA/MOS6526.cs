@@ -54,8 +54,8 @@ namespace Emulated.HW.MOS.CIA
         {
             // Pipeline bits are addressed as offset + pos, so offset picks a byte lane (0 or 8)
             // and pos a stage inside it.
-            var inturp = ((offset + pos));
-            pip |= ((uint)1 << inturp);
+            var inter = ((offset + pos));
+            pip |= ((uint)1 << inter);
         }
 
         /// <summary>
@@ -184,9 +184,8 @@ namespace Emulated.HW.MOS.CIA
             // Only the low four address bits select a register, so the 16 registers repeat
             // through the page.
             address &= 15;
-            byte active = _m6526_read(state, (byte)(address));
+            return _m6526_read(state, (byte)(address));
 
-            return active;
         }
 
         public override void Write(uint address, byte value)
@@ -344,12 +343,12 @@ namespace Emulated.HW.MOS.CIA
             {
                 // Stage 2 of the count lane is fed each cycle, so a count starts acting two ticks
                 // later.
-                c.ta.pip_set(0, 2);
+                c.ta.pip_set(m6526_timer.PIP_TIMER_COUNT, 2);
             }
 
             if (!c.ta.TIMER_STARTED(c.ta.cr))
             {
-                c.ta.pip_clr(0, 2);
+                c.ta.pip_clr(m6526_timer.PIP_TIMER_COUNT, 2);
             }
 
             //As soon as the load-bit is seen on CR bit 4 it gets set in the pipeline at bit 17.
@@ -389,15 +388,15 @@ namespace Emulated.HW.MOS.CIA
 
             if (todo)
             {
-                c.tb.pip_set(0, 2);
+                c.tb.pip_set(m6526_timer.PIP_TIMER_COUNT, 2);
             }
             else
             {
-                c.tb.pip_clr(0, 2);
+                c.tb.pip_clr(m6526_timer.PIP_TIMER_COUNT, 2);
             }
             if (!c.tb.TIMER_STARTED(c.tb.cr))
             {
-                c.tb.pip_clr(0, 2);
+                c.tb.pip_clr(m6526_timer.PIP_TIMER_COUNT, 2);
             }
             if (c.tb.FORCE_LOAD(c.tb.cr))
             {
@@ -452,10 +451,10 @@ namespace Emulated.HW.MOS.CIA
                     data = _m6526_merge_pb67(c, data);
                     break;
                 case M6526_REG_DDRA:
-                    data = (byte)c.pa.ReadDDR();
+                    data = c.pa.ReadDDR();
                     break;
                 case M6526_REG_DDRB:
-                    data = (byte)c.pb.ReadDDR();
+                    data = c.pb.ReadDDR();
                     break;
                 case M6526_REG_TALO:
                     data = (byte)(c.ta.counter & 0xff);

@@ -224,7 +224,7 @@ namespace Emulated.HW.MOS.CIA
                     timeOfDayLatch.seconds = timeOfDayValues.seconds;
                     timeOfDayLatch.minutes = timeOfDayValues.minutes;
                     timeOfDayLatch.hours = timeOfDayValues.hours;
-                    timeOfDayLatch.ampm_flag = (byte)(timeOfDayValues.ampm_flag);
+                    timeOfDayLatch.ampm_flag = timeOfDayValues.ampm_flag;
                     return (byte)(timeOfDayLatch.hours | timeOfDayLatch.ampm_flag);
                 default:
                     return 0;

@@ -166,7 +166,7 @@ namespace Emulated.HW.MOS.CIA
                     cr &= (byte)~(mask);
                 }
                 // Bit 16 is load stage 0, so the reload happens in this same tick.
-                pip_set(16, 0);
+                pip_set(m6526_timer.PIP_TIMER_LOAD, 0);
             }
             if (pip_test(m6526_timer.PIP_TIMER_LOAD, 0))
             {

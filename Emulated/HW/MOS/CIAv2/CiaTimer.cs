@@ -107,7 +107,7 @@ class CiaTimer
         }
         else
         {
-            cia_timer_update((int)(count - 1));
+            cia_timer_update(count - 1);
         }
     }
 

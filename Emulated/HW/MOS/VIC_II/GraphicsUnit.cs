@@ -54,7 +54,7 @@ namespace Emulated.HW.MOS.VIC_II
 
 		public void Rewind(byte xscroll)
 		{
-			count = (byte)xscroll;
+			count = xscroll;
 			shift = 0;
 			outp = 0;
 			outp2 = 0;

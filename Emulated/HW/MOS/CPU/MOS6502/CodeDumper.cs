@@ -67,7 +67,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                     // never followed.
                     while (jmps.Count > 0)
                     {
-                        ushort jmpAddr = (ushort)jmps[0];
+                        ushort jmpAddr = jmps[0];
                         jmps.RemoveAt(0);
                         if (memoryCode[jmpAddr] == null)
                         {
@@ -78,7 +78,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
 
                     while (branches.Count > 0 && nextAddress == 0x00)
                     {
-                        ushort branchAddr = (ushort)branches[0];
+                        ushort branchAddr = branches[0];
                         branches.RemoveAt(0);
                         if (memoryCode[branchAddr] == null)
                         {
@@ -186,7 +186,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
 
                 _instructions.fetch();
 
-                nextAdr = _disassembler.DissasmLine((uint)(address), out data);
+                nextAdr = _disassembler.DissasmLine(address, out data);
                 memoryCode[address] = data;
 
                 if (_regs.CurrentInstruction.Adressingmode == AdressingMode.Relative)

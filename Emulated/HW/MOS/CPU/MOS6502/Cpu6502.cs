@@ -334,22 +334,22 @@ namespace Emulated.HW.MOS.CPU.MOS6502
 
         public override byte[] AssembleStatement(string statement)
         {
-            Assembler counter = new Assembler(instructions.InstructionDictionary);
-            return counter.AssembleStatement(statement);
+            Assembler assembler = new Assembler(instructions.InstructionDictionary);
+            return assembler.AssembleStatement(statement);
         }
 
         public Target AssembleText(string asmText)
         {
 
-            Assembler counter = new Assembler(instructions.InstructionDictionary);
-            return counter.AssembleSourceCode(asmText);
+            Assembler assembler = new Assembler(instructions.InstructionDictionary);
+            return assembler.AssembleSourceCode(asmText);
         }
 
         public override byte[] AssembleFile(string fileName, string binfile = "")
         {
 
-            Assembler counter = new Assembler(instructions.InstructionDictionary);
-            return counter.AssembleFile(fileName,binfile)?.exe;
+            Assembler assembler = new Assembler(instructions.InstructionDictionary);
+            return assembler.AssembleFile(fileName,binfile)?.exe;
 
         }
 

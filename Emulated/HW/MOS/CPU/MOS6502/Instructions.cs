@@ -489,8 +489,8 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                     if (lo == 0xFF)
                     {
 
-                        lo = Memory.ReadMemory((ushort)ptr);
-                        hi3 = Memory.ReadMemory((ushort)((ushort)(ptr) & 0xFF00));
+                        lo = Memory.ReadMemory(ptr);
+                        hi3 = Memory.ReadMemory((ushort)(ptr & 0xFF00));
                         regs.AddressAbsolute = (ushort)((hi3 << 8) | lo);
                     }
                     else
@@ -734,7 +734,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
             regs.C = (regs.FetchedValue & 0x80) > 0;
             regs.Z = ((temp1 & 0x00FF) == 0x0000);
             regs.N = ((temp1 & 0x80) > 0);
-            this.store((byte)temp1);
+            this.store(temp1);
             return 0;
         }
 
