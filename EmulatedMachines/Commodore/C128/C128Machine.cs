@@ -128,33 +128,33 @@ namespace EmulatedMachines.Commodore.C128
         private byte DoRts()
         {
             cpu6502.regs.C = true;
-            return 0x01;
+            return RtsValue;
         }
 
         private byte DoRts1()
         {
             Logger.Log("SerialLoad- RTS !!", Logger.LogLevel.Info);
             cpu6502.regs.C = true;
-            return 0x01;
+            return RtsValue;
         }
 
         private byte DoRtsListen()
         {
             cpu6502.regs.C = true;
-            return 0x01;
+            return RtsValue;
         }
 
         private byte SendDataToSerialDevice()
         {
             Logger.Log($"Send Data On Serial Bus: {cpu6502.regs.A:X2}", Logger.LogLevel.Info);
             cpu6502.regs.C = true;
-            return 0x01;
+            return RtsValue;
         }
 
         private byte DoRts3()
         {
             cpu6502.regs.C = true;
-            return 0x01;
+            return RtsValue;
         }
 
         private byte ChrOut()
@@ -167,7 +167,7 @@ namespace EmulatedMachines.Commodore.C128
         {
             byte ch = console.ReadChar();
             cpu6502.regs.SetA(ch);
-            return 0x01;
+            return RtsValue;
         }
 
         private byte GetIn()

@@ -420,11 +420,11 @@ namespace EmulatedMachines.Commodore.C128
                         // bank 0
                         if (_char_rom == null)
                         {
-                            return _kernal_rom.Read((uint)vaddr);
+                            return _kernal_rom.Read(vaddr);
                         }
                         else
                         {
-                            return _char_rom.Read((uint)vaddr);
+                            return _char_rom.Read(vaddr);
                         }
                     }
                     break;
@@ -434,11 +434,11 @@ namespace EmulatedMachines.Commodore.C128
                         // bank 1
                         if (_char_rom == null)
                         {
-                            return _kernal_rom.Read((uint)vaddr);
+                            return _kernal_rom.Read(vaddr);
                         }
                         else
                         {
-                            return _char_rom.Read((uint)vaddr);
+                            return _char_rom.Read(vaddr);
                         }
                     }
                     break;
@@ -447,7 +447,7 @@ namespace EmulatedMachines.Commodore.C128
                     {
                         if (_char_rom != null)
                         {
-                            return _char_rom.Read((uint)vaddr);
+                            return _char_rom.Read(vaddr);
                         }
                     }
                     break;

@@ -38,7 +38,7 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum
 
             InitializeKeyboardMapping();
 
-            screen = new Screen(cpu, portisScreenmode: true, isletBoxes: false, 20, 20, 20);
+            screen = new Screen(cpu, renderBorder: true, switchColors: false, 20, 20, 20);
 
             sm = new SnapshotManager();
             // Kept as a typed reference so Z80 registers such as TotalTStates can be read without
@@ -248,7 +248,7 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum
         private void InitializeKeyboardMapping()
         {
             byte row = 0;
-            kbd.AddKey(0, row, 1073742049, '!');
+            kbd.AddKey(0, row, (int)SDL2.SDL.SDL_Keycode.SDLK_LSHIFT, '!');
             kbd.AddKey(1, row, (int)SDL2.SDL.SDL_Keycode.SDLK_z, 'z');
             kbd.AddKey(2, row, (int)SDL2.SDL.SDL_Keycode.SDLK_x, 'x');
             kbd.AddKey(3, row, (int)SDL2.SDL.SDL_Keycode.SDLK_c, 'c');
@@ -273,21 +273,21 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum
             kbd.AddKey(4, row, (int)SDL2.SDL.SDL_Keycode.SDLK_5, '5');
             // Several host keys may map to one matrix position; this lets keypad and cursor keys
             // act as the number keys 5 to 8.
-            kbd.AddKey(4, row, 1073741916, '5');//SDLK_KP_4
-            kbd.AddKey(4, row, 1073741904, '5');//LEFT
+            kbd.AddKey(4, row, (int)SDL2.SDL.SDL_Keycode.SDLK_KP_4, '5');//SDLK_KP_4
+            kbd.AddKey(4, row, (int)SDL2.SDL.SDL_Keycode.SDLK_LEFT, '5');//LEFT
             row++;
             kbd.AddKey(0, row, (int)SDL2.SDL.SDL_Keycode.SDLK_0, '0');
             kbd.AddKey(0, row, (int)SDL2.SDL.SDL_Keycode.SDLK_BACKSPACE, '0');
             kbd.AddKey(1, row, (int)SDL2.SDL.SDL_Keycode.SDLK_9, '9');
             kbd.AddKey(2, row, (int)SDL2.SDL.SDL_Keycode.SDLK_8, '8');
-            kbd.AddKey(2, row, 1073741918, '8');//SDLK_KP_6
-            kbd.AddKey(2, row, 1073741903, '8');//SDLK_RIGHT
+            kbd.AddKey(2, row, (int)SDL2.SDL.SDL_Keycode.SDLK_KP_6, '8');//SDLK_KP_6
+            kbd.AddKey(2, row, (int)SDL2.SDL.SDL_Keycode.SDLK_RIGHT, '8');//SDLK_RIGHT
             kbd.AddKey(3, row, (int)SDL2.SDL.SDL_Keycode.SDLK_7, '7');
-            kbd.AddKey(3, row, 1073741920, '7');//SDLK_KP_8
-            kbd.AddKey(3, row, 1073741906, '7');// SDLK_UP
+            kbd.AddKey(3, row, (int)SDL2.SDL.SDL_Keycode.SDLK_KP_8, '7');//SDLK_KP_8
+            kbd.AddKey(3, row, (int)SDL2.SDL.SDL_Keycode.SDLK_UP, '7');// SDLK_UP
             kbd.AddKey(4, row, (int)SDL2.SDL.SDL_Keycode.SDLK_6, '6');
-            kbd.AddKey(4, row, 1073741914, '6'); //SDLK_KP_2
-            kbd.AddKey(4, row, 1073741905, '6');//SDLK_DOWN
+            kbd.AddKey(4, row, (int)SDL2.SDL.SDL_Keycode.SDLK_KP_2, '6'); //SDLK_KP_2
+            kbd.AddKey(4, row, (int)SDL2.SDL.SDL_Keycode.SDLK_DOWN, '6');//SDLK_DOWN
             row++;
             kbd.AddKey(0, row, (int)SDL2.SDL.SDL_Keycode.SDLK_p, 'p');
             kbd.AddKey(1, row, (int)SDL2.SDL.SDL_Keycode.SDLK_o, 'o');
@@ -302,7 +302,7 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum
             kbd.AddKey(4, row, (int)SDL2.SDL.SDL_Keycode.SDLK_h, 'h');
             row++;
             kbd.AddKey(0, row, (int)SDL2.SDL.SDL_Keycode.SDLK_SPACE, ' ');
-            kbd.AddKey(1, row, 1073742054, '!'); //RALT
+            kbd.AddKey(1, row, (int)SDL2.SDL.SDL_Keycode.SDLK_RALT, '!'); //RALT
             kbd.AddKey(2, row, (int)SDL2.SDL.SDL_Keycode.SDLK_m, 'm');
             kbd.AddKey(3, row, (int)SDL2.SDL.SDL_Keycode.SDLK_n, 'n');
             kbd.AddKey(4, row, (int)SDL2.SDL.SDL_Keycode.SDLK_b, 'b');

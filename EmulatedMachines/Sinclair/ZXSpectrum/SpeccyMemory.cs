@@ -19,7 +19,7 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum
         public SpeccyMemory(uint memsize) : base()
         {
             ushort RamStartAddress = KernelRomSize;
-            _ram = new RAM(RamStartAddress, (uint)(memsize), "RAM");
+            _ram = new RAM(RamStartAddress, memsize, "RAM");
         }
 
         public override void Reset()

@@ -42,8 +42,7 @@ namespace EmulatedUtilities.Sinclair.Snapshot
             for (int i = 27; i < bytes.Length && i < 27 + 0xC000; i++)
                 cpu.Memory.WriteMemory((uint)(0x4000 + i - 27), bytes[i]);
             // PC is not stored in the header; it is popped from the stack.
-            ushort w = cpu.Memory.ReadMemoryW((ushort)regs.SP);
-            regs.PC = w;
+            regs.PC = cpu.Memory.ReadMemoryW(regs.SP);
             regs.SP += 2;
             return (true);
         }
@@ -65,7 +64,7 @@ namespace EmulatedUtilities.Sinclair.Snapshot
             buffer[ 3] = regs.E1; buffer[ 4] = regs.D1;
             buffer[ 5] = regs.C1; buffer[ 6] = regs.B1;
             buffer[7] = (byte)regs.F1;
-            buffer[8] = (byte)regs.A1;
+            buffer[8] = regs.A1;
 
             // These overwrite offsets 7 and 8 set just above with the alternate AF pair, low byte
             // first.
@@ -84,7 +83,7 @@ namespace EmulatedUtilities.Sinclair.Snapshot
 
             // Only bit 2 records IFF2.
             buffer[19] = (byte)(regs.IFF2 ? 0x04 : 0x00);
-            buffer[20] = (byte)(regs.R);
+            buffer[20] = regs.R;
             buffer[21] = (byte)(regs.AF & 0xff);
             buffer[22] = (byte)(regs.AF >> 8);
 
@@ -110,7 +109,7 @@ namespace EmulatedUtilities.Sinclair.Snapshot
                 buffer[offset++] = cpu.Memory.ReadMemory(addr);
             }
 
-            cpu.Memory.ReadMemoryW((ushort)regs.SP);
+            cpu.Memory.ReadMemoryW(regs.SP);
 
             return (false);
         }

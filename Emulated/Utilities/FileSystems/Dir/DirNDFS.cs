@@ -63,14 +63,14 @@ namespace Emulated.Utilities.FileSystems.Dir
                     sb.AppendLine($"Filesystem image size     : {Numeric.Num2Str(this.fs.Dir.MasterBlock.ImageSize, 4)}pages");
                 }
 
-                var type = this.fs.Dir.MasterBlock.ObjectFile.IndexPointer;
-                sb.AppendLine($"Object file index pointer : {Numeric.Num2Str(type.BlockID, 4, Numeric.NumericPresentation.Hex, true)} ({type.Type})");
+                var pointer = this.fs.Dir.MasterBlock.ObjectFile.IndexPointer;
+                sb.AppendLine($"Object file index pointer : {Numeric.Num2Str(pointer.BlockID, 4, Numeric.NumericPresentation.Hex, true)} ({pointer.Type})");
 
-                type = this.fs.Dir.MasterBlock.UserFile.IndexPointer;
-                sb.AppendLine($"User file index pointer   : {Numeric.Num2Str(type.BlockID, 4, Numeric.NumericPresentation.Hex, true)} ({type.Type})");
+                pointer = this.fs.Dir.MasterBlock.UserFile.IndexPointer;
+                sb.AppendLine($"User file index pointer   : {Numeric.Num2Str(pointer.BlockID, 4, Numeric.NumericPresentation.Hex, true)} ({pointer.Type})");
 
-                type = this.fs.Dir.MasterBlock.BitFile.IndexPointer;
-                sb.AppendLine($"Bit file pointer          : {Numeric.Num2Str(type.BlockID, 4, Numeric.NumericPresentation.Hex, true)} ({type.Type})");
+                pointer = this.fs.Dir.MasterBlock.BitFile.IndexPointer;
+                sb.AppendLine($"Bit file pointer          : {Numeric.Num2Str(pointer.BlockID, 4, Numeric.NumericPresentation.Hex, true)} ({pointer.Type})");
 
                 sb.AppendLine($"No. of unreserved pages   : {Numeric.Num2Str(this.fs.Dir.MasterBlock.UnreservedPages, 4)}");
                 sb.AppendLine();

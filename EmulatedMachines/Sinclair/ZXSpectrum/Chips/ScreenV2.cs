@@ -32,10 +32,10 @@ namespace EmulatedMachines.Sinclair.ZXSpectrum.Chips
         uint BackColor = 0;
 
 
-        public Screen(CpuBase cpu, bool portisScreenmode, bool isletBoxes, int borderTop=48, int borderBottom=56, int borderSide=64)
+        public Screen(CpuBase cpu, bool renderBorder, bool switchColors, int borderTop=48, int borderBottom=56, int borderSide=64)
         {
-            this.RenderBorder = portisScreenmode;
-            if (portisScreenmode)
+            this.RenderBorder = renderBorder;
+            if (renderBorder)
             {
                 bordertop = borderTop;
                 borderbottom = borderBottom;

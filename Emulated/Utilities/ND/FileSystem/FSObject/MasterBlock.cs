@@ -183,7 +183,7 @@ namespace Emulated.Utilities.ND.FileSystem.FSObject
                 return false;
 
             UnreservedPages -= blocks;
-            diskBlock.Write2Word((uint)wofs + 28, UnreservedPages);
+            diskBlock.Write2Word(wofs + 28, UnreservedPages);
             if (!diskBlock.WriteBlock())
                 return false;
             return true;
@@ -201,10 +201,10 @@ namespace Emulated.Utilities.ND.FileSystem.FSObject
             {
                 return false;
             }
-            UnreservedPages = diskBlock.Read2Word((uint)wofs + 28);
+            UnreservedPages = diskBlock.Read2Word(wofs + 28);
 
             UnreservedPages += blocks;
-            diskBlock.Write2Word((uint)wofs + 28, UnreservedPages);
+            diskBlock.Write2Word(wofs + 28, UnreservedPages);
             if (!diskBlock.WriteBlock())
                 return false;
 

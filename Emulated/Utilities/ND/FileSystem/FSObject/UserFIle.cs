@@ -35,8 +35,8 @@ namespace Emulated.Utilities.ND.FileSystem.FSObject
         /// </summary>
         public bool InitializeUserFile(Stream fs)
         {
-            var tmpBlk = new NDDiskBlock(fs);
             var indexBlock = new NDDiskBlock(fs);
+            var userBlock = new NDDiskBlock(fs);
 
             // Cleared before the checks, so a failed load leaves an empty table rather than stale
             // users.
@@ -52,7 +52,7 @@ namespace Emulated.Utilities.ND.FileSystem.FSObject
                 return false;
             }
 
-            if (!tmpBlk.ReadBlock(IndexPointer.BlockID))
+            if (!indexBlock.ReadBlock(IndexPointer.BlockID))
             {
                 return false;
             }
@@ -60,15 +60,15 @@ namespace Emulated.Utilities.ND.FileSystem.FSObject
             // Read the BlockPointers:
             for (uint i = 0; i < 8; i++)
             {
-                var tmpBlockPointer = new BlockPointer(tmpBlk.Read2Word(i * 4));
+                var tmpBlockPointer = new BlockPointer(indexBlock.Read2Word(i * 4));
                 if (tmpBlockPointer.BlockID > 0 && tmpBlockPointer.Type == BlockPointer.PointerType.Contiguous)
                 {
-                    if (!indexBlock.ReadBlock(tmpBlockPointer.BlockID))
+                    if (!userBlock.ReadBlock(tmpBlockPointer.BlockID))
                     {
                         return false;
                     }
 
-                    ProcessBlock(indexBlock);
+                    ProcessBlock(userBlock);
                 }
             }
 
@@ -113,9 +113,9 @@ namespace Emulated.Utilities.ND.FileSystem.FSObject
 
                 userEntry.PagesUsed = block.Read2Word(blockPos + 32);
 
-                userEntry.DirectoryIndex = (byte)block.ReadByte(blockPos + 36);
+                userEntry.DirectoryIndex = block.ReadByte(blockPos + 36);
 
-                userEntry.UserIndex = (byte)block.ReadByte(blockPos + 37);
+                userEntry.UserIndex = block.ReadByte(blockPos + 37);
 
                 userEntry.DefaultFileAccess = block.ReadWord(blockPos + 40);
 

@@ -60,7 +60,7 @@ namespace EmulatedMachines.Commodore.C64.Cartridge.CartridgeCommon
                 }
             }
 
-            rom = new ROM((uint)startingLoadAddress, size, romdata, "CARTRIDGE");
+            rom = new ROM(startingLoadAddress, size, romdata, "CARTRIDGE");
 
             // For example, an 0x2000 byte image gives 0x2010.
             return 16 + romImageSize;
