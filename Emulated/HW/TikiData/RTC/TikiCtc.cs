@@ -101,7 +101,8 @@ namespace Emulated.HW.TikiData.RTC
         internal void recalcCtc()
         {
             // Channels are chained: channel 2 counts the output of channel 0, and channel 3 the
-            // output of channel 2; each input is taken in the loop after its source period is recomputed.
+            // output of channel 2; each input is taken in the loop after its source period is
+            // recomputed.
             for (int i = 0; i < MAX_CHANNELS; i++)
             {
                 ctcParams cip = ctcparams[i];
