@@ -215,6 +215,15 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void Tdv2200MovesTheCursorAndErasesTheLineByItsTermcap()
+        {
+            // le/nd/up/do of its termcap, with a count as in CSI, and ce erasing from the cursor on.
+            var tdv = new TerminalTDV2200();
+            tdv.StringReceived("ABCDEF\x1b[3D\x1b[KX\x1b[BY\x1b[AZ\x1b[2CW");
+            Assert.Equal(("ABCX.Z..W", "....Y"), (Row(tdv, 0, 0, 9), Row(tdv, 1, 0, 5)));
+        }
+
+        [Fact]
         public void TermcapLookupsDecodeNumbersStringsFlagsAndKeys()
         {
             var tc = new Termcap();

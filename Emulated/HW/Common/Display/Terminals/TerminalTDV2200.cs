@@ -302,6 +302,21 @@ namespace Emulated.HW.Common.Display.Terminals
 
 			switch (finalChar)
 			{
+				case ('A'):
+					CursorUp(param1);
+					break;
+				case ('B'):
+					CursorDown(param1);
+					break;
+				case ('C'):
+					CursorForward(param1);
+					break;
+				case ('D'):
+					CursorBackward(param1);
+					break;
+				case ('K'):
+					EraseText(param1);
+					break;
 				case ('H'):						// Position cursor
 					SetCursorPosition(param1, param2);
 					break;
