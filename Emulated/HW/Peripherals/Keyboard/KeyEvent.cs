@@ -52,9 +52,7 @@ namespace Emulated.HW.Peripherals.Keyboard
                 case '!':
                     return new KeyEvent(KeyID.N_1, KeyID.L_SHIFT);
                 case '"':
-                    // The double quote uses the keypad 2 key rather than N_2, so it differs from
-                    // the other shifted digits.
-                    return new KeyEvent(KeyID.KEYPAD_N_2, KeyID.L_SHIFT);
+                    return new KeyEvent(KeyID.N_2, KeyID.L_SHIFT);
                 case '#':
                     return new KeyEvent(KeyID.N_3, KeyID.L_SHIFT);
                 case '$':
