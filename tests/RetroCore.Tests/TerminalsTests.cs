@@ -221,6 +221,11 @@ namespace RetroCore.Tests
             var tdv = new TerminalTDV2200();
             tdv.StringReceived("ABCDEF\x1b[3D\x1b[KX\x1b[BY\x1b[AZ\x1b[2CW");
             Assert.Equal(("ABCX.Z..W", "....Y"), (Row(tdv, 0, 0, 9), Row(tdv, 1, 0, 5)));
+            // al opens a blank row at the cursor's row and dl closes it again.
+            tdv.StringReceived("\x1b[L");
+            Assert.Equal(("....", "ABCX", "....Y"), (Row(tdv, 0, 0, 4), Row(tdv, 1, 0, 4), Row(tdv, 2, 0, 5)));
+            tdv.StringReceived("\x1b[M");
+            Assert.Equal(("ABCX", "....Y"), (Row(tdv, 0, 0, 4), Row(tdv, 1, 0, 5)));
         }
 
         [Fact]

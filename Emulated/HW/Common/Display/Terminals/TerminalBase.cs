@@ -798,7 +798,41 @@ namespace Emulated.HW.Common.Display.Terminals
 
             while (cnt > 0)
             {
+                for (int y = consoleY; y < consoleHeight - 1; y++)
+                {
+                    moveRow(y + 1, y);
+                }
+                clearLine(consoleHeight - 1);
                 cnt--;
+            }
+        }
+
+        internal void InsertLine(int cnt)
+        {
+            if (cnt == 0) { cnt = 1; }
+
+            if (cnt > 25) { cnt = 25; }
+
+            while (cnt > 0)
+            {
+                for (int y = consoleHeight - 1; y > consoleY; y--)
+                {
+                    moveRow(y - 1, y);
+                }
+                clearLine(consoleY);
+                cnt--;
+            }
+        }
+
+        private void moveRow(int from, int to)
+        {
+            for (int x = 0; x < consoleWidth; x++)
+            {
+                consoleBuffer[x, to] = consoleBuffer[x, from];
+                consoleForegroundColour[x, to] = consoleForegroundColour[x, from];
+                consoleBackgroundColour[x, to] = consoleBackgroundColour[x, from];
+                consoleAttributes[x, to] = consoleAttributes[x, from];
+                consoleFont[x, to] = consoleFont[x, from];
             }
         }
 

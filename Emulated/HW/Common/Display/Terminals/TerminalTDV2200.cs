@@ -330,6 +330,9 @@ namespace Emulated.HW.Common.Display.Terminals
 				case ('M'):						// Delete Line
 					DeleteLine(param1);
 					break;
+				case ('L'):						// Insert Line
+					InsertLine(param1);
+					break;
 				case ('Z'):						// Cursor Back Tab
 					// Cursor Back Tab is handled as a one-column step back, not as a move to the
 					// previous tab stop.
