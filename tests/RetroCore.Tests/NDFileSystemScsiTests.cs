@@ -5,6 +5,7 @@ using Emulated.HW.Common.Memory;
 using Emulated.HW.Common.SCSI;
 using Emulated.HW.Memory;
 using Emulated.HW.NCR.SCSI.NCR5380;
+using Emulated.HW.NCR.SCSI.NCR5386;
 using Emulated.Utilities.ND.FileSystem;
 
 namespace RetroCore.Tests
@@ -215,6 +216,19 @@ namespace RetroCore.Tests
             Assert.Equal(new byte[] { 0x05, 0x21 }, new[] { sense[2], sense[12] });
             Assert.Equal(2, init.Command(new byte[] { 0xC1, 0, 0, 0, 0, 0 }).status);
             Assert.Equal(0x20, init.Command(new byte[] { 0x03, 0, 0, 0, 18, 0 }).data[12]);
+        }
+
+        [Fact]
+        public void Ncr5386MessageAcceptedReleasesAckAndRaisesNoAtn()
+        {
+            var bus = new SCSIBus();
+            var chip = new NCR5386SCSI(bus, 7);    // bus slot 0, which the reset ID register names
+            chip.Write(1, 0x09);                    // Select without ATN, run by the timer
+            for (int i = 0; i <= 100; i++)
+                chip.Clock();
+            bus.ControlWrite(0, SCSIControl.S_ACK, SCSIControl.S_ACK);  // ACK held on a message byte
+            chip.Write(1, 0x04);                    // Message Accepted
+            Assert.Equal(SCSIControl.S_SEL, (SCSIControl)bus.ControlRead() & (SCSIControl.S_SEL | SCSIControl.S_ACK | SCSIControl.S_ATN));
         }
 
         [Fact]

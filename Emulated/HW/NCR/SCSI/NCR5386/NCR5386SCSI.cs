@@ -566,9 +566,8 @@ public class NCR5386SCSI : SCSIDevice
             case CommandCode.MessageAccepted:
                 if (regs.ChipState == ChipState.Initiator)
                 {
-                    // Asserts ATN on the bus exactly as SetATN does.
-                    var flags = SCSIControl.S_ATN;
-                    scsi_bus?.ControlWrite(regs.id_register, flags, flags);
+                    // Releases ACK to end the handshake of the message byte received.
+                    scsi_bus?.ControlWrite(regs.id_register, 0, SCSIControl.S_ACK);
                     break;
                 }
                 else
