@@ -269,13 +269,13 @@ namespace RetroCore.Tests
         public void TimerLatchHoldsTheCountForALowAndAHighReadAndKeepsTheMode()
         {
             // Counter 0 in mode 2 from 0361h, latch, IN 10h twice into 4100/4101; then a new count
-            // 01xxh (the high byte lands while the low one counts down), IN 10h twice into
+            // 0100h (the counter waits from the low byte to the high one), IN 10h twice into
             // 4102/4103; JMP $ at 402C.
             using var rc = new RetroCoreRunner();
             rc.WriteFile("latch.bin", Convert.FromHexString("3e34d3133e61d3103e03d3103e00d313db10320041db10320141" +
                 "3e00d3103e01d310db10320241db10320341c32c40"));
             string output = rc.Run("TDV\nLOAD latch.bin 4000\nBP 402C\nRun 4000\nM 4100 4\nQ\n");
-            Assert.Contains("[4100] 50 03 E5 01", output);
+            Assert.Contains("[4100] 50 03 F6 00", output);
         }
 
         [Fact]

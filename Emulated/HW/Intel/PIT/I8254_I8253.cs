@@ -82,9 +82,12 @@ namespace Emulated.HW.Intel.PIT
                     StartCounting();
                     break;
                 case ReadLoad.LsbMsb:
-                    // write next out of two bytes
+                    // write next out of two bytes; counting stops until the high byte
                     if (LatchLSB)
+                    {
                         DoLatch(value, false);
+                        Enabled = false;
+                    }
                     else
                     {
                         DoLatch(value, true);
