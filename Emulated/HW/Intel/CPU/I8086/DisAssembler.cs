@@ -66,10 +66,11 @@ namespace Emulated.HW.Intel.CPU.I8086
                 case OperatorType.I8 when isRelative(di): return $"0x{(ushort)(di.StartAddress + di.InstructionSize + (sbyte)di.immediate8):X4}";
                 case OperatorType.I16 when isRelative(di): return $"0x{(ushort)(di.StartAddress + di.InstructionSize + di.immediate16):X4}";
                 case OperatorType.I8: return $"0x{di.immediate8:X2}";
-                case OperatorType.I16: return $"0x{di.immediate16:X4} //I16";
+                case OperatorType.I16: return $"0x{di.immediate16:X4}";
                 case OperatorType.R8: return di.getRegisterField().ToString();
                 case OperatorType.R16: return di.getRegisterField().ToString();
                 case OperatorType.SEG: return di.modRM == null ? "SEG" : SegmentNames[di.modRM.REG & 3];
+                case OperatorType.N1: return "1";
             }
 
             return fieldOprType.ToString();
