@@ -222,7 +222,8 @@ namespace RetroCore.Tests
         public void Ncr5386MessageAcceptedReleasesAckAndRaisesNoAtn()
         {
             var bus = new SCSIBus();
-            var chip = new NCR5386SCSI(bus, 7);    // bus slot 0, which the reset ID register names
+            var chip = new NCR5386SCSI(bus, 7);    // bus slot 0
+            chip.Write(5, 7);                       // its own SCSI ID, which names no bus slot
             chip.Write(1, 0x09);                    // Select without ATN, run by the timer
             for (int i = 0; i <= 100; i++)
                 chip.Clock();

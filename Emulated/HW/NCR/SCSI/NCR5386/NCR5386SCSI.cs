@@ -555,7 +555,7 @@ public class NCR5386SCSI : SCSIDevice
                 if (regs.ChipState == ChipState.Initiator)
                 {
                     var flags = SCSIControl.S_ATN;
-                    scsi_bus?.ControlWrite(regs.id_register, flags, flags);
+                    scsi_bus?.ControlWrite(scsi_refid, flags, flags);
                     break;
                 }
                 else
@@ -567,7 +567,7 @@ public class NCR5386SCSI : SCSIDevice
                 if (regs.ChipState == ChipState.Initiator)
                 {
                     // Releases ACK to end the handshake of the message byte received.
-                    scsi_bus?.ControlWrite(regs.id_register, 0, SCSIControl.S_ACK);
+                    scsi_bus?.ControlWrite(scsi_refid, 0, SCSIControl.S_ACK);
                     break;
                 }
                 else
@@ -776,7 +776,7 @@ public class NCR5386SCSI : SCSIDevice
         regs.int_reg |= InterruptRegisterFlags.FunctionComplete;
         regs.int_reg |= InterruptRegisterFlags.Selected;
         var cflags = (SCSIControl.S_SEL | SCSIControl.S_INP);
-        scsi_bus?.ControlWrite(regs.id_register, cflags, cflags);
+        scsi_bus?.ControlWrite(scsi_refid, cflags, cflags);
 
         regs.ChipState = ChipState.Initiator;
 
@@ -795,7 +795,7 @@ public class NCR5386SCSI : SCSIDevice
             // Control lines are written using the ID register as the owner, not the source or
             // destination ID.
             var cflags = (SCSIControl.S_SEL | SCSIControl.S_ATN | SCSIControl.S_INP);
-            scsi_bus?.ControlWrite(regs.id_register, cflags, cflags);
+            scsi_bus?.ControlWrite(scsi_refid, cflags, cflags);
             regs.aux_status_reg |= AuxilaryStatusRegisterFlags.TransferCounterZero;
             regs.ChipState = ChipState.Initiator;
 
