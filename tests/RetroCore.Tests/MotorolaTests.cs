@@ -161,10 +161,12 @@ namespace RetroCore.Tests
         public void Disassembly68000ShowsSourceDestinationImmediatesAndBranchTargets()
         {
             // MOVEA.L #$8000,A7; MOVE.L D0,D1; ADD.W (A0)+,D0; MULU #3,D0; NOP; DBRA D1,$100E;
-            // DIVU #7,D0; MOVE.W (-2,A0),D0; NOP; NOP; BRA.W $1032
+            // DIVU #7,D0; MOVE.W (-2,A0),D0; NOP; NOP; BRA.W $1032; ORI.W #$1234,$2000;
+            // ADDI.W #$5678,($10,A0); BNE.W $1032; ORI #$FF,CCR; NOP
             using var rc = new RetroCoreRunner();
-            rc.WriteFile("prog.bin", Hex("2E7C00008000 2200 D058 C0FC0003 4E71 51C9FFFC 80FC0007 3028FFFE 4E71 4E71 60000010"));
-            string output = rc.Run("68000\nLOAD prog.bin 1000\nD 1000 24\nQ\n");
+            rc.WriteFile("prog.bin", Hex("2E7C00008000 2200 D058 C0FC0003 4E71 51C9FFFC 80FC0007 3028FFFE 4E71 4E71 60000010" +
+                "007912340000 2000 066856780010 6600FFFE 003C00FF 4E71"));
+            string output = rc.Run("68000\nLOAD prog.bin 1000\nD 1000 3C\nQ\n");
 
             Assert.Contains("2E 7C 00 00 80 00                    MOVEA.l #$00008000, A7", output);
             Assert.Contains("22 00                                MOVE.l D0, D1", output);
@@ -174,6 +176,10 @@ namespace RetroCore.Tests
             Assert.Contains("$00001014  80 FC 00 07                          DIVU.w #$0007, D0", output);
             Assert.Contains("30 28 FF FE                          MOVE.w (-$0002,A0), D0", output);
             Assert.Contains("$00001020  60 00 00 10                          BRA.w $00001032", output);
+            Assert.Contains("ORI.w #$1234,$2000.l", output);
+            Assert.Contains("ADDI.w #$5678,($0010,A0)", output);
+            Assert.Contains("$00001036  00 3C 00 FF                          ORI to CCR.b #$FF,", output);
+            Assert.Contains("$0000103A  4E 71                                NOP", output);
         }
 
         [Fact]

@@ -343,8 +343,9 @@ switch (result.OperationSize)
                 result.immediateValue = (uint)(result.StartAddress + 2 + displacement);
             }
             // The source EA words come after any immediate, so this order matches their order in
-            // memory. Any other DestEA_D instruction's only EA is its destination, read once below.
-            else if (!i.EAFlags.HasFlag(EAFlag.DestEA_D) || destIsDn)
+            // memory. Any other DestEA_D instruction's only EA is its destination, read once below,
+            // and an immediate to CCR or SR is itself the source.
+            else if ((!i.EAFlags.HasFlag(EAFlag.DestEA_D) || destIsDn) && !i.EAFlags.HasFlag(EAFlag.R_IMM))
                 address = ReadAdressingModeData(result, address, EAFlag.HasSourceEA);
             if (destIsDn)
             {

@@ -255,7 +255,9 @@ namespace Emulated.HW.Motorola.CPU.MC68K
             if (!isDestination && (di.Instruction.EAFlags.HasFlag(EAFlag.ReadDisplacementWordIf0) || di.Instruction.OpCodeName == "DBcc"))
                 return (di.Instruction.OpCodeName == "DBcc" ? $"D{di.Register}, " : "") + Num2Str(di.immediateValue, (byte)8, false);
             int register = isDestination ? di.ReversedEAModeBits & 0b111 : di.Register;
-            ulong value = isDestination ? di.destinationExtended : di.immediateValue;
+            // An EA that FetchInstruction read as the only, destination operand (ORI #,<ea>, CLR
+            // <ea>) keeps its extension in destinationExtended, apart from any immediate.
+            ulong value = isDestination || (di.Instruction.EAFlags.HasFlag(EAFlag.DestEA_D) && di.destAddressMode == AdressingMode.NOT_USED) ? di.destinationExtended : di.immediateValue;
             switch (isDestination ? di.destAddressMode : di.AddressingMode)
             {
                 case AdressingMode.DataRegisterDirect:

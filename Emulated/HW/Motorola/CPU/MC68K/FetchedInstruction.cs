@@ -16,7 +16,8 @@ namespace Emulated.HW.Motorola.CPU.MC68K
         public OperationSize OperationSize { get; internal set; } // Result of read 1-word pattern and EA flags
         public byte OperationBits { get; internal set; } = 16;
         /// <summary>
-        /// Holds the source EA extension value, which replaces any immediate read before it.
+        /// Holds the immediate, or the source EA's extension value; an EA read as the destination
+        /// keeps its extension in destinationExtended.
         /// </summary>
         public ulong immediateValue { get; internal set; }   // first immediate value in opcode, if valid
         public ulong destinationExtended { get; internal set; }   // First value of new properties for destination EA
