@@ -172,12 +172,13 @@ namespace RetroCore.Tests
             Assert.Contains("22 00                                MOVE.l D0, D1", output);
             Assert.Contains("D0 58                                ADD.w (A0)+, D0", output);
             Assert.Contains("C0 FC 00 03                          MULU.w #$0003, D0", output);
-            Assert.Contains("$00001010  51 C9 FF FC                          DBcc.w D1, $0000100E", output);
+            Assert.Contains("$00001010  51 C9 FF FC                          DBF.w D1, $0000100E", output);
             Assert.Contains("$00001014  80 FC 00 07                          DIVU.w #$0007, D0", output);
             Assert.Contains("30 28 FF FE                          MOVE.w (-$0002,A0), D0", output);
             Assert.Contains("$00001020  60 00 00 10                          BRA.w $00001032", output);
             Assert.Contains("ORI.w #$1234,$2000.l", output);
             Assert.Contains("ADDI.w #$5678,($0010,A0)", output);
+            Assert.Contains("$00001032  66 00 FF FE                          BNE.w $00001032", output);
             Assert.Contains("$00001036  00 3C 00 FF                          ORI to CCR.b #$FF,", output);
             Assert.Contains("$0000103A  4E 71                                NOP", output);
         }

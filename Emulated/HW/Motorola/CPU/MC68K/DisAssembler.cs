@@ -17,6 +17,9 @@ namespace Emulated.HW.Motorola.CPU.MC68K
         private MachineMemory Memory;
         private Instructions instructions;
         private CpuBase cpu;
+        // Condition names by bits 11..8 of the opcode, which the table's Bcc, DBcc and Scc stand
+        // for with "cc".
+        private static readonly string[] Conditions = { "T", "F", "HI", "LS", "CC", "CS", "NE", "EQ", "VC", "VS", "PL", "MI", "GE", "LT", "GT", "LE" };
 
 
         public DisAssembler(CpuBase cpuBase, Registers regs, MachineMemory mem, Instructions instructions )
@@ -118,7 +121,7 @@ namespace Emulated.HW.Motorola.CPU.MC68K
                             bytesize = ".w";
                             break;
                     }
-                    opcodename = di.instruction.OpCodeName +bytesize;
+                    opcodename = di.instruction.OpCodeName.Replace("cc", Conditions[Memory.ReadMemory(address) & 0x0F]) +bytesize;
 
                     string temp = DecodeAdressingMode(di, address,false);
                     if (di.Instruction.EAFlags.HasFlag(EAFlag.R_IMM))
@@ -209,7 +212,7 @@ namespace Emulated.HW.Motorola.CPU.MC68K
                             bytesize = ".w";
                             break;
                     }
-                    opcodename = di.Instruction.OpCodeName + bytesize;
+                    opcodename = di.Instruction.OpCodeName.Replace("cc", Conditions[Memory.ReadMemory(address) & 0x0F]) + bytesize;
 
                     string temp = DecodeAdressingMode(di, address, false);
                     if (di.Instruction.EAFlags.HasFlag(EAFlag.R_IMM))
