@@ -88,16 +88,18 @@ namespace RetroCore.Tests
         [Fact]
         public void Disassembly6809ShowsWordOperandsInMemoryOrderAndNamesYInThePostByte()
         {
-            // LDS #$7F00; PSHS Y; PULS Y; JSR $0420; LBSR $050E
+            // LDS #$7F00; PSHS Y; PULS Y; JSR $0420; LBSR $050E; PSHS U; PSHU S
             using var rc = new RetroCoreRunner();
-            rc.WriteFile("prog.bin", Hex("10CE7F00 3420 3520 BD0420 170100"));
-            string output = rc.Run("6809\nLOAD prog.bin 400\nD 400 E\nQ\n");
+            rc.WriteFile("prog.bin", Hex("10CE7F00 3420 3520 BD0420 170100 3440 3640"));
+            string output = rc.Run("6809\nLOAD prog.bin 400\nD 400 12\nQ\n");
 
             Assert.Contains("$0400   10 CE 7F 00        LDS #$7F00", output);
             Assert.Contains("$0404   34 20              PSHS Y", output);
             Assert.Contains("$0406   35 20              PULS Y", output);
             Assert.Contains("$0408   BD 04 20           JSR $0420", output);
             Assert.Contains("$040B   17 01 00           LBSR $050E", output);
+            Assert.Contains("$040E   34 40              PSHS U", output);
+            Assert.Contains("$0410   36 40              PSHU S", output);
         }
 
         [Fact]

@@ -2080,11 +2080,11 @@ namespace Emulated.HW.Motorola.CPU.MC6809
         public static string DecodePullPushPostByte(Stack s, byte b)
         {
             string str = "";
-            string[] regs = { "CC", "A", "B", "DP", "X", "Y", "STACK", "PC"};
+            string[] regs = { "CC", "A", "B", "DP", "X", "Y", "U", "PC"};
             // For the user stack, bit 6 is reported under the other pointer's name.
             if (s == Stack.UserStack)
             {
-                regs[6] = "U";
+                regs[6] = "S";
             }
             for (int i = 0; i < 8; i++)
             {
