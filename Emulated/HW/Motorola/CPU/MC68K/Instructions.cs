@@ -63,17 +63,17 @@ namespace Emulated.HW.Motorola.CPU.MC68K
         }
 
         /// <summary>
-        /// Linear first-match search against the masked opcode. Example: opcode 0x0E71 &amp; mask
-        /// 0x0FFF gives 0x0E71, which matches the NOP entry. Returns null when no entry matches.
-        /// The mask never covers bits 12 to 15, so the first value passed to Instruction (the
-        /// group) is not checked here.
+        /// Linear first-match search against the masked opcode. Example: opcode 0x4E71 &amp; mask
+        /// 0xFFFF gives 0x4E71, which matches the NOP entry. Returns null when no entry matches.
+        /// Instruction adds bits 12 to 15 to every mask and the group to every value, so the group
+        /// is always checked.
         /// </summary>
         public Instruction LookupInstruction(UInt16 opcode)
         {
             foreach (Instruction I in InstructionCollection)
             {
-                // An entry with mask 0x0000 and value 0x0000 matches every opcode. Any entry
-                // placed after one of these is unreachable for opcodes that reach it.
+                // An entry given mask 0x0000 matches every opcode of its group. Any entry of that
+                // group placed after it is unreachable.
                 if ((opcode & I.OpCodeMask) == I.OpCode) return I;
             }
 
