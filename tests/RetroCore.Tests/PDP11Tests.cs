@@ -82,6 +82,20 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void ClockTickStaysInTheCsrAndInterruptsWhenEnabled()
+        {
+            using var rc = new RetroCoreRunner();
+            // Priority 7; vector 100 -> 001100: HALT; wait for a tick; CSR = IE only; CSR to 002000;
+            // priority 0; a short wait; HALT at 001056.
+            rc.WriteFile("kw.bin", Octal("12737 340 177776 12737 1100 100 12737 340 102 105737 177546 100375 " +
+                "12737 100 177546 13737 177546 2000 5037 177776 12700 20 77001 0"));
+            string output = rc.Run("PDP\nLOAD kw.bin 1000\nRun 1000\nRegs\n!Deposit 2000 2000\nQ\n");
+
+            Assert.Contains("DEPOSIT 002000 000300", output);  // monitor bit kept
+            Assert.Contains("PC    [001102 ]", output);        // the tick's interrupt was taken
+        }
+
+        [Fact]
         public void KeyReachesTheConsoleWhileTheProgramWaits()
         {
             var m = new PDP11Machine(MachineEnvironment.Console, "");

@@ -76,9 +76,9 @@ public class UniBusKW11L : UniBusDeviceBase
 
                 //preserve this states to detect schange
                 var oldEnableint = IsBitSet((uint)Register.CSR, CSR_INTERRUPT_ENABLE);
-                // Bit 7 and the high bits are kept, and only the low 6 bits take the written
-                // value.
-                WriteRegisterW((uint)register, value, 0b0011_1111); //block R/O bits KW_CSR_INTERRUPT_MONITOR
+                // Bit 7 and the low 6 bits are kept, and only interrupt enable and the high bits
+                // take the written value.
+                WriteRegisterW((uint)register, value, 0b1011_1111); //block R/O bits KW_CSR_INTERRUPT_MONITOR
 
                 //detecte change of state
                 var newEnableInt = IsBitSet((uint)Register.CSR, CSR_INTERRUPT_ENABLE);
