@@ -248,6 +248,23 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void Rk11ReadOnAnEmptyDriveEndsOnceSoTheNextReadWaitsForItsData()
+        {
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("disk.rk05", new byte[512].Concat(Words(Enumerable.Repeat(0x2553, 256).ToArray())).ToArray());
+            string Go(string da) => $"12737 {da} 177412 12737 10000 177410 12737 177400 177406 12737 5 177404 105737 177404 100375 ";
+            // Read on drive 1 (no file), RKCS to 002004; RESET; read block 1 of drive 0 to 010000,
+            // its first word to 002000 and RKCS to 002002 once RDY is back.
+            rc.WriteFile("prog.bin", Octal(Go("20000") + "13737 177404 2004 5 " + Go("1") + "13737 10000 2000 13737 177404 2002 0"));
+
+            string output = rc.Run("PDP RK05\nAttach RK0 disk.rk05\nLOAD prog.bin 1000\nRun 1000\n!Deposit 2000 2004\nQ\n");
+
+            Assert.Contains("DEPOSIT 002000 022523", output);  // the block is in
+            Assert.Contains("DEPOSIT 002002 020204", output);  // RDY, SCP, no ERR
+            Assert.Contains("DEPOSIT 002004 140204", output);  // the empty drive: ERR, HE
+        }
+
+        [Fact]
         public void Rl11WithInterruptsOnComesBackReadyAndShortReadLeavesItsWords()
         {
             using var rc = new RetroCoreRunner();

@@ -405,16 +405,16 @@ namespace Emulated.HW.DEC.UniBus
 			if (!this.IsDriveEnabled(drive))
 			{
 				SetBit((uint)Register.RKER, RKER_NXD); // NoneExistentDrive
-				// Drive and attach errors end the command straight away; the false return makes
-				// ExecuteGO queue a second CommandEnd.
-				CommandEnd(drive);
-				return false;
+				// Drive and attach errors queue the command's end here; the true return keeps
+				// ExecuteGO from queuing a second CommandEnd.
+				QueueIODelay(10, CommandEnd, drive);
+				return true;
 			}
 			if (!IsDriveAttached(drive))
 			{
 				SetBit((uint)Register.RKER, RKER_DRE); // DataResponseError
-				CommandEnd(drive);
-				return false;
+				QueueIODelay(10, CommandEnd, drive);
+				return true;
 			}
 
 			// decode disk address into byte sector address
