@@ -290,9 +290,9 @@ namespace RetroCore.Tests
             rc.WriteFile("tape.tap", Record("HELLO WORLD").Concat(new byte[4]).Concat(Record("NEXT")).Concat(new byte[4]).ToArray());
             // MTBRC, MTC = function + GO; TSTB MTC; BPL .-4
             string Go(string count, string f) => $"12737 {count} 172524 12737 {f} 172522 105737 172522 100375 ";
-            // RESET; space forward 1, space reverse 1, MTS to 002000; read to 010000; read (tape
-            // mark); space reverse 1; read to 020000, MTS to 002002.
-            rc.WriteFile("prog.bin", Octal("5 " + Go("177777", "11") + Go("177777", "13") + "13737 172520 2000 12737 10000 172526 " +
+            // RESET; space reverse 1 at BOT; space forward 1, space reverse 1, MTS to 002000; read to
+            // 010000; read (tape mark); space reverse 1; read to 020000, MTS to 002002.
+            rc.WriteFile("prog.bin", Octal("5 " + Go("177777", "13") + Go("177777", "11") + Go("177777", "13") + "13737 172520 2000 12737 10000 172526 " +
                 Go("177764", "3") + Go("177764", "3") + Go("177777", "13") + "12737 20000 172526 " + Go("177764", "3") + "13737 172520 2002 0"));
 
             string output = rc.Run("PDP TM11\nAttach TM0 tape.tap\nLOAD prog.bin 1000\nRun 1000\n!Deposit 2000 2002\n!Deposit 10012 10012\nQ\n");

@@ -233,10 +233,11 @@ namespace Emulated.HW.DEC.UniBus {
             case DriveFunction.SpaceReverse: // Initiate spacereverse			
                if(tm11_position[unit]>0) {
                   // Reverse space reads the trailing length word of the previous record, four
-                  // bytes before the current position; at position 0 nothing is started and the
-                  // command never finishes.
+                  // bytes before the current position; at position 0 there is nothing to pass
+                  // and the command finishes at once.
                   ExecuteDiskIO(DiskIOFunc.AccumulateRecordCount,unit,tm11_position[unit]-4,0,2);
-               }
+               } else
+                  tm11_finish(unit);
                break;
             case DriveFunction.Rewind:
                tm11_position[unit]=0;
