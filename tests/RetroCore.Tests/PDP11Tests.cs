@@ -301,5 +301,18 @@ namespace RetroCore.Tests
             Assert.Contains("DEPOSIT 010012 000104", output);  // 'D', the eleventh byte
             Assert.Contains("DEPOSIT 002002 040105", output);  // the tape mark again: EOF
         }
+
+        [Fact]
+        public void Tm11TakesACommandStraightAfterTheMachineIsBuilt()
+        {
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("tape.tap", BitConverter.GetBytes(2).Concat(new byte[] { 1, 2 }).Concat(BitConverter.GetBytes(2)).ToArray());
+            // No RESET: space forward 1; TSTB MTC; BPL .-4; MTS to 002000
+            rc.WriteFile("prog.bin", Octal("12737 177777 172524 12737 11 172522 105737 172522 100375 13737 172520 2000 0"));
+
+            string output = rc.Run("PDP TM11\nAttach TM0 tape.tap\nLOAD prog.bin 1000\nRun 1000\n!Deposit 2000 2000\nQ\n");
+
+            Assert.Contains("DEPOSIT 002000 000105", output);  // ready, past BOT
+        }
     }
 }

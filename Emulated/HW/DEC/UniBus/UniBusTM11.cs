@@ -86,6 +86,7 @@ namespace Emulated.HW.DEC.UniBus {
          InterruptVector=0x94;
          InterruptPriority=5;
          UseUniBusMapping=true;
+         Reset();
       }
 
       public override void Reset() {
