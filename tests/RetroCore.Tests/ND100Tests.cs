@@ -134,6 +134,17 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void RdivOfTheMostNegativeDividendByMinusOneSetsZ()
+        {
+            using var rc = new RetroCoreRunner();
+            // LDA 100000; RCLR DD; SAT -1; RDIV ST; WAIT; 100000
+            string output = rc.Run("ND100\nDeposit 0100 044005\nDeposit 0146101\nDeposit 0171377\nDeposit 0141660\nDeposit 0151000\nDeposit 0100000\nRun 0100\nRegs\nQ\n");
+
+            Assert.Contains("FLAGS [ptkZqocm]", output);
+            Assert.Contains("A     [100000 ]", output);
+        }
+
+        [Fact]
         public void EmuMenuOpensTheNd100WindowWaitingInOpcom()
         {
             using var rc = new RetroCoreRunner();

@@ -2723,7 +2723,7 @@ namespace Emulated.HW.ND.CPU.ND100
             }
 
             int remainder = 0;
-            int result = numerator / denominator;
+            long result = (long)numerator / denominator;
 
             // ND100 Programmer's Reference Manual NDB-11 4.2  Page 112
             // Zero Error (Z) Set upon detection of Zero Divisor or upon Quotient Overflow
