@@ -30,7 +30,7 @@ namespace Emulated.HW.ND.CPU.ND100
         public Dictionary<ushort, Instruction> InstructionDictionary = new Dictionary<ushort, Instruction>();
         public Instruction[] OpCodeArray = new Instruction[65536];
 
-        private static byte[] installation_number = { 1, 4, 0, 1, 7, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 };
+        private static byte[] installation_number = { 1, 4, 0, 1, 7, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 };
         private static int microcode_version = 1800;
         private static int print_version = 2060;
 
