@@ -691,9 +691,9 @@ namespace Emulated.HW.ND.CPU.ND100
             CpuND100.PageTable destinationTable = CpuND100.PageTable.AlternativePageTable;
             CpuND100.WriteMode mode;
 
-            // The direction depends on which address is lower. The first branch counts T's length
-            // down and steps A and X downward. The second branch counts from D's length up to T's
-            // length and steps them upward.
+            // Both branches step A and X upward from the start addresses, which also copies an
+            // overlapping area correctly when the destination is the lower one. The first branch
+            // counts T's length down, the second counts from D's length up to T's length.
             if (regs.currentRegisters.X < regs.currentRegisters.A)
             {
                 for (int count = regs.currentRegisters.T & lengthMask; count > 0; count--)
@@ -720,13 +720,13 @@ namespace Emulated.HW.ND.CPU.ND100
                     regs.currentRegisters.D = UShortExtensions.FlipBIT(regs.currentRegisters.D, 15);
                     if (!UShortExtensions.BIT(regs.currentRegisters.D, 15))
                     {
-                        regs.currentRegisters.A--;
+                        regs.currentRegisters.A++;
                     }
 
                     regs.currentRegisters.T = UShortExtensions.FlipBIT(regs.currentRegisters.T, 15);
                     if (!UShortExtensions.BIT(regs.currentRegisters.T, 15))
                     {
-                        regs.currentRegisters.X--;
+                        regs.currentRegisters.X++;
                     }
                 }
             }
