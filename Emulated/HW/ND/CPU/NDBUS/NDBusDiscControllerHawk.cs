@@ -376,10 +376,10 @@ namespace Emulated.HW.ND.CPU.NDBUS
 
                     for (; wordcounter > 0; wordcounter--)
                     {
-                        // Compare uses coreAddress without the upper address bits, unlike read and
-                        // write; a failed disk read gives -1 and counts as a mismatch.
+                        // Compare adds the upper address bits as read and write do; a failed disk
+                        // read gives -1 and counts as a mismatch.
                         val = StreamReadWord(selectedUnit);
-                        if (DMARead(coreAddress) != val)
+                        if (DMARead(coreAddress | blockAddressHiBits << 16) != val)
                         {
                             compareError = true;
                             if (interruptOnError)
