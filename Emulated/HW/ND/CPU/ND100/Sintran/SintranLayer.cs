@@ -271,7 +271,7 @@ public class SintranLayer
         AddMonitorFunction("6", "WDISK", "b");
         AddMonitorFunction("7", "RPAGE", "br");
         AddMonitorFunction("10", "WPAGE", "br");
-        AddMonitorFunction("11", "TIME", "brf");
+        AddMonitorFunction("11", "TIME", "brf", TIME);
         AddMonitorFunction("12", "SETCM", "b");
         AddMonitorFunction("13", "CIBUF", "brf", CIBUF);
         AddMonitorFunction("14", "COBUF", "brf");
