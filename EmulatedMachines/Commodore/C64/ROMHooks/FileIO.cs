@@ -160,7 +160,8 @@ namespace EmulatedMachines.Commodore.C64.ROMHooks
                 this._FileName += ".prg";
             }
 
-            string fileName = $"{GetRootPath()}{this._FileName}";
+            // Folder parts of the name are dropped, so the file stays in the device folder.
+            string fileName = $"{GetRootPath()}{Path.GetFileName(this._FileName)}";
 
             //Open the file.
             try
@@ -250,7 +251,8 @@ namespace EmulatedMachines.Commodore.C64.ROMHooks
                 return this.LoadDirectory();
             }
 
-            string fileName = $"{GetRootPath()}{this._FileName}";
+            // Folder parts of the name are dropped, so the file stays in the device folder.
+            string fileName = $"{GetRootPath()}{Path.GetFileName(this._FileName)}";
 
             // Check if the file exists
             if (File.Exists(fileName) == false)
