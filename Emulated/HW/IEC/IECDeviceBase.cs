@@ -691,18 +691,18 @@ public class IECDeviceBase
                         state.sendState = SendState.WRITE_BIT;
                         break;
                     case SendState.WRITE_BIT:
-                        // Bits go out LSB first, with a grounded DATA line for a 1. This mirrors
-                        // LatchBit only in bit order.
+                        // Bits go out LSB first, with a released DATA line for a 1, as LatchBit
+                        // reads them.
                         byte i = (byte)(1 << sentBits);
                         if ((value & i) > 0)
                         {
                             IECDebug.Log($"Sending data bit {sentBits} = TRUE", IECDebugLog.PHYSICAL);
-                            _port.SetLine(IECBusLine.DATA, IECPortValue.GROUND);
+                            _port.SetLine(IECBusLine.DATA, IECPortValue.VOLTAGE);
                         }
                         else
                         {
                             IECDebug.Log($"Sending data bit {sentBits} = FALSE", IECDebugLog.PHYSICAL);
-                            _port.SetLine(IECBusLine.DATA, IECPortValue.VOLTAGE);
+                            _port.SetLine(IECBusLine.DATA, IECPortValue.GROUND);
                         }
                         sentBits++;
                         state.sendState = SendState.WRITE_SET_CLOCK_FALSE;
