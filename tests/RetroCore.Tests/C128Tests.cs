@@ -140,18 +140,20 @@ namespace RetroCore.Tests
             Assert.Equal("RAM1", memory.GetMemoryName(notShared));
         }
 
-        [Fact]
-        public void VicBankThreeSeesTheCharacterRomAtD000()
+        [Theory]
+        [InlineData(0x00, 0xC400, 0x14)]    // VIC bank 3: screen $C400, characters $D000
+        [InlineData(0x03, 0x0400, 0x16)]    // VIC bank 0: screen $0400, characters $1800 (upper half)
+        public void VicSeesTheCharacterRom(byte dd00, ushort screen, byte d018)
         {
             var memory = new C128Memory(128 * 1024);
             memory.LoadRom(MemoryType.Kernal, new byte[0x4000]);
             memory.LoadRom(MemoryType.CharacterRom, Enumerable.Repeat((byte)0xFF, 0x2000).ToArray());
             memory.WriteMemory(0xFF00, 0x3E);
             memory.WriteMemory(0xDD02, 0x03);
-            memory.WriteMemory(0xDD00, 0x00);                  // VIC bank 3: $C000-$FFFF
-            for (ushort a = 0xC400; a < 0xC800; a++)
+            memory.WriteMemory(0xDD00, dd00);
+            for (ushort a = screen; a < screen + 0x400; a++)
                 memory.WriteMemory(a, 0x00);
-            memory.WriteMemory(0xD018, 0x14);                  // screen $C400, characters $D000
+            memory.WriteMemory(0xD018, d018);
             memory.WriteMemory(0xD011, 0x1B);
             memory.WriteMemory(0xD021, 0x00);
             for (ushort a = 0xD800; a < 0xDC00; a++)

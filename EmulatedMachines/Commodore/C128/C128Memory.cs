@@ -415,7 +415,7 @@ namespace EmulatedMachines.Commodore.C128
             switch (vic_bank_select)
             {
                 case 0x00:
-                    if (vic_addr >= 0x1000 && vic_addr <= 0x17ff)
+                    if (vic_addr >= 0x1000 && vic_addr <= 0x1fff)
                     {
                         // bank 0
                         if (_char_rom == null)
