@@ -527,7 +527,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                     compiledInstruction.instr = LookupInstruction(instruction.opCode, AdressingMode.Indirect);
                     if (compiledInstruction.instr != null)
                     {
-                        compiledInstruction.instructionLength = 2;
+                        compiledInstruction.instructionLength = 3;
                         compiledInstruction.opCode_value = (byte)checkedValue;
 
                         return compiledInstruction;
@@ -561,8 +561,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                 }
             }
 
-            // JMP indirect has a 16-bit operand, yet the value is cast to byte here, so only its
-            // low byte is kept.
+            // JMP indirect has a 16-bit operand: both bytes of the pointer address are kept.
             if (instruction.opCode == "JMP" && stringValue.Contains("(") && instruction.args.Count == 1)
             {
                 // if it has a () it MUST be indirect
@@ -571,7 +570,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                 if (compiledInstruction.instr != null)
                 {
                     compiledInstruction.instructionLength = 3;
-                    compiledInstruction.opCode_value = (byte)checkedValue;
+                    compiledInstruction.opCode_value = (ushort)checkedValue;
 
                     return compiledInstruction;
                 }
