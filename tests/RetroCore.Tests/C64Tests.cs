@@ -282,6 +282,23 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void NmiThatComesJustAfterAnIrqIsTakenIsServicedToo()
+        {
+            // IRQ vector $C060 (counts in $02), NMI vector $C068 (counts in $03); 16 times: CIA1 timer A
+            // IRQ after $20 cycles and CIA2 timer A NMI after $18+X, so one NMI comes on each cycle
+            // around the IRQ's; JAM.
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("nmi.bin", Convert.FromHexString(
+                "78a9358501a9c08dffff8dfbffa9608dfeffa9688dfaffa90085028503a200" +
+                "a97f8d0ddc8d0dddad0ddcad0ddda9208d04dca9008d05dc8a1869188d04dda9008d05dd" +
+                "a9818d0ddc8d0ddd58a9198d0edc8d0edda04088d0fd78e8e010d0c002" +
+                "48e602ad0ddc684048e603ad0ddd6840"));
+            string output = rc.Run("C64\nLOAD nmi.bin C000\nRun C000\nM 2 2\nQ\n");
+
+            Assert.Contains("[0002] 10 10 ", output);
+        }
+
+        [Fact]
         public void TimeOfDayIsSetWhileHaltedKeepsItsRateBitRollsAtNoonAndAlarmsOnEqual()
         {
             // 50 Hz; 05:30:15.7 into the halted clock, read to $10; 60 Hz, read to $14; 11:59:59.9 and

@@ -25,11 +25,11 @@ namespace Emulated.HW.MOS.CPU.MOS6502
 
         public bool InstructionClockDone = false;
         /// <summary>
-        /// Set when a RESET, NMI or IRQ is serviced. All pending interrupt flags are cleared at the
-        /// next instruction boundary, so a request raised during the handler's first instruction is
-        /// dropped.
+        /// Set when a RESET, NMI or IRQ is serviced. Only the flag of the serviced interrupt
+        /// (servicedIrq) is cleared at the next instruction boundary; other requests stay pending.
         /// </summary>
         public bool clearFlagsOnInstructionClockDone = false;   // forcing async operations, interrupts, etc to work asynchronously and not during a CPU operation and not to screw up our clocking. 
+        IrqType servicedIrq;
         
         /// <summary>
         /// ExecuteOneClockCycle calls DelayClockSpeedTicks once per this many clocks, so throttling
@@ -205,18 +205,15 @@ namespace Emulated.HW.MOS.CPU.MOS6502
             // since we are an cycle precise emulation so we should also check we are done with the instruction.
             if (InstructionClockDone)
             {
-                // Clears the flags left by the interrupt serviced at the previous boundary, before
-                // this boundary's flags are checked.
+                // Clears the flag of the interrupt serviced at the previous boundary, before this
+                // boundary's flags are checked.
                 if (clearFlagsOnInstructionClockDone)
                 {
                     clearFlagsOnInstructionClockDone = false;
-                    bool rdyHeld = regs.ReadIrqFlag(IrqType.RDY);
-                    regs.ClearAllIrqFlags();
-                    if (rdyHeld)
-                        regs.SetIrqFlag(IrqType.RDY);
+                    regs.ClearIrqFlag(servicedIrq);
                 }
                 // Priority order is RESET, then NMI, then IRQ. Only one is serviced per boundary,
-                // and the lower ones stay pending until the flag clear at the next boundary.
+                // and the lower ones stay pending; an IRQ waits while I is set.
                 if (regs.ReadIrqFlag(IrqType.RESET))
                 {
                     if (Debugger != null)
@@ -224,6 +221,7 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                         Logger.Log("Executing RESET", Logger.LogLevel.Info, 0, false);
                     }
                     clearFlagsOnInstructionClockDone = true;
+                    servicedIrq = IrqType.RESET;
                     // Writes 7 to address 1 before the reset sequence runs, so the reset starts
                     // with that value already at address 1.
                     Memory.WriteMemory(1, 7);
@@ -235,14 +233,16 @@ namespace Emulated.HW.MOS.CPU.MOS6502
                         Logger.Log("Executing NMI", Logger.LogLevel.Info, 0, false);
                     }
                     clearFlagsOnInstructionClockDone = true;
+                    servicedIrq = IrqType.NMI;
                     instructions.NMI();
-                } else if (regs.ReadIrqFlag(IrqType.IRQ))
+                } else if (regs.ReadIrqFlag(IrqType.IRQ) && !regs.I)
                 {
                     if (Debugger != null && Debugger.DebugLogEnabled)
                     {
                         Logger.Log($"Executing IRQ  PC {regs.PC:X4}", Logger.LogLevel.Info, 0, false);
                     }
                     clearFlagsOnInstructionClockDone = true;
+                    servicedIrq = IrqType.IRQ;
                     instructions.IRQ();
 
                 }
