@@ -223,14 +223,15 @@ namespace RetroCore.Tests
         [Fact]
         public void TikiAyReadsPortAByItsDirectionAndIsDeselectedFrom16()
         {
-            // R7=3Fh: R14 to 9100; R7=7Fh, R14=55h: R14 to 9101; R8=0Fh, select 18h, write 00h: R8 to 9102.
+            // R7=3Fh: R14 to 9100; R7=7Fh, R14=55h: R14 to 9101; R8=0Fh, select 18h, write 00h, read to 9103:
+            // R8 to 9102.
             using var rc = new RetroCoreRunner();
             rc.WriteFile("ay.bin", Convert.FromHexString(
                 "3e07d3163e3fd3173e0ed316db173200913e07d3163e7fd3173e0ed3163e55d317db17320191" +
-                "3e08d3163e0fd3173e18d3163e00d3173e08d316db1732029176"));
-            string output = rc.Run("TIKI\nLOAD ay.bin 8000\nRun 8000\nM 0x9100 3\nQ\n");
+                "3e08d3163e0fd3173e18d3163e00d317db173203913e08d316db1732029176"));
+            string output = rc.Run("TIKI\nLOAD ay.bin 8000\nRun 8000\nM 0x9100 4\nQ\n");
 
-            Assert.Contains("[9100] FF 55 0F ", output);
+            Assert.Contains("[9100] FF 55 0F FF ", output);
         }
     }
 }

@@ -43,8 +43,9 @@ public class GI_AY_3_8910 : IOMemoryBase
     public override byte Read(uint address)
     {
         byte data = 0x00;
-        // Offset 0 returns the selected register address, 1 returns the selected register, and 2
-        // always returns 0xff; other offsets return 0.
+        // Offset 0 returns the selected register address, 1 returns the selected register (0xff
+        // while the chip is deselected, as it then drives no data), and 2 always returns 0xff;
+        // other offsets return 0.
         if (address < 16)
         {
             switch (address)
@@ -56,6 +57,11 @@ public class GI_AY_3_8910 : IOMemoryBase
 
                 case 1:
                     {
+                        if (this.state.addr >= Consts.AY38910_NUM_REGISTERS)
+                        {
+                            return 0xff;
+                        }
+
                         switch ((Registers)this.state.addr)
                         {
                             case Registers.AY38910_REG_IO_PORT_A:
