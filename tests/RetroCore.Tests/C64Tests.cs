@@ -317,6 +317,22 @@ namespace RetroCore.Tests
             Assert.Contains("[0010] 05 30 15 07 05 30 15 07 92 00 81 00 00 04 ", output);
         }
 
+        [Theory]
+        [InlineData("92", "04")]    // an alarm at 12:00:00.0 PM fires at noon
+        [InlineData("12", "00")]    // one at 12:00:00.0 AM does not
+        public void TimeOfDayAlarmAtTwelveKeepsToItsAmPmBit(string alarmHours, string icr)
+        {
+            // 50 Hz; alarm hours:00:00.0; clock 11:59:59.9 AM; ICR cleared; ICR to $10 and hours to $11
+            // after about 0.3 s; JAM.
+            using var rc = new RetroCoreRunner();
+            rc.WriteFile("noon.bin", Convert.FromHexString(
+                "a9808d0edc8d0fdca9" + alarmHours + "8d0bdca9008d0adc8d09dc8d08dc8d0fdca9118d0bdca9598d0adc8d09dc" +
+                "a9098d08dcad0ddca2e6a00088d0fdcad0faad0ddc8510ad0bdc8511ad08dc02"));
+            string output = rc.Run("C64\nLOAD noon.bin C000\nRun C000\nM 10 2\nQ\n");
+
+            Assert.Contains($"[0010] {icr} 92 ", output);
+        }
+
         [Fact]
         public void SidDecayFallsToSustainInThreeTimesTheAttack()
         {

@@ -256,9 +256,6 @@ namespace Emulated.HW.MOS.CIA
                 //1 frame = 1/50 or 1/60 s (PAL or NTSC)
                 timeOfDateCycleCount++;
 
-                if (alarmCycleCount == timeOfDateCycleCount && alarmValues.ampm_flag == timeOfDayValues.ampm_flag)
-                    pendingIrq = true;
-
                 //frames per half day at 50Hz
 
                 if (timeOfDateCycleCount == (12 * 60 * 60 * 50) ) 
@@ -268,6 +265,11 @@ namespace Emulated.HW.MOS.CIA
                 // 12:59:59.9 goes on to 1 o'clock.
                 if (timeOfDateCycleCount == (13 * 60 * 60 * 50))
                     timeOfDateCycleCount = 60 * 60 * 50;
+
+                // Compared after the AM/PM flip and the wrap to 1 o'clock, so an alarm at 12:00:00.0
+                // or 1:00:00.0 matches the time just reached.
+                if (alarmCycleCount == timeOfDateCycleCount && alarmValues.ampm_flag == timeOfDayValues.ampm_flag)
+                    pendingIrq = true;
             }
         }
 
