@@ -128,11 +128,11 @@ namespace Emulated.HW.MOS.CIAv2
                     {
                         b2 = 0;
 
-                        // Hour sequence is 12-hour BCD: 11 PM wraps to 0 AM, 9 goes to 0x10
-                        // keeping the PM bit, and 11 AM flips to PM.
+                        // Hour sequence is 12-hour BCD: 11 PM goes to 12 AM and 11 AM to 12 PM,
+                        // 12 goes to 1 and 9 to 0x10 keeping the PM bit.
                         if (b3 == (0x80 | 0x11))
                         {
-                            b3 = 0;
+                            b3 = 0x12;
                         }
                         else if (b3 == (0x80 | 0x09))
                         {
@@ -140,11 +140,15 @@ namespace Emulated.HW.MOS.CIAv2
                         }
                         else if (b3 == 0x11)
                         {
-                            b3 = 0x80;
+                            b3 = 0x80 | 0x12;
                         }
                         else if (b3 == 9)
                         {
                             b3 = 0x10;
+                        }
+                        else if ((b3 & 0x1f) == 0x12)
+                        {
+                            b3 = (byte)((b3 & 0x80) | 0x01);
                         }
                         else
                         {
