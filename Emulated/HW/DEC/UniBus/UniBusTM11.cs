@@ -274,8 +274,8 @@ namespace Emulated.HW.DEC.UniBus {
                // Still have more data to read past the 4 byte block header.
                switch(tm11_command[drive]) {
                   case DriveFunction.Read:
-                     // Skips the 4-byte header, the data and padding; a 10-byte record at position
-                     // 0 gives (0+4+10+1)&~1 = 14.
+                     // position is past the 4-byte header here: skips the data, its padding and
+                     // the 4-byte trailing length; a 10-byte record at 0 gives (4+4+10+1)&~1 = 18.
                      tm11_position[drive]=(uint)((position+4+address+1) & 0xfffffffffffffffe);
                      // Setting OffLine makes the next completion for this unit, the data read,
                      // fall into the register update and finish path.
