@@ -114,16 +114,20 @@ namespace RetroCore.Tests
         [Fact]
         public void DisassemblyShowsWordImmediatesAndTheShiftCountOfOne()
         {
-            // mov ax,1234; add bx,1000; ret 4; shl al,1; sar bx,1
+            // mov ax,1234; add bx,1000; ret 4; shl al,1; sar bx,1; call 0200:0100; jmp 0200:0100; nop
             using var rc = new RetroCoreRunner();
-            rc.WriteFile("prog.bin", new byte[] { 0xB8, 0x34, 0x12, 0x81, 0xC3, 0x00, 0x10, 0xC2, 0x04, 0x00, 0xD0, 0xE0, 0xD1, 0xFB });
-            string output = rc.Run("8086\nLOAD prog.bin 100\nD 100 E\nQ\n").ReplaceLineEndings("\n");
+            rc.WriteFile("prog.bin", new byte[] { 0xB8, 0x34, 0x12, 0x81, 0xC3, 0x00, 0x10, 0xC2, 0x04, 0x00, 0xD0, 0xE0, 0xD1, 0xFB,
+                0x9A, 0x00, 0x01, 0x00, 0x02, 0xEA, 0x00, 0x01, 0x00, 0x02, 0x90 });
+            string output = rc.Run("8086\nLOAD prog.bin 100\nD 100 19\nQ\n").ReplaceLineEndings("\n");
 
             Assert.Contains("0x0100 B8 34 12           MOV AX, 0x1234\n", output);
             Assert.Contains("0x0103 81 C3 00 10        ADD BX, 0x1000\n", output);
             Assert.Contains("0x0107 C2 04 00           RETN 0x0004\n", output);
             Assert.Contains("0x010A D0 E0              SHL AL, 1\n", output);
             Assert.Contains("0x010C D1 FB              SAR BX, 1\n", output);
+            Assert.Contains("0x010E 9A 00 01 00 02     CALL 0x0200:0x0100\n", output);
+            Assert.Contains("0x0113 EA 00 01 00 02     JMP 0x0200:0x0100\n", output);
+            Assert.Contains("0x0118 90                 NOP", output);
         }
 
         [Fact]

@@ -175,6 +175,10 @@ namespace Emulated.HW.Intel.CPU.I8086
             if ((di.OpCode == 0xF6 || di.OpCode == 0xF7) && di.modRM != null)
                 oper = value1 + (di.modRM.REG > 1 ? "" : di.OpCode == 0xF6 ? $", 0x{di.immediate8:X2}" : $", 0x{di.immediate16:X4}");
 
+            // The far CALL/JMP (9A, EA) show segment:offset; FetchInstruction reads the segment word into Pointer2.
+            if (di.OpCode == 0x9A || di.OpCode == 0xEA)
+                oper = $"0x{di.Pointer2:X4}:0x{di.immediate16:X4}";
+
             // The segment shown is the current CS, not a segment stored with the instruction.
             line = $"{pref.PadRight(4)}{Numeric.Num2Str(regs.CS, 4)}:{Numeric.Num2Str(address, 4)} {bytes} {name} {oper}";
 
