@@ -164,11 +164,12 @@ namespace RetroCore.Tests
         {
             // MOVEA.L #$8000,A7; MOVE.L D0,D1; ADD.W (A0)+,D0; MULU #3,D0; NOP; DBRA D1,$100E;
             // DIVU #7,D0; MOVE.W (-2,A0),D0; NOP; NOP; BRA.W $1032; ORI.W #$1234,$2000;
-            // ADDI.W #$5678,($10,A0); BNE.W $1032; ORI #$FF,CCR; NOP
+            // ADDI.W #$5678,($10,A0); BNE.W $1032; ORI #$FF,CCR; NOP; MOVEM.L D0-D7/A0-A6,-(A7); NOP;
+            // LINK A6,#-8; NOP; BTST #3,D0; NOP
             using var rc = new RetroCoreRunner();
             rc.WriteFile("prog.bin", Hex("2E7C00008000 2200 D058 C0FC0003 4E71 51C9FFFC 80FC0007 3028FFFE 4E71 4E71 60000010" +
-                "007912340000 2000 066856780010 6600FFFE 003C00FF 4E71"));
-            string output = rc.Run("68000\nLOAD prog.bin 1000\nD 1000 3C\nQ\n");
+                "007912340000 2000 066856780010 6600FFFE 003C00FF 4E71 48E7FFFE 4E71 4E56FFF8 4E71 08000003 4E71"));
+            string output = rc.Run("68000\nLOAD prog.bin 1000\nD 1000 4E\nQ\n");
 
             Assert.Contains("2E 7C 00 00 80 00                    MOVEA.l #$00008000, A7", output);
             Assert.Contains("22 00                                MOVE.l D0, D1", output);
@@ -183,6 +184,12 @@ namespace RetroCore.Tests
             Assert.Contains("$00001032  66 00 FF FE                          BNE.w $00001032", output);
             Assert.Contains("$00001036  00 3C 00 FF                          ORI to CCR.b #$FF,", output);
             Assert.Contains("$0000103A  4E 71                                NOP", output);
+            Assert.Contains("$0000103C  48 E7 FF FE                          MOVEM.w #$FFFE,-(A7)", output);
+            Assert.Contains("$00001040  4E 71                                NOP", output);
+            Assert.Contains("$00001042  4E 56 FF F8                          LINK.w #$FFF8,", output);
+            Assert.Contains("$00001046  4E 71                                NOP", output);
+            Assert.Contains("$00001048  08 00 00 03                          BTST.w #$0003,D0", output);
+            Assert.Contains("$0000104C  4E 71                                NOP", output);
         }
 
         [Fact]

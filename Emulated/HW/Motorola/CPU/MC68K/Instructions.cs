@@ -142,13 +142,13 @@ namespace Emulated.HW.Motorola.CPU.MC68K
             // MOVEP - Transfer data between data register data memory alternate bytes (rien)
             AddToDictionary(new Instruction(0, 0x0108, 0x0138, "MOVEP", NOP, EAFlag.ReadDisplacementWord));
             // BTST - Test a specified bit (rien)
-            AddToDictionary(new Instruction(0, 0x0800, 0x0FC0, "BTST", NOP, EAFlag.DestEA_D | EAFlag.ReadExtensionWordBit8));
+            AddToDictionary(new Instruction(0, 0x0800, 0x0FC0, "BTST", NOP, EAFlag.R_IMM | EAFlag.DestEA_D | EAFlag.ReadExtensionWordBit8));
             // BCHG - Test a specified bit and invert
-            AddToDictionary(new Instruction(0, 0x0840, 0x0FC0, "BCHG", NOP, EAFlag.DestEA_D | EAFlag.ReadExtensionWordBit8));
+            AddToDictionary(new Instruction(0, 0x0840, 0x0FC0, "BCHG", NOP, EAFlag.R_IMM | EAFlag.DestEA_D | EAFlag.ReadExtensionWordBit8));
             // BCLR - Test a specified bit and clear (rien)
-            AddToDictionary(new Instruction(0, 0x0880, 0x0FC0, "BCLR", NOP, EAFlag.DestEA_D | EAFlag.ReadExtensionWordBit8));
+            AddToDictionary(new Instruction(0, 0x0880, 0x0FC0, "BCLR", NOP, EAFlag.R_IMM | EAFlag.DestEA_D | EAFlag.ReadExtensionWordBit8));
             // BSET - Test a specified bit and set (rien)
-            AddToDictionary(new Instruction(0, 0x08C0, 0x0FC0, "BSET", NOP, EAFlag.DestEA_D | EAFlag.ReadExtensionWordBit8));
+            AddToDictionary(new Instruction(0, 0x08C0, 0x0FC0, "BSET", NOP, EAFlag.R_IMM | EAFlag.DestEA_D | EAFlag.ReadExtensionWordBit8));
             // BTST - Test a specified bit (rien)
             AddToDictionary(new Instruction(0, 0x0100, 0x01C0, "BTST", NOP, EAFlag.DestEA_D | EAFlag.ReadExtensionWordBit8));
             // BCHG - Test a specified bit and invert (rien)
@@ -204,7 +204,7 @@ namespace Emulated.HW.Motorola.CPU.MC68K
             // TRAP - Take trap #n
             AddToDictionary(new Instruction(4, 0x0E40, 0x0FF0, "TRAP", NOP, EAFlag.None));
             // LINK - Build stack frame
-            AddToDictionary(new Instruction(4, 0x0E50, 0x0FF8, "LINK", NOP, EAFlag.ReadExtensionWordBit8));
+            AddToDictionary(new Instruction(4, 0x0E50, 0x0FF8, "LINK", NOP, EAFlag.R_IMM | EAFlag.ReadExtensionWordBit8));
             // UNLK - Destroy stack frame (rien)
             AddToDictionary(new Instruction(4, 0x0E58, 0x0FF8, "UNLK", NOP, EAFlag.None));
             // MOVEUSP - Move the USP (rien)
@@ -214,7 +214,7 @@ namespace Emulated.HW.Motorola.CPU.MC68K
             // NOP - No Operation (rien)
             AddToDictionary(new Instruction(4, 0x0E71, 0x0FFF, "NOP", NOP, EAFlag.None));
             // STOP - Load the status register and stop
-            AddToDictionary(new Instruction(4, 0x0E72, 0x0FFF, "STOP", NOP, EAFlag.ReadExtensionWordBit8));
+            AddToDictionary(new Instruction(4, 0x0E72, 0x0FFF, "STOP", NOP, EAFlag.R_IMM | EAFlag.ReadExtensionWordBit8));
             // RTE - Return from exception (rien)
             AddToDictionary(new Instruction(4, 0x0E73, 0x0FFF, "RTE", NOP, EAFlag.None));
             // RTS - Return fron subroutine (rien)
@@ -228,7 +228,7 @@ namespace Emulated.HW.Motorola.CPU.MC68K
             // JMP - Jump to effective address
             AddToDictionary(new Instruction(4, 0x0EC0, 0x0FC0, "JMP", NOP, EAFlag.HasSourceEA));
             // MOVEM - Move to Multiple registers
-            AddToDictionary(new Instruction(4, 0x0880, 0x0B80, "MOVEM", NOP, EAFlag.None));
+            AddToDictionary(new Instruction(4, 0x0880, 0x0B80, "MOVEM", NOP, EAFlag.R_IMM | EAFlag.DestEA_D));
             // CHK - Check register against bounds (rien)
             AddToDictionary(new Instruction(4, 0x0180, 0x01C0, "CHK", NOP, EAFlag.HasSourceEA));
             // LEA - Load effective address
