@@ -458,7 +458,10 @@ namespace Emulated.HW.ND.CPU.NDBUS
                             DiskIOEnd(IoErr.ReadWriteError, unit, position, address, count);
                             return ;
                         }
-                        // One byte ends the loop whatever the count was.
+                        // The byte is returned in address, and one byte ends the loop whatever
+                        // the count was.
+                        address = (uint)val;
+                        position++;
                         count = 0;
                         break;
                 }
