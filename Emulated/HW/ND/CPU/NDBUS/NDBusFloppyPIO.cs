@@ -473,6 +473,7 @@ namespace Emulated.HW.ND.CPU.NDBUS {
                         if (floppyIsWriteProtected) {
                             rsr2FloppyWriteProtected = true;
                             busy = false;
+                            readyForTransfer = true;
                             return;
                         }
                         if (sector <= 0) {
@@ -511,6 +512,7 @@ namespace Emulated.HW.ND.CPU.NDBUS {
                         if (floppyIsWriteProtected) {
                             rsr2FloppyWriteProtected = true;
                             busy = false;
+                            readyForTransfer = true;
                             return;
                         }
                         if (sector <= 0) {
