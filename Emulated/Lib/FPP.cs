@@ -77,7 +77,7 @@ namespace Emulated.Lib
                 case FPPType.PDP64Bit:
                     ExponentLength = 8;
                     MantissaLength = 55;
-                    Bias = 127;
+                    Bias = 128;
                     HiddenBit = true;
                     break;
 
