@@ -170,9 +170,10 @@ namespace Emulated.Lib
                     if (!trim)
                     {
 
-                        // Unless trimmed, octal is zero-padded to 6 digits (8 when len is 8) and
-                        // given one trailing space for column alignment.
-                        ret = ret.PadLeft(sz, '0');
+                        // Unless trimmed, octal is zero-padded to 6 digits (8 when len is 8), the
+                        // zeros after a minus sign, and given one trailing space for column
+                        // alignment.
+                        ret = sign ? "-" + ret.Substring(1).PadLeft(sz - 1, '0') : ret.PadLeft(sz, '0');
                         ret = ret.PadRight(sz + 1);
                     }
 
