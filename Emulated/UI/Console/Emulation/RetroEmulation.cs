@@ -595,7 +595,8 @@ namespace Emulated.UI.Console.Emulation
                         AddJoystick(e.jdevice.which);
                         break;
                     case SDL_EventType.SDL_JOYDEVICEREMOVED:
-                        RemoveJoystick(e.jdevice.which);
+                        // A removed event names the joystick's instance id, not its device index.
+                        RemoveJoystick(e.jdevice.which == SDL.SDL_JoystickInstanceID(joy0) ? 0 : e.jdevice.which == SDL.SDL_JoystickInstanceID(joy1) ? 1 : -1);
                         break;
                     case SDL_EventType.SDL_JOYAXISMOTION:
                         {
