@@ -73,11 +73,12 @@ namespace RetroCore.Tests
             using var rc = new RetroCoreRunner();
             rc.WriteFile("prog.asm", "* = $0800\nLDA #$42\nSTA $0201\nJAM\n");
             rc.WriteFile("syms.txt", "START = 800\n");
-            string output = rc.Run("6502\nA LDA #$10\nA JMP ($1234)\nA JMP ($0080)\nASM! prog.asm\nASM prog.asm\nD 800 4\nRun 800\nM 201 1\nLOADSYM syms.txt\nADDSYM 810 FOO\nCLEARSYM\nDeposit 400 EA\nM 400 1\nOpcodes\nQ\n");
+            string output = rc.Run("6502\nA LDA #$10\nA JMP ($1234)\nA JMP ($0080)\nA BNE *+4\nASM! prog.asm\nASM prog.asm\nD 800 4\nRun 800\nM 201 1\nLOADSYM syms.txt\nADDSYM 810 FOO\nCLEARSYM\nDeposit 400 EA\nM 400 1\nOpcodes\nQ\n");
 
             Assert.Contains(">0xA9 0x10", output);
             Assert.Contains(">0x6C 0x34 0x12", output);
             Assert.Contains(">0x6C 0x80 0x00", output);
+            Assert.Contains(">0xD0 0x02", output);
             Assert.Contains("Assembled file OK", output);
             Assert.Contains("$0800   A9 42     LDA #$42", output);
             Assert.Contains("[0201] 42", output);

@@ -607,10 +607,10 @@ namespace Emulated.HW.MOS.CPU.MOS6502
 
                         checkedValue = parseVal(stringValue);
 
-                        // Values that are zero or negative as 16-bit are moved back by 2. Example:
-                        // "*-4" parses to 0xFFFC, becomes -6, and emits byte 0xFA.
-                        if ((short)checkedValue <= 0)
-                            checkedValue -= 2;
+                        // The offset counts from the branch, so it is moved back by 2 to count from
+                        // the next instruction. Example: "*-4" parses to 0xFFFC, becomes -6, and
+                        // emits byte 0xFA; "*+4" emits 0x02.
+                        checkedValue -= 2;
                     }
                 }
                 catch (Exception)
