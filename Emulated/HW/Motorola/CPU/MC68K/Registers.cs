@@ -25,10 +25,10 @@ namespace Emulated.HW.Motorola.CPU.MC68K
         public StatusRegister StatusRegister = new StatusRegister();
 
         /// <summary>
-        /// Held as 16-bit values, so any stack pointer stored here is truncated to its low word.
+        /// Held as 32-bit values, as the address registers are.
         /// </summary>
-        public ushort USP { get; set; }
-        public ushort SSP { get; set; }
+        public uint USP { get; set; }
+        public uint SSP { get; set; }
  
 
         /// <summary>
