@@ -745,7 +745,7 @@ namespace Emulated.HW.ND.CPU.ND100
                         value = (byte)(value & 0xff);
                     }
 
-                    mode = UShortExtensions.BIT(regs.currentRegisters.D, 15) ? CpuND100.WriteMode.LSB : CpuND100.WriteMode.MSB;
+                    mode = UShortExtensions.BIT(regs.currentRegisters.T, 15) ? CpuND100.WriteMode.LSB : CpuND100.WriteMode.MSB;
                     cpu.WriteVirtualMemory(regs.currentRegisters.X, (byte)value, destinationTable, mode);
 
                     regs.currentRegisters.D = UShortExtensions.FlipBIT(regs.currentRegisters.D, 15);
