@@ -93,6 +93,7 @@ namespace RetroCore.Tests
         [InlineData(0x3E, "RAM0", "RAM0", "RAM0", "VIC-II")]
         [InlineData(0x7F, "RAM1", "RAM1", "RAM1", "RAM1")]
         [InlineData(0x0E, "RAM0", "RAM0", "Kernal128", "VIC-II")]
+        [InlineData(0x01, "Basic128", "Basic128High", "Kernal128", "Character128")]   // I/O off: the character ROM
         [InlineData(0x14, "Basic128", "(null)", "(null)", "VIC-II")]    // function ROMs: none fitted
         [InlineData(0xFF, "RAM1", "RAM1", "RAM1", "RAM1")]              // bit 7 needs 256K: bank 1
         public void ConfigurationRegisterMapsRomRamAndIo(byte config, string at4000, string at8000, string atC000, string atD000)

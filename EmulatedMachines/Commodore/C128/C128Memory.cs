@@ -182,7 +182,7 @@ namespace EmulatedMachines.Commodore.C128
                         mem = _kernal_rom;
                         if (address >= 0xd000 && address <= 0xdfff)
                         {
-                            mem = _io_ram;
+                            mem = _char_rom;
                         }
                         break;
                     case 0x01: mem = null; break;
