@@ -14,7 +14,7 @@ namespace EmulatedMachines.Commodore.C64.ROMHooks
         private byte kernal_secondary_number = 0;
         private ushort kernal_filename = 0;
         private byte kernal_filename_len = 0;
-        private FileStream[] kernal_files = new FileStream[0x10];
+        private FileStream[] kernal_files = new FileStream[0x100];
         private int[] kernal_files_next = new int[0x10];
         private byte kernal_status = 0;
 
