@@ -3701,7 +3701,7 @@ namespace Emulated.HW.ND.CPU.ND100
             private byte decimal_point;
             private int fieldLength;
 
-            private ushort[] decimal_operands = new ushort[8];
+            private ushort[] decimal_operands = new ushort[16]; // 31 ASCII characters take 16 words
 
             CpuND100 _cpu;
             private OperandType _type;
@@ -3792,7 +3792,7 @@ namespace Emulated.HW.ND.CPU.ND100
                 }
                 else
                 {
-                    length = length >> 1; // (N+1)/2
+                    length = (length + 1) >> 1; // (N+1)/2
                 }
 
                 if (length == 0)
@@ -3823,7 +3823,7 @@ namespace Emulated.HW.ND.CPU.ND100
                 }
                 else
                 {
-                    length = length >> 1; // (N+1)/2
+                    length = (length + 1) >> 1; // (N+1)/2
                 }
 
                 for (uint i = 0; i < length; i++)
