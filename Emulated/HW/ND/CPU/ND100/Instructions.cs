@@ -3843,6 +3843,29 @@ namespace Emulated.HW.ND.CPU.ND100
                 {
                     theRealValue = ConvertBCDToDouble();
                 }
+                else
+                {
+                    theRealValue = ConvertASCIIToDouble();
+                }
+            }
+
+            public double ConvertASCIIToDouble()
+            {
+                // Two characters a word, the left byte first. The digits are read in order, a '-'
+                // anywhere in the field makes the value negative, and the decimal point counts
+                // that many digits from the right.
+                string digits = "0";
+                bool isNegative = false;
+                for (int c = 0; c < fieldLength; c++)
+                {
+                    char ch = (char)((decimal_operands[c >> 1] >> ((c & 1) == 0 ? 8 : 0)) & 0xFF);
+                    if (ch >= '0' && ch <= '9')
+                        digits += ch;
+                    isNegative |= ch == '-';
+                }
+
+                double d = double.Parse(digits) / Math.Pow(10, decimal_point);
+                return isNegative ? -d : d;
             }
 
             public double ConvertBCDToDouble()
