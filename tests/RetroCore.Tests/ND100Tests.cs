@@ -257,6 +257,47 @@ namespace RetroCore.Tests
             }
         }
 
+        /// <summary>
+        /// Runs one decimal instruction at 0100 on an ND-100/CX with A,D and X,T holding the two
+        /// operands' addresses and descriptors; success skips the error return, so PC ends at 0102.
+        /// </summary>
+        static void RunDecimal(CpuND100 cpu, string opcode, int a, int d, int x, int t)
+        {
+            cpu.WritePhysicalMemory((uint)O("100"), (ushort)O(opcode));
+            cpu.regs.PC = (uint)O("100");
+            var r = cpu.regs.currentRegisters;
+            (r.A, r.D, r.X, r.T) = ((ushort)a, (ushort)d, (ushort)x, (ushort)t);
+            cpu.ExecuteOneClockCycle(false);
+            Assert.Equal((uint)O("102"), cpu.regs.PC);
+        }
+
+        static ushort[] ReadWords(CpuND100 cpu, int address, int count) =>
+            Enumerable.Range(address, count).Select(a => (ushort)cpu.ReadPhysicalMemory((uint)a)).ToArray();
+
+        [Fact]
+        public void PackAndUpackReadAndWriteAnOddLongUnsignedAsciiField()
+        {
+            var presentation = Numeric.currentNumericPresentation;
+            try
+            {
+                var cpu = new CpuND100(new ND100Memory(0x40000, new NDBusMaster()), new NDBusMaster(), CpuND100.CpuType.ND100CX);
+                // "00000000000012345": 17 unsigned ASCII characters (format 4), two a word.
+                ushort[] ascii = { 0x3030, 0x3030, 0x3030, 0x3030, 0x3030, 0x3030, 0x3132, 0x3334, 0x3500 };
+                for (int i = 0; i < ascii.Length; i++)
+                    cpu.WritePhysicalMemory((uint)(0x1000 + i), ascii[i]);
+
+                RunDecimal(cpu, "140124", 0x1000, 0x2000 | 17, 0x1100, 6);     // PACK into 6 BCD digits
+                Assert.Equal(new ushort[] { 0x1234, 0x5C00 }, ReadWords(cpu, 0x1100, 2));
+
+                RunDecimal(cpu, "140125", 0x1100, 6, 0x1200, 0x2000 | 17);     // UPACK back to ASCII
+                Assert.Equal(ascii, ReadWords(cpu, 0x1200, ascii.Length));
+            }
+            finally
+            {
+                Numeric.currentNumericPresentation = presentation;
+            }
+        }
+
         [Fact]
         public void TerminalRegistersRaiseInputLevel12AndOutputLevel10()
         {

@@ -4054,10 +4054,11 @@ namespace Emulated.HW.ND.CPU.ND100
                 {
                     if (isAscii)
                     {
+                        // Two characters a word, the left byte (bits 8-15) first.
                         byte c = (byte)_bcdString[wn];
-                        decimal_operands[i] |= (ushort)(c << (n * 4));
+                        decimal_operands[i] |= (ushort)(c << ((n - 1) * 4));
                         n = n - 2;
-                        f += 2;
+                        f += 1;
                     }
                     else // Decimal
                     {
@@ -4224,6 +4225,7 @@ namespace Emulated.HW.ND.CPU.ND100
                     }
                 }
 
+                _bcdString = theBCDString;
                 StoreOperand(isAscii: true);
             }
 
