@@ -299,6 +299,25 @@ namespace RetroCore.Tests
         }
 
         [Fact]
+        public void ShdeShiftsByTheDifferenceOfTheDecimalPointsOnce()
+        {
+            var presentation = Numeric.currentNumericPresentation;
+            try
+            {
+                var cpu = new CpuND100(new ND100Memory(0x40000, new NDBusMaster()), new NDBusMaster(), CpuND100.CpuType.ND100CX);
+                cpu.WritePhysicalMemory(0x1100, 0x1234);                        // 12.345+, point 3
+                cpu.WritePhysicalMemory(0x1101, 0x5C00);
+
+                RunDecimal(cpu, "140126", 0x1100, 3 << 5 | 6, 0x1300, 1 << 5 | 6); // to point 1: 12.3+
+                Assert.Equal(new ushort[] { 0x0012, 0x3C00 }, ReadWords(cpu, 0x1300, 2));
+            }
+            finally
+            {
+                Numeric.currentNumericPresentation = presentation;
+            }
+        }
+
+        [Fact]
         public void TerminalRegistersRaiseInputLevel12AndOutputLevel10()
         {
             var bus = new NDBusMaster();

@@ -4324,26 +4324,6 @@ namespace Emulated.HW.ND.CPU.ND100
                     theBCDString = theBCDString.PadLeft(fieldLength, '0');
                 }
 
-                if (sh < 0)
-                {
-                    // Source decpoint LT destination
-                    if (opr1.decimal_point > 0 && opr1.decimal_point != this.decimal_point)
-                    {
-                        int dif = opr1.decimal_point - this.decimal_point;
-                        theBCDString = ShiftBCD(theBCDString, dif, false);
-                    }
-                }
-
-                if (sh >= 0) // source decpoint GE destination
-                {
-                    // Source decpoint GE destination
-                    if (this.decimal_point > 0 && opr1.decimal_point != this.decimal_point)
-                    {
-                        int dif = opr1.decimal_point - this.decimal_point;
-                        theBCDString = ShiftBCD(theBCDString, dif, false);
-                    }
-                }
-
                 this._bcdString = ShiftBCD(theBCDString, sh, this.rounding_on);
 
                 // Update BCD string in destination operand
